@@ -1,0 +1,7 @@
+namespace RenroRix.ControlCenter.Controls;
+
+public enum PageStateIllustrationMode
+{
+    Image,
+    Searching
+}

@@ -1,0 +1,9 @@
+namespace RenroRix.ControlCenter.Models;
+
+public enum DeviceCenterStatusTipType
+{
+    InterconnectDisabled,
+    PowerSave,
+    InterconnectPowerSaving,
+    NotLoggedIn
+}

@@ -1,0 +1,12 @@
+namespace RenroRix.ControlCenter.Models;
+
+public enum DeviceListClusterType
+{
+    None,
+    ForMiracast,
+    ForLanviRa,
+    ForSmartshareDesktop,
+    ForHotSpot,
+    ForKeyboardMouseShare,
+    ForCameraSynthetic
+}

@@ -1,0 +1,10 @@
+namespace RenroRix.ControlCenter.Models;
+
+public enum DeviceConnectState
+{
+    Disconnected,
+    RequestConnect,
+    Connected,
+    Error,
+    None = Disconnected
+}

@@ -1,0 +1,11 @@
+namespace RenroRix.ControlCenter.Models;
+
+public enum DeviceSubWorkState
+{
+    Normal = 0,
+    Opening = 1,
+    Opened = 2,
+    Failed = 3,
+    Openning = 1,
+    Openned = 2
+}

@@ -1,0 +1,8 @@
+namespace RenroRix.Notifications;
+
+public enum DriverNotificationIcon
+{
+    Warning,
+    Success,
+    Update
+}

@@ -1,0 +1,7 @@
+namespace RenroRix.Notifications;
+
+internal enum FirstPowerSavePromptSource
+{
+    PendingModeChange,
+    ModeAlreadyChanged
+}

@@ -1,0 +1,10 @@
+using RenroRix.ControlCenter.Services;
+
+namespace RenroRix.Notifications;
+
+internal enum MiracastFailureNotificationKind
+{
+    None,
+    ConnectionFailed,
+    DisconnectFailed
+}

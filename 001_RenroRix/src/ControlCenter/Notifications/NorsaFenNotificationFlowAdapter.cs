@@ -1,0 +1,7 @@
+namespace RenroRix.Notifications;
+
+internal enum NorsaFenNotificationActionMode
+{
+    Acknowledge,
+    Verify
+}

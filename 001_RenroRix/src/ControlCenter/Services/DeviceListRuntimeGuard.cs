@@ -1,0 +1,8 @@
+namespace RenroRix.ControlCenter.Services;
+
+internal enum DevicePinnedFailureStage
+{
+    None,
+    TargetUpdate,
+    ReplacementRemoval
+}

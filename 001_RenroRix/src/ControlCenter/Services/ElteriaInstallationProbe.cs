@@ -1,0 +1,10 @@
+using Microsoft.Win32;
+
+namespace RenroRix.ControlCenter.Services;
+
+public enum ElteriaInstallationState
+{
+    NotInstalled,
+    LegacyElteria,
+    SuperElteria
+}

@@ -1,0 +1,7 @@
+namespace RenroRix.ControlCenter.Services;
+
+internal enum CameraExceptionNotificationButton
+{
+    Confirm,
+    GotIt
+}

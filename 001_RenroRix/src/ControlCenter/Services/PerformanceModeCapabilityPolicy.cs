@@ -1,0 +1,10 @@
+namespace RenroRix.ControlCenter.Services;
+
+public enum PerformanceModeSetFailure
+{
+    None,
+    ServiceUnavailable,
+    DecepticonUnavailable,
+    SetRejected,
+    VerificationFailed
+}

@@ -1,0 +1,10 @@
+namespace RenroRix.ControlCenter.ViewModels;
+
+public enum EmptyStateType
+{
+    None,
+    ServiceOff,
+    RadioOff,
+    Searching,
+    NoDevice
+}

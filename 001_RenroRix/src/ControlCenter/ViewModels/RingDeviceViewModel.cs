@@ -1,0 +1,9 @@
+namespace RenroRix.ControlCenter.ViewModels;
+
+internal enum RingVisualState
+{
+    Idle,
+    Starting,
+    Active,
+    Stopping
+}

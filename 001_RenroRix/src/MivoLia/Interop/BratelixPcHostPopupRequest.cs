@@ -1,0 +1,11 @@
+namespace RenroRix.Interop;
+
+public sealed record BratelixPcHostPopupRequest(
+    string PluginName,
+    string Id,
+    string Title,
+    string Content,
+    string Context,
+    BratelixPcHostPopupIconType IconType,
+    IReadOnlyList<BratelixPcHostPopupButton> Buttons,
+    BratelixPcHostPopupCheckBox? CheckBox);

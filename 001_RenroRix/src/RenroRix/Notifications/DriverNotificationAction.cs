@@ -1,0 +1,6 @@
+namespace RenroRix.Notifications
+{
+    public sealed record DriverNotificationAction(
+        string Text,
+        int Intent);
+}

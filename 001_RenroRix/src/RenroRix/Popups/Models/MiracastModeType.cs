@@ -1,0 +1,8 @@
+namespace RenroRix.Popups.Models;
+
+public enum MiracastModeType
+{
+    Clone,
+    Window,
+    Extend
+}

@@ -1,0 +1,8 @@
+namespace RenroRix.Services.SmartShare;
+
+internal enum LanviRaSendTerminalKind
+{
+    Failed = 0,
+    Rejected = 1,
+    Cancelled = 2
+}

@@ -1,0 +1,7 @@
+namespace RenroRix.Services.SmartShare;
+
+internal enum LanviRaTaskFailureKind
+{
+    Failed = 0,
+    Busy = 1
+}

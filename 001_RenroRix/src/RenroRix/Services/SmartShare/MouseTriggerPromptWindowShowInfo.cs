@@ -1,0 +1,4 @@
+namespace RenroRix.Services.SmartShare
+{
+    public sealed record MouseTriggerPromptWindowShowInfo(int Direction, long PositionX);
+}

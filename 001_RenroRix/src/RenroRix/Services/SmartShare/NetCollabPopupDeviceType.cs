@@ -1,0 +1,7 @@
+namespace RenroRix.Services.SmartShare;
+
+public enum NetCollabPopupDeviceType
+{
+    Phone = 1,
+    Car = 3
+}

@@ -1,0 +1,10 @@
+namespace RenroRix.Services.SmartShare;
+
+public enum SmartShareHostState
+{
+    Stopped,
+    Starting,
+    Running,
+    Stopping,
+    Faulted
+}

@@ -1,0 +1,8 @@
+namespace RenroRix.Settings;
+
+public interface IPowerSaveOpenedNotificationSettingsStore
+{
+    bool LoadSuppressed();
+
+    void SaveSuppressed();
+}

@@ -1,0 +1,7 @@
+namespace RenroRix.Startup;
+
+internal enum FunctionKeyLaunchFailureType
+{
+    ResetFunctionKey = 0,
+    ResumeDefaultFunctionKey = 1
+}

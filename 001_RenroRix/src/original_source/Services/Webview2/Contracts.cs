@@ -1,0 +1,11 @@
+using System.Runtime.CompilerServices;
+using System.Text.Json.Serialization;
+using Microsoft.Extensions.Logging;
+using Microsoft.Web.WebView2.Core;
+using RenroRix.Logging;
+
+namespace RenroRix.Services;
+
+internal sealed record SetPrivacyEnabledRequest([property: JsonPropertyName("btn_switch")] int BtnSwitch);
+internal sealed record MiServicePrivacyResponse([property: JsonPropertyName("agree")] bool Agree);
+internal sealed record OsdEnabledResponse([property: JsonPropertyName("btn_switch")] int BtnSwitch);

@@ -1,0 +1,91 @@
+using ObdeLin.Plugs;
+using System;
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace App.Maintenance {
+    internal partial class ShortcutResolver {
+        [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown), Guid("000214F9-0000-0000-C000-000000000046")]
+        internal interface IShellLinkNative {
+            void GetPath([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder p0, int p1, out FindData p2, PathFlags p3);
+            void GetIdList(out nint p0);
+            void SetIdList(nint p0);
+            void GetDescription([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder p0, int p1);
+            void SetDescription([MarshalAs(UnmanagedType.LPWStr)] string p0);
+            void GetWorkingDirectory([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder p0, int p1);
+            void SetWorkingDirectory([MarshalAs(UnmanagedType.LPWStr)] string p0);
+            void GetArguments([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder p0, int p1);
+            void SetArguments([MarshalAs(UnmanagedType.LPWStr)] string p0);
+            void GetHotkey(out short p0);
+            void SetHotkey(short p0);
+            void GetShowCommand(out int p0);
+            void SetShowCommand(int p0);
+            void GetIconLocation([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder p0, int p1, out int p2);
+            void SetIconLocation([MarshalAs(UnmanagedType.LPWStr)] string p0, int p1);
+            void SetRelativePath([MarshalAs(UnmanagedType.LPWStr)] string p0, int p1);
+            void Resolve(nint p0, ResolveFlags p1);
+
+            void Save([MarshalAs(UnmanagedType.LPWStr)] string p0);
+        }
+
+        [Flags]
+        internal enum ResolveFlags {
+            NoUserInterface = 0x01,
+            NoSearch = 0x02,
+            NoTracking = 0x04,
+            NoLinkInfo = 0x08,
+            NoReconnect = 0x10,
+            NoAnyMatch = 0x20,
+            NoUpdate = 0x40,
+            NoPartialMatch = 0x80
+        }
+
+        [Flags]
+        internal enum PathFlags {
+            ShortPath = 0x01,
+            UncPriority = 0x02,
+            RawPath = 0x04
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        internal struct FindData {
+            const int MaxPath = 260;
+            internal int Attributes;
+            internal System.Runtime.InteropServices.FILETIME CreationTime;
+            internal System.Runtime.InteropServices.FILETIME LastAccessTime;
+            internal System.Runtime.InteropServices.FILETIME LastWriteTime;
+            internal int SizeHigh;
+            internal int SizeLow;
+            internal int Reserved0;
+            internal int Reserved1;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MaxPath)]
+            internal string FileName;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 14)]
+            internal string AlternateFileName;
+        }
+
+        internal static string GetShortcutTarget(string filePath) {
+            IShellLinkNative lf1 = new ShellLink() as IShellLinkNative;
+            (lf1 as System.Runtime.InteropServices.ComTypes.IPersistFile).Load(filePath, 0);
+
+            StringBuilder x1 = new StringBuilder(260);
+            lf1.GetPath(x1, x1.Capacity, out FindData c, PathFlags.RawPath);
+
+            return x1.ToString();
+        }
+
+        public static (string, string) GetShortcutTargetAndArguments(string filePath) {
+            IShellLinkNative lf1 = new ShellLink() as IShellLinkNative;
+            (lf1 as System.Runtime.InteropServices.ComTypes.IPersistFile).Load(filePath, 0);
+
+            StringBuilder x1 = new StringBuilder(260);
+            FindData c;
+            lf1.GetPath(x1, x1.Capacity, out c, PathFlags.RawPath);
+
+            StringBuilder aqd = new StringBuilder(260);
+            lf1.GetArguments(aqd, aqd.Capacity);
+            return (x1.ToString(), aqd.ToString());
+        }
+
+    }
+}

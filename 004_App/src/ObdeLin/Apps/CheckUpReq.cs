@@ -1,0 +1,11 @@
+namespace ObdeLin.Apps
+{
+	public class CheckUpReq
+	{
+		public string softName;
+
+		public string versionName;
+
+		public string softChannel;
+	}
+}

@@ -1,0 +1,2248 @@
+using ObdeLin.Plugs.Delegate;
+using ObdeLin;
+using System.Runtime.InteropServices;
+using System.Diagnostics;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using ObdeLin.Plugs;
+using System.ComponentModel;
+using Resources;
+
+namespace App.Maintenance
+{
+    /// <summary>
+    /// 下载控制中心
+    /// </summary>
+    internal class DownloadManager
+    {
+        #region 宣告变量
+
+        /// <summary>
+        /// 安装包缓存信息
+        /// </summary>
+        internal List<CacheEntry> cacheEntries;
+
+        /// <summary>
+        /// 队列信息
+        /// </summary>
+        internal List<AppInfo2> allTasks;
+
+
+        /// <summary>
+        /// 安装队列信息
+        /// </summary>
+        private List<AppInfo2> runningTasks = new List<AppInfo2>();
+
+        /// <summary>
+        /// 下载等待队列
+        /// </summary>
+        readonly List<AppInfo2> waitingTasks = new List<AppInfo2>();
+
+        /// <summary>
+        /// 下载直接队列
+        /// </summary>
+        readonly List<AppInfo2> downloadingTasks = new List<AppInfo2>();
+        /// <summary>
+        /// 下载任务队列
+        /// </summary>
+        readonly List<DownloadTask> downloadTasks = new List<DownloadTask>();
+
+        /// <summary>
+        /// 主线程通知【外部可添加】
+        /// </summary>
+        internal List<ProgressNotifyHandler> notifiers = new List<ProgressNotifyHandler>();
+
+        /// <summary>
+        /// 正在通知
+        /// </summary>
+        private bool isNotifying;
+
+        /// <summary>
+        /// 上次通知时间
+        /// </summary>
+        private long lastNotifyTicks;
+
+        /// <summary>
+        /// 进度步长
+        /// </summary>
+        private Dictionary<string, int> progressSteps = new Dictionary<string, int>();
+
+        /// <summary>
+        /// 辅助线程
+        /// </summary>
+        private List<Thread> auxThreads = new List<Thread>();
+
+        /// <summary>
+        /// 是否正在关闭
+        /// </summary>
+        private bool isClosing;
+
+        /// <summary>
+        /// 错误通知
+        /// </summary>
+        private ManangerError errorCallback;
+
+        /// <summary>
+        /// 用户配置
+        /// </summary>
+        private PendingItem config;
+
+        /// <summary>
+        /// 处理中任务队列
+        /// </summary>
+        internal List<string> ignoredNames = new List<string>();
+        /// <summary>
+        /// 写日志锁对象
+        /// </summary>
+        private readonly object taskLock = new object();
+
+        /// <summary>
+        /// 安装线程
+        /// </summary>
+        private List<Thread> installThreads = new List<Thread>();
+        /// <summary>
+        /// 任务操作队列
+        /// </summary>
+        private object queueLock = new object();
+        /// <summary>
+        /// 组件队列
+        /// </summary>
+        private object stopLock = new object();
+
+        /// <summary>
+        /// 最近操作记录
+        /// </summary>
+        private List<TimestampedValue> recentActions = new List<TimestampedValue>();
+
+        /// <summary>
+        /// 触发下载数量限制
+        /// </summary>
+        internal static int DownloadLimit = 30;
+
+        #endregion
+
+        /// <summary>
+        /// 初始化
+        /// </summary>
+        /// <returns></returns>
+        internal void Initialize(string appPath, bool enableLog, ManangerReady onReady, ManangerError onError)
+        {
+            Console.WriteLine(StringTable.GetString186());
+
+            CacheManager.LoggingEnabled = enableLog;
+            CacheManager.EnsureDirectories();
+            CacheManager.LogSystemInfo();
+            CacheManager.LogIfNotEmpty(StringTable.GetString187() + Environment.SpecialFolder.CommonStartMenu.ToString());
+
+            errorCallback = onError;
+
+            var pspl = Defaults.DefaultValue.Split(';');
+            foreach (var name in pspl)
+            {
+                ignoredNames.Add(name);
+            }
+
+            var t = new Thread(() =>
+            {
+
+#if !DEBUG
+                try
+                {
+                    AppCatalog2.LoadAppEntries();
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(StringTable.GetString444() + ex.Message);
+                }
+#endif
+
+                try
+                {
+                    AppCatalog.LoadState(true);// 检测一下
+                }
+                catch { }
+                allTasks = AppCatalog.LoadSavedEntries();
+                //初始化配置
+                this.LoadConfig();
+
+
+                // 写入默认下载路径
+                if (!CacheManager.TrySetCacheDirectory(this.config.Name))
+                {
+                    this.config.Name = CacheManager.ExternalDirectory;
+                    CacheManager.TrySetCacheDirectory(this.config.Name);
+                }
+                cacheEntries = CacheManager.LoadHistory();
+
+                if (config.Count != 2)
+                {
+                    // 非不遍历所有
+                    cacheEntries = CacheManager.FilterExpiredEntries(cacheEntries);
+                }
+
+                AppCatalog.LoadState(true);
+                if (onReady != null)
+                {
+                    onReady();
+                }
+            });
+            t.IsBackground = true;
+            t.Start();
+        }
+
+        /// <summary>
+        /// 重载安装包缓存信息
+        /// </summary>
+        /// <returns></returns>
+        internal void ReloadCacheEntries()
+        {
+            if (this.config.Count != 2)
+            {
+                // 非不遍历所有
+                cacheEntries = CacheManager.FilterExpiredEntries(cacheEntries);
+            }
+        }
+
+        /// <summary>
+        /// 初始化配置
+        /// </summary>
+        /// <returns></returns>
+        private void LoadConfig()
+        {
+            PendingItem loaded = CacheManager.LoadDatabase();
+            if (loaded == null)
+            {
+                var created = new PendingItem();
+                created.Name = CacheManager.GetExternalDirectory();
+                created.Count = 1;//默认推荐扫描
+                loaded = created;
+            }
+            this.config = loaded;
+        }
+
+        /// <summary>
+        /// 提供配置引用
+        /// </summary>
+        internal PendingItem GetConfig()
+        {
+            return this.config;
+        }
+
+        /// <summary>
+        /// 保存修改配置
+        /// </summary>
+        internal void SaveConfig(PendingItem newConfig, bool force)
+        {
+            this.config = newConfig;
+            CacheManager.TrySetCacheDirectory(this.config.Name);
+            if (force)
+            {
+                CacheManager.SaveDatabase(this.config);
+            }
+        }
+
+        /// <summary>
+        /// 添加通知方法
+        /// </summary>
+        internal void AddNotifier(ProgressNotifyHandler notifier)
+        {
+            this.notifiers.Add(notifier);
+        }
+        /// <summary>
+        /// 根据ID搜索任务
+        /// </summary>
+        internal AppInfo2 FindTask(int obj_id)
+        {
+            foreach (var oi in this.allTasks)
+            {
+                if (oi.AppId.Equals(obj_id))
+                {
+                    return oi;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// 开始下载
+        /// </summary>
+        /// <returns></returns>
+        internal void Download(AppInfo2 ObservableCollection_New_DownInfo)
+        {
+            this.StartDownload(ObservableCollection_New_DownInfo);
+        }
+
+        /// <summary>
+        /// 获得下载URL
+        /// </summary>
+        /// <returns></returns>
+        async private Task<string> GetRedirectedUrlAsync(string installDownloadUrl)
+        {
+            // 获取重定向后的地址
+            using (HttpClient client = new HttpClient())
+            {
+                try
+                {
+                    HttpResponseMessage response = await client.GetAsync(installDownloadUrl, HttpCompletionOption.ResponseHeadersRead);
+
+                    if (response.StatusCode == System.Net.HttpStatusCode.Found)
+                    {
+                        string redirectedUrl = response.Headers.Location.AbsoluteUri;
+                        return GetRedirectedUrl(redirectedUrl);
+                    }
+                    else
+                    {
+                        return installDownloadUrl;
+                    }
+                }
+                catch (Exception e)
+                {
+                    CacheManager.LogIfNotEmpty(StringTable.GetString449() + e.Message);
+                    return null;
+                }
+            }
+        }
+
+        private string GetRedirectedUrl(string ps)
+        {
+            var task = Task.Run(() => GetRedirectedUrlAsync(ps));
+            task.Wait();
+            return task.Result;
+        }
+
+        /// <summary>
+        /// 下载
+        /// </summary>
+        /// <returns></returns>
+        private bool StartDownload(AppInfo2 ObservableCollection_New_DownInfo)
+        {
+            CacheManager.LogIfNotEmpty(StringTable.GetString188() + ObservableCollection_New_DownInfo.AppName);
+            lock (this.taskLock)
+            {
+                var tempObservableCollection_New_DownInfo = AppQueryService.GetDownloadInfo(ObservableCollection_New_DownInfo.AppId);
+                if (tempObservableCollection_New_DownInfo != null && !string.IsNullOrEmpty(tempObservableCollection_New_DownInfo.DownloadUrl))
+                {
+                    // 队列数据刷新
+                    ObservableCollection_New_DownInfo.DownloadUrl = tempObservableCollection_New_DownInfo.DownloadUrl;
+                }
+                ObservableCollection_New_DownInfo.DownloadUrl = GetRedirectedUrl(ObservableCollection_New_DownInfo.DownloadUrl);
+                CacheManager.LogIfNotEmpty(StringTable.GetString189() + ObservableCollection_New_DownInfo.AppName);
+                var result = QueueDownload(ObservableCollection_New_DownInfo, tempObservableCollection_New_DownInfo);
+                CacheManager.LogIfNotEmpty(StringTable.GetString190() + ObservableCollection_New_DownInfo.AppName);
+                new Thread(() =>
+                {
+                    AppQueryService.GetDownloadUrl(ObservableCollection_New_DownInfo.AppId);
+                }){Name = StringTable.GetString191() + ObservableCollection_New_DownInfo.AppId.ToString(), IsBackground = true}.Start();
+                return result;
+            }
+        }
+
+        /// <summary>
+        /// 获取主程序路径
+        /// </summary>
+        /// <returns></returns>
+        internal void GetInstallerPath(int appId, StatusCallback callback)
+        {
+            var item = AppQueryService.GetAppDetail(appId, true);
+            if (item == null)
+            {
+                callback(false, StringTable.GetString12(), StringTable.GetString12());
+                return;
+            }
+            var tempObservableCollection_New_DownInfo = AppQueryService.GetDownloadInfo(appId);
+            if (tempObservableCollection_New_DownInfo != null && !string.IsNullOrEmpty(tempObservableCollection_New_DownInfo.DownloadUrl))
+            {
+                // 队列数据刷新
+                item.DownloadUrl = tempObservableCollection_New_DownInfo.DownloadUrl;
+            }
+            item.DownloadUrl = GetRedirectedUrl(item.DownloadUrl);
+
+            var ji = GetFilePath(item, tempObservableCollection_New_DownInfo);
+            if (ji == null)
+            {
+                callback(false, StringTable.GetString12(), item.AppName);
+                return;
+            }
+            ji = ji.Replace(StringTable.GetString192(), StringTable.GetString193());
+
+            if (File.Exists(ji))
+            {
+                ///是否有安装
+                var svcode = this.CheckPackage(ji, item.VersionNo);
+                if (svcode == 0)
+                {
+                    var fullPath = Path.GetFullPath(ji);
+                    callback(true, fullPath, item.AppName);
+                    return;
+                }
+            }
+            callback(false, StringTable.GetString12(), item.AppName);
+        }
+
+        private string BuildFilePath(string downUrl, int level, string downName)
+        {
+            if (string.IsNullOrEmpty(downUrl))
+            {
+                return null;
+            }
+            var filename = StringTable.GetString12();
+            var nurl = downUrl.Split('/');
+            if (nurl.Length > 1 && nurl[nurl.Length - 1].Length > 5)
+            {
+                filename = nurl[nurl.Length - 1].Split('?')[0];
+            }
+            var nfil = filename.Split('.');
+            if (nfil.Length <= 1 || nfil[nfil.Length - 1].Length >= 4)
+            {
+                filename = StringTable.GetString12();
+            }
+            if (filename.Length <= 5)
+            {
+                // 代表下载链接非最终安装链接
+                var downUrlX = DownloadTask.ResolveFinalUrl(downUrl);
+                if (level >= 5)
+                {
+                    return null;
+                }
+                level++;
+                return BuildFilePath(downUrlX, level, downName);
+            }
+            return downName + StringTable.GetString91() + filename;
+        }
+
+        /// <summary>
+        /// 获取文件路径
+        /// </summary>
+        /// <returns></returns>
+        private string GetFilePath(AppInfo2 ObservableCollection_New_DownInfo, DownloadInfo tempObservableCollection_New_DownInfo)
+        {
+            var ji = BuildFilePath(ObservableCollection_New_DownInfo.DownloadUrl, 0, CacheManager.CurrentDirectory);
+            if (tempObservableCollection_New_DownInfo != null && !string.IsNullOrEmpty(tempObservableCollection_New_DownInfo.FileName))
+            {
+                ji = CacheManager.CurrentDirectory + StringTable.GetString91() + tempObservableCollection_New_DownInfo.FileName;
+            }
+            return ji;
+        }
+
+        /// <summary>
+        /// 验证安装包：0 已缓存且一致，1 不一致，2 无法生成缓存信息
+        /// </summary>
+        private int CheckPackage(string string_File, string extenString)
+        {
+            CacheEntry entry = CacheManager.CreateEntry(string_File, extenString);
+            if (entry == null)
+            {
+                return 2;
+            }
+
+            foreach (var item in this.cacheEntries)
+            {
+                if (!string.IsNullOrEmpty(item.Path) && item.Path.Equals(entry.Path))
+                {
+                    if (item.Size == entry.Size
+                        && item.Hash == entry.Hash
+                        && item.Version != null
+                        && item.Version.Equals(extenString))
+                    {
+                        return 0;
+                    }
+                    else
+                    {
+                        return 1;
+                    }
+                }
+            }
+            return 1;
+        }
+
+        /// <summary>
+        /// 查找下载任务
+        /// </summary>
+        /// <returns></returns>
+        private DownloadTask FindDownloadTask(string applicationBaseName)
+        {
+            foreach (var item in this.downloadTasks)
+            {
+                if (item.GetTaskName().Equals(applicationBaseName))
+                {
+                    return item;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// 是否尚未加入到下载任务
+        /// </summary>
+        private bool IsNotDownloaded(string applicationBaseName)
+        {
+            foreach (var item in this.downloadTasks)
+            {
+                if (item.GetTaskName().Equals(applicationBaseName))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// 加入下载任务
+        /// </summary>
+        /// <returns></returns>
+        private bool QueueDownload(AppInfo2 ObservableCollection_New_DownInfo, DownloadInfo tempObservableCollection_New_DownInfo)
+        {
+            var waitItem = true;
+            var isAddItem = false;
+            DownloadTask app = null;
+            lock (this.queueLock)
+            {
+                //文件名称
+                var string_File = GetFilePath(ObservableCollection_New_DownInfo, tempObservableCollection_New_DownInfo);
+                if (string_File == null)
+                {
+                    // 进度
+                    OnDownloadProgress(ObservableCollection_New_DownInfo.AppName, (long)-100, -100, -100);
+                    if (errorCallback != null)
+                    {
+                        errorCallback(ManagerErrCode.DownloadUrlError, StringTable.GetString194());
+                    }
+                    return false;
+                }
+                string_File = string_File.Replace(StringTable.GetString192(), StringTable.GetString193());
+                if (File.Exists(string_File))
+                {
+                    CacheManager.LogIfNotEmpty(StringTable.GetString195() + ObservableCollection_New_DownInfo.AppName);
+                    //安装包文件存在 + 需要验证的配置文件
+                    var log = CheckPackage(string_File, ObservableCollection_New_DownInfo.VersionNo);
+                    if (log == 0)
+                    {
+                        waitItem = false;
+                    }
+                    else if (log == 2)
+                    {
+                        if (errorCallback != null)
+                        {
+                            errorCallback(ManagerErrCode.InstallAutherError, StringTable.GetString196());
+                        }
+                        return false;
+                    }
+                }
+                CacheManager.LogIfNotEmpty(StringTable.GetString197() + waitItem.ToString());
+
+                ObservableCollection_New_DownInfo.State = 1;
+                ObservableCollection_New_DownInfo.DownLoadPath = string_File;
+
+
+                if (!waitItem)
+                {
+                    //已存在，下载完毕
+                    OnDownloadCompleted(ObservableCollection_New_DownInfo.AppName, string_File);
+                    return false;
+                }
+
+                app = FindDownloadTask(ObservableCollection_New_DownInfo.AppName);
+                if (app == null)
+                {
+                    isAddItem = true;
+                    //初始化下载
+                    app = new DownloadTask(ObservableCollection_New_DownInfo.AppName, ObservableCollection_New_DownInfo.DownloadUrl, string_File, new DownloadTask.DownloadCompletedHandler(OnDownloadCompleted), new DownloadTask.DownloadProgressHandler(this.OnDownloadProgress));
+                    this.downloadTasks.Add(app);
+                }
+                else
+                {
+                    app.SetPaths(ObservableCollection_New_DownInfo.DownloadUrl, string_File);
+                }
+                IsNotDownloaded(ObservableCollection_New_DownInfo.AppName);
+            }
+            if (isAddItem)
+            {
+                ObservableCollection_New_DownInfo.RealSize = app.SetExpectedLength(ObservableCollection_New_DownInfo.RealSize);
+                CacheManager.LogIfNotEmpty(StringTable.GetString198() + ObservableCollection_New_DownInfo.AppName + DateTime.Now.ToString(StringTable.GetString183()));
+            }
+            app.Start(true, true);
+            ObservableCollection_New_DownInfo.State = 1;
+            CacheManager.LogIfNotEmpty(StringTable.GetString199() + ObservableCollection_New_DownInfo.AppName + DateTime.Now.ToString(StringTable.GetString183()));
+            return true;
+        }
+
+        /// <summary>
+        /// 终止线程池
+        /// </summary>
+        /// <param name="status_Code">0 终止辅助线程 1 终止安装线程</param>
+        private void RemoveThreads(string string2017, int status_Code)
+        {
+            List<Thread> tempaa = new List<Thread>(installThreads);
+            foreach (Thread item in tempaa)
+            {
+                if (item.Name.Equals(string2017))
+                {
+                    if (item.IsAlive && status_Code == 1)
+                    {
+                        try
+                        {
+                            item.Abort();
+                        }
+                        catch { }
+                    }
+                    tempaa.Remove(item);
+                    break;
+                }
+            }
+            installThreads = tempaa;
+
+            tempaa = new List<Thread>(auxThreads);
+            foreach (Thread item in tempaa)
+            {
+                if (item.Name.Equals(string2017))
+                {
+                    if (item.IsAlive && status_Code == 0)
+                    {
+                        try
+                        {
+                            item.Abort();
+                        }
+                        catch { }
+                    }
+                    tempaa.Remove(item);
+                    break;
+                }
+            }
+            auxThreads = tempaa;
+
+
+            List<AppInfo2> MyObservableCollection_New_DownInfoTemp = new List<AppInfo2>(runningTasks);
+            foreach (AppInfo2 item in MyObservableCollection_New_DownInfoTemp)
+            {
+                if (item.AppName.Equals(string2017))
+                {
+                    MyObservableCollection_New_DownInfoTemp.Remove(item);
+                    break;
+                }
+            }
+            runningTasks = MyObservableCollection_New_DownInfoTemp;
+
+            return;
+
+        }
+
+        /// <summary>
+        /// 终止线池关闭管理
+        /// </summary>
+        internal void StopAll()
+        {
+            isClosing = true;
+            foreach (Thread item in new List<Thread>(this.installThreads))
+            {
+                try
+                {
+                    item.Abort();
+                }
+                catch
+                {
+                }
+            }
+            this.installThreads.Clear();
+        }
+
+        /// <summary>
+        /// 启动安装线程
+        /// </summary>
+        /// <returns></returns>
+        private void StartInstallThread(AppInfo2 ObservableCollection_New_DownInfo, string body_DownLoad)
+        {
+            var t = new Thread(() =>
+            {
+                Install(ObservableCollection_New_DownInfo, body_DownLoad);
+            }){ IsBackground = true, Name = ObservableCollection_New_DownInfo.AppName};
+
+            CacheManager.LogIfNotEmpty(StringTable.GetString200() + ObservableCollection_New_DownInfo.AppName);
+
+            t.Start();
+            installThreads.Add(t);
+            runningTasks.Add(ObservableCollection_New_DownInfo);
+        }
+
+        /// <summary>
+        /// 静默安装的参数
+        /// </summary>
+        private void ApplySilentArguments(AppInfo2 ObservableCollection_New_DownInfo, bool b, ProcessStartInfo processStartInfo)
+        {
+            if (ObservableCollection_New_DownInfo.IsSilent)
+            {
+                if (string.IsNullOrEmpty(ObservableCollection_New_DownInfo.SilentParams))
+                {
+                    processStartInfo.Arguments = b ? StringTable.GetString202() : StringTable.GetString201();
+                }
+                else
+                {
+                    processStartInfo.Arguments = ObservableCollection_New_DownInfo.SilentParams;
+                }
+                if (!string.IsNullOrEmpty(config.Note))
+                {
+                    if (string.IsNullOrEmpty(ObservableCollection_New_DownInfo.SilentPathParams))
+                    {
+                        processStartInfo.Arguments += (b ? StringTable.GetString204() : StringTable.GetString203()) + config.Note + StringTable.GetString41() + ObservableCollection_New_DownInfo.AppId;
+                    }
+                    else
+                    {
+                        processStartInfo.Arguments += StringTable.GetString193() + ObservableCollection_New_DownInfo.SilentPathParams + config.Note + StringTable.GetString41() + ObservableCollection_New_DownInfo.AppId;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// 修复窗口
+        /// </summary>
+        /// <returns></returns>
+        private void ScheduleWindowFix(AppInfo2 ObservableCollection_New_DownInfo, Process process_Setup, int thisCount)
+        {
+            new Thread(() =>
+            {
+                try
+                {
+                    Thread.Sleep(1000);
+                }
+                catch { }
+                FixSetupWindow(ObservableCollection_New_DownInfo, process_Setup, thisCount + 1);
+
+            }){ IsBackground = true}.Start();
+        }
+
+        [DllImport("shell32.dll", EntryPoint = "ShellExecute")]
+        internal static extern IntPtr ShellExecute(IntPtr hwnd, string lpOperation, string lpFile, string lpParameters, string lpDirectory, ShowWindowCommand nShowCmd);
+        internal enum ShowWindowCommand
+        {
+            Hide = 0,
+            ShowNormal = 1,
+            Normal = 1,
+            ShowMinimized = 2,
+            ShowMaximized = 3,
+            Maximize = 3,
+            ShowNoActivate = 4,
+            Show = 5,
+            Minimize = 6,
+            ShowMinNoActive = 7,
+            ShowNA = 8,
+            Restore = 9,
+            ShowDefault = 10,
+            ForceMinimize = 11,
+            Max = 11,
+        }
+
+        private void FixSetupWindow(AppInfo2 ObservableCollection_New_DownInfo, Process process_Setup, int thisCount)
+        {
+            try
+            {
+                if (ObservableCollection_New_DownInfo.AppName.Contains(StringTable.GetString205()))
+                {
+                    // 部分安装程序还有一次可见的跳转，需要额外2秒
+                    IntPtr c = WindowHelper.WaitForMainWindow(process_Setup, 2000);
+                    if (c != IntPtr.Zero)
+                    {
+                        Console.WriteLine(StringTable.GetString206() + process_Setup.MainWindowTitle);
+                        WindowHelper.ActivateWindow(c);
+                    }
+                    else
+                    {
+                        Console.WriteLine(StringTable.GetString207());
+                    }
+                }
+                if (thisCount < 5)
+                {
+                    ScheduleWindowFix(ObservableCollection_New_DownInfo, process_Setup, thisCount);
+                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(StringTable.GetString208() + e.Message);
+            }
+            return;
+        }
+
+        /// <summary>
+        /// 运行安装包并等待安装结束
+        /// </summary>
+        /// <returns></returns>
+        private void Install(AppInfo2 ObservableCollection_New_DownInfo, string path)
+        {
+            var isInstall = AppCatalog.ContainsEntry(ObservableCollection_New_DownInfo.AppName);
+            CacheManager.LogIfNotEmpty(StringTable.GetString209() + isInstall.ToString());
+            if (isInstall)
+            {
+                ObservableCollection_New_DownInfo.UpdateFlg = 1;
+            }
+            var t = new Thread(() =>
+            {
+                progressSteps.Remove(ObservableCollection_New_DownInfo.AppName);
+
+                AppQueryService.ReportAppAction(ObservableCollection_New_DownInfo.AppId, isInstall);
+            });
+            t.IsBackground = true;
+            t.Start();
+
+
+
+            SaveTasks(true);
+
+
+            try
+            {
+                List<Process> pList = Process.GetProcesses().ToList();
+
+                var extenString = Path.GetExtension(path);
+                CacheManager.LogIfNotEmpty(StringTable.GetString210() + extenString);
+                Process process_SuccessSetup = null;
+    #region 处理方式
+                if (ObservableCollection_New_DownInfo.Install == 0)
+                {
+                    // 直接运行
+                    var fp = Path.GetFullPath(path);
+                    RemoveThreads(ObservableCollection_New_DownInfo.AppName, 0);
+                    Notify(ObservableCollection_New_DownInfo.AppName, 100, 7, true, 0, ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo.AppId, fp);
+                    return;
+                }
+
+                if (string.IsNullOrEmpty(extenString))
+                {
+                    //下载异常
+                    RemoveThreads(ObservableCollection_New_DownInfo.AppName, 0);
+                    Notify(ObservableCollection_New_DownInfo.AppName, 0, 0, true, 4, ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo.AppId, StringTable.GetString12());
+                    return;
+                }
+
+                if (extenString.ToLower().Equals(StringTable.GetString211()))
+                {
+                    Notify(ObservableCollection_New_DownInfo.AppName, 100, 5, true, 0, ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo.AppId, StringTable.GetString12());
+                    ProcessStartInfo processStartInfoX = new ProcessStartInfo(path);
+                    processStartInfoX.UseShellExecute = true;
+                    ApplySilentArguments(ObservableCollection_New_DownInfo, false, processStartInfoX);
+                    process_SuccessSetup = Process.Start(processStartInfoX);
+                }
+                else
+                {
+                    ProcessStartInfo processStartInfo = new ProcessStartInfo(path);
+                    processStartInfo.UseShellExecute = true;
+                    Console.WriteLine(StringTable.GetString212() + ObservableCollection_New_DownInfo.IsSilent);
+                    ApplySilentArguments(ObservableCollection_New_DownInfo, true, processStartInfo);
+                    Console.WriteLine(StringTable.GetString213() + processStartInfo.Arguments);
+                    process_SuccessSetup = Process.Start(processStartInfo);
+
+                    Notify(ObservableCollection_New_DownInfo.AppName, 100, 5, true, 0, ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo.AppId, StringTable.GetString12());
+
+                }
+
+    #endregion
+                CacheManager.LogIfNotEmpty(StringTable.GetString214() + process_SuccessSetup);
+
+                bool NeedExtract = CheckInstalled(ObservableCollection_New_DownInfo, false);
+                var TaskStatus_Time = DateTime.Now;
+                FixSetupWindow(ObservableCollection_New_DownInfo, process_SuccessSetup, 0);
+                //等待安装结束。
+                process_SuccessSetup.WaitForExit();
+
+                CacheManager.LogIfNotEmpty(StringTable.GetString215());
+                CacheManager.LogIfNotEmpty(StringTable.GetString216());
+
+                //用户取消识别
+                if (!VerifyInstall(ObservableCollection_New_DownInfo, path, (NeedExtract ? TaskStatus_Time : DateTime.MinValue)))
+                {
+                    var ABCD = DateTime.Now.Ticks;// 轮询安装出口程序，最长15分钟
+                    List<Process> pListnow = ProcessFinder.FindRelatedProcesses(process_SuccessSetup, pList);
+                    if (pListnow == null)
+                    {
+                        RemoveThreads(ObservableCollection_New_DownInfo.AppName, 0);
+                        Notify(ObservableCollection_New_DownInfo.AppName, 100, 8, true, 5, ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo.AppId, StringTable.GetString12());
+                    }
+                    else
+                    {
+                        bool isSucc2 = false;
+                        while (pListnow != null)
+                        {
+                            // 防止卡死
+                            if ((DateTime.Now.Ticks - ABCD) / 10000 > 900000)
+                            {
+                                break;
+                            }
+                            FixSetupWindow(ObservableCollection_New_DownInfo, pListnow[0], 0);
+                            try
+                            {
+                                pListnow[0].WaitForExit();
+                            }
+                            catch { };
+                            if (VerifyInstall(ObservableCollection_New_DownInfo, path, (NeedExtract ? TaskStatus_Time : DateTime.MinValue)))
+                            {
+                                isSucc2 = true;
+                                break;
+                            }
+                            pListnow = ProcessFinder.FindRelatedProcesses(process_SuccessSetup, pList);
+                        }
+                        if (!isSucc2)
+                        {
+                            RemoveThreads(ObservableCollection_New_DownInfo.AppName, 0);
+                            Notify(ObservableCollection_New_DownInfo.AppName, 100, 8, true, 6, ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo.AppId, StringTable.GetString12());
+                        }
+                    }
+                }
+            }
+            catch (ThreadAbortException e)
+            {
+                CacheManager.LogIfNotEmpty(StringTable.GetString217() + e.ToString());
+            }
+            catch (Win32Exception e)
+            {
+                CacheManager.LogIfNotEmpty(StringTable.GetString218() + e.ToString());
+                if (e.NativeErrorCode == 1223)
+                {
+                    // 用户取消
+                    Notify(ObservableCollection_New_DownInfo.AppName, 0, 8, true, 5, ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo.AppId, StringTable.GetString12());
+                }
+            }
+            catch (Exception e)
+            {
+                CacheManager.LogIfNotEmpty(StringTable.GetString217() + e.ToString());
+                // 安装中断
+                Notify(ObservableCollection_New_DownInfo.AppName, 0, 8, true, 7, ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo.AppId, StringTable.GetString12());
+            }
+            RemoveThreads(ObservableCollection_New_DownInfo.AppName, 0);
+        }
+
+        /// <summary>
+        /// 写入安装包缓存信息 - 确认完全写入
+        /// </summary>
+        /// <param name="Status_Code">应用编号</param>
+        private void RecordPackage(int Status_Code, string string_File, string ABCD)
+        {
+            if (!File.Exists(string_File)) return;// 验证是否在上个队列安装掉的
+            //先删除原有
+            CacheEntry entry;
+            foreach (var item in this.cacheEntries)
+            {
+                if (!string.IsNullOrEmpty(item.Path) && item.Path.Equals(string_File))
+                {
+                    this.cacheEntries.Remove(item);
+                    break;
+                }
+            }
+            entry = CacheManager.CreateEntry(string_File, ABCD);
+            if (entry != null)
+            {
+                entry.AppId = Status_Code;
+                if (this.cacheEntries.Count == 500)
+                {
+                    this.cacheEntries.RemoveAt(0);
+                }
+                this.cacheEntries.Add(entry);
+            }
+            new Thread(() => SaveHistoryWorker()) { IsBackground = true }.Start();
+        }
+
+        /// <summary>
+        /// 删除安装包缓存信息
+        /// </summary>
+        private void RemoveCacheEntry(string string_File)
+        {
+            if (string.IsNullOrEmpty(string_File)) return;
+            if (!File.Exists(string_File)) return;
+            foreach (var item in this.cacheEntries)
+            {
+                if (!string.IsNullOrEmpty(item.Path) && item.Path.Equals(string_File))
+                {
+                    this.cacheEntries.Remove(item);
+                    break;
+                }
+            }
+        }
+
+
+        /// <summary>
+        /// 其中一个 终止单独下载
+        /// </summary>
+        private bool StopTask(string ObservableCollection_New_DownInfo, int status_Code)
+        {
+            lock (stopLock)
+            {
+                return StopTaskCore(ObservableCollection_New_DownInfo, status_Code);
+            }
+        }
+
+        /// <summary>
+        /// 其中一个 终止单独下载
+        /// </summary>
+        private bool StopTaskCore(string ObservableCollection_New_DownInfo, int status_Code)
+        {
+            CacheManager.LogIfNotEmpty(StringTable.GetString219() + ObservableCollection_New_DownInfo + StringTable.GetString220() + status_Code.ToString());
+            CacheManager.LogIfNotEmpty(StringTable.GetString221() + waitingTasks.Count);
+            if (isClosing) return false;
+            var waitMove = false;
+
+
+            #region   处理等待状态常规下载任务
+            foreach (AppInfo2 item in downloadingTasks)
+            {
+                if (item.AppName.Equals(ObservableCollection_New_DownInfo))
+                {
+                    downloadingTasks.Remove(item);
+                    waitMove = true;
+                    break;
+                }
+            }
+            foreach (AppInfo2 item in waitingTasks)
+            {
+                if (item.AppName.Equals(ObservableCollection_New_DownInfo))
+                {
+                    waitingTasks.Remove(item);
+                    break;
+                }
+            }
+            #endregion
+
+
+            #region  处理下载任务
+            foreach (DownloadTask item in downloadTasks)
+            {
+                if (item.TaskName.Equals(ObservableCollection_New_DownInfo))
+                {
+                    if (status_Code == 0)
+                    {
+                        item.Cancel();
+                    }
+                    else if (status_Code == 1)
+                    {
+                        item.StopAndDelete();
+                    }
+                    break;
+                }
+            }
+            #endregion
+
+
+            if (waitMove)
+            {
+                // 转移下一等待下载的任务
+                if (waitingTasks.Count > 0)
+                {
+                    var item = waitingTasks[0];
+                    waitingTasks.Remove(item);
+                    downloadingTasks.Add(item);
+                    OnDownloadProgress(item.AppName, (long)-99, 0, -100);// 正在下载
+                    RefreshAppInfo(item.AppId, item.AppName, true, item.Install);
+                }
+            }
+            return waitMove;
+        }
+
+        /// <summary>
+        /// 下载完成
+        /// </summary>
+        internal void OnDownloadCompleted(string name, string download)
+        {
+            CacheManager.LogIfNotEmpty(StringTable.GetString222() + name);
+            CacheManager.LogIfNotEmpty(StringTable.GetString223() + allTasks.Count.ToString());
+            this.StopTask(name, 3);
+            for (int ci = 0; ci < allTasks.Count; ci++)
+            {
+                AppInfo2 _parent = allTasks[ci];
+                CacheManager.LogIfNotEmpty(StringTable.GetString224() + _parent.AppName);
+                if (_parent.AppName.Equals(name))
+                {
+                    RecordPackage(_parent.AppId, download, _parent.VersionNo);
+                    allTasks.Remove(_parent);
+                    StartInstallThread(_parent, download);
+                    return;
+                }
+            }
+            RecordPackage(0, download, StringTable.GetString225());
+        }
+
+        /// <summary>
+        /// 是否已经安装
+        /// </summary>
+        private bool CheckInstalled(AppInfo2 ObservableCollection_New_DownInfo, bool b)
+        {
+            CacheManager.LogIfNotEmpty(StringTable.GetString226() + ObservableCollection_New_DownInfo.AppName + StringTable.GetString227());
+            if (ObservableCollection_New_DownInfo.AppName.Equals(StringTable.GetString228()))
+            {
+                return AppCatalog.AddProgramFolder(ObservableCollection_New_DownInfo.AppName);
+            }
+            // 读取安装信息
+            List<InstalledAppInfo> Qlst = AppCatalog.GetInstalledPrograms(b);
+            if (Qlst == null || Qlst.Count == 0)
+            {
+                return false;
+            }
+            foreach (InstalledAppInfo item in Qlst)
+            {
+                if (item.PackageName.Equals(ObservableCollection_New_DownInfo.AppName.Trim()) || item.PackageName.StartsWith(ObservableCollection_New_DownInfo.AppName.Trim()))
+                {
+                    // 发现了对应的程序，判断版本
+                    if (AppCatalog.IsVersionAtLeast(item.VersionNo, ObservableCollection_New_DownInfo.VersionNo))
+                    {
+                        CacheManager.LogIfNotEmpty(StringTable.GetString229() + item.StartUp);
+                        ObservableCollection_New_DownInfo.CanOpen = !string.IsNullOrEmpty(item.StartUp);
+                        CacheManager.LogIfNotEmpty(string.Format(StringTable.GetString230(), ObservableCollection_New_DownInfo.CanOpen));
+                        CacheManager.LogIfNotEmpty(StringTable.GetString226() + ObservableCollection_New_DownInfo.AppName + StringTable.GetString231());
+                        return true;
+                    }
+                }
+            }
+            CacheManager.LogIfNotEmpty(StringTable.GetString226() + ObservableCollection_New_DownInfo.AppName + StringTable.GetString232());
+            return false;
+        }
+
+        /// <summary>
+        /// 安装完成
+        /// </summary>
+        private void CompleteInstall(AppInfo2 ObservableCollection_New_DownInfo, string string_Dest)
+        {
+            RemoveThreads(ObservableCollection_New_DownInfo.AppName, 0);
+            Notify(ObservableCollection_New_DownInfo.AppName, 100, 3, true, 0, ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo.AppId, StringTable.GetString12());//进度为安装
+            AppQueryService.SendAppAction(ObservableCollection_New_DownInfo.AppId, ObservableCollection_New_DownInfo.UpdateFlg == 1);
+
+            if (this.config.Count == 0) // 绿色模式
+            {
+                DeleteFileLater(string_Dest);
+            }
+        }
+
+        /// <summary>
+        /// 查找目录下任何文件修改过
+        /// </summary>
+        public static bool HasModifiedFiles(string fullName, DateTime time)
+        {
+            try
+            {
+                string fileName = Path.GetDirectoryName(fullName);
+
+                // 检查目标目录是否存在
+                if (string.IsNullOrEmpty(fileName) || !Directory.Exists(fileName))
+                {
+                    return false;
+                }
+
+                // 递归检查目录及其所有子目录中的文件
+                return HasModifiedFilesRecursive(fileName, time);
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        static private bool HasModifiedFilesRecursive(string dir, DateTime time)
+        {
+            try
+            {
+                // 遍历目录中的文件
+                foreach (string file in Directory.EnumerateFiles(dir))
+                {
+                    try
+                    {
+                        FileInfo fileInfo = new FileInfo(file);
+                        if (fileInfo.LastWriteTime > time || fileInfo.CreationTime > time)
+                        {
+                            return true;
+                        }
+                    }
+                    catch (UnauthorizedAccessException) { } // 捕获无权访问的文件
+                    catch (FileNotFoundException) { } // 文件可能在遍历时被删除
+                }
+
+                // 递归遍历子目录
+                foreach (string subDir in Directory.EnumerateDirectories(dir))
+                {
+                    if (HasModifiedFilesRecursive(subDir, time))
+                    {
+                        return true;
+                    }
+                }
+            }
+            catch (UnauthorizedAccessException) { } // 捕获无权访问的目录
+            catch (DirectoryNotFoundException) { }
+            return false;
+        }
+
+        /// <summary>
+        /// 验证安装结果
+        /// </summary>
+        private bool VerifyInstall(AppInfo2 ObservableCollection_New_DownInfo, string downLoadFile, DateTime processStart)
+        {
+            var installed = CheckInstalled(ObservableCollection_New_DownInfo, true);
+            Console.WriteLine(StringTable.GetString233() + installed.ToString());
+            if (installed)
+            {
+                Console.WriteLine(StringTable.GetString234() + processStart.ToString(StringTable.GetString183()));
+                AppCatalog.RescanShortcuts(ObservableCollection_New_DownInfo, false);
+                if (processStart != DateTime.MinValue)
+                {
+                    // 返回匹配的路径
+                    var xpath = AppCatalog.FindShortcutPath(ObservableCollection_New_DownInfo.AppName);
+                    Console.WriteLine(StringTable.GetString234() + xpath);
+                    if (string.IsNullOrEmpty(xpath))
+                    {
+                        // 动态计算获取路径
+                        xpath = AppCatalog.ResolveTargetPath(ObservableCollection_New_DownInfo.AppName);
+                    }
+
+                    if (xpath != null && File.Exists(xpath))
+                    {
+                        if (xpath.EndsWith(StringTable.GetString235()))
+                        {
+                            var sv = AppCatalog.FindShortcut(xpath);
+                            if(sv != null && !string.IsNullOrEmpty(sv.Path)){
+                                xpath = sv.Path;
+                            }
+                        }
+                        Console.WriteLine(StringTable.GetString236() + xpath);
+                        try
+                        {
+                            FileInfo fileInfo = new FileInfo(xpath);
+                            Console.WriteLine(StringTable.GetString237() + fileInfo.LastWriteTime.ToString());
+                            Console.WriteLine(StringTable.GetString238() + fileInfo.CreationTime.ToString());
+                            Console.WriteLine(StringTable.GetString239() + processStart.ToString());
+                            var xpath2 = fileInfo.LastWriteTime > processStart || fileInfo.CreationTime > processStart;
+                            if (!xpath2)
+                            {
+                                try
+                                {
+                                    string parentDirectory = Path.GetDirectoryName(xpath);
+                                    DirectoryInfo directoryInfo = new DirectoryInfo(parentDirectory);
+                                    Console.WriteLine(StringTable.GetString240() + directoryInfo.LastWriteTime.ToString());
+                                    xpath2 = directoryInfo.LastWriteTime > processStart || directoryInfo.CreationTime > processStart;
+                                }
+                                catch
+                                {
+
+                                }
+
+                            }
+                            if (!xpath2)
+                            {
+                                xpath2 = HasModifiedFiles(xpath, processStart);
+                            }
+                            if (xpath2)
+                            {
+                                CompleteInstall(ObservableCollection_New_DownInfo, downLoadFile);  ///存在新包或者修改包
+                            }
+                            else
+                            {
+                                fileInfo = new FileInfo(xpath);
+                                xpath2 = fileInfo.LastWriteTime > processStart;
+                            }
+
+                            return xpath2;
+                        }
+                        catch (Exception e)
+                        {
+                            Console.WriteLine(StringTable.GetString241() + e.Message);
+                        }
+                    }
+                }
+                CompleteInstall(ObservableCollection_New_DownInfo, downLoadFile);  ///存在新包或者修改包
+            }
+            return installed;
+        }
+
+
+
+        /// <summary>
+        /// 延时删除安装包
+        /// </summary>
+        private void DeleteFileLater(string t)
+        {
+            var t1 = new Thread(() =>
+            {
+                var dot = true;
+                while (dot)
+                {
+                    try
+                    {
+                        Thread.Sleep(2000);
+                        dot = File.Exists(t);
+                        File.Delete(t);
+                        dot = false;
+                        RemoveCacheEntry(t);
+                    }
+                    catch (Exception e)
+                    {
+                        CacheManager.LogIfNotEmpty(StringTable.GetString445() + e.Message);
+                        for (var i = 0; i < 10; i++)
+                        {
+                            try
+                            {
+                                Thread.Sleep(1000);
+                            }
+                            catch
+                            {
+
+                            }
+                        }
+                    }
+                }
+            });
+            CacheManager.LogIfNotEmpty(StringTable.GetString242() + t);
+
+            t1.IsBackground = true;
+            t1.Name = StringTable.GetString243();
+            t1.Start();
+        }
+
+
+
+        /// <summary>
+        /// 转等待【卸载或者缓存的】
+        /// </summary>
+        private void SetWaiting(string name)
+        {
+            StopTask(name, 2);
+            for (int i = 0; i < allTasks.Count; i++)
+            {
+                AppInfo2 __parent = allTasks[i];
+                if (__parent.AppName.Equals(name))
+                {
+                    __parent.State = 2;
+                    return;
+                }
+            }
+        }
+
+        /// <summary>
+        /// 处理已结束的任务
+        /// </summary>
+        private bool HandleFinishedTask(string name, long status)
+        {
+            // 非开始下载和进度
+            if (status == -99 || status > 0)
+            {
+                //等待 常规下载
+                foreach (AppInfo2 item in new List<AppInfo2>(downloadingTasks))
+                {
+                    if (item.AppName.Equals(name))
+                    {
+                        return false;
+                    }
+                }
+
+                // 结束【安装或下载】
+                foreach (AppInfo2 item in allTasks)
+                {
+                    if (item.AppName.Equals(name))
+                    {
+                        if (item.State == 2)
+                        {
+                            Notify(name, item.UpPercent, 2, true, true, item.ErrCode, item.PeaceStr, item.Size, item.AppId, StringTable.GetString12());
+#region 移除已下载状态
+                            foreach (DownloadTask app in new List<DownloadTask>(downloadTasks))
+                            {
+                                if (app.TaskName.Equals(name))
+                                {
+                                    app.Cancel();
+                                    break;
+                                }
+                            }
+#endregion
+                            return true;
+                        }
+                        else
+                        {
+                            return false;
+                        }
+                    }
+                }
+
+#region 移除已下载状态
+                foreach (DownloadTask app in new List<DownloadTask>(downloadTasks))
+                {
+                    if (app.TaskName.Equals(name))
+                    {
+                        app.StopAndDelete();
+                        Notify(name, 0, 0, true, true, 0, StringTable.GetString244(), 0, 0, StringTable.GetString12());
+                        break;
+                    }
+                }
+#endregion
+                return true;
+            }
+            else
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// 下载进度
+        /// </summary>
+        internal void OnDownloadProgress(string name, long status, int nowProgress, long b)
+        {
+            if (status < 0)
+            {
+                CacheManager.LogIfNotEmpty(StringTable.GetString245() + name + StringTable.GetString246() + status.ToString());
+            }
+            if (isClosing)
+            {
+                return;
+            }
+
+            if (HandleFinishedTask(name, status))
+            {
+                return;
+            }
+
+            if (this.isNotifying && status > 0)
+            {
+                return;
+            }
+            this.isNotifying = true;
+
+            if(status == -100 && nowProgress < 0)
+            {
+                // 立刻触发
+                this.SetWaiting(name);
+            }
+            var ObservableCollection_New_DownInfo = UpdateTaskProgress(name, status, nowProgress, b == -100 ? 0 : b);
+            var down = ObservableCollection_New_DownInfo == null ? nowProgress : ObservableCollection_New_DownInfo.UpPercent;
+            if (down >= 0)
+            {
+                var status1 = 1;
+                if (status == -100)
+                {
+                    status1 = 2;//下载完毕
+                }
+                else if (status == -55)
+                {
+                    status1 = 6;//安装完毕
+                }
+                else if (status == -77)
+                {
+                    status1 = 2;//发送安装中
+                }
+
+
+                Notify(name, down, status1 % 10, b == -100, ObservableCollection_New_DownInfo == null ? 0 : ObservableCollection_New_DownInfo.ErrCode, ObservableCollection_New_DownInfo == null ? null : ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo == null ? 0 : ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo == null ? 0 : ObservableCollection_New_DownInfo.AppId, StringTable.GetString12());
+            }
+
+
+            if (!isClosing)
+            {
+                SaveTasks(down == 100 || status == -100);
+            }
+
+            this.isNotifying = false;
+        }
+
+        private AppInfo2 UpdateTaskProgress(string name, long status, int nowProgress, long b)
+        {
+            // 进度队列
+            for (int i = 0; i < allTasks.Count; i++)
+            {
+                AppInfo2 azone = allTasks[i];
+                if (azone.AppName.Equals(name))
+                {
+                    if (status == -55)
+                    {
+                        //表示有卸载命令了
+                        azone.State = 6;
+                        azone.ErrCode = 0;
+                        azone.PeaceStr = StringTable.GetString247();
+                    }
+                    else if (status == -100)
+                    {
+                        azone.State = 2;
+                        azone.ErrCode = nowProgress == -100 ? 3 : 4;
+                        azone.PeaceStr = StringTable.GetString248();
+
+                    }
+                    else if (status == -99)
+                    {
+                        azone.State = 11;
+                        azone.ErrCode = 0;//进度变回0
+                        azone.PeaceStr = StringTable.GetString248();
+                    }
+                    else if (status == -98)
+                    {
+                        azone.State = 1;
+                        azone.ErrCode = 1;
+                        azone.PeaceStr = StringTable.GetString248();
+                    }
+                    else if (status == -77)
+                    {
+                        azone.State = 2;
+                        azone.ErrCode = 0;
+                        azone.PeaceStr = StringTable.GetString249();
+                    }
+                    else
+                    {
+                        azone.ErrCode = 0;
+                        azone.State = 1;
+
+                        if (nowProgress >= 100)
+                        {
+                            nowProgress = 100;
+                        }
+                        azone.UpPercent = nowProgress;
+                        string string_Speed = string.Format(StringTable.GetString250(), b / 1024d);
+                        azone.PeaceStr = string_Speed + StringTable.GetString251();
+                    }
+                    return azone;
+                }
+            }
+            return null;
+        }
+
+
+        /// <summary>
+        /// 保存任务队列
+        /// </summary>
+        private void SaveTasks(bool force)
+        {
+            // 强制更新
+            AppCatalog.SetSavedEntries(allTasks);
+        }
+
+
+        /// <summary>
+        /// 防止刷新太快处理。
+        /// </summary>
+        private bool ShouldThrottle(string name, int timenow, int xself, bool f, bool force)
+        {
+            if (timenow != 100 && DateTime.Now.Ticks - lastNotifyTicks < 10000000 && !f)
+            {
+                return true;
+            }
+            if (xself == 1)
+            {
+                // 下载步长支持
+                int minY = 0;
+                try
+                {
+                    minY = progressSteps[name];
+                }
+                catch
+                {
+                    try
+                    {
+                        progressSteps.Add(name, timenow);
+                    }
+                    catch { }
+                    minY = -100;
+                }
+                if (timenow != 100 && timenow - minY < 1 && !f)
+                {
+                    return true;
+                }
+                progressSteps[name] = timenow;
+            }
+            else
+            {
+                // 保留最后一次下载进度即可
+                try
+                {
+                    progressSteps.Remove(name);
+                }
+                catch { }
+            }
+            lastNotifyTicks = DateTime.Now.Ticks;
+            return false;
+        }
+
+
+        /// <summary>
+        /// 执行通知
+        /// </summary>
+        private void Notify(string name, int output, int howSucceed, bool f, bool force, int BackGroundCounter, string string_Speed, long speed, int Phase, string sure)
+        {
+
+
+            if (string.IsNullOrEmpty(string_Speed) || !string_Speed.EndsWith(StringTable.GetString251()))
+            {
+                string_Speed = StringTable.GetString252();
+            }
+            if (howSucceed == 0)
+            {
+                if (AppCatalog.IsInstalled(name))
+                {
+                    howSucceed = 3;//已经安装。
+                }
+            }
+            for (int i = 0; i < notifiers.Count; i++)
+            {
+                notifiers[i](name, howSucceed, output, force, BackGroundCounter, string_Speed, speed, Phase, sure);//执行通知
+            }
+        }
+
+        /// <summary>
+        /// 执行通知（非强制）
+        /// </summary>
+        private void Notify(string name, int output, int howSucceed, bool f, int BackGroundCounter, string string_Speed, long speed, int Phase, string sure)
+        {
+            Notify(name, output, howSucceed, f, false, BackGroundCounter, string_Speed, speed, Phase, sure);
+        }
+
+        /// <summary>
+        /// 重新下载任务
+        /// </summary>
+        private void RefreshTask(string ObservableCollection_New_DownInfo)
+        {
+            AppInfo2 ObservableCollection_New_DownInfo2 = null;
+            // 下载队列
+            bool num = false;
+            foreach (AppInfo2 item in allTasks)
+            {
+                if (item.AppName.Equals(ObservableCollection_New_DownInfo))
+                {
+                    ObservableCollection_New_DownInfo2 = item;
+                    break;
+                }
+            }
+
+            if (ObservableCollection_New_DownInfo2 != null)
+            {
+                num = StartDownload(ObservableCollection_New_DownInfo2);
+            }
+            if (num)
+            {
+                SaveTasks(true);
+            }
+        }
+
+        /// <summary>
+        /// 是否刚刚操作过（频繁操作过滤）
+        /// </summary>
+        private bool IsRecentAction(string ObservableCollection_New_DownInfo)
+        {
+            foreach (TimestampedValue d in recentActions)
+            {
+                if (d.Value.Equals(ObservableCollection_New_DownInfo))
+                {
+                    if (d.Timestamp.AddMilliseconds(500) > DateTime.Now)//频繁刷新（过滤）
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        recentActions.Remove(d);
+                        return false;
+                    }
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// 记录触发事件
+        /// </summary>
+        private void RecordAction(string ObservableCollection_New_DownInfo)
+        {
+            foreach (TimestampedValue d in recentActions)
+            {
+                if (d.Value.Equals(ObservableCollection_New_DownInfo))
+                {
+                    d.Timestamp = DateTime.Now;
+                    break;
+                }
+            }
+            recentActions.Add(new TimestampedValue() { Value = ObservableCollection_New_DownInfo, Timestamp = DateTime.Now });
+        }
+
+        /// <summary>
+        /// 暂停下载
+        /// </summary>
+        internal int PauseById(int BackGroupdCounter)
+        {
+            for (int i = 0; i < allTasks.Count; i++)
+            {
+                if (allTasks[i].AppId == BackGroupdCounter)
+                {
+                    Pause(allTasks[i].AppName);//暂停
+                    return 0;
+                }
+            }
+            return 1;
+        }
+
+        /// <summary>
+        /// 继续任务
+        /// </summary>
+        internal int ResumeById(int BackGroupdCounter)
+        {
+            for (int i = 0; i < allTasks.Count; i++)
+            {
+                if (allTasks[i].AppId == BackGroupdCounter)
+                {
+                    StartTask(allTasks[i], false);
+                    return 0;
+                }
+            }
+            return 1;
+        }
+
+        /// <summary>
+        /// 删除任务
+        /// </summary>
+        internal int DeleteById(int Input_SoftID)
+        {
+            lock (taskLock)
+            {
+                for (int i = 0; i < allTasks.Count; i++)
+                {
+                    if (allTasks[i].AppId == Input_SoftID)
+                    {
+                        RemoveTask(allTasks[i].AppName);
+                        return 0;
+                    }
+                }
+                if (cacheEntries != null)
+                {
+                    foreach (CacheEntry t in cacheEntries)
+                    {
+                        if (t.AppId == Input_SoftID)
+                        {
+                            // 删除缓存的安装包
+                            try
+                            {
+                                File.Delete(t.Path);
+                            }
+                            catch
+                            {
+                            }
+                            cacheEntries.Remove(t);
+                            break;
+                        }
+                    }
+                }
+                return 1;
+            }
+        }
+
+        /// <summary>
+        /// 暂停下载
+        /// </summary>
+        internal void Pause(string index)
+        {
+            if (IsRecentAction(index))
+            {
+                return;
+            }
+            RecordAction(index);
+            StopTask(index, 0);
+            int dshow = 100;
+            AppInfo2 realF = null;
+            //下载队列
+            int i;
+            for (i = 0; i < allTasks.Count; i++)
+            {
+                if (allTasks[i].AppName.Equals(index))
+                {
+                    dshow = allTasks[i].UpPercent;
+                    allTasks[i].State = 2;
+                    allTasks[i].PeaceStr = StringTable.GetString249();
+                    realF = allTasks[i];
+                    break;
+                }
+            }
+            if (realF != null)
+            {
+                Notify(index, dshow, 2, true, (int)0, realF.PeaceStr, realF.Size, realF.AppId, sure: StringTable.GetString12());
+            }
+            else
+            {
+                Notify(index, dshow, 2, true, (int)0, StringTable.GetString249(), (long)0, (int)0, sure: StringTable.GetString12());
+            }
+            SaveTasks(true);
+        }
+
+        /// <summary>
+        /// 任务是被取消等操作，直接删除队列。
+        /// </summary>
+        internal void RemoveTask(string ObservableCollection_New_DownInfo)
+        {
+            CacheManager.LogIfNotEmpty(StringTable.GetString253() + ObservableCollection_New_DownInfo);
+            bool num = false;
+            this.StopTask(ObservableCollection_New_DownInfo, 1);
+            // 下载队列
+            AppInfo2 ObservableCollection_New_DownInfo2 = null;
+            foreach (AppInfo2 item in allTasks)
+            {
+                if (item.AppName.Equals(ObservableCollection_New_DownInfo))
+                {
+                    ObservableCollection_New_DownInfo2 = item;
+                    if (!num)
+                    {
+                        // 清理缓存
+                        string path = item.DownLoadPath + StringTable.GetString100();
+                        try
+                        {
+                            File.Delete(path);
+                        }
+                        catch 
+                        {  
+                        }
+                    }
+                    CacheManager.LogIfNotEmpty(StringTable.GetString254() + ObservableCollection_New_DownInfo);
+                    allTasks.Remove(item);
+                    break;
+                }
+            }
+
+
+            if (ObservableCollection_New_DownInfo2 != null)
+            {
+                CacheManager.LogIfNotEmpty(StringTable.GetString255() + ObservableCollection_New_DownInfo);
+                Notify(ObservableCollection_New_DownInfo, (int)0, 0, true, true, (int)0, ObservableCollection_New_DownInfo2.PeaceStr, ObservableCollection_New_DownInfo2.Size, ObservableCollection_New_DownInfo2.AppId, sure: StringTable.GetString12());
+            }
+            else
+            {
+                CacheManager.LogIfNotEmpty(StringTable.GetString256() + ObservableCollection_New_DownInfo);
+                Notify(ObservableCollection_New_DownInfo, (int)0, 0, true, true, (int)0, StringTable.GetString244(), (long)0, (int)0, sure: StringTable.GetString12());
+            }
+            SaveTasks(true);
+        }
+
+        /// <summary>
+        /// 获取安装队列信息
+        /// </summary>
+        internal List<AppInfo2> GetRunningTasks()
+        {
+            return this.runningTasks;
+        }
+
+        /// <summary>
+        /// 获取所有队列信息
+        /// </summary>
+        internal List<AppInfo2> GetAllTasks()
+        {
+            return this.allTasks;
+        }
+
+        /// <summary>
+        /// 根据ID返回队列信息
+        /// </summary>
+        internal AppInfo2 GetTask(int appId)
+        {
+            foreach (AppInfo2 __parent in this.allTasks)
+            {
+                if (__parent.AppId == appId)
+                {
+                    return __parent;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// 刷新下载信息和重新下载
+        /// </summary>
+        internal void StartTask(AppInfo2 ObservableCollection_New_DownInfo, bool waitStatus = true)
+        {
+            if (ObservableCollection_New_DownInfo == null) return;
+            if (IsRecentAction(ObservableCollection_New_DownInfo.AppName)) return;
+            RecordAction(ObservableCollection_New_DownInfo.AppName);
+
+            AppInfo2 item = this.AddToQueue(ObservableCollection_New_DownInfo, waitStatus);
+            if (item == null)
+            {
+                CacheManager.LogIfNotEmpty(StringTable.GetString257() + ObservableCollection_New_DownInfo.AppName + StringTable.GetString258());
+                return;
+            }
+            int thenStatus = item.State;
+            CacheManager.LogIfNotEmpty(StringTable.GetString257() + ObservableCollection_New_DownInfo.AppName + StringTable.GetString259() + thenStatus.ToString());
+
+            if (thenStatus == 6)
+            {
+                OnDownloadProgress(ObservableCollection_New_DownInfo.AppName, -55, 0, -100);
+            }
+            else if (thenStatus == 1 || thenStatus == 11)
+            {
+                OnDownloadProgress(ObservableCollection_New_DownInfo.AppName, -99, 0, -100);//正在下载
+            }
+            new Thread(() =>
+            {
+                CacheManager.LogIfNotEmpty(StringTable.GetString446() + ObservableCollection_New_DownInfo.AppName + StringTable.GetString447() + ObservableCollection_New_DownInfo.AppId.ToString());
+                if (thenStatus == 12)
+                {
+                    Pause(ObservableCollection_New_DownInfo.AppName);
+                    return;
+                }
+                if (thenStatus == 6)
+                {
+                    return;
+                }
+                if (thenStatus == 11)
+                {
+                    RefreshAppInfo(item.AppId, item.AppName, true, item.Install);
+                }
+            })
+            { Name = StringTable.GetString260() + ObservableCollection_New_DownInfo.AppId.ToString(), IsBackground = true }.Start();
+        }
+        private void EnqueueAndStart(AppInfo2 ObservableCollection_New_DownInfo)
+        {
+            if (downloadingTasks.Count < 300)
+            {
+                ObservableCollection_New_DownInfo.State = 11;
+                downloadingTasks.Add(ObservableCollection_New_DownInfo);
+            }
+            else
+            {
+                ObservableCollection_New_DownInfo.State = 6;
+                waitingTasks.Add(ObservableCollection_New_DownInfo);
+            }
+            if (ObservableCollection_New_DownInfo.State == 11)
+            {
+                RefreshAppInfo(ObservableCollection_New_DownInfo.AppId, ObservableCollection_New_DownInfo.AppName, true, ObservableCollection_New_DownInfo.Install);
+            }
+            return;
+        }
+
+        internal void RefreshAppInfo(int dobj_id, string hou_Action, bool beginDowload, int outTime)
+        {
+            new Thread(() =>
+            {
+                bool wait = true;
+                AppInfo2 iaa = null;
+                foreach (AppInfo2 item in allTasks)
+                {
+                    if (item.AppName.Equals(hou_Action))
+                    {
+                        iaa = item;
+                        wait = string.IsNullOrEmpty(item.IconImg) || string.IsNullOrEmpty(item.SizeStr) || string.IsNullOrEmpty(item.DownloadUrl);
+                        break;
+                    }
+                }
+                if (wait)
+                {
+                    //获取版本和文件大小等信息
+                    AppInfo2 _parent2 = AppQueryService.GetAppDetail(dobj_id, true);
+                    if (_parent2 == null)
+                    {
+                        // 下载链接非法
+                        if(errorCallback != null)
+                        {
+                            errorCallback(ManagerErrCode.DownloadUrlError, StringTable.GetString448());
+                        }
+                        RemoveTask(hou_Action);
+                        return;
+                    }
+
+                    CacheManager.LogIfNotEmpty(StringTable.GetString446() + _parent2.AppName);
+                    _parent2.Install = outTime;
+                    foreach (AppInfo2 item in allTasks)
+                    {
+                        if (item.AppName.Equals(hou_Action))
+                        {
+                            item.AppId = _parent2.AppId;
+                            item.IconImg = _parent2.IconImg;
+                            item.DownloadUrl = _parent2.DownloadUrl;
+                            item.VersionNo = _parent2.VersionNo;
+                            item.UpdateFlg = _parent2.UpdateFlg == 1 ? 1 : 0;
+                            item.SizeStr = _parent2.SizeStr;
+                            item.AppSubtitle = _parent2.AppSubtitle;
+                            item.IsSilent = _parent2.IsSilent;
+                            item.SilentParams = _parent2.SilentParams;
+                            item.SilentPathParams = _parent2.SilentPathParams;
+                            item.Install = outTime;
+                            iaa = item;
+                            break;
+                        }
+                    }
+                }
+
+                // 开始运行路线
+                if (beginDowload && iaa != null)
+                {
+                    Download(iaa);
+                }
+            })
+            { IsBackground = true }.Start();
+        }
+
+        private void CopyInstallSettings(AppInfo2 d0, AppInfo2 dd)
+        {
+            d0.AppId = dd.AppId;
+            d0.IsSilent = dd.IsSilent;
+            d0.SilentParams = dd.SilentParams;
+            d0.SilentPathParams = dd.SilentPathParams;
+            d0.Install = dd.Install;
+        }
+
+        /// <summary>
+        /// 添加下载队列
+        /// </summary>
+        internal AppInfo2 AddToQueue(AppInfo2 ObservableCollection_New_DownInfo, bool waitStatus)
+        {
+            CacheManager.LogIfNotEmpty(StringTable.GetString261() + ObservableCollection_New_DownInfo.AppName);
+            lock (queueLock)
+            {
+                AppInfo2 existMyObservableCollection_New_DownInfo = null;
+                //1 判断进度队列是否存在
+                foreach (AppInfo2 exist_Code in allTasks)
+                {
+                    if (exist_Code.AppName.Equals(ObservableCollection_New_DownInfo.AppName))
+                    {
+                        CopyInstallSettings(exist_Code, ObservableCollection_New_DownInfo);
+                        if (exist_Code.State > 10)
+                        {
+                            return null;
+                        }
+                        if (exist_Code.State == 1)
+                        {
+                            if (waitStatus)
+                            {
+                                exist_Code.State = 12;
+                                return exist_Code;
+                            }
+                            return null;
+                        }
+                        else if (exist_Code.State == 2 || exist_Code.State == 0)
+                        {
+                            existMyObservableCollection_New_DownInfo = exist_Code;
+                            break;
+                        }
+
+                        return exist_Code;//其他队列信息存在
+                    }
+                }
+
+
+
+                //2 发现下载队列存在。
+                foreach (AppInfo2 _parent in downloadingTasks)
+                {
+                    if (_parent.AppName.Equals(ObservableCollection_New_DownInfo.AppName))
+                    {
+                        CopyInstallSettings(_parent, ObservableCollection_New_DownInfo);
+                        _parent.State = 11;//等待下载
+                        return _parent;
+                    }
+                }
+
+
+                // 3 下载队列不存在且等待队列存在
+                foreach (AppInfo2 _parent in waitingTasks)
+                {
+                    if (_parent.AppName.Equals(ObservableCollection_New_DownInfo.AppName))
+                    {
+                        CopyInstallSettings(_parent, ObservableCollection_New_DownInfo);
+                        _parent.State = 6;//等待下载
+                        return _parent;
+                    }
+                }
+
+
+                //4 更新安装管理队列
+                foreach (AppInfo2 item in runningTasks)
+                {
+                    if (item.AppName.Equals(ObservableCollection_New_DownInfo.AppName))
+                    {
+                        CopyInstallSettings(item, ObservableCollection_New_DownInfo);
+                        item.State = 5;//等待安装
+                        return item;
+                    }
+                }
+
+                // 发现都不存在，直接加入队列
+                if (existMyObservableCollection_New_DownInfo == null)
+                {
+                    existMyObservableCollection_New_DownInfo = ObservableCollection_New_DownInfo;
+                    allTasks.Add(existMyObservableCollection_New_DownInfo);//添加到队列
+                    RefreshAppInfo(ObservableCollection_New_DownInfo.AppId, ObservableCollection_New_DownInfo.AppName, false, ObservableCollection_New_DownInfo.Install);
+                }
+
+
+                if (downloadingTasks.Count < DownloadLimit)
+                {
+                    existMyObservableCollection_New_DownInfo.State = 11;
+                    downloadingTasks.Add(existMyObservableCollection_New_DownInfo);
+                    return existMyObservableCollection_New_DownInfo;
+                }
+                else
+                {
+                    existMyObservableCollection_New_DownInfo.State = 6;
+                    waitingTasks.Add(existMyObservableCollection_New_DownInfo);//放入等待队列中
+                    return existMyObservableCollection_New_DownInfo;
+                }
+            }
+        }
+
+        /// <summary>
+        /// 取消所有下载
+        /// </summary>
+        internal void CancelAllDownloads()
+        {
+            foreach (DownloadTask dsi in downloadTasks)
+            {
+                dsi.Cancel();
+            }
+        }
+
+        /// <summary>
+        /// 是否有程序正在下载
+        /// </summary>
+        internal bool HasDownloads()
+        {
+            return downloadingTasks.Count > 0;
+        }
+
+        /// <summary>
+        /// 保存程序列表
+        /// </summary>
+        internal static void SaveCatalog()
+        {
+            AppCatalog.SaveSavedEntries();
+        }
+
+        /// <summary>
+        /// 保存安装包缓存记录
+        /// </summary>
+        internal void SaveHistory()
+        {
+            CacheManager.SaveHistory(cacheEntries);
+        }
+
+        /// <summary>
+        /// 更新列表中各程序的下载和安装状态
+        /// </summary>
+        internal void UpdateStates(List<AppInfo2> Three_AssortObservableCollection_New_DownInfo, bool LocalInfo = false, bool qwe = false)
+        {
+            if (Three_AssortObservableCollection_New_DownInfo == null) return;
+
+            List<AppInfo2> myMyObservableCollection_New_DownInfo = this.GetAllTasks();
+            List<InstalledAppInfo> as5 = AppCatalog.GetInstalledPrograms(false);
+            List<AppInfo2> as6 = this.GetRunningTasks();
+            if (myMyObservableCollection_New_DownInfo == null && as5 == null && as6 == null)
+            {
+                return;
+            }
+
+            foreach (AppInfo2 item in Three_AssortObservableCollection_New_DownInfo)
+            {
+                if (qwe)
+                {
+                    item.CanOpen = true;
+                }
+                if (!string.IsNullOrEmpty(item.AppName))
+                {
+                    bool NeedRegistration22 = LocalInfo;
+                    if (AppCatalog.State != null && AppCatalog.State.nq != null)
+                    {
+                        foreach (AppInfo2 tempt in AppCatalog.State.nq)
+                        {
+                            if (!string.IsNullOrEmpty(tempt.AppName) && tempt.AppName.Equals(item.AppName))
+                            {
+                                NeedRegistration22 = true;
+                                break;
+                            }
+                        }
+                    }
+
+                    bool flag = false;
+                    // 下载队列状态参与状态判断
+                    if (myMyObservableCollection_New_DownInfo != null)
+                    {
+                        foreach (AppInfo2 cfg in myMyObservableCollection_New_DownInfo)
+                        {
+                            if (!string.IsNullOrEmpty(cfg.AppName) && cfg.AppName.Equals(item.AppName))
+                            {
+                                item.State = cfg.State % 10;
+                                item.UpPercent = cfg.UpPercent;
+                                flag = true;
+                                break;
+                            }
+                        }
+                    }
+                    if (as6 != null && !(flag))
+                    {
+                        foreach (AppInfo2 IN in as6)
+                        {
+                            if (!string.IsNullOrEmpty(IN.AppName) && IN.AppName.Equals(item.AppName))
+                            {
+                                if (string.IsNullOrEmpty(item.VersionNo))
+                                {
+                                    item.VersionNo = StringTable.GetString262();
+                                }
+                                item.State = 5;  //等待安装状态
+                                flag = true;
+                                break;
+                            }
+                        }
+                    }
+
+                    if (as5 != null)
+                    {
+                        foreach (InstalledAppInfo bas in as5)
+                        {
+                            if (!string.IsNullOrEmpty(bas.PackageName) && bas.PackageName.Equals(item.AppName))
+                            {
+                                item.CanOpen = NeedRegistration22 && !string.IsNullOrEmpty(bas.StartUp);
+                                if (string.IsNullOrEmpty(bas.VersionNo))
+                                {
+                                    item.VersionLocalNo = StringTable.GetString263();
+                                }
+                                else
+                                {
+                                    item.VersionLocalNo = bas.VersionNo;
+                                }
+                                if (flag)
+                                {
+                                    break;
+                                }
+                                item.State = 3;
+                                item.UpdateFlg = AppCatalog.IsVersionAtLeast(bas.VersionNo, item.VersionNo) ? 0 : 1;
+                                break;
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+
+        internal void Close(ManangerClosed oCSharpMyLib)
+        {
+            new Thread(() =>
+            {
+                long i = 0;
+                do
+                {
+                    try
+                    {
+                        SaveCatalog();
+                        this.SaveHistory();
+                        this.StopAll();
+                        if (DownloadTask.AreAllDownloadsFinished())
+                        {
+                            break;
+                        }
+                        this.CancelAllDownloads();
+                        i++;
+                        Thread.Sleep(1000);
+                    }
+                    catch { }
+                    if (i >= 3)
+                    {
+                        DownloadTask.AbortAll();
+                    }
+                } while (i < 3);
+                if (oCSharpMyLib != null)
+                {
+                    oCSharpMyLib();
+                }
+            })
+            {
+                IsBackground = true
+            }.Start();
+        }
+
+        private void SaveHistoryWorker()
+        {
+            SaveHistory();
+        }
+
+        internal delegate void ProgressNotifyHandler(string name, int state, int progress, bool force, int errCode, string speedText, long size, int appId, string path);
+    }
+}

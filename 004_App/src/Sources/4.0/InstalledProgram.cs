@@ -1,0 +1,9 @@
+namespace App.Maintenance
+{
+    internal class InstalledProgram
+    {
+        internal string DisplayName;
+
+        internal string UninstallString;
+    }
+}

@@ -1,0 +1,73 @@
+using Microsoft.Win32;
+using System;
+using System.Collections.Generic;
+
+namespace App.Maintenance
+{
+    internal class InstalledProgramScanner
+    {
+        internal static List<InstalledProgram> Programs;
+
+        internal static void ScanRegistry()
+        {
+            if (InstalledProgramScanner.Programs == null)
+            {
+                InstalledProgramScanner.Programs = new List<InstalledProgram>();
+            }
+            InstalledProgramScanner.Programs.Clear();
+            try
+            {
+                RegistryKey registryKey = Registry.ClassesRoot.OpenSubKey(Resources.StringTable.GetString273());
+                if (registryKey != null)
+                {
+                    InstalledProgramScanner.ScanKey(registryKey);
+                    registryKey.Close();
+                }
+                RegistryKey registryKey2 = Registry.CurrentUser.OpenSubKey(Resources.StringTable.GetString274());
+                if (registryKey2 != null)
+                {
+                    InstalledProgramScanner.ScanKey(registryKey2);
+                    registryKey2.Close();
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex);
+            }
+        }
+
+        private static void ScanKey(RegistryKey registryKey)
+        {
+            if (registryKey != null)
+            {
+                string[] subKeyNames = registryKey.GetSubKeyNames();
+                if (subKeyNames != null && subKeyNames.Length != 0)
+                {
+                    string[] array = subKeyNames;
+                    for (int i = 0; i < array.Length; i++)
+                    {
+                        string name = array[i];
+                        RegistryKey registryKey2 = registryKey.OpenSubKey(name);
+                        if (registryKey2 != null)
+                        {
+                            object value = registryKey2.GetValue(Resources.StringTable.GetString275());
+                            if (value != null && value is string)
+                            {
+                                object value2 = registryKey2.GetValue(Resources.StringTable.GetString276());
+                                if (value2 != null && value2 is string)
+                                {
+                                    InstalledProgram item = new InstalledProgram
+                                    {
+                                        DisplayName = (string)value2,
+                                        UninstallString = (string)value
+                                    };
+                                    InstalledProgramScanner.Programs.Add(item);
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace App.Maintenance
+{
+    internal class NameValuePair
+    {
+        internal string Name;
+
+        internal string Value;
+    }
+}

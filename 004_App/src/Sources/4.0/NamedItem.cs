@@ -1,0 +1,11 @@
+namespace App.Maintenance
+{
+    internal class NamedItem
+    {
+        internal string Id;
+
+        internal string Name;
+
+        internal string Path;
+    }
+}

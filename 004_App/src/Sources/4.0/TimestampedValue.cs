@@ -1,0 +1,11 @@
+using System;
+
+namespace App.Maintenance
+{
+    internal class TimestampedValue
+    {
+        internal string Value;
+
+        internal DateTime Timestamp;
+    }
+}

@@ -1,0 +1,30 @@
+using Windows.ApplicationModel.Resources.Core;
+
+namespace SubtitleTranscription.ResourcesManager
+{
+    public class ResourcesManager
+    {
+        /// <summary>
+        /// 获取program.resw中的字符
+        /// </summary>
+        /// <param name="str"></param>
+        /// <returns></returns>
+        public static string Resources(string str) 
+        {
+            ResourceContext resourceContext = ResourceContext.GetForViewIndependentUse();
+            var candidate = ResourceManager.Current
+            .MainResourceMap
+            .GetSubtree("Resources")
+            .GetValue(str, resourceContext);
+
+            if (candidate != null)
+            {
+                return candidate.ValueAsString;
+            }
+            else
+            {
+                return "";
+            }
+        }
+    }
+}

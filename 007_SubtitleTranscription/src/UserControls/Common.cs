@@ -1,0 +1,11 @@
+namespace SubtitleTranscription.UserControls
+{
+    public enum SubtitleWorkState
+    {
+        kListening,
+        kSuspend,
+        kWorking,
+        kNetError,
+        kMicError
+    }
+}

@@ -1,0 +1,11 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace RenroRix.Services;
+
+internal interface IMiServicePrivacyService
+{
+    bool IsAccepted();
+
+    Task<bool> ShowAuthorizationAsync(CancellationToken cancellationToken = default);
+}
