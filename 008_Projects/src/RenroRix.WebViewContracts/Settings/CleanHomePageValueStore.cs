@@ -3,12 +3,6 @@ using System.Text.Json;
 
 namespace RenroRix.Settings;
 
-public enum CleanHomePageState {
-    Scanning = 0,
-    ScanEnd = 1,
-    CleanupEnd = 2
-}
-
 public sealed record CleanHomePageValue(
     CleanHomePageState State,
     long Value,

@@ -2,13 +2,6 @@ using Microsoft.Win32;
 
 namespace RenroRix.Settings;
 
-public enum DriverHomePageState {
-    Scanning = 0,
-    ScanEnd = 1,
-    CleanupEnd = 2,
-    ScanFail = 3
-}
-
 public sealed record DriverHomePageValue(
     DriverHomePageState State,
     long Value,

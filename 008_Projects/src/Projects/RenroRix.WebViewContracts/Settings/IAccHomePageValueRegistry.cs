@@ -4,6 +4,7 @@ public enum AccHomePageState
 {
     Scanning = 1,
     ScanEnd = 2,
+    Scanned = ScanEnd,
     AccEnd = 3,
 }
 

@@ -1,0 +1,6 @@
+namespace RenroRix.MeetingAssistant;
+
+public sealed record VoiceprintRecordingDecision(
+    VoiceprintRecordingAction Action,
+    VoiceprintRecordingIssue Issue,
+    int Progress = 0);
