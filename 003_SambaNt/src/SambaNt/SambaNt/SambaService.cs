@@ -408,8 +408,7 @@ namespace WelleZa
                             // set access permission by share policy
                             fsShare.AccessRequested += (s, e) =>
                             {
-                                e.RequestedAccess = readOnly ? System.IO.FileAccess.Read : System.IO.FileAccess.ReadWrite;
-                                e.Allow = browseable;
+                                e.Allow = browseable && (!readOnly || e.RequestedAccess == System.IO.FileAccess.Read);
                             };
 
                             shares.Add(fsShare);
