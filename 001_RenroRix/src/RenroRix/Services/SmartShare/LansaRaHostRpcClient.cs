@@ -9,27 +9,29 @@ using RenroRix.Interop.Rpc;
 
 namespace RenroRix.Services.SmartShare;
 
-public sealed class LansaRaHostRpcClient : IDisposable
+public sealed class UiBusinessRpcClient : IDisposable
 {
     private const string PipeName = "xpm2_lansara_host_thrift_v1";
     private const int PipeTimeoutMilliseconds = 30000;
     private const int BufferSizeBytes = 16 * 1024;
     private const int MaxMessageSizeBytes = 4 * 1024 * 1024;
 
-    private static readonly RenroRix.AppLogger _log = RenroRix.AppLog.For<LansaRaHostRpcClient>();
+    private static readonly RenroRix.AppLogger _log = RenroRix.AppLog.For<UiBusinessRpcClient>();
 
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern bool WaitNamedPipe(string lpNamedPipeName, uint nTimeOut);
 
+    private readonly string pipeName;
     private TBufferedTransport? transport;
     private UiBusiness.Client? client;
     private bool disposed;
 
-    public LansaRaHostRpcClient()
+    public UiBusinessRpcClient(string pipeName = PipeName)
     {
+        this.pipeName = pipeName;
     }
 
-    private static (TBufferedTransport Transport, UiBusiness.Client Client) CreateClient()
+    private (TBufferedTransport Transport, UiBusiness.Client Client) CreateClient()
     {
         var configuration = new TConfiguration
         {
@@ -38,7 +40,7 @@ public sealed class LansaRaHostRpcClient : IDisposable
             RecursionLimit = 64
         };
 
-        var innerTransport = new AsyncNamedPipeTransport(PipeName, configuration, PipeTimeoutMilliseconds);
+        var innerTransport = new AsyncNamedPipeTransport(pipeName, configuration, PipeTimeoutMilliseconds);
         var bufferedTransport = new TBufferedTransport(innerTransport, BufferSizeBytes);
         var protocol = new TBinaryProtocol(bufferedTransport);
         var rpcClient = new UiBusiness.Client(protocol);
@@ -116,7 +118,7 @@ public sealed class LansaRaHostRpcClient : IDisposable
         }
     }
 
-    private async Task<string> InvokeJsonAsync(string method, string requestJson, CancellationToken cancellationToken)
+    public async Task<string> InvokeJsonAsync(string method, string requestJson, CancellationToken cancellationToken)
     {
         ObjectDisposedException.ThrowIf(disposed, this);
         ArgumentException.ThrowIfNullOrWhiteSpace(method);
@@ -148,7 +150,7 @@ public sealed class LansaRaHostRpcClient : IDisposable
         {
             try
             {
-                using var shutdownClient = new LansaRaHostRpcClient();
+                using var shutdownClient = new UiBusinessRpcClient();
                 await shutdownClient.ConnectAsync().ConfigureAwait(false);
                 await shutdownClient.client!.send_InvokeJson(
                     "Invoke",
@@ -212,29 +214,29 @@ public sealed class LansaRaHostRpcClient : IDisposable
 
         if (transport.IsOpen)
         {
-            _log.Info($"SmartShare pipe already open: method={method}, pipe={PipeName}");
+            _log.Info($"SmartShare pipe already open: method={method}, pipe={pipeName}");
             return;
         }
 
         var openElapsed = Stopwatch.StartNew();
         _log.Info(
-            $"SmartShare pipe open start: method={method}, pipe={PipeName}, " +
+            $"SmartShare pipe open start: method={method}, pipe={pipeName}, " +
             $"transport_source={(createdNewClient ? "created" : "reused")}, " +
             $"pipe_timeout_ms={PipeTimeoutMilliseconds}");
         try
         {
             await transport.OpenAsync(cancellationToken).ConfigureAwait(false);
             _log.Info(
-                $"SmartShare pipe open completed: method={method}, pipe={PipeName}, " +
+                $"SmartShare pipe open completed: method={method}, pipe={pipeName}, " +
                 $"elapsed_ms={openElapsed.ElapsedMilliseconds}");
         }
         catch (OperationCanceledException ex)
         {
-            var waiterDetected = WaitNamedPipe(@"\\.\pipe\" + PipeName, 0);
+            var waiterDetected = WaitNamedPipe(@"\\.\pipe\" + pipeName, 0);
             var probeError = waiterDetected ? 0 : Marshal.GetLastWin32Error();
             _log.Warn(
                 ex,
-                $"SmartShare pipe open canceled: method={method}, pipe={PipeName}, " +
+                $"SmartShare pipe open canceled: method={method}, pipe={pipeName}, " +
                 $"elapsed_ms={openElapsed.ElapsedMilliseconds}, " +
                 $"cancellation_requested={cancellationToken.IsCancellationRequested}, " +
                 $"post_cancel_probe_available={waiterDetected}, post_cancel_probe_error={probeError}");
@@ -243,7 +245,7 @@ public sealed class LansaRaHostRpcClient : IDisposable
         }
         catch (Exception ex)
         {
-            _log.Warn(ex, $"SmartShare pipe open failed: method={method}, pipe={PipeName}, " +
+            _log.Warn(ex, $"SmartShare pipe open failed: method={method}, pipe={pipeName}, " +
                          $"elapsed_ms={openElapsed.ElapsedMilliseconds}, exception={ex.GetType().Name}");
             Disconnect();
             throw;
