@@ -53,10 +53,10 @@ namespace SubtitleTranscription.DialogManager
             switch (type)
             {
                 case ContentDialogType.SubtitleExportMain:
-                    ContentDialogManager.ClearDialogRecord(ContentDialogType.ExitingNotice);
+                    ClearDialogRecord(ContentDialogType.ExitingNotice);
                     break;
                 case ContentDialogType.ExitingNotice:
-                    ContentDialogManager.ClearDialogRecord(ContentDialogType.SubtitleExportMain);
+                    ClearDialogRecord(ContentDialogType.SubtitleExportMain);
                     break;
             }
 
@@ -79,6 +79,12 @@ namespace SubtitleTranscription.DialogManager
             {
                 ContentDialogManager.dialogRecord.Add(type, container);
             }
+        }
+
+        /*清除窗体记录，该类型的弹窗可再次显示；返回是否有记录被清除*/
+        public bool ClearDialogRecord(ContentDialogType type)
+        {
+            return ContentDialogManager.dialogRecord.Remove(type);
         }
     }
 }

@@ -339,7 +339,7 @@ namespace SubtitleTranscription
 
         private bool firstExit = true;
         private nint curHWnd = IntPtr.Zero;
-        private void ExitAndRelease()
+        internal void ExitAndRelease()
         {
             firstExit = false;
             AppGlobalConsts.CurMutex.ReleaseMutex();

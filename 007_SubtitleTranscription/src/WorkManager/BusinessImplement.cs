@@ -157,7 +157,7 @@ namespace SubtitleTranscription.WorkManager
                     break;
                 case BusinessEventType.kAuthTokenGet:
                     // 获取到有效的账号认证信息，开启字幕上屏工作。
-                    AppGlobalConsts.CurUIDispatcher.TryEnqueue(() => { ReStartSubtitleWork(); });
+                    AppGlobalConsts.CurUIDispatcher.TryEnqueue(() => { SubtitleTranscription.UIManager.MainViewModel.GetInstance().StartSubtitleWork(); });
                     break;
                 case BusinessEventType.kNeedAccountLogin:
                     // 登录账号

@@ -12,5 +12,7 @@ namespace SubtitleTranscription.UIManager
         void CaptureResumeMode();
 
         void ShowContentDialog(ContentDialogManager.ContentDialogType type, Action leftAction, Action rightAction, Action exitAction);
+
+        void ShowContentDialog(ContentDialogManager.ContentDialogType type) => ShowContentDialog(type, null, null, null);
     }
 }

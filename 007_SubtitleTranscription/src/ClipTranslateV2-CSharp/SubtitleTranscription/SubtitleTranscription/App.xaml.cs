@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.IO.Pipes;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using SubtitleTranscription.Data.DataModel;
@@ -21,6 +23,7 @@ namespace SubtitleTranscription
         /// </summary>
         public App()
         {
+            InitLogger();
             this.InitializeComponent();
 
             AppGlobalConsts.CurUIDispatcher = DispatcherQueue.GetForCurrentThread();
@@ -35,6 +38,41 @@ namespace SubtitleTranscription
         protected override void OnLaunched(Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
         {
             new Task(StartLocalServer).Start();
+
+            m_window = new MainWindow();
+            m_window.Activate();
+        }
+
+        private MainWindow m_window;
+
+        private string tag = "App";
+
+        /// <summary>
+        /// 本地服务：等待主程序通过命名管道发来的命令，收到退出命令时停止采集并退出
+        /// </summary>
+        private void StartLocalServer()
+        {
+            while (true)
+            {
+                try
+                {
+                    using var server = new NamedPipeServerStream(LocalServerCommand.PipeName, PipeDirection.In, 1);
+                    server.WaitForConnection();
+                    using var reader = new StreamReader(server);
+                    string command = reader.ReadLine();
+                    LogHelper.Info(tag, $"LocalServer command:{command}", "StartLocalServer");
+                    if (command == LocalServerCommand.Exit)
+                    {
+                        AppGlobalConsts.CurUIDispatcher.TryEnqueue(() => m_window?.ExitAndRelease());
+                        return;
+                    }
+                }
+                catch (Exception err)
+                {
+                    LogHelper.Error(tag, "LocalServer error:" + err.Message, "StartLocalServer");
+                    return;
+                }
+            }
         }
 
         private void InitLogger()
