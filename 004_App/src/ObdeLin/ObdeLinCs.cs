@@ -16,7 +16,7 @@ namespace ObdeLin
 {
     public class PlugCSharp
     {
-        private TorriRaManager manager;
+        private DownloadManager manager;
 
         internal static int instanceCount = 0;
 
@@ -48,10 +48,10 @@ namespace ObdeLin
             instanceCount++;
             this.errorCallback = error;
             this.needUpdateCallback = needUpdateAppList;
-            manager = new TorriRaManager();
-            manager.init(downloadPath, isOpenLatestVersion, ready, new ObdeLin.Plugs.Delegate.ManangerError(RaiseManagerError));
+            manager = new DownloadManager();
+            manager.Initialize(downloadPath, isOpenLatestVersion, ready, new ObdeLin.Plugs.Delegate.ManangerError(RaiseManagerError));
 
-            manager.subscribe(new TorriRaManager.StatusUpdate(OnStatusUpdate));
+            manager.AddNotifier(new DownloadManager.ProgressNotifyHandler(OnStatusUpdate));
 
             ApiClient.Configure(preSetPath, new ApiClient.ErrorCallback(IgnoreError));
 
@@ -136,7 +136,7 @@ namespace ObdeLin
                 {
                     break;
                 }
-                manager?.update();
+                manager?.ReloadCacheEntries();
                 CheckForUpdates();
             }
         }
@@ -161,7 +161,7 @@ namespace ObdeLin
 
         internal void RequestUpdate(string inputFilePath, bool force, ObdeLin.Plugs.Delegate.ManangerReady readyCall)
         {
-            manager?.init(inputFilePath, force, readyCall, new ObdeLin.Plugs.Delegate.ManangerError(RaiseManagerError));
+            manager?.Initialize(inputFilePath, force, readyCall, new ObdeLin.Plugs.Delegate.ManangerError(RaiseManagerError));
         }
 
         [ComVisible(true)]
@@ -177,7 +177,7 @@ namespace ObdeLin
         [ComVisible(true)]
         internal void SubmitItems(List<AppInfo2> aq)
         {
-            manager?.plugInstallByModelBatch(aq, true, true);
+            manager?.UpdateStates(aq, true, true);
         }
 
         [ComVisible(true)]
@@ -187,7 +187,7 @@ namespace ObdeLin
             {
                 return null;
             }
-            List<ResponseEnvelope> items = AppService.GetPageApps(page, new AppService.AppListCallback(IgnoreError));
+            List<ResponseEnvelope> items = AppService.GetPageApps(page, new AppService.AppListCallback(SubmitItems));
             if (items == null || items.Count == 0)
             {
                 errorCallback(ManagerErrCode.NetError, StringTable.GetString9());
@@ -305,17 +305,17 @@ namespace ObdeLin
 
         internal static void PauseDownload(int vid)
         {
-            Instance?.manager?.pauseByVid(vid);
+            Instance?.manager?.PauseById(vid);
         }
 
         internal static void ResumeDownload(int vid)
         {
-            Instance?.manager?.resumeByVid(vid);
+            Instance?.manager?.ResumeById(vid);
         }
 
         internal static void CancelDownload(int vid)
         {
-            Instance?.manager?.cancelByVid(vid);
+            Instance?.manager?.DeleteById(vid);
         }
 
         internal static void RegisterClosedCallback(IntPtr cx)
@@ -363,7 +363,7 @@ namespace ObdeLin
                     appModel.ImageLocalBase64 = StringTable.GetString12();
                 }
             }
-            manager?.plugInstallByModelBatch(apps, false, false);
+            manager?.UpdateStates(apps, false, false);
             string toAppend = DateTime.Now.ToString(StringTable.GetString21());
             CacheManager.WriteLog(StringTable.GetString22() + toAppend + StringTable.GetString22());
 
@@ -417,7 +417,7 @@ namespace ObdeLin
                 return null;
             }
             List<AppInfo2> items = AppQueryService.GetAppsByClassify(classifyId, page, pageSize);
-            manager?.plugInstallByModelBatch(items, true, true);
+            manager?.UpdateStates(items, true, true);
             return items;
         }
 
@@ -436,7 +436,7 @@ namespace ObdeLin
                 if (list != null)
                 {
                     Instance.LoadItems(StringTable.GetString12(), false, true, true);
-                    manager?.plugInstallByModelBatch(list, true, false);
+                    manager?.UpdateStates(list, true, false);
                 }
             }
 
@@ -465,7 +465,7 @@ namespace ObdeLin
             List<AppInfo2> crVID = AppQueryService.SearchApps(bfKeyWord, bfDataType, bfPageSize);
             Console.WriteLine(StringTable.GetString27() + crVID?.ToString());
             this.LoadItems(StringTable.GetString12(), false, true, true);
-            manager?.plugInstallByModelBatch(crVID, true, true);
+            manager?.UpdateStates(crVID, true, true);
 
             return crVID;
         }
@@ -480,7 +480,7 @@ namespace ObdeLin
             RefreshCatalog();
 
             List<AppInfo2> list = AppQueryService.GetAppsByIds(dn, 1, dn.Length);
-            manager?.plugInstallByModelBatch(list, true, true);
+            manager?.UpdateStates(list, true, true);
 
             return list;
         }
@@ -497,7 +497,7 @@ namespace ObdeLin
 
             task.Install = bjPolicyType;
 
-            manager?.plugResetPlugAttribute(task, false);
+            manager?.StartTask(task, false);
         }
 
         [ComVisible(true)]
@@ -507,36 +507,36 @@ namespace ObdeLin
             {
                 return;
             }
-            manager?.plugResetPlugAttribute(aq, false);
+            manager?.StartTask(aq, false);
         }
 
         internal void SetConnectionLimit(int limit)
         {
-            TorriRaManager.maxConnections = limit;
+            DownloadManager.DownloadLimit = limit;
         }
 
         [ComVisible(true)]
         internal void PauseItem(int vid)
         {
-            manager?.pauseByVid(vid);
+            manager?.PauseById(vid);
         }
 
         [ComVisible(true)]
         internal void ActivateItem(int vid)
         {
-            AppInfo2 task = manager?.findTask(vid);
+            AppInfo2 task = manager?.FindTask(vid);
             if (task == null)
             {
                 this.UpdateItemPriority(vid, 1);
                 return;
             }
-            manager?.plugResetPlugAttribute(task, false);
+            manager?.StartTask(task, false);
         }
 
         [ComVisible(true)]
         internal void CancelItemById(int vid)
         {
-            manager?.cancelByVid(vid);
+            manager?.DeleteById(vid);
         }
 
         [ComVisible(true)]
@@ -547,7 +547,7 @@ namespace ObdeLin
                 return null;
             }
             List<AppInfo2> list = AppCatalog.GetVisibleEntries(filterUninstalled);
-            manager?.plugInstallByModelBatch(list, false, false);
+            manager?.UpdateStates(list, false, false);
             foreach (AppInfo2 appModel in list)
             {
                 if (appModel.State == 0)
@@ -581,7 +581,7 @@ namespace ObdeLin
                 ProcessLauncher.RunUninstallerAsync(cv, 0, result, false, null);
                 return;
             }
-            foreach (string bk in manager.managedAppIds)
+            foreach (string bk in manager.ignoredNames)
             {
                 if (bk.Equals(cv))
                 {
@@ -600,7 +600,7 @@ namespace ObdeLin
             {
                 return null;
             }
-            return manager?.getSettings();
+            return manager?.GetConfig();
         }
 
         [ComVisible(true)]
@@ -610,7 +610,7 @@ namespace ObdeLin
             {
                 return;
             }
-            manager?.applySettings(os, shareEvent);
+            manager?.SaveConfig(os, shareEvent);
         }
 
         [ComVisible(true)]
@@ -620,8 +620,8 @@ namespace ObdeLin
             {
                 return;
             }
-            TorriRaManager.releaseShared();
-            manager?.release();
+            DownloadManager.SaveCatalog();
+            manager?.StopAll();
         }
 
         internal void AddStatusCallback(int appVid, StatusCallback downloadCallback)
@@ -630,7 +630,7 @@ namespace ObdeLin
             {
                 return;
             }
-            manager?.plugDownloadAppFile(appVid, downloadCallback);
+            manager?.GetInstallerPath(appVid, downloadCallback);
         }
 
         internal void StopPolling()
@@ -653,7 +653,7 @@ namespace ObdeLin
         internal void CloseManager(ManangerClosed closed)
         {
             StopPolling();
-            manager?.close(closed);
+            manager?.Close(closed);
             manager = null;
         }
 
@@ -679,7 +679,7 @@ namespace ObdeLin
         [ComVisible(true)]
         internal void SyncState()
         {
-            manager?.update();
+            manager?.ReloadCacheEntries();
         }
 
         internal void LaunchPrimaryTool()

@@ -17,7 +17,7 @@ namespace App.Maintenance
 
         internal static void SetKeepAwake(bool keepAwake)
         {
-            if (keepAwake)
+            if (keepAwake && OperatingSystem.IsWindows())
             {
                 SetThreadExecutionState(3u);
             }

@@ -16,7 +16,7 @@ namespace App.Maintenance
 			request.pageNum = pageNum;
 			request.pageSize = pageSize;
 			AppSearchRequest body = request;
-			query.packageName = CryptoHelper.SerializeJson(body);
+			query.packageName = ApiClient.SerializeJson(body);
 			Task<AppListResponse> task = Task.Run<AppListResponse>(() => query.LoadAppList());
 			task.Wait();
 			bool flag = task.Result != null;
@@ -40,7 +40,7 @@ namespace App.Maintenance
 			request.pageNum = pageNum;
 			request.pageSize = pageSize;
 			ClassifyAppsRequest body = request;
-			query.appName = CryptoHelper.SerializeJson(body);
+			query.appName = ApiClient.SerializeJson(body);
 			Task<AppListResponse> task = Task.Run<AppListResponse>(() => query.LoadClassifyApps());
 			task.Wait();
 			bool flag = task.Result != null;
@@ -62,7 +62,7 @@ namespace App.Maintenance
 			PackageNamesRequest request = new PackageNamesRequest();
 			request.packageNames = packageNames;
 			PackageNamesRequest body = request;
-			query.packageNames = CryptoHelper.SerializeJson(body);
+			query.packageNames = ApiClient.SerializeJson(body);
 			Task<AppListResponse> task = Task.Run<AppListResponse>(() => query.LoadPackageApps());
 			task.Wait();
 			bool flag = task.Result != null;
@@ -90,7 +90,7 @@ namespace App.Maintenance
 					VersionNo = app.VersionNo
 				});
 			}
-			query.packageList = CryptoHelper.SerializeJson(list);
+			query.packageList = ApiClient.SerializeJson(list);
 			Task<InstalledAppsResult> task = Task.Run<InstalledAppsResult>(() => query.LoadPackageUpdates());
 			task.Wait();
 			return task.Result;
@@ -217,7 +217,7 @@ namespace App.Maintenance
 			request.pageNum = pageNum;
 			request.pageSize = pageSize;
 			AppIdsPageRequest body = request;
-			query.appIds = CryptoHelper.SerializeJson(body);
+			query.appIds = ApiClient.SerializeJson(body);
 			Task<AppListResponse> task = Task.Run<AppListResponse>(() => query.LoadAppsByIds());
 			task.Wait();
 			bool flag = task.Result != null;
@@ -239,7 +239,7 @@ namespace App.Maintenance
 
 			internal Task<AppListResponse> LoadAppList()
 			{
-				return ApiClient.PostAsync<AppListResponse>(Resources.StringTable.GetString422(), this.packageName, true);
+				return ApiClient.FetchItem<AppListResponse>(Resources.StringTable.GetString422(), this.packageName, true);
 			}
 		}
 
@@ -249,7 +249,7 @@ namespace App.Maintenance
 
 			internal Task<DownloadInfo> LoadDownloadInfo()
 			{
-				return ApiClient.PostAsync<DownloadInfo>(Resources.StringTable.GetString423(), this.appId, true);
+				return ApiClient.FetchItem<DownloadInfo>(Resources.StringTable.GetString423(), this.appId, true);
 			}
 		}
 
@@ -259,7 +259,7 @@ namespace App.Maintenance
 
 			internal Task<string> LoadDownloadUrl()
 			{
-				return ApiClient.PostAsync<string>(Resources.StringTable.GetString424(), this.appId, true);
+				return ApiClient.FetchItem<string>(Resources.StringTable.GetString424(), this.appId, true);
 			}
 		}
 
@@ -269,7 +269,7 @@ namespace App.Maintenance
 
 			internal Task<ConfigResponse> LoadConfig()
 			{
-				return ApiClient.PostAsync<ConfigResponse>(Resources.StringTable.GetString425(), this.configNo, true);
+				return ApiClient.FetchItem<ConfigResponse>(Resources.StringTable.GetString425(), this.configNo, true);
 			}
 		}
 
@@ -279,7 +279,7 @@ namespace App.Maintenance
 
 			internal Task<AppListResponse> LoadAppsByIds()
 			{
-				return ApiClient.PostAsync<AppListResponse>(Resources.StringTable.GetString422(), this.appIds, true);
+				return ApiClient.FetchItem<AppListResponse>(Resources.StringTable.GetString422(), this.appIds, true);
 			}
 		}
 
@@ -289,7 +289,7 @@ namespace App.Maintenance
 
 			internal Task<AppListResponse> LoadClassifyApps()
 			{
-				return ApiClient.PostAsync<AppListResponse>(Resources.StringTable.GetString422(), this.appName, true);
+				return ApiClient.FetchItem<AppListResponse>(Resources.StringTable.GetString422(), this.appName, true);
 			}
 		}
 
@@ -299,7 +299,7 @@ namespace App.Maintenance
 
 			internal Task<AppListResponse> LoadPackageApps()
 			{
-				return ApiClient.PostAsync<AppListResponse>(Resources.StringTable.GetString426(), this.packageNames, true);
+				return ApiClient.FetchItem<AppListResponse>(Resources.StringTable.GetString426(), this.packageNames, true);
 			}
 		}
 
@@ -309,7 +309,7 @@ namespace App.Maintenance
 
 			internal Task<InstalledAppsResult> LoadPackageUpdates()
 			{
-				return ApiClient.PostAsync<InstalledAppsResult>(Resources.StringTable.GetString427(), this.packageList, true);
+				return ApiClient.FetchItem<InstalledAppsResult>(Resources.StringTable.GetString427(), this.packageList, true);
 			}
 		}
 
@@ -319,7 +319,7 @@ namespace App.Maintenance
 
 			internal Task<InstalledAppsResult> SendPackageReport()
 			{
-				return ApiClient.PostAsync<InstalledAppsResult>(Resources.StringTable.GetString428(), this.packageList, true);
+				return ApiClient.FetchItem<InstalledAppsResult>(Resources.StringTable.GetString428(), this.packageList, true);
 			}
 		}
 
@@ -331,7 +331,7 @@ namespace App.Maintenance
 
 			internal Task<AppInfo2> LoadAppDetail()
 			{
-				return ApiClient.PostAsync<AppInfo2>(Resources.StringTable.GetString429(), this.appId, this.includeDetails);
+				return ApiClient.FetchItem<AppInfo2>(Resources.StringTable.GetString429(), this.appId, this.includeDetails);
 			}
 		}
 
@@ -341,7 +341,7 @@ namespace App.Maintenance
 
 			internal Task<AppListResponse> LoadAppAction()
 			{
-				return ApiClient.PostAsync<AppListResponse>(Resources.StringTable.GetString430(), this.appAction, true);
+				return ApiClient.FetchItem<AppListResponse>(Resources.StringTable.GetString430(), this.appAction, true);
 			}
 		}
 
@@ -351,7 +351,7 @@ namespace App.Maintenance
 
 			internal Task<AppListResponse> LoadAppActionReport()
 			{
-				return ApiClient.PostAsync<AppListResponse>(Resources.StringTable.GetString431(), this.appAction, true);
+				return ApiClient.FetchItem<AppListResponse>(Resources.StringTable.GetString431(), this.appAction, true);
 			}
 		}
 
@@ -361,7 +361,7 @@ namespace App.Maintenance
 
 			internal Task<string> LoadUpgradeCheck()
 			{
-				return ApiClient.PostAsync<string>(Resources.StringTable.GetString432(), this.checkRequest, false);
+				return ApiClient.FetchItem<string>(Resources.StringTable.GetString432(), this.checkRequest, false);
 			}
 		}
 
@@ -371,7 +371,7 @@ namespace App.Maintenance
 
 			internal Task<List<PackageMenuInfo>> LoadDeviceApps()
 			{
-				return ApiClient.PostListAsync<PackageMenuInfo>(Resources.StringTable.GetString433(), this.requestFlag);
+				return ApiClient.FetchList<PackageMenuInfo>(Resources.StringTable.GetString433(), this.requestFlag);
 			}
 		}
 	}

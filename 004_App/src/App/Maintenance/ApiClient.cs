@@ -61,7 +61,7 @@ internal class ApiClient
     {
         if (CachedToken != null & useCached)
             return CachedToken;
-        CachedToken = CryptoHelper.SerializeJson(new TokenBody
+        CachedToken = SerializeJson(new TokenBody
         {
             Token = token
         });
@@ -78,7 +78,7 @@ internal class ApiClient
                 SessionId = 1,
                 Platform = 1,
                 Category = 9,
-                Fingerprint = SystemHelper.MachineId()
+                Fingerprint = SystemHelper.MachineId
             };
             sessionCache = SerializeJson(request);
         }
@@ -205,7 +205,7 @@ internal class ApiClient
             client.Headers.Add(StringTable.GetString178(), session);
             client.Headers.Add(StringTable.GetString176(), appKey);
             client.Headers.Add(StringTable.GetString177(), timestamp);
-            client.Headers.Add(StringTable.GetString179(), CryptoHelper.ComputeMd5(signSource));
+            client.Headers.Add(StringTable.GetString179(), Md5Hash(signSource));
         }
     }
 

@@ -109,7 +109,7 @@ internal class AppService
             return list;
         }
 
-        if (CryptoHelper.DeserializeJson(result.Content, list) is not List<ResponseEnvelope> envelopes)
+        if (ApiClient.DeserializeJson(result.Content, list) is not List<ResponseEnvelope> envelopes)
         {
             return list;
         }
@@ -117,9 +117,9 @@ internal class AppService
         foreach (ResponseEnvelope item in envelopes)
         {
             if (!string.IsNullOrEmpty(item.Type) && item.Type.Equals(StringTable.GetString184()) && item.DataField != null &&
-                item.DataField.bhs != null)
+                item.DataField.AppList != null)
             {
-                callback(item.DataField.bhs);
+                callback(item.DataField.AppList);
             }
         }
 

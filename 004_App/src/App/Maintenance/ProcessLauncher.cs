@@ -195,7 +195,7 @@ namespace App.Maintenance {
 
 
         public static void RunUninstallerAsync(string cmd, int model, UninstallAppResult result, bool isFor64Bits = false, OperationCallback d = null) {
-            Thread thread = new Thread(delegate {
+            Thread thread = new Thread(delegate () {
                 CacheManager.LogIfNotEmpty(Resources.StringTable.GetString455() + cmd);
                 var t = System.DateTime.Now;
                 string[] cmdArr = AppCatalog.SplitLaunchCommand(cmd.Trim());

@@ -51,9 +51,9 @@ namespace App.Maintenance {
         internal struct FindData {
             const int MaxPath = 260;
             internal int Attributes;
-            internal System.Runtime.InteropServices.FILETIME CreationTime;
-            internal System.Runtime.InteropServices.FILETIME LastAccessTime;
-            internal System.Runtime.InteropServices.FILETIME LastWriteTime;
+            internal System.Runtime.InteropServices.ComTypes.FILETIME CreationTime;
+            internal System.Runtime.InteropServices.ComTypes.FILETIME LastAccessTime;
+            internal System.Runtime.InteropServices.ComTypes.FILETIME LastWriteTime;
             internal int SizeHigh;
             internal int SizeLow;
             internal int Reserved0;

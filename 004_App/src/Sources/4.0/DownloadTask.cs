@@ -63,7 +63,10 @@ namespace App.Maintenance
                     CacheManager.LogIfNotEmpty(string.Concat(Resources.StringTable.GetString452() + this.Owner.TaskName + Resources.StringTable.GetString453() + ((this.Owner.fileStream != null) ? this.Owner.fileStream.ToString() : null)));
                     this.Owner.totalLength = this.Owner.response.ContentLength + this.Owner.fileStream.Length;
                     this.Owner.responseStream = this.Owner.response.GetResponseStream();
-                    this.Owner.responseStream.ReadTimeout = 2000;
+                    if (this.Owner.responseStream.CanTimeout)
+                    {
+                        this.Owner.responseStream.ReadTimeout = 2000;
+                    }
                     byte[] array = new byte[1024];
                     int num = this.Owner.responseStream.Read(array, 0, array.Length);
                     while (num > 0 && this.Owner.isRunning)

@@ -18,7 +18,7 @@ namespace App.Maintenance
         internal static List<AppClassify> LoadCategories()
         {
             string token = ApiClient.GetToken(Resources.StringTable.GetString12(), true);
-            Task<List<AppClassify>> task = Task.Run(async () => await ApiClient.DeserializeJson<AppClassify>(Resources.StringTable.GetString418(), token));
+            Task<List<AppClassify>> task = Task.Run(async () => await ApiClient.FetchList<AppClassify>(Resources.StringTable.GetString418(), token));
             task.Wait();
             return task.Result;
         }
@@ -36,7 +36,7 @@ namespace App.Maintenance
         internal static List<AppSummary> LoadAppSummaries()
         {
             string token = ApiClient.GetToken(Resources.StringTable.GetString12(), true);
-            Task<List<AppSummary>> task = Task.Run(async () => await ApiClient.DeserializeJson<AppSummary>(Resources.StringTable.GetString419(), token));
+            Task<List<AppSummary>> task = Task.Run(async () => await ApiClient.FetchList<AppSummary>(Resources.StringTable.GetString419(), token));
             task.Wait();
             return task.Result;
         }
@@ -48,7 +48,7 @@ namespace App.Maintenance
         internal static List<HotWord> LoadHotWords()
         {
             string token = ApiClient.GetToken(Resources.StringTable.GetString12(), true);
-            Task<List<HotWord>> task = Task.Run(async () => await ApiClient.DeserializeJson<HotWord>(Resources.StringTable.GetString420(), token));
+            Task<List<HotWord>> task = Task.Run(async () => await ApiClient.FetchList<HotWord>(Resources.StringTable.GetString420(), token));
             task.Wait();
             return task.Result;
         }
@@ -60,7 +60,7 @@ namespace App.Maintenance
         internal static List<SearchHint> LoadSearchHints()
         {
             string token = ApiClient.GetToken(Resources.StringTable.GetString12(), true);
-            Task<List<SearchHint>> task = Task.Run(async () => await ApiClient.DeserializeJson<SearchHint>(Resources.StringTable.GetString421(), token));
+            Task<List<SearchHint>> task = Task.Run(async () => await ApiClient.FetchList<SearchHint>(Resources.StringTable.GetString421(), token));
             task.Wait();
             return task.Result;
         }

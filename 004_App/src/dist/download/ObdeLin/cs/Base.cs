@@ -594,7 +594,7 @@ namespace App.Maintenance
                 {
                     return data;
                 }
-                data = (List<CacheEntry>)CryptoHelper.DeserializeJson(CryptoHelper.DecryptDes(File.ReadAllText(clear_file)), data);
+                data = (List<CacheEntry>)ApiClient.DeserializeJson(CryptoHelper.DecryptDes(File.ReadAllText(clear_file)), data);
             }
             catch
             {
@@ -621,7 +621,7 @@ namespace App.Maintenance
             {
                 Directory.CreateDirectory(BaseDirectory);
             }
-            string json = CryptoHelper.EncryptDes(CryptoHelper.SerializeJson(save_datas));
+            string json = CryptoHelper.EncryptDes(ApiClient.SerializeJson(save_datas));
             File.WriteAllText(clear_file, json);
         }
         /// <summary>
@@ -638,7 +638,7 @@ namespace App.Maintenance
             {
                 FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 size = fs.Length;
-                string hash = BitConverter.ToString(HashAlgorithm.Create().ComputeHash(fs));
+                string hash = BitConverter.ToString(SHA1.Create().ComputeHash(fs));
                 fs.Close();
                 return new CacheEntry
                 {
@@ -727,7 +727,7 @@ namespace App.Maintenance
                 {
                     return null;
                 }
-                return (PendingItem)CryptoHelper.DeserializeJson(json, new PendingItem());
+                return (PendingItem)ApiClient.DeserializeJson(json, new PendingItem());
 
             }
             catch
@@ -744,7 +744,7 @@ namespace App.Maintenance
         {
             try
             {
-                string json = CryptoHelper.SerializeJson(userprefs);
+                string json = ApiClient.SerializeJson(userprefs);
                 File.WriteAllText(clear_icon_file, json);
             }
             catch
