@@ -7,5 +7,7 @@ public enum DeviceSubWorkState
     Opened = 2,
     Failed = 3,
     Openning = 1,
-    Openned = 2
+    Openned = 2,
+    InActive = 0,
+    OpenState = 2
 }

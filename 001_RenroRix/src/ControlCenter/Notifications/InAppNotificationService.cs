@@ -28,18 +28,6 @@ public enum NotificationType
     AppUpdate
 }
 
-public enum PromptNotificationButtonAlignment
-{
-    Start,
-    End
-}
-
-public enum PromptNotificationButtonRole
-{
-    Primary,
-    Secondary
-}
-
 public enum TelephoneNotificationStatus
 {
     Ringing,

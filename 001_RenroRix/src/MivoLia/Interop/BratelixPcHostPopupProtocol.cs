@@ -83,7 +83,7 @@ internal static class BratelixPcHostPopupProtocol
             request.Context,
             Enum.IsDefined(typeof(BratelixPcHostPopupIconType), request.IconType)
                 ? (BratelixPcHostPopupIconType)request.IconType
-                : BratelixPcHostPopupIconType.Info,
+                : BratelixPcHostPopupIconType.Information,
             buttons,
             checkBox);
     }

@@ -9,3 +9,13 @@ public sealed record BratelixPcHostPopupRequest(
     BratelixPcHostPopupIconType IconType,
     IReadOnlyList<BratelixPcHostPopupButton> Buttons,
     BratelixPcHostPopupCheckBox? CheckBox);
+
+public sealed record BratelixPcHostPopupButton(
+    string Text,
+    string Action,
+    BratelixPcHostPopupButtonStyle Style);
+
+public sealed record BratelixPcHostPopupCheckBox(
+    string Text,
+    string Action,
+    BratelixPcHostPopupButtonStyle Style);

@@ -21,7 +21,7 @@ public partial class DeviceCameraModel : DeviceModel
         Id = deviceid;
         Name = deviceName;
         DeviceType = DeviceType.Camera;
-        ConnectState = isCameraBall ? DeviceConnectState.Status3 : DeviceConnectState.Status1;
+        ConnectState = isCameraBall ? DeviceConnectState.Error : DeviceConnectState.RequestConnect;
         IsCameraBall = isCameraBall;
         IsShowCameraBall = isCameraBall;
         CameraType = cameraType;

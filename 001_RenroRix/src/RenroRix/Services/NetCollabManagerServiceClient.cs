@@ -13,8 +13,8 @@ public sealed record MiracastDeviceIdentityChange(string OldDeviceId, string New
 public sealed record NetCollabStateChange(
     string DeviceId,
     NetCollabRuntimeState State,
-    int ErrorCode,
-    string ErrorMessage);
+    int ErrorCode = 0,
+    string ErrorMessage = "");
 
 public sealed record MiracastStateChange(
     string DeviceId,

@@ -10,13 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using RenroRix.Control.PowerControl;
 using RenroRix.ControlCenter.Models;
-using RenroRix.Helpers;
-using RenroRix.Models;
-using RenroRix.PCManager;
-using RenroRix.Services.System;
-using static RenroRix.Services.Common.CommonSettings;
 
 namespace RenroRix.Services.SmartShare;
 
@@ -174,16 +168,16 @@ public sealed partial class SmartShareService : IDisposable
             {
                 var idHash = new JsonObject { ["deviceId"] = device.IdHash };
                 if (device.DeviceType == 1 || device.DeviceType == 3)
-                    Publish("smartshare.netcollab.event.status", new JsonObject { ["devId"] = device.IdHash, ["status"] = 1 });
+                    EmitHostResetEvent("smartshare.netcollab.event.status", new JsonObject { ["devId"] = device.IdHash, ["status"] = 1 });
                 if (device.DeviceType == 1)
-                    Publish("smartshare.desktop.event.deviceScreenShareOpened", new JsonObject { ["deviceId"] = device.IdHash, ["state"] = 0 });
+                    EmitHostResetEvent("smartshare.desktop.event.deviceScreenShareOpened", new JsonObject { ["deviceId"] = device.IdHash, ["state"] = 0 });
                 if (device.DeviceType == 2)
                 {
-                    Publish("smartshare.padshare.event.share.shareModeExit", idHash);
-                    Publish("smartshare.padshare.event.coop.castExit", idHash);
+                    EmitHostResetEvent("smartshare.padshare.event.share.shareModeExit", idHash);
+                    EmitHostResetEvent("smartshare.padshare.event.coop.castExit", idHash);
                 }
                 if (device.DeviceType == 5)
-                    Publish("smartshare.earphone.event.connectState", new JsonObject { ["localId"] = device.LocalId, ["state"] = 0 });
+                    EmitHostResetEvent("smartshare.earphone.event.connectState", new JsonObject { ["localId"] = device.LocalId, ["state"] = 0 });
             }
             var miracastDisconnectDeviceIds = disconnectedDevices
                 .Where(device => device.DeviceType == 4)
@@ -194,7 +188,7 @@ public sealed partial class SmartShareService : IDisposable
                 .ToArray();
             foreach (var deviceId in miracastDisconnectDeviceIds)
             {
-                Publish("smartshare.miracast.event.deviceDisconnected", new JsonObject
+                EmitHostResetEvent("smartshare.miracast.event.deviceDisconnected", new JsonObject
                 {
                     ["idhash"] = deviceId,
                     ["normally"] = false
@@ -206,26 +200,26 @@ public sealed partial class SmartShareService : IDisposable
             lock (_lanviRaTaskTypes)
             { transfers = _lanviRaTaskTypes.ToArray(); _lanviRaTaskTypes.Clear(); }
             foreach (var transfer in transfers)
-                Publish("smartshare.lanvira.event.taskFailed", new JsonObject {
+                EmitHostResetEvent("smartshare.lanvira.event.taskFailed", new JsonObject {
                     ["deviceId"] = transfer.Key.DeviceId,
                     ["taskId"] = transfer.Key.TaskId,
                     ["receive"] = transfer.Value == LanviRaTaskType.Receive,
                     ["error"] = 0
                 });
             foreach (string method in new[] {"smartshare.netcollab.event.terminateConnect",
-                "smartshare.mouseTrigger.event.triggerWindowClose",
+                "smartshare.padshare.event.mouseTrigger.triggerWindowClose",
                 "smartshare.padshare.event.dragdrop.closeProgressPage",
                 "smartshare.cameraCooperation.event.closeCombinedPrompt",
                 "smartshare.cameraCooperation.event.clearDistributedCamera",
                 "smartshare.cameraCooperation.event.closeExceptionPrompt",
                 "smartshare.lanvira.event.hideAllTips",
                 "smartshare.connection.event.allDeviceCleared"})
-                Publish(method, null);
-            Publish("smartshare.cameraCooperation.event.showCameraBall",
+                EmitHostResetEvent(method, null);
+            EmitHostResetEvent("smartshare.cameraCooperation.event.showCameraBall",
                 new JsonObject { ["open"] = false });
-            Publish("smartshare.lanvira.event.changeTaskReceivingStatus",
+            EmitHostResetEvent("smartshare.lanvira.event.changeTaskReceivingStatus",
                 new JsonObject { ["receiving"] = false });
-            Publish("smartshare.deviceCenter.event.devicesChanged",
+            EmitHostResetEvent("smartshare.deviceCenter.event.devicesChanged",
                 new JsonObject { ["devices"] = new JsonArray() });
             LanviRaDeviceListChanged?.Invoke([]);
             _log.Info($"Host session reset: devices={disconnectedDevices.Count}, transfers={transfers.Length}");
@@ -475,7 +469,7 @@ public sealed partial class SmartShareService : IDisposable
         }
         LanviRaDeviceListChanged?.Invoke(devices);
         _log.Info($"LanviRa mock devices published: count={devices.Count}, " +
-            $"environment={LanviRaMockDataProvider.EnableEnvironmentVariable}");
+            $"environment={LanviRaMockDataProvider.EnvironmentVariableName}");
         return devices;
     }
     #endregion

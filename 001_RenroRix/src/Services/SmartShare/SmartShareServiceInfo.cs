@@ -1,11 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using RenroRix.Assets.I18n;
-using RenroRix.Database;
-using RenroRix.Models.DeviceInfo;
-using RenroRix.Services.Notify;
 using RenroRix.Services.SmartShare;
-using RenroRix.Utils;
 
 namespace RenroRix.Services.SmartShare
 {

@@ -1,9 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using RenroRix.DeviceMonitor.Services;
-using RenroRix.Models;
 using RenroRix.ControlCenter.Services;
-using RenroRix.Services.SmartShareDiscovery;
 
 namespace RenroRix.Services.SmartShare;
 
@@ -108,7 +105,7 @@ public sealed partial class SmartShareService : IDisposable
         _log.Debug($"devicepin.deviceCenterRefresh started: op={op}");
         try
         {
-            var devices = await this.GetDeviceCenterListAsync(deferProbeRefresh: false).ConfigureAwait(false);
+            var devices = await this.GetDeviceCenterListAsync().ConfigureAwait(false);
 
             // An empty post-write read must not erase an already successful
             // setter result; only a non-empty list is published.
@@ -320,7 +317,7 @@ public sealed partial class SmartShareService : IDisposable
     /// <summary>Records NetCollab timestamp through `smartshare.netcollab.setLastNetCollabTime`.</summary>
     public async Task<bool> SetLastNetCollabTimeAsync(CancellationToken cancellationToken = default)
     {
-        var response = await this.InvokeRawAsync("smartshare.netcollab.setLastNetCollabTime", parametersJson: null, cancellationToken).ConfigureAwait(false);
+        var response = await this.InvokeRawAsync("smartshare.netcollab.setLastNetCollabTime", paramsJson: null, cancellationToken).ConfigureAwait(false);
         return ParseOkResult(response);
     }
 

@@ -1,18 +1,5 @@
 namespace RenroRix.Services.SmartShare;
 
-public enum ClipboardSyncPopUpDialogType {
-    UnknownDataType,
-    HandleCopyFile,
-    HandleCopyDirectory,
-    AllDirectory,
-    AllFile,
-    TextDataType,
-    TextFileType,
-    AllType,
-    FileDataType,
-    TipsEnumMax
-}
-
 public readonly record struct ClipboardSyncPopUpDialogEventArgs(
     ClipboardSyncPopUpDialogType Type,
     string DeviceName,

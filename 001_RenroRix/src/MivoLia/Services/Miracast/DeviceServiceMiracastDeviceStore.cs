@@ -50,7 +50,7 @@ internal sealed class DeviceServiceMiracastDeviceStore : IMiracastDeviceStore
     public void SetDisconnected(string deviceId, bool error, string statusText)
     {
         ClearStates(deviceId);
-        UpdateConnectionState(deviceId, error ? DeviceConnectState.Error : DeviceConnectState.RequestDisconnect, statusText);
+        UpdateConnectionState(deviceId, error ? DeviceConnectState.Error : DeviceConnectState.Disconnected, statusText);
     }
 
     private static void ClearStates(string deviceId)

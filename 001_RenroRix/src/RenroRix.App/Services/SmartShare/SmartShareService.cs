@@ -12,10 +12,6 @@ using Thrift.Transport;
 using RenroRix.ControlCenter.Models;
 using RenroRix.Logging;
 using RenroRix.Services.SmartShare.Rpc;
-using RenroRix.Services.SmartShare.SMB;
-using RenroRix.Services.SmartShare.Models;
-using RenroRix.Services.SmartShare.Protocols;
-using RenroRix.Services.SmartShare.Transports;
 
 namespace RenroRix.Services.SmartShare;
 

@@ -34,8 +34,8 @@ internal static class CameraExceptionNotificationPolicy
         return new CameraExceptionNotificationPresentation(
             PhoneIconFileName,
             exceptionId == 21
-                ? CameraExceptionNotificationButton.Help
-                : CameraExceptionNotificationButton.Close,
+                ? CameraExceptionNotificationButton.GotIt
+                : CameraExceptionNotificationButton.Confirm,
             exceptionId == 3,
             TimeoutSeconds: null);
     }

@@ -11,11 +11,11 @@ internal static class CameraSelectionStateTransition
     /// Returns a value indicating whether the current selection workflow is occupying the state.
     /// </summary>
     /// <param name="currentState">The state currently published by the camera view model.</param>
-    /// <returns><see langword="true"/> for <see cref="DeviceSubWorkState.Conflict"/>
-    /// or <see cref="DeviceSubWorkState.Support"/>; otherwise, <see langword="false"/>.</returns>
+    /// <returns><see langword="true"/> for <see cref="DeviceSubWorkState.Opening"/>
+    /// or <see cref="DeviceSubWorkState.Opened"/>; otherwise, <see langword="false"/>.</returns>
     internal static bool IsSelectionActive(DeviceSubWorkState currentState)
     {
-        return currentState is DeviceSubWorkState.Conflict or DeviceSubWorkState.Support;
+        return currentState is DeviceSubWorkState.Opening or DeviceSubWorkState.Opened;
     }
 
     /// <summary>

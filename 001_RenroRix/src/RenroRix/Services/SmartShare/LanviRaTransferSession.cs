@@ -624,7 +624,7 @@ public sealed class LanviRaTransferSessionStore
 
     private void OnTaskProgress(object? sender, LanviRaTaskProgressEventArgs e)
     {
-        if (e.TaskType is not (LanviRaTaskType.Transfer or LanviRaTaskType.Receive))
+        if (e.TaskType is not (LanviRaTaskType.Send or LanviRaTaskType.Receive))
         {
             return;
         }

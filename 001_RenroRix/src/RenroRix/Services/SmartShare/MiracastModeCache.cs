@@ -1,4 +1,3 @@
-using RenroRix.Services.SmartShare.Models;
 
 namespace RenroRix.Services.SmartShare;
 
@@ -18,9 +17,9 @@ internal static class MiracastModeCache
         MiracastProjectionMode mode)
     {
         if (string.IsNullOrWhiteSpace(deviceId)
-            || mode is not (MiracastProjectionMode.ExtendedScreen
-                or MiracastProjectionMode.Mirror
-                or MiracastProjectionMode.PrivateMode))
+            || mode is not (MiracastProjectionMode.Extend
+                or MiracastProjectionMode.Clone
+                or MiracastProjectionMode.Window))
         {
             return false;
         }

@@ -1,4 +1,3 @@
-using RenroRix.Services.SmartShare.Models;
 
 namespace RenroRix.Services.SmartShare;
 

@@ -12,9 +12,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using Microsoft.Win32;
-using RenroRix.Helpers;
-using RenroRix.Services.Helpers;
-using RenroRix.Services.IpcServices;
 using RenroRix.Services.SmartShare.Rpc;
 
 namespace RenroRix.Services.SmartShare;
@@ -24,15 +21,6 @@ namespace RenroRix.Services.SmartShare;
 /// </summary>
 public sealed partial class SmartShareService : IDisposable
 {
-    private readonly IRpcConnectionPool _pool;
-    private readonly List<SmartShareDevice> _knownDevices = new();
-    private readonly object _callbackSync = new();
-    private CallbackBridge? callbackBridge;
-    private volatile bool connected;
-    private int _nfcShareFileCount;
-    // 主机切换 callback 代际：当前桥失效后，旧回调 pump 的收尾事件一律无权修改新连接状态
-    private long _callbackGeneration;
-    private static readonly AppLogger _log = AppLogger.ForAssembly();
 
     /// <summary>
     /// 设置耳机自动连接开关。native 的官方入口会继续调用 audioManager。

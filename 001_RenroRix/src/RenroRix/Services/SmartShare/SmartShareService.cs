@@ -257,8 +257,8 @@ public sealed partial class SmartShareService : IDisposable
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 RecordConnectionFailure(ex);
-                SetHostState(SmartShareHostState.Faulted, userProjectionActive: false,
-                    connectionErrorCode: "HOST_CONNECT_FAILED", connectionErrorMessage: AppLog.MaskMessage(ex.Message));
+                SetHostState(SmartShareHostState.Faulted, actualEnabled: false,
+                    errorCode: "HOST_CONNECT_FAILED", message: AppLog.MaskMessage(ex.Message));
                 throw;
             }
             sw.Stop();
@@ -270,7 +270,7 @@ public sealed partial class SmartShareService : IDisposable
             _log.Info($"ConnectAsync: connected in {sw.ElapsedMilliseconds}ms");
             await RestoreInitialStateAfterCallbackRegistrationAsync(cancellationToken).ConfigureAwait(false);
             ConnectionStateChanged?.Invoke(true);
-            SetHostState(SmartShareHostState.Running, userProjectionActive: true);
+            SetHostState(SmartShareHostState.Running, actualEnabled: true);
         }
         finally
         {
@@ -327,7 +327,7 @@ public sealed partial class SmartShareService : IDisposable
     /// <summary>Load the Device Center snapshot, falling back to the plain device list when it is empty.</summary>
     private async Task RefreshInitialDeviceCenterSnapshotAsync()
     {
-        List<SmartShareDevice> devices = await GetDeviceCenterListAsync(fallbackToCompatibility: true).ConfigureAwait(false);
+        List<SmartShareDevice> devices = await GetDeviceCenterListAsync().ConfigureAwait(false);
         if (devices.Count == 0)
             devices = await GetDeviceListAsync().ConfigureAwait(false);
 

@@ -5,7 +5,6 @@ using RenroRix.ControlCenter.Models;
 using RenroRix.Notifications;
 using RenroRix.Resources;
 using RenroRix.Services.SmartShare;
-using RenroRix.Themes.Localization;
 
 namespace RenroRix.ControlCenter.Services
 {
@@ -421,7 +420,7 @@ namespace RenroRix.ControlCenter.Services
             DeviceService.Instance.UpsertDevice(new DeviceCameraModel(
                 cameraId,
                 deviceName,
-                isActive: false,
+                isCameraBall: false,
                 cameraType,
                 facing));
         }
@@ -567,7 +566,7 @@ namespace RenroRix.ControlCenter.Services
             return _cameraBall ??= new DeviceCameraModel(
                 "camera_ball",
                 "摄像头",
-                isActive: true,
+                isCameraBall: true,
                 0,
                 null);
         }
@@ -634,6 +633,6 @@ namespace RenroRix.ControlCenter.Services
         #endregion
 
         private static string GetString(string key) =>
-            Strings.ResourceManager.GetString(key, LocalizationManager.ResourceCulture) ?? key;
+            Strings.ResourceManager.GetString(key, Strings.Culture) ?? key;
     }
 }

@@ -163,7 +163,7 @@ namespace RenroRix.LanviRa.ViewModels
                 // 检查是否已连接
                 if (!smartShare.IsConnected)
                 {
-                    await smartShare.ConnectAsync(ct: scanCts.Token);
+                    await smartShare.ConnectAsync(cancellationToken: scanCts.Token);
                 }
 
                 // 检查连接状态
@@ -1742,7 +1742,7 @@ namespace RenroRix.LanviRa.ViewModels
             try
             {
                 if (!SmartShareService.Instance.IsConnected)
-                    await SmartShareService.Instance.ConnectAsync(ct: default);
+                    await SmartShareService.Instance.ConnectAsync(cancellationToken: default);
 
                 if (_combinedRadioState is false || _wifiState is false ||
                     _bluetoothState is false || ExceptionState == LanviRaExceptionState.RadioOff)

@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Media;
-using RenroRix.Utils;
 using SharpVectors.Converters;
 using SharpVectors.Renderers.Wpf;
 

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using RenroRix.ControlCenter.Models;
-using RenroRix.Plugins.Core.PluginManager;
 
 namespace RenroRix.Services.SmartShare;
 
@@ -312,8 +311,8 @@ public sealed partial class SmartShareService : IDisposable
                 MiracastRuntimeStateChanged?.Invoke(new MiracastStateChange(
                     deviceId,
                     MiracastRuntimeState.Connected,
-                    ProjectionMode: mode,
-                    ModeKnown: mode != MiracastProjectionMode.Unknown));
+                    Mode: mode,
+                    ModeConfirmed: mode != MiracastProjectionMode.Unknown));
                 break;
             }
 
@@ -328,8 +327,8 @@ public sealed partial class SmartShareService : IDisposable
                 MiracastRuntimeStateChanged?.Invoke(new MiracastStateChange(
                     deviceId,
                     MiracastRuntimeState.Connected,
-                    ProjectionMode: mode,
-                    ModeKnown: mode != MiracastProjectionMode.Unknown));
+                    Mode: mode,
+                    ModeConfirmed: mode != MiracastProjectionMode.Unknown));
                 break;
             }
 
@@ -761,7 +760,7 @@ public sealed partial class SmartShareService : IDisposable
             lock (_knownDevices)
             {
                 var knownFeatures = _knownDevices
-                    .Where(d => d.Features != DeviceFeatureType.NONE)
+                    .Where(d => d.Features != DeviceFeatureType.None)
                     .ToDictionary(d => d.IdHash, d => d.Features);
                 var knownDevices = _knownDevices
                     .GroupBy(d => d.IdHash, StringComparer.Ordinal)
@@ -770,7 +769,7 @@ public sealed partial class SmartShareService : IDisposable
                 {
                     var device = centerDevices[index];
                     if (!device.HasExplicitFeatures &&
-                        device.Features == DeviceFeatureType.NONE &&
+                        device.Features == DeviceFeatureType.None &&
                         knownFeatures.TryGetValue(device.IdHash, out var previousFeatures))
                     {
                         device = device with { Features = previousFeatures };

@@ -513,7 +513,7 @@ public sealed partial class SmartShareService : IDisposable
         {
             lock (_hostLifecycleSync)
             {
-                return CreateHostStateSnapshotLocked(desiredEnabledOverride: true);
+                return CreateHostStateSnapshotLocked(_hostState != SmartShareHostState.Faulted, null, null);
             }
         }
     }
@@ -523,7 +523,7 @@ public sealed partial class SmartShareService : IDisposable
         SmartShareHostStateSnapshot snapshot;
         lock (_hostLifecycleSync)
         {
-            snapshot = CreateHostStateSnapshotLocked(desiredEnabledOverride: true);
+            snapshot = CreateHostStateSnapshotLocked(_hostState != SmartShareHostState.Faulted, null, null);
         }
 
         return new JsonObject
@@ -553,7 +553,7 @@ public sealed partial class SmartShareService : IDisposable
         lock (_hostLifecycleSync)
         {
             _globalIntentId++;
-            snapshot = CreateHostStateSnapshotLocked(desiredEnabledOverride: true);
+            snapshot = CreateHostStateSnapshotLocked(_hostState != SmartShareHostState.Faulted, null, null);
         }
 
         ClearConnectionFailure();
@@ -612,7 +612,7 @@ public sealed partial class SmartShareService : IDisposable
                         }
 
                         var state = GetHostState();
-                        if (state is SmartShareHostState.NotRunning or SmartShareHostState.Faulted)
+                        if (state is SmartShareHostState.Stopped or SmartShareHostState.Faulted)
                         {
                             await StartHostForReconcileAsync(intentId, _hostLifecycleCts.Token).ConfigureAwait(false);
                         }
@@ -645,7 +645,7 @@ public sealed partial class SmartShareService : IDisposable
             _log.Error(ex, "Global Host lifecycle worker stopped unexpectedly");
             SetHostState(
                 SmartShareHostState.Faulted,
-                desiredEnabledOverride: false,
+                actualEnabled: false,
                 errorCode: "WORKER_STOPPED",
                 message: RenroRix.AppLog.MaskMessage(ex.Message));
         }
@@ -660,7 +660,7 @@ public sealed partial class SmartShareService : IDisposable
         var operationId = Interlocked.Increment(ref _globalOperationId);
         SetHostState(
             SmartShareHostState.Starting,
-            desiredEnabledOverride: false,
+            actualEnabled: false,
             intentId: intentId,
             operationId: operationId);
 
@@ -676,7 +676,7 @@ public sealed partial class SmartShareService : IDisposable
         {
             SetHostState(
                 SmartShareHostState.Faulted,
-                desiredEnabledOverride: false,
+                actualEnabled: false,
                 errorCode: "HOST_START_FAILED",
                 message: RenroRix.AppLog.MaskMessage(ex.Message),
                 intentId: intentId,
