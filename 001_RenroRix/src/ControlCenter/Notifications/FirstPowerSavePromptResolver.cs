@@ -3,5 +3,6 @@ namespace RenroRix.Notifications;
 internal enum FirstPowerSavePromptSource
 {
     PendingModeChange,
-    ModeAlreadyChanged
+    ModeAlreadyChanged,
+    Heartbeat
 }

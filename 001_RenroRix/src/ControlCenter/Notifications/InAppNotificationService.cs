@@ -25,19 +25,8 @@ public enum NotificationType
     IotModuleTip,
     BatteryNotOriginal,
     AudioShare,
-    AppUpdate
-}
-
-public enum PromptNotificationButtonAlignment
-{
-    Start,
-    End
-}
-
-public enum PromptNotificationButtonRole
-{
-    Primary,
-    Secondary
+    AppUpdate,
+    Info
 }
 
 public enum TelephoneNotificationStatus

@@ -180,10 +180,10 @@ namespace RenroRix.Notifications
         /// <summary>Prompt notification, waits user action.</summary>
         public NotificationItem ShowPrompt(
             string title, string content,
-            string? icon = null,
-            string? leftBtn = null, Action? onLeft = null,
-            string? rightBtn = null, Action? onRight = null,
-            int? timeout = null,
+            string? iconPath = null,
+            string? leftButtonText = null, Action? leftButtonCommand = null,
+            string? rightButtonText = null, Action? rightButtonCommand = null,
+            int? timeoutSeconds = null,
             bool pauseOnHover = false,
             bool showCloseButton = true)
         {
@@ -192,17 +192,17 @@ namespace RenroRix.Notifications
                 Type = NotificationType.Prompt,
                 Title = title,
                 Content = content,
-                Icon = icon,
-                LeftButtonText = leftBtn,
-                RightButtonText = rightBtn,
-                TimeoutSeconds = timeout,
+                Icon = iconPath,
+                LeftButtonText = leftButtonText,
+                RightButtonText = rightButtonText,
+                TimeoutSeconds = timeoutSeconds,
                 PauseOnHover = pauseOnHover,
                 ShowCloseButton = showCloseButton,
             };
-            if (!string.IsNullOrEmpty(leftBtn))
-                item.LeftButtonCommand = new RelayCommand(() => { onLeft?.Invoke(); Close(item); });
-            if (!string.IsNullOrEmpty(rightBtn))
-                item.RightButtonCommand = new RelayCommand(() => { onRight?.Invoke(); Close(item); });
+            if (!string.IsNullOrEmpty(leftButtonText))
+                item.LeftButtonCommand = new RelayCommand(() => { leftButtonCommand?.Invoke(); Close(item); });
+            if (!string.IsNullOrEmpty(rightButtonText))
+                item.RightButtonCommand = new RelayCommand(() => { rightButtonCommand?.Invoke(); Close(item); });
             return Show(item);
         }
 

@@ -40,7 +40,7 @@ public static class FirstPowerSaveNotificationService
 
         if (!dispatcher.CheckAccess())
         {
-            dispatcher.BeginInvoke(new Action(() => RequestPrompt(source, previousMode)));
+            dispatcher.BeginInvoke(new Action(() => RequestPrompt(source, previousMode, isFirstPowerSave)));
             return;
         }
 
@@ -112,6 +112,12 @@ public static class FirstPowerSaveNotificationService
         if (!FirstPowerSaveNotificationProtocol.IsSdkPowerSavePrompt(response))
         {
             Log.Debug($"First power save notification skipped: promptState={response}");
+            return;
+        }
+
+        if (Volatile.Read(ref _modeActionInProgress) != 0)
+        {
+            _sdkPromptPending = true;
             return;
         }
 

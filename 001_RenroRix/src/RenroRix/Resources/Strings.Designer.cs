@@ -3794,5 +3794,113 @@ namespace RenroRix.Resources {
                 return ResourceManager.GetString("LanviRa_KeepReceiving", resourceCulture);
             }
         }
+        
+        public static string Common_CurrentVersionNotSupport {
+            get {
+                return ResourceManager.GetString("Common_CurrentVersionNotSupport", resourceCulture);
+            }
+        }
+        
+        public static string Common_Path_Un {
+            get {
+                return ResourceManager.GetString("Common_Path_Un", resourceCulture);
+            }
+        }
+        
+        public static string Common_PleaseCheckNewVersion {
+            get {
+                return ResourceManager.GetString("Common_PleaseCheckNewVersion", resourceCulture);
+            }
+        }
+        
+        public static string Common_ShortCutKey {
+            get {
+                return ResourceManager.GetString("Common_ShortCutKey", resourceCulture);
+            }
+        }
+        
+        public static string Common_UnSupportOs {
+            get {
+                return ResourceManager.GetString("Common_UnSupportOs", resourceCulture);
+            }
+        }
+        
+        public static string Common_WindowSupport {
+            get {
+                return ResourceManager.GetString("Common_WindowSupport", resourceCulture);
+            }
+        }
+        
+        public static string ControlCenter_BluetoothScanNotSupported {
+            get {
+                return ResourceManager.GetString("ControlCenter_BluetoothScanNotSupported", resourceCulture);
+            }
+        }
+        
+        public static string ControlCenter_HotspotShare {
+            get {
+                return ResourceManager.GetString("ControlCenter_HotspotShare", resourceCulture);
+            }
+        }
+        
+        public static string ControlCenter_KeyMouse {
+            get {
+                return ResourceManager.GetString("ControlCenter_KeyMouse", resourceCulture);
+            }
+        }
+        
+        public static string ControlCenter_NotFindDevice {
+            get {
+                return ResourceManager.GetString("ControlCenter_NotFindDevice", resourceCulture);
+            }
+        }
+        
+        public static string ControlCenter_NotFindDeviceInfo {
+            get {
+                return ResourceManager.GetString("ControlCenter_NotFindDeviceInfo", resourceCulture);
+            }
+        }
+        
+        public static string ControlCenter_OpenScreenShot {
+            get {
+                return ResourceManager.GetString("ControlCenter_OpenScreenShot", resourceCulture);
+            }
+        }
+        
+        public static string ControlCenter_SmartShareDesktopBeta {
+            get {
+                return ResourceManager.GetString("ControlCenter_SmartShareDesktopBeta", resourceCulture);
+            }
+        }
+        
+        public static string ControlCenter_Subtitle {
+            get {
+                return ResourceManager.GetString("ControlCenter_Subtitle", resourceCulture);
+            }
+        }
+        
+        public static string ControlCenter_Task_Not {
+            get {
+                return ResourceManager.GetString("ControlCenter_Task_Not", resourceCulture);
+            }
+        }
+        
+        public static string Left_iconRecorder {
+            get {
+                return ResourceManager.GetString("Left_iconRecorder", resourceCulture);
+            }
+        }
+        
+        public static string Left_iconShot {
+            get {
+                return ResourceManager.GetString("Left_iconShot", resourceCulture);
+            }
+        }
+        
+        public static string PhoneFunc_MiraScreen {
+            get {
+                return ResourceManager.GetString("PhoneFunc_MiraScreen", resourceCulture);
+            }
+        }
     }
 }

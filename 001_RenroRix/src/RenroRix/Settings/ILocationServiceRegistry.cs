@@ -1,7 +1,7 @@
 namespace RenroRix.Settings;
 
 /// <summary>
-/// Boundary over the HKLM <c>{ConfigRegistryBase}\Sensor\Data\LocationServiceStatus</c>
+/// Boundary over the HKLM <c>...\CapabilityAccessManager\ConsentStore\location</c>
 /// registry value. Pulled out of <c>Services.ProcessLocation</c> so the app-side
 /// provider can be unit-tested without touching the user's real registry.
 /// </summary>

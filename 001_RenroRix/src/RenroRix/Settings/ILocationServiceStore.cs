@@ -6,9 +6,9 @@ namespace RenroRix.Settings;
 public interface ILocationServiceStore
 {
     /// <summary>
-    /// True when the cached <c>LocationServiceStatus</c> registry value is exactly
-    /// <c>"0"</c>. False when the value indicates a normal location-service state
-    /// or when the registry read fails.
+    /// True when the Windows location consent value is <c>"Allow"</c> (the page that
+    /// shows it opens <c>ms-settings:privacy-location</c> to change it). False for any
+    /// other value or when the registry read fails.
     /// </summary>
     bool GetEnabled();
 }

@@ -2,7 +2,6 @@ using System.Windows;
 using RenroRix.ControlCenter.Models;
 using RenroRix.Logging;
 using RenroRix.Settings;
-using RenroRix.UI.ViewModels;
 using RenroRix.WebView;
 
 namespace RenroRix.Notifications;

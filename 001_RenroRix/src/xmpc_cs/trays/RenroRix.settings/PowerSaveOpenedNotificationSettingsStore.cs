@@ -15,6 +15,19 @@ namespace RenroRix.Settings
             _registryPath = registryPath ?? DefaultRegistryPath;
         }
 
+        public bool LoadSuppressed()
+        {
+            try
+            {
+                using RegistryKey? key = Registry.CurrentUser.OpenSubKey(_registryPath, writable: false);
+                return key?.GetValue(SuppressedValueName) is int value && value == 1;
+            }
+            catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or System.Security.SecurityException or PlatformNotSupportedException)
+            {
+                return false;
+            }
+        }
+
         public void SaveSuppressed()
         {
             try

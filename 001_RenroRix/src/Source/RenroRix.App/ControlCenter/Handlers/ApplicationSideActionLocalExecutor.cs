@@ -2,6 +2,7 @@ using System.Windows;
 using RenroRix.ControlCenter.Models;
 using RenroRix.ControlCenter.Views;
 using RenroRix.Resources;
+using RenroRix.Services;
 
 namespace RenroRix;
 

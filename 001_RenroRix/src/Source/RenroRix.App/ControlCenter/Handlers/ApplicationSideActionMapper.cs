@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using RenroRix.Services;
 using RenroRix.WebView;
 
 namespace RenroRix;

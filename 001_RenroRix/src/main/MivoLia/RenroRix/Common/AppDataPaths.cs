@@ -3,7 +3,7 @@ namespace RenroRix.Common;
 internal static class AppDataPaths
 {
     private const string CompanyDirectoryName = "MI";
-    private const string ProductDirectoryName = "MivoLia";
+    private const string ProductDirectoryName = "BratelixPCManager";
 
     internal static string RootDirectory { get; } = BuildRootDirectory();
 
