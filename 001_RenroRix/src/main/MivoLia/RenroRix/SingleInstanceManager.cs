@@ -183,6 +183,12 @@ internal sealed class SingleInstanceManager : IDisposable
 
     private static NamedPipeServerStream CreatePipeServer()
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            // Pipe ACLs are Windows-only; elsewhere the pipe is a socket in the user's temp folder.
+            return new NamedPipeServerStream(PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        }
+
         return NamedPipeServerStreamAcl.Create(
             PipeName,
             PipeDirection.In,
