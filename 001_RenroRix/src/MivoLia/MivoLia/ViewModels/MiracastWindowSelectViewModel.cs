@@ -224,7 +224,7 @@ public partial class MiracastWindowSelectViewModel : ObservableObject
     {
         var image = new BitmapImage();
         image.BeginInit();
-        image.UriSource = new Uri("pack://application:,,,/MivoLia;component/Assets/Miracast/TVCastWindow.png");
+        image.UriSource = new Uri("pack://application:,,,/BratelixPCManager;component/Assets/Miracast/TVCastWindow.png");
         image.CacheOption = BitmapCacheOption.OnLoad;
         image.EndInit();
         image.Freeze();
