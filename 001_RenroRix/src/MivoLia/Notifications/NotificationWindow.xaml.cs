@@ -70,6 +70,23 @@ public partial class NotificationWindow : Window
         return nint.Zero;
     }
 
+    private void OnCloseClick(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is not NotificationItem item)
+        {
+            return;
+        }
+
+        if (item.CloseCommand?.CanExecute(null) == true)
+        {
+            item.CloseCommand.Execute(null);
+        }
+        else
+        {
+            NotificationService.Instance.Close(item);
+        }
+    }
+
     private void OnClosed(object? sender, EventArgs e)
     {
         ThemeManager.Instance.ThemeChanged -= OnThemeChanged;
