@@ -25,7 +25,8 @@ public enum NotificationType
     IotModuleTip,
     BatteryNotOriginal,
     AudioShare,
-    AppUpdate
+    AppUpdate,
+    Info
 }
 
 public enum TelephoneNotificationStatus
