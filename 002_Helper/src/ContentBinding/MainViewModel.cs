@@ -902,7 +902,7 @@ namespace TalneLin.ViewModels
             // 文件不存在 → 从列表移除
             if (errorType == 4)
             {
-                var model = Models.FirstOrDefault(m => m.SeqId == seqId);
+                var model = Models.FirstOrDefault(m => GetItemKey(m) == new ClipboardItemKey(seqId, deviceId ?? string.Empty));
                 if (model != null)
                 {
                     Models.Remove(model);

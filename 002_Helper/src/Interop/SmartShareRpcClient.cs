@@ -1,5 +1,24 @@
 namespace TalneLin.Interop
 {
+    public class ClipboardSyncEventArgs
+    {
+        public string EventType { get; init; } = "";
+        public string DeviceName { get; init; } = "";
+        public string DeviceId { get; init; } = "";
+        public int SeqId { get; init; }
+        public long TotalLength { get; init; }
+        public long TransferredLength { get; init; }
+        public string? ErrorType { get; init; }
+    }
+
+    public class ClipboardDialogEventArgs
+    {
+        public int EventId { get; init; }
+        public string DeviceId { get; init; } = "";
+        public string DeviceName { get; init; } = "";
+        public string FileName { get; init; } = "";
+    }
+
     public class TransferProgressEventArgs
     {
         public int EventId { get; init; }

@@ -57,7 +57,7 @@ namespace TalneLin
         private static volatile ISmartShareRpcClient? _smartShareBusiness;
         private static readonly object IconVisibleGate = new();
         public static NotifyIconViewModel NotifyViewModel = null!;
-        private static bool iconVisible = false;
+        private static bool? iconVisible;
 
         internal static event Action<bool>? UiThemeChanged;
 

@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Windows;
 using Microsoft.Win32;
 using RenroRix.Common;
+using RenroRix.Themes;
 using TalneLin.Helper;
 
 namespace TalneLin.Themes

@@ -5,6 +5,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Media.TextFormatting;
+using RenroRix.ControlCenter.Controls;
 using TalneLin.Controls;
 using TalneLin.Helper;
 

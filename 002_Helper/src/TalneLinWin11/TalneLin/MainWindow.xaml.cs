@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using RenroRix.ControlCenter.Controls;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
@@ -25,7 +26,7 @@ public partial class MainWindow
     private const int MinVisiblePixels = 150;
     private const double StartupOffscreenMargin = 100;
 
-    private LoadingIndicator loadingAnim;
+    private NativeLoadingIndicator loadingAnim;
     private bool firstVisible;
     private bool needRefresh;
     private volatile bool needResetRenderMode;
@@ -427,8 +428,8 @@ public partial class MainWindow
 
     private void SetDefaultLocation()
     {
-        this.Left = SystemParameters.WorkArea.Width - Math.Max(this.ActualWidth, this.Width) - 20;
-        this.Top  = SystemParameters.WorkArea.Height - Math.Max(this.ActualHeight, this.Height) - 20;
+        this.Left = SystemParameters.WorkArea.Right - Math.Max(this.ActualWidth, this.Width) - 20;
+        this.Top  = SystemParameters.WorkArea.Bottom - Math.Max(this.ActualHeight, this.Height) - 20;
         this.LogDebug($"SetDefaultLocation-top:{this.Top},left:{this.Left}");
     }
 
@@ -436,7 +437,7 @@ public partial class MainWindow
     {
         this.Visibility = Visibility.Collapsed;
         var args = Environment.GetCommandLineArgs();
-        if (args.Length > 1 && bool.TryParse(args[1], out var show) && show)
+        if (!args.Contains("--hidden"))
         {
             this.Visibility = Visibility.Visible;
             this.firstVisible = true;
@@ -527,13 +528,13 @@ public partial class MainWindow
         if (this.loadingAnim == null)
         {
             this.LogDebug("Create loadingAnim");
-            this.loadingAnim = new LoadingIndicator()
+            this.loadingAnim = new NativeLoadingIndicator()
             {
                 Name = "loadingAnim",
                 Width = 24,
                 Height = 24
             };
-            this.loadingAnim.SetBinding(LoadingIndicator.IsActiveProperty, new Binding("IsLoading") { Mode = BindingMode.OneWay, Source = this.DataContext });
+            this.loadingAnim.SetBinding(NativeLoadingIndicator.IsActiveProperty, new Binding("IsLoading") { Mode = BindingMode.OneWay, Source = this.DataContext });
             this.LogDebug("Set binding for loadingAnim");
             this.LoadingBorder.Child = this.loadingAnim;
             this.LogDebug($"Added loadingAnim to LoadingBorder");

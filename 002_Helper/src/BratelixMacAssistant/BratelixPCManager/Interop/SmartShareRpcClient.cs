@@ -13,7 +13,6 @@ using Thrift.Transport.Client;
 using Thrift.Transport.Server;
 using TalneLin.Helper;
 using TalneLin.Models;
-using TalneLin.PCManager.Modules.Clipboard;
 
 /// <summary>
 /// SmartShare clipboardSync RPC client — 通过 Thrift 命名管道收发 JSON-RPC 消息。
