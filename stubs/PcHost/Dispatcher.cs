@@ -46,6 +46,13 @@ internal sealed partial class Dispatcher
             ["smartshare.miracast.switchMode"] = SwitchMiracastMode,
             ["smartshare.miracast.stop"] = _ => EndMiracast("deviceDisconnected"),
             ["smartshare.miracast.cancel"] = _ => EndMiracast("canceled"),
+            ["smartshare.relayBox.clipboardSync.showClipboardList"] = ShowClipboardList,
+            ["smartshare.relayBox.clipboardSync.startPaste"] = p => ClipboardRequest(p),
+            ["smartshare.relayBox.clipboardSync.startCopy"] = p => ClipboardRequest(p),
+            ["smartshare.relayBox.clipboardSync.openRemoteUrl"] = p => ClipboardRequest(p),
+            ["smartshare.relayBox.clipboardSync.deleteListItem"] = DeleteClipboardItem,
+            ["smartshare.relayBox.clipboardSync.getSwitch"] = _ => new JsonObject { ["enabled"] = _state.Switches[ClipboardSwitch]?.DeepClone() ?? false },
+            ["smartshare.relayBox.clipboardSync.setSwitch"] = p => { _state.Switches[ClipboardSwitch] = Bool(p, "enable"); return []; },
         };
         _businessRules = new(StringComparer.Ordinal);
     }

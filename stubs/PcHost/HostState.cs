@@ -18,6 +18,9 @@ internal sealed class HostState
     // Keyed by the name of a get method: what it answers; a set method merges its params into it.
     public JsonObject Settings { get; private set; } = [];
 
+    // The clipboard history that the relayBox clipboardSync methods serve, newest first.
+    public JsonArray Clipboard { get; private set; } = [];
+
     public int PinnedVersion { get; private set; } = 1;
 
     public string CurrentAccountId { get; private set; } = "local";
@@ -35,7 +38,8 @@ internal sealed class HostState
         var state = new HostState
         {
             Switches = root["switches"] as JsonObject ?? [],
-            Settings = root["settings"] as JsonObject ?? []
+            Settings = root["settings"] as JsonObject ?? [],
+            Clipboard = root["clipboard"] as JsonArray ?? []
         };
         if (root["pinned"] is JsonObject pinned)
         {
