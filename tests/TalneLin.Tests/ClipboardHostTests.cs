@@ -1,0 +1,115 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using TalneLin.Interop;
+using TalneLin.Models;
+using Xunit;
+
+namespace TalneLin.Tests;
+
+// Starts stubs/PcHost on stubs/PcHost/state.sample.json in a TMPDIR of its own (named pipes are sockets there).
+public sealed class PcHostFixture : IDisposable
+{
+    private readonly Process _host;
+    private readonly string _tmp = Directory.CreateTempSubdirectory("talnelin-pipes-").FullName;
+
+    public PcHostFixture()
+    {
+        var testBin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+        var configuration = testBin.Parent!.Name;
+        var root = testBin;
+        while (!Directory.Exists(Path.Combine(root.FullName, "stubs", "PcHost")))
+        {
+            root = root.Parent!;
+        }
+
+        var pcHost = Path.Combine(root.FullName, "stubs", "PcHost");
+        Environment.SetEnvironmentVariable("TMPDIR", _tmp);
+        var start = new ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { Path.Combine(pcHost, "bin", configuration, "net10.0", "PcHost.dll"), Path.Combine(pcHost, "state.sample.json") },
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        };
+        start.Environment["TMPDIR"] = _tmp;
+        _host = Process.Start(start)!;
+        _host.ErrorDataReceived += (_, _) => { };
+        _host.BeginErrorReadLine();
+        var ready = _host.StandardOutput.ReadLineAsync();
+        if (!ready.Wait(TimeSpan.FromSeconds(20)) || ready.Result != "ready")
+        {
+            Dispose();
+            throw new InvalidOperationException("PcHost did not start");
+        }
+    }
+
+    public void Dispose()
+    {
+        _host.Kill(entireProcessTree: true);
+        _host.WaitForExit(5000);
+        _host.Dispose();
+        Directory.Delete(_tmp, recursive: true);
+    }
+}
+
+public class ClipboardHostTests : IClassFixture<PcHostFixture>
+{
+    private const string Phone = "ph-3f9a1c20";
+    private const string Pad = "pd-81c07e45";
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+
+    [Fact]
+    public async Task RegisteringShowsTheListThatTheHostPushes()
+    {
+        using var client = SmartShareRpcClientFactory.Create();
+        var lists = new BlockingCollection<List<ThumbnailData>>();
+        client.RemoteClipboardListChanged += lists.Add;
+
+        Assert.True(await client.ShowClipboardListAsync());
+        Assert.True(lists.TryTake(out var list, Wait));
+
+        var text = list.Single(i => i.SeqId == 12 && i.DeviceId == Phone);
+        Assert.Equal(("Bratelix Phone 14", ClipboardSyncDataSource.PHONE, CopySource.REMOTE_DATA), (text.DeviceName, text.Type, text.Source));
+        var thumbnail = Assert.Single(text.ThumbnailDataList);
+        Assert.Equal((ThumbnailDataType.Thumbnail_TEXT, "Meeting moved to 3 pm", true, 21UL),
+            (thumbnail.DataType, thumbnail.TransferData, thumbnail.IsCompleteData, thumbnail.DataSize));
+        Assert.Contains(list, i => i.SeqId == 11 && i.DeviceId == Pad && i.Type == ClipboardSyncDataSource.Pad);
+    }
+
+    [Fact]
+    public async Task PasteCopyAndDeleteReachTheHost()
+    {
+        using var client = SmartShareRpcClientFactory.Create();
+        var lists = new BlockingCollection<List<ThumbnailData>>();
+        var results = new BlockingCollection<RequestResultEventArgs>();
+        client.RemoteClipboardListChanged += lists.Add;
+        client.RequestResult += results.Add;
+
+        Assert.True(await client.StartPasteAsync(12, Phone));
+        Assert.True(results.TryTake(out var pasted, Wait));
+        Assert.Equal((12, Phone, 0), (pasted.SeqId, pasted.DeviceId, pasted.ErrorType));
+
+        // The phone's file is gone: the host answers "file not exist" for that item only, not the pad's item 11.
+        Assert.True(await client.StartCopyAsync(11, Phone));
+        Assert.True(results.TryTake(out var copied, Wait));
+        Assert.Equal((11, Phone, 4), (copied.SeqId, copied.DeviceId, copied.ErrorType));
+
+        Assert.True(await client.DeleteListItemAsync(5, "local"));
+        Assert.True(lists.TryTake(out var list, Wait));
+        Assert.Equal([(12, Phone), (11, Pad)], list.Select(i => (i.SeqId, i.DeviceId)));
+
+        Assert.False(await client.StartPasteAsync(5, "local"));
+    }
+
+    [Fact]
+    public async Task TheSwitchRoundTrips()
+    {
+        using var client = SmartShareRpcClientFactory.Create();
+
+        Assert.True(await client.GetSwitchAsync());
+        Assert.True(await client.SetSwitchAsync(false));
+        Assert.False(await client.GetSwitchAsync());
+        Assert.True(await client.SetSwitchAsync(true));
+        Assert.True(await client.GetSwitchAsync());
+    }
+}
