@@ -1,0 +1,129 @@
+using RenroRix.Services.Miracast;
+using RenroRix.Services.SmartShare;
+using Xunit;
+
+namespace RenroRix.Tests;
+
+[Collection("PcHost")]
+public class SmartShareTests
+{
+    private const string Phone = "ph-3f9a1c20";
+    private const string Pad = "pd-81c07e45";
+    private const string Tv = "tv-07aa4f93";
+    private const string GoneTv = "tv-00000000";
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+    private readonly PcHostFixture _host;
+
+    public SmartShareTests(PcHostFixture host)
+    {
+        _host = host;
+    }
+
+    [Fact]
+    public async Task ConnectRegistersAndReadsTheDeviceList()
+    {
+        var service = SmartShareService.Instance;
+        Assert.True(service.IsConnected);
+
+        var devices = await service.GetDeviceCenterListAsync();
+
+        Assert.Contains(devices, d => d.IdHash == Phone && d.Name == "Bratelix Phone 14");
+        Assert.Contains(devices, d => d.IdHash == Tv);
+    }
+
+    [Fact]
+    public async Task PinningComesBackAsTheListAndItsEvent()
+    {
+        var service = SmartShareService.Instance;
+        var changed = new TaskCompletionSource<PinnedDevicesSnapshot>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Action<PinnedDevicesSnapshot> onChanged = snapshot => changed.TrySetResult(snapshot);
+        service.PinnedDevicesChanged += onChanged;
+        try
+        {
+            Assert.True(await service.SetDevicePinnedAsync(Pad, true));
+
+            var snapshot = await changed.Task.WaitAsync(Wait);
+            Assert.Contains(snapshot.CurrentAccountDevices, d => d.DeviceId == Pad);
+            Assert.Contains(Pad, service.GetPinnedDevices());
+        }
+        finally
+        {
+            service.PinnedDevicesChanged -= onChanged;
+            await service.SetDevicePinnedAsync(Pad, false);
+        }
+    }
+
+    [Fact]
+    public async Task MiracastEventsReachTheRuntimeServiceThroughTheCallbackPipe()
+    {
+        var runtime = new MiracastRuntimeService(
+            MiracastRuntimeProductionDependencies.Create() with { Devices = new TvStore(), Dispatcher = new InlineDispatcher() });
+        runtime.Initialize();
+        var connected = new TaskCompletionSource<MiracastStateChange>(TaskCreationOptions.RunContinuationsAsynchronously);
+        runtime.StateChanged += change =>
+        {
+            if (change.State == MiracastRuntimeState.Connected) connected.TrySetResult(change);
+        };
+        try
+        {
+            Assert.True(await runtime.StartOrSwitchAsync(Tv, MiracastProjectionMode.Extend));
+
+            var change = await connected.Task.WaitAsync(Wait);
+            Assert.Equal((Tv, MiracastProjectionMode.Extend), (change.DeviceId, change.Mode));
+        }
+        finally
+        {
+            await SmartShareService.Instance.StopMiracastAsync();
+            runtime.Shutdown();
+        }
+    }
+
+    [Fact]
+    public async Task AnErrorReplyFailsTheMiracastOperation()
+    {
+        var runtime = new MiracastRuntimeService(
+            MiracastRuntimeProductionDependencies.Create() with { Devices = new TvStore(), Dispatcher = new InlineDispatcher() });
+        var states = new List<MiracastRuntimeState>();
+        runtime.StateChanged += change => states.Add(change.State);
+
+        Assert.False(await runtime.StartOrSwitchAsync(GoneTv, MiracastProjectionMode.Clone));
+
+        Assert.Equal([MiracastRuntimeState.Connecting, MiracastRuntimeState.Failed], states);
+    }
+
+    // The device list that the Control Center keeps (DeviceService) holds just the TV here.
+    private sealed class TvStore : IMiracastDeviceStore
+    {
+        public MiracastDeviceSnapshot? Find(string deviceId) =>
+            deviceId is Tv or GoneTv ? new MiracastDeviceSnapshot(deviceId, MiracastProjectionMode.Unknown, false, false) : null;
+
+        public void SetOpening(string deviceId, MiracastProjectionMode mode) { }
+
+        public void SetConnected(string deviceId, MiracastProjectionMode mode, bool rememberMode = true) { }
+
+        public void SetError(string deviceId, string statusText) { }
+
+        public void SetDisconnected(string deviceId, bool error, string statusText) { }
+    }
+
+    private sealed class InlineDispatcher : IMiracastDispatcher
+    {
+        public void Post(Action action) => action();
+    }
+}
+
+// Runs while no host stand-in is up (the PcHost collection has not started or has ended).
+public class SmartShareWithoutHostTests
+{
+    [Fact]
+    public async Task ARefusedConnectionBacksOff()
+    {
+        using var service = new SmartShareService();
+        service.SetPrivacyAllowed(true);
+
+        await Assert.ThrowsAsync<TimeoutException>(() => service.ConnectAsync(timeoutSeconds: 1));
+        var backOff = await Assert.ThrowsAsync<InvalidOperationException>(() => service.ConnectAsync(timeoutSeconds: 1));
+        Assert.Contains("backing off", backOff.Message);
+        Assert.Equal(SmartShareHostState.Faulted, service.CurrentHostState.State);
+    }
+}
