@@ -2,7 +2,6 @@ using System.IO;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Emoji.Wpf;
 using Microsoft.Extensions.Logging;
 using RenroRix.ControlCenter.Converters;
 using RenroRix.Services.SmartShare;

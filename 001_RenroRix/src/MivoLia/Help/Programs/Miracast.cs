@@ -21,7 +21,7 @@ namespace RenroRix.Notifications
     {
         internal static MiracastFailureNotificationKind Resolve(SmartShare.MiracastStateChange change)
         {
-            if (change.State is not (SmartShare.MiracastRuntimeState.Error or SmartShare.MiracastRuntimeState.Stopped))
+            if (change.State is not (SmartShare.MiracastRuntimeState.Failed or SmartShare.MiracastRuntimeState.Rejected))
             {
                 return MiracastFailureNotificationKind.None;
             }

@@ -3,9 +3,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RenroRix.ControlCenter.Contracts;
 using RenroRix.ControlCenter.Models;
-using RenroRix.ControlCenter.Services.Settings;
 using RenroRix.Logging;
 using RenroRix.Services.SmartShare;
 

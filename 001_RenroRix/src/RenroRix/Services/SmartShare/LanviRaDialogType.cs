@@ -4,5 +4,6 @@ public enum LanviRaDialogType
 {
     MiracastSet = 0,
     FilePathNotExist = 1,
-    OtherBusinessBusy = 2
+    OtherBusinessBusy = 2,
+    NoWifi = 3
 }

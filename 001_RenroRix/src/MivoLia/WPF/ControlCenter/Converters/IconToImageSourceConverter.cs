@@ -4,7 +4,6 @@ using System.IO;
 using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using RenroRix.Utils;
 
 namespace RenroRix.ControlCenter.Converters;
 
