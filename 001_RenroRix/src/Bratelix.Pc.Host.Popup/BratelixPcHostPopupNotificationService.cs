@@ -140,4 +140,115 @@ namespace RenroRix.Notifications
             }
         }
     }
+
+    /// <summary>
+    /// 连接 BratelixPcHost 的弹窗管道，把它请求的弹窗显示为通知，并在它要求时关闭。
+    /// </summary>
+    public static class BratelixPcHostPopupNotificationService
+    {
+        private static readonly Dictionary<(string PluginName, string Id), NotificationItem> Items = new();
+        private static BratelixPcHostPopupService? _service;
+
+        public static void Initialize()
+        {
+            if (_service is not null)
+            {
+                return;
+            }
+
+            _service = new BratelixPcHostPopupService();
+            _service.PopupReceived += OnPopupReceived;
+            _service.PopupClosed += OnPopupClosed;
+            _service.Start();
+            AppLog.Info("BratelixPcHost popup notification service initialized");
+        }
+
+        public static void Shutdown()
+        {
+            var service = _service;
+            _service = null;
+            if (service is null)
+            {
+                return;
+            }
+
+            service.PopupReceived -= OnPopupReceived;
+            service.PopupClosed -= OnPopupClosed;
+            service.Dispose();
+        }
+
+        internal static NotificationItem CreateItem(
+            BratelixPcHostPopupRequest popup,
+            BratelixPcHostPopupService service,
+            Action<NotificationItem> closeLocal)
+        {
+            NotificationItem? item = null;
+            var viewModel = new BratelixPcHostPopupNotificationViewModel(popup, service, () => closeLocal(item!));
+            item = new NotificationItem
+            {
+                Type = NotificationType.BratelixPcHostPopup,
+                Title = popup.Title,
+                Content = popup.Content,
+                Icon = viewModel.Icon,
+                CloseCommand = viewModel.CloseCommand,
+                ExtraData = viewModel
+            };
+            return item;
+        }
+
+        private static void OnPopupReceived(BratelixPcHostPopupRequest popup)
+        {
+            if (SwitchToUiThreadOrDrop(() => OnPopupReceived(popup))) return;
+            var service = _service;
+            if (service is null)
+            {
+                return;
+            }
+
+            var key = (popup.PluginName, popup.Id);
+            Close(key);
+            var item = CreateItem(popup, service, NotificationService.Instance.Close);
+            item.OnClosed = () =>
+            {
+                if (Items.TryGetValue(key, out var shown) && ReferenceEquals(shown, item))
+                {
+                    Items.Remove(key);
+                }
+            };
+            Items[key] = item;
+            NotificationService.Instance.Show(item);
+        }
+
+        private static void OnPopupClosed(string pluginName, string id, string context)
+        {
+            if (SwitchToUiThreadOrDrop(() => OnPopupClosed(pluginName, id, context))) return;
+            Close((pluginName, id));
+        }
+
+        private static void Close((string PluginName, string Id) key)
+        {
+            if (Items.Remove(key, out var item))
+            {
+                NotificationService.Instance.Close(item);
+            }
+        }
+
+        private static bool SwitchToUiThreadOrDrop(Action action)
+        {
+            var dispatcher = Application.Current?.Dispatcher;
+            if (dispatcher is null || dispatcher.HasShutdownStarted || dispatcher.HasShutdownFinished)
+            {
+                AppLog.Warn("BratelixPcHost popup notification ignored: UI dispatcher unavailable");
+                return true;
+            }
+
+            if (dispatcher.CheckAccess())
+            {
+                return false;
+            }
+
+            dispatcher.BeginInvoke(action);
+            return true;
+        }
+    }
 }
