@@ -86,4 +86,17 @@ public class SettingsStoreTests
         Assert.True(manager.IsDark);
         Assert.Equal(ThemeType.Dark, new ThemeManager(store).CurrentTheme);
     }
+
+    [Fact]
+    public void LocationService_EnabledOnlyWhenTheWindowsConsentAllows()
+    {
+        Assert.True(new LocationServiceStore(new ConsentValue("Allow")).GetEnabled());
+        Assert.False(new LocationServiceStore(new ConsentValue("Deny")).GetEnabled());
+        Assert.False(new LocationServiceStore(new ConsentValue(null)).GetEnabled());
+    }
+
+    private sealed class ConsentValue(string? value) : ILocationServiceRegistry
+    {
+        public string? Read() => value;
+    }
 }
