@@ -6,5 +6,6 @@ public enum DeviceConnectState
     RequestConnect,
     Connected,
     Error,
-    None = Disconnected
+    None = Disconnected,
+    ConnectError = Error
 }

@@ -9,5 +9,6 @@ public enum PageKey
     DeviceEarphone = 4,
     DeviceCar = 5,
     NoiseSuppression = 6,
-    EyeProtection = 7
+    EyeProtection = 7,
+    DeviceListPage = DeviceCenter
 }

@@ -8,5 +8,6 @@ internal enum PackagedAppLaunchFailure
     NotInstalled,
     ManifestUnavailable,
     ActivationFailed,
-    NativeApiFailed
+    NativeApiFailed,
+    DeploymentUnavailable
 }

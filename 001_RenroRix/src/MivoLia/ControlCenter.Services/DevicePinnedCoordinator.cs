@@ -195,7 +195,7 @@ internal sealed class DevicePinnedCoordinator
                 }
 
                 return new DevicePinnedOperationResult(
-                    Success: false,
+                    Succeeded: false,
                     targetDeviceId,
                     DesiredPinned: true,
                     replacedDeviceIds,
@@ -355,7 +355,7 @@ internal sealed class DevicePinnedCoordinator
         IReadOnlyList<string> replacedDeviceIds)
     {
         return new DevicePinnedOperationResult(
-            Success: true,
+            Succeeded: true,
             targetDeviceId,
             desiredPinned,
             replacedDeviceIds,
@@ -377,7 +377,7 @@ internal sealed class DevicePinnedCoordinator
         Exception? refreshError)
     {
         return new DevicePinnedOperationResult(
-            Success: false,
+            Succeeded: false,
             targetDeviceId,
             desiredPinned,
             replacedDeviceIds,

@@ -3,12 +3,6 @@ using System.Windows.Input;
 
 namespace RenroRix.ControlCenter.Models;
 
-public enum DeviceCenterStatusTipType
-{
-    Info,
-    Warning
-}
-
 public sealed record DeviceCenterStatusTip(
     DeviceCenterStatusTipType Type,
     string Message,

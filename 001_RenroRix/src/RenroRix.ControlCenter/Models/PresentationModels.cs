@@ -67,6 +67,8 @@ public class FunctionModel(FunctionType type, string description, ICommand? butt
 
     public FunctionType FuncType { get; protected set; } = type;
 
+    public FunctionType Type => FuncType;
+
     /// <summary>
     /// 按钮命令，可为 null。
     /// </summary>
@@ -126,6 +128,8 @@ public class FunctionSingleCommandModel
 {
     public FunctionSingleCommandModel(string description, FunctionType funcType, ICommand? buttonAction = null)
         : base(funcType, description, buttonAction) { }
+
+    public int SortOrder { get; set; }
 }
 
 /// <summary>

@@ -19,6 +19,17 @@ public class DeviceService
 
     private DeviceService()
     {
+        IsMockMode = DeviceMockDataProvider.IsEnabled(
+            Environment.GetEnvironmentVariable(DeviceMockDataProvider.EnvironmentVariableName));
+        if (IsMockMode)
+        {
+            foreach (var device in DeviceMockDataProvider.CreateDevices())
+            {
+                Devices.Add(device);
+            }
+
+            Log.Info($"Device mock mode enabled: devices={Devices.Count}");
+        }
     }
 
     public void UpsertDevice(DeviceModel device)

@@ -35,7 +35,7 @@ internal sealed class EyeProtectionService
 
     internal async Task<EyeProtectionStateResult> GetStateAsync(EyeProtectionVersion version)
     {
-        var method = version == EyeProtectionVersion.Type
+        var method = version == EyeProtectionVersion.Dynamic
             ? "get_eye_protection_type"
             : "get_eye_protection";
         var jsonText = await _businessRpcService.InvokeRawAsync(method, "{}").ConfigureAwait(false);
@@ -93,7 +93,7 @@ internal sealed class EyeProtectionService
             RenroRix.Services.EyeProtectionTypeMemory.Record(normalizedType);
         }
 
-        var state = await GetStateAsync(EyeProtectionVersion.Type).ConfigureAwait(false);
+        var state = await GetStateAsync(EyeProtectionVersion.Dynamic).ConfigureAwait(false);
         if (state.IsEnabled is { } enabledValue)
         {
             var stateType = RenroRix.Services.EyeProtectionTypeMemory.ResolveEffectiveType(
@@ -123,3 +123,6 @@ internal sealed class EyeProtectionService
         return state;
     }
 }
+
+internal sealed record EyeProtectionSetRequest(
+    [property: JsonPropertyName("on_off")] int OnOff);

@@ -57,6 +57,11 @@ internal static class PerformanceModeProtocol
         return TryParseBooleanDataValue(responseJson, "result", out supported);
     }
 
+    internal static bool TryParseRatedPowerAdapter(string? responseJson, out bool isRated)
+    {
+        return TryParseBooleanDataValue(responseJson, "result", out isRated);
+    }
+
     internal static bool TryParseBatteryPercent(string? responseJson, out int percent)
     {
         percent = 0;

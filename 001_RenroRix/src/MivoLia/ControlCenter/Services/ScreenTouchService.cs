@@ -322,3 +322,8 @@ public sealed record ScreenTouchStateResult(
     bool IsSupported,
     bool? IsEnabled,
     string? Error = null);
+
+public sealed record ScreenTouchSetResult(
+    bool Success,
+    bool? IsEnabled,
+    string? Error = null);

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using RenroRix.ControlCenter.Models;
 using RenroRix.Interop;
+using RenroRix.Services.SmartShare;
 
 namespace RenroRix.ControlCenter.Services
 {

@@ -6,7 +6,7 @@ internal static class DeviceCenterPinPolicy
 {
     internal static bool CanPin(DeviceListClusterType clusterType, DeviceType deviceType)
     {
-        return clusterType == DeviceListClusterType.Nearby
+        return clusterType == DeviceListClusterType.None
             && deviceType != DeviceType.TV;
     }
 

@@ -169,9 +169,9 @@ public static class DeviceModelConfig
 
     public static VoiceprintRecordingVersion GetSmartTrackVoiceprintVersion(string? pcModel)
     {
-        if (string.IsNullOrEmpty(pcModel)) return VoiceprintRecordingVersion.None;
-        if (SmartTrackV10Support.Contains(pcModel)) return VoiceprintRecordingVersion.V1_0;
-        if (SmartTrackV11Support.Contains(pcModel)) return VoiceprintRecordingVersion.V2_0;
-        return VoiceprintRecordingVersion.None;
+        if (string.IsNullOrEmpty(pcModel)) return VoiceprintRecordingVersion.Unknown;
+        if (SmartTrackV10Support.Contains(pcModel)) return VoiceprintRecordingVersion.V10;
+        if (SmartTrackV11Support.Contains(pcModel)) return VoiceprintRecordingVersion.V11;
+        return VoiceprintRecordingVersion.Unknown;
     }
 }
