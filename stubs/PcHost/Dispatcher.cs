@@ -55,6 +55,7 @@ internal sealed partial class Dispatcher
             ["smartshare.relayBox.clipboardSync.setSwitch"] = p => { _state.Switches[ClipboardSwitch] = Bool(p, "enable"); return []; },
         };
         _businessRules = new(StringComparer.Ordinal);
+        AddControlCenterRules();
     }
 
     // xpm2_lansara_host_thrift_v1: InvokeJson("Invoke", <JSON-RPC request>).

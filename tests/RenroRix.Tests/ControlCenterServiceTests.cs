@@ -1,0 +1,300 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Text.Json.Nodes;
+using RenroRix.ControlCenter.Models;
+using RenroRix.ControlCenter.Services;
+using RenroRix.Services.SmartShare;
+using Xunit;
+
+namespace RenroRix.Tests;
+
+// This test process's named pipes (sockets under $TMPDIR) live in a folder of its own, fixed before the first pipe:
+// .NET keeps the pipe folder of its first use, so a stand-in host is started with the same TMPDIR.
+internal static class TestPipes
+{
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateTempSubdirectory("renrorix-pipes-").FullName);
+    }
+}
+
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class ControlCenterHostCollection : ICollectionFixture<ControlCenterHost>
+{
+    public const string Name = "ControlCenterHost";
+}
+
+// stubs/PcHost on its sample state in this process's pipe folder, with a callback pipe registered for the
+// business service's register_* pushes.
+public sealed class ControlCenterHost : IDisposable
+{
+    private readonly Process _host;
+    private readonly UiBusinessCallbackServer _callback;
+    private readonly BlockingCollection<JsonNode> _pushes = new();
+
+    public ControlCenterHost()
+    {
+        var testBin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+        var root = testBin;
+        while (!Directory.Exists(Path.Combine(root.FullName, "stubs", "PcHost")))
+        {
+            root = root.Parent!;
+        }
+
+        var pcHost = Path.Combine(root.FullName, "stubs", "PcHost");
+        var start = new ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { Path.Combine(pcHost, "bin", testBin.Parent!.Name, "net10.0", "PcHost.dll"), Path.Combine(pcHost, "state.sample.json") },
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        };
+        start.Environment["TMPDIR"] = Path.GetTempPath();
+        _host = Process.Start(start)!;
+        _host.ErrorDataReceived += (_, _) => { };
+        _host.BeginErrorReadLine();
+        var ready = _host.StandardOutput.ReadLineAsync();
+        if (!ready.Wait(TimeSpan.FromSeconds(20)) || ready.Result != "ready")
+        {
+            Dispose();
+            throw new InvalidOperationException("PcHost did not start");
+        }
+
+        _callback = new UiBusinessCallbackServer(json => _pushes.Add(JsonNode.Parse(json)!), "cc_tests_callback");
+        _callback.Start();
+        using var rpc = new UiBusinessRpcClient();
+        var request = new JsonObject
+        {
+            ["jsonrpc"] = "2.0",
+            ["id"] = 1,
+            ["method"] = "smartshare.callback.register",
+            ["params"] = new JsonObject { ["clientId"] = "cc-tests", ["protocol"] = "thrift", ["endpoint"] = _callback.Endpoint, ["subscriptions"] = new JsonArray("register_*") }
+        };
+        rpc.InvokeJsonAsync("Invoke", request.ToJsonString(), CancellationToken.None).Wait(TimeSpan.FromSeconds(10));
+    }
+
+    // The body ({code, data}) of the next push of the event.
+    public string TakePush(string eventName)
+    {
+        while (_pushes.TryTake(out var push, TimeSpan.FromSeconds(10)))
+        {
+            if ((string?)push["method"] == eventName)
+            {
+                return push["params"]!.ToJsonString();
+            }
+        }
+
+        throw new TimeoutException("no push of " + eventName);
+    }
+
+    public void Dispose()
+    {
+        _callback?.Dispose();
+        _host.Kill(entireProcessTree: true);
+        _host.WaitForExit(5000);
+        _host.Dispose();
+    }
+}
+
+[Collection(ControlCenterHostCollection.Name)]
+public class ControlCenterServiceTests(ControlCenterHost host)
+{
+    [Fact]
+    public async Task EyeProtectionOfADynamicModelSetsItsType()
+    {
+        var service = new EyeProtectionService();
+        var changes = new List<(bool, int?)>();
+        service.StateChanged += (on, type) => changes.Add((on, type));
+
+        Assert.Equal(EyeProtectionVersion.Dynamic, (await service.GetInfoAsync()).Version);
+        var result = await service.SetDynamicStateAsync(true, 1);
+
+        Assert.Equal((true, true, 1), (result.Success, result.IsEnabled, result.Type));
+        Assert.Equal([(true, 1)], changes);
+        Assert.True((await service.GetStateAsync(EyeProtectionVersion.Basic)).IsEnabled);
+        Assert.Contains("\"on_off\":1", host.TakePush("register_eye_protection_change"));
+    }
+
+    [Fact]
+    public async Task ScreenTouchSwitchesOff()
+    {
+        var service = new ScreenTouchService();
+
+        Assert.True((await service.GetStateAsync()).IsEnabled);
+        var result = await service.SetStateAsync(false);
+
+        Assert.Equal((true, false), (result.Success, result.IsEnabled));
+    }
+
+    [Fact]
+    public async Task PortraitCentringSetsAndFollowsTheHostsPush()
+    {
+        var service = new PortraitCenterService(new ControlCenterBusinessRpcService());
+        var changes = new List<bool>();
+        service.StateChanged += changes.Add;
+
+        var result = await service.SetStateAsync(true);
+
+        Assert.Equal((true, true, true), (result.Success, result.IsEnabled, service.CurrentState));
+        Assert.True(service.HandleStateChanged(host.TakePush("register_center_portrait_change")));
+        Assert.Equal([true], changes);
+    }
+
+    [Fact]
+    public async Task NoiseSuppressionSetsModesAndTakesTheHostsPushes()
+    {
+        var service = NoiseSuppressionRpcService.Instance;
+
+        Assert.True(await service.RefreshAsync());
+        Assert.Equal((NsMicType.Single, false), (service.CurrentMicMode, service.SpeakerNsIsOn));
+        Assert.True(await service.SetMicModeAsync(NsMicType.Multi));
+        Assert.True(await service.ToggleSpeakerNoiseAsync(true));
+
+        Assert.True(service.HandleMicrophoneNoiseStateChanged(host.TakePush("register_ai_noise_canceling_mode_change")));
+        Assert.True(service.HandleSpeakerNoiseStateChanged(host.TakePush("register_spk_noise_canceling_mode_change")));
+        Assert.True(await service.RefreshAsync());
+        Assert.Equal((true, NsMicType.Multi, true), (service.MicNsIsOn, service.CurrentMicMode, service.SpeakerNsIsOn));
+    }
+
+    [Fact]
+    public async Task PerformanceModeSwitchesAndConfirms()
+    {
+        var service = new PerformanceModeService(new ControlCenterBusinessRpcService());
+        var changes = new List<PerformanceModeValue>();
+        service.ModeChanged += changes.Add;
+
+        Assert.Equal(PerformanceModeValue.Balance, await service.GetCurrentModeAsync());
+        Assert.Equal((true, true), (await service.GetModernModesSupportAsync(), service.CachedSupportsModernModes));
+        Assert.True(await service.GetAcPowerConnectedAsync());
+        Assert.True(await service.GetFirstPowerSaveAsync());
+
+        var refused = await service.SetModeAsync(PerformanceModeValue.Decepticon);
+        var result = await service.SetModeAsync(PerformanceModeValue.LongBatteryLife);
+
+        Assert.Equal((false, PerformanceModeSetFailure.DecepticonUnavailable), (refused.Succeeded, refused.Failure));
+        Assert.Equal((true, PerformanceModeValue.LongBatteryLife), (result.Succeeded, result.ConfirmedMode));
+        Assert.Equal([PerformanceModeValue.Balance, PerformanceModeValue.LongBatteryLife], changes);
+        Assert.False(await service.GetFirstPowerSaveAsync());
+    }
+
+    [Fact]
+    public async Task QuickActionEntriesReachTheBusinessService()
+    {
+        var rpc = new ControlCenterBusinessRpcService();
+
+        Assert.True(await rpc.InvokeOkAsync("register_open_system_optimization"));
+        Assert.True(await rpc.InvokeOkAsync("jump_system_accelerate"));
+        Assert.False(await rpc.InvokeOkAsync("open_nothing"));
+    }
+}
+
+public class ControlCenterRulesTests
+{
+    [Fact]
+    public async Task ButtonLayoutIsKeptAndAnOlderLayoutGainsScreenShot()
+    {
+        var store = new JsonButtonLayoutStore(Path.Combine(TestAppData.NewDir(), "layout.json"));
+        await store.SaveAsync(new ButtonLayoutConfig { Version = 1, AddedButtons = ["EyeProtection"] });
+
+        var loaded = store.Load();
+
+        Assert.Equal(2, loaded.Version);
+        Assert.Equal(["EyeProtection", "ScreenShot"], loaded.AddedButtons);
+    }
+
+    [Fact]
+    public async Task PinningAFifthDeviceReplacesTheOldest()
+    {
+        var calls = new List<(string, bool)>();
+        var states = new Dictionary<string, bool>();
+        var coordinator = new DevicePinnedCoordinator((id, pinned, _) => { calls.Add((id, pinned)); return Task.FromResult(true); }, () => Task.CompletedTask);
+
+        var result = await coordinator.ExecuteAsync("e", true, () => ["a", "b", "c", "d"], applied => states = new(applied));
+
+        Assert.True(result.Succeeded);
+        Assert.Equal(["a"], result.ReplacedDeviceIds);
+        Assert.Equal([("a", false), ("e", true)], calls);
+        Assert.Equal(new Dictionary<string, bool> { ["a"] = false, ["e"] = true }, states);
+        Assert.Empty(DevicePinnedCoordinator.SelectDevicesToReplace("b", ["a", "b", "c", "d"]));
+        Assert.Empty(DevicePinnedCoordinator.SelectDevicesToReplace("e", ["a", "b", "c"]));
+    }
+
+    [Fact]
+    public async Task ARejectedPinRestoresTheReplacedDevice()
+    {
+        var calls = new List<(string, bool)>();
+        var states = new Dictionary<string, bool>();
+        var coordinator = new DevicePinnedCoordinator((id, pinned, _) => { calls.Add((id, pinned)); return Task.FromResult(id != "e"); }, () => Task.CompletedTask);
+
+        var result = await coordinator.ExecuteAsync("e", true, () => ["a", "b", "c", "d"], applied => states = new(applied));
+
+        Assert.Equal((false, DevicePinnedFailureStage.TargetUpdate, true), (result.Succeeded, result.FailureStage, result.RollbackSucceeded));
+        Assert.Equal([("a", false), ("e", true), ("a", true)], calls);
+        Assert.Equal(new Dictionary<string, bool> { ["a"] = true, ["e"] = false }, states);
+    }
+
+    [Fact]
+    public void CameraExceptionToastsAreSuppressedForFiveSecondsPerExceptionAndDevice()
+    {
+        var deduplicator = new CameraExceptionToastDeduplicator(TimeSpan.FromSeconds(5));
+        var start = new DateTime(2025, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+        Assert.False(deduplicator.ShouldSuppress(3, "Desk Camera", start));
+        Assert.True(deduplicator.ShouldSuppress(3, " Desk Camera ", start.AddSeconds(4)));
+        Assert.False(deduplicator.ShouldSuppress(3, "Phone", start.AddSeconds(4)));
+        Assert.False(deduplicator.ShouldSuppress(21, "Desk Camera", start.AddSeconds(4)));
+        Assert.False(deduplicator.ShouldSuppress(3, "Desk Camera", start.AddSeconds(5)));
+    }
+
+    [Fact]
+    public void CameraException3OpensTheDeviceManagerAnd21IsAcknowledged()
+    {
+        var disabled = CameraExceptionNotificationPolicy.Resolve(3);
+        var closed = CameraExceptionNotificationPolicy.Resolve(21);
+
+        Assert.Equal((true, CameraExceptionNotificationButton.Confirm), (disabled.OpensDeviceManager, disabled.Button));
+        Assert.Equal((false, CameraExceptionNotificationButton.GotIt), (closed.OpensDeviceManager, closed.Button));
+    }
+
+    [Fact]
+    public void PerformanceModeOptionsAreRebuiltOnlyWhenTheVisibleModesChange()
+    {
+        var options = new[] { PerformanceModeValue.Silence, PerformanceModeValue.Intelligent, PerformanceModeValue.Decepticon }
+            .Select(mode => new PerformanceModeOption(mode, mode.ToString()))
+            .ToList();
+
+        Assert.True(PerformanceModeOptionsDiff.MatchesVisibleModes(options, PerformanceModeMapping.GetVisibleModes("TM2424", false, true, true)));
+        Assert.False(PerformanceModeOptionsDiff.MatchesVisibleModes(options, PerformanceModeMapping.GetVisibleModes("TM2424", false, true, false)));
+        Assert.False(PerformanceModeOptionsDiff.MatchesVisibleModes(options[..2], PerformanceModeMapping.GetVisibleModes("TM2424", false, true, true)));
+    }
+
+    [Fact]
+    public void AFailedRefreshKeepsTheShownModeOnlyOnce()
+    {
+        Assert.True(PerformanceModeRefreshPolicy.ShouldKeepPreviousOnFailure(true, 1));
+        Assert.False(PerformanceModeRefreshPolicy.ShouldKeepPreviousOnFailure(true, 2));
+        Assert.False(PerformanceModeRefreshPolicy.ShouldKeepPreviousOnFailure(false, 1));
+    }
+
+    [Fact]
+    public async Task ParsersTurnErrorsIntoResults()
+    {
+        var unsupported = EyeProtectionProtocol.ParseState("""{"code":-32601,"message":"method not found: get_eye_protection"}""");
+        Assert.Equal((false, null), (unsupported.IsSupported, unsupported.IsEnabled));
+        Assert.Equal((true, "empty response"), (EyeProtectionProtocol.ParseState("").IsSupported, EyeProtectionProtocol.ParseState("").Error));
+        Assert.False(EyeProtectionProtocol.ParseSet("""{"ok":false}""").Success);
+        Assert.False(EyeProtectionProtocol.ParseSet("""{"data":{"on_off":1}}""").Success);
+        Assert.StartsWith("response root must be object", PortraitCenterProtocol.ParseSetResponse("[1]").Error);
+        Assert.False(PerformanceModeProtocol.TryParseMode("""{"code":1,"data":{"mode":2}}""", out _));
+        Assert.False(PerformanceModeProtocol.TryParseMode("""{"code":0,"data":{"mode":7}}""", out _));
+        Assert.False(ControlCenterBusinessRpcResponseParser.IsOkResponse("""{"ok":false,"method":"x","error":"Timeout"}"""));
+
+        var screenTouch = new ScreenTouchService((method, _) => Task.FromResult(method == "get_screen_touch"
+            ? """{"code":1,"message":"method not found"}"""
+            : """{"code":0,"data":{"result":0}}"""));
+        Assert.False((await screenTouch.GetStateAsync()).IsSupported);
+        Assert.Equal((false, "result=0"), ((await screenTouch.SetStateAsync(true)).Success, (await screenTouch.SetStateAsync(true)).Error));
+    }
+}
