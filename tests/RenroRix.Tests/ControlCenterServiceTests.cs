@@ -283,7 +283,8 @@ public class ControlCenterRulesTests
     {
         var unsupported = EyeProtectionProtocol.ParseState("""{"code":-32601,"message":"method not found: get_eye_protection"}""");
         Assert.Equal((false, null), (unsupported.IsSupported, unsupported.IsEnabled));
-        Assert.Equal((true, "empty response"), (EyeProtectionProtocol.ParseState("").IsSupported, EyeProtectionProtocol.ParseState("").Error));
+        var empty = EyeProtectionProtocol.ParseState("");
+        Assert.Equal((true, "empty response"), (empty.IsSupported, empty.Error));
         Assert.False(EyeProtectionProtocol.ParseSet("""{"ok":false}""").Success);
         Assert.False(EyeProtectionProtocol.ParseSet("""{"data":{"on_off":1}}""").Success);
         Assert.StartsWith("response root must be object", PortraitCenterProtocol.ParseSetResponse("[1]").Error);
@@ -294,7 +295,8 @@ public class ControlCenterRulesTests
         var screenTouch = new ScreenTouchService((method, _) => Task.FromResult(method == "get_screen_touch"
             ? """{"code":1,"message":"method not found"}"""
             : """{"code":0,"data":{"result":0}}"""));
+        var rejected = await screenTouch.SetStateAsync(true);
         Assert.False((await screenTouch.GetStateAsync()).IsSupported);
-        Assert.Equal((false, "result=0"), ((await screenTouch.SetStateAsync(true)).Success, (await screenTouch.SetStateAsync(true)).Error));
+        Assert.Equal((false, "result=0"), (rejected.Success, rejected.Error));
     }
 }
