@@ -1,52 +1,25 @@
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using TalneLin.Interop;
+using Tests.Shared;
 using TalneLin.Models;
 using Xunit;
 
 namespace TalneLin.Tests;
 
-// Starts stubs/PcHost on stubs/PcHost/state.sample.json in a TMPDIR of its own (named pipes are sockets there).
+// Starts stubs/PcHost in a TMPDIR of this test process's own (named pipes are sockets there).
 public sealed class PcHostFixture : IDisposable
 {
-    private readonly Process _host;
     private readonly string _tmp = Directory.CreateTempSubdirectory("talnelin-pipes-").FullName;
+    private readonly PcHostProcess _host;
 
     public PcHostFixture()
     {
-        var testBin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-        var configuration = testBin.Parent!.Name;
-        var root = testBin;
-        while (!Directory.Exists(Path.Combine(root.FullName, "stubs", "PcHost")))
-        {
-            root = root.Parent!;
-        }
-
-        var pcHost = Path.Combine(root.FullName, "stubs", "PcHost");
         Environment.SetEnvironmentVariable("TMPDIR", _tmp);
-        var start = new ProcessStartInfo("dotnet")
-        {
-            ArgumentList = { Path.Combine(pcHost, "bin", configuration, "net10.0", "PcHost.dll"), Path.Combine(pcHost, "state.sample.json") },
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true
-        };
-        start.Environment["TMPDIR"] = _tmp;
-        _host = Process.Start(start)!;
-        _host.ErrorDataReceived += (_, _) => { };
-        _host.BeginErrorReadLine();
-        var ready = _host.StandardOutput.ReadLineAsync();
-        if (!ready.Wait(TimeSpan.FromSeconds(20)) || ready.Result != "ready")
-        {
-            Dispose();
-            throw new InvalidOperationException("PcHost did not start");
-        }
+        _host = PcHostProcess.StartAsync().GetAwaiter().GetResult();
     }
 
     public void Dispose()
     {
-        _host.Kill(entireProcessTree: true);
-        _host.WaitForExit(5000);
         _host.Dispose();
         Directory.Delete(_tmp, recursive: true);
     }
