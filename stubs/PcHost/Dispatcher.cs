@@ -55,6 +55,7 @@ internal sealed partial class Dispatcher
             ["smartshare.relayBox.clipboardSync.setSwitch"] = p => { _state.Switches[ClipboardSwitch] = Bool(p, "enable"); return []; },
         };
         _businessRules = new(StringComparer.Ordinal);
+        AddWebBridgeRules();
     }
 
     // xpm2_lansara_host_thrift_v1: InvokeJson("Invoke", <JSON-RPC request>).
@@ -148,6 +149,9 @@ internal sealed partial class Dispatcher
                     Program.Log($"event {eventParts[0]} -> {count} client(s)");
                     break;
                 }
+                case "business":
+                    PushBusinessLine(rest);
+                    break;
                 case "device":
                 {
                     var device = JsonNode.Parse(rest) as JsonObject;
@@ -311,6 +315,11 @@ internal sealed partial class Dispatcher
     private JsonNode? Generic(string method, JsonObject parameters)
     {
         var match = AccessorWord().Match(method);
+        if (IsSubscription(method))
+        {
+            return null;
+        }
+
         if (!match.Success)
         {
             throw new RpcException(MethodNotFound, "method not found: " + method);

@@ -532,7 +532,7 @@ internal partial class WebViewService : IWebViewService
     {
         var operation = method switch
         {
-            "get_startup_items" => AccHomePageOperation.Inquire,
+            "get_startup_items" => AccHomePageOperation.StartupItems,
             "onekey_accelerate" => AccHomePageOperation.Accelerate,
             _ => (AccHomePageOperation?)null
         };

@@ -16,31 +16,13 @@ using Thrift;
 using Thrift.Transport;
 using RenroRix.ControlCenter.Models;
 using RenroRix.ControlCenter.Services;
-using RenroRix.ControlCenter.Services.DolbyAtmos;
 using RenroRix.Interop;
 using RenroRix.MeetingAssistant;
-using RenroRix.Netwind;
 using RenroRix.Notifications;
-using RenroRix.Remote;
-using RenroRix.Remote.DeviceControl;
-using RenroRix.Rpc;
-using RenroRix.Rpc.Core.X86_64.Service.SortDisk.Context;
-using RenroRix.Rpc.Lyra.Gesture;
-using RenroRix.Rpc.Lyra.GroupControl.Business;
-using RenroRix.Rpc.Public.Connect;
-using RenroRix.Rpc.Remote.DeviceGroup;
 using RenroRix.Services.SmartShare;
-using RenroRix.Services.Help;
 using RenroRix.Settings;
-using RenroRix.Services.ManualPayment.Models;
-using RenroRix.Services.AutoRun;
-using RenroRix.Settings.Local;
-using RenroRix.Shortcuts;
-using RenroRix.Shortcuts.Primitives;
-using RenroRix.ThermalControl;
 using RenroRix.Tray;
 using RenroRix.WebView;
-using RenroRix.WebView.Payment;
 
 namespace RenroRix.Services
 {
@@ -164,13 +146,13 @@ namespace RenroRix.Services
             _privacySettingsStore = privacySettingsStore ?? new PrivacySettingsStore(
                 new PrivacyRpcAuthorization(async (method, request, cancellationToken) =>
                 {
-                    using var client = new UiBusinessRpcClient();
+                    using var client = new UiBusinessRpcClient("mi_pc_business_thrift");
                     return await client.InvokeJsonAsync(method, request, cancellationToken).ConfigureAwait(false);
                 }),
-                logError: message => AppLog.Warn("[PrivacySettingsStore] " + AppLog.MaskMessage(message)));
+                logWarning: message => AppLog.Warn("[PrivacySettingsStore] " + AppLog.MaskMessage(message)));
             _privacyWithdrawalCleanup = privacyWithdrawalCleanup ?? new PrivacyWithdrawalCleanup();
             _cleanHomePageValueStore = cleanHomePageValueStore ?? new CleanHomePageValueStore(
-                logError: message => AppLog.Warn("[CleanHomePageValueStore] " + AppLog.MaskMessage(message)));
+                logWarning: message => AppLog.Warn("[CleanHomePageValueStore] " + AppLog.MaskMessage(message)));
             _traySettingsStore = traySettingsStore ?? new TraySettingsStore();
             _osdSwitchRequestHandler = new OsdSwitchRequestHandler(osdSwitchStore ?? new OsdSwitchStore());
             _osdCapsLockRequestHandler = new OsdSwitchRequestHandler(new OsdCapsLockStore());
@@ -179,20 +161,20 @@ namespace RenroRix.Services
             _miServicePrivacyService = miServicePrivacyService ?? new MiServicePrivacyService(
                 null, null, null, null, null, null, null, AppLog.Logger, AppLog.MaskPath, AppLog.MaskMessage);
             _accHomePageValueStore = accHomePageValueStore ?? new AccHomePageValueStore(
-                logError: message => AppLog.Warn("[AccHomePageValueStore] " + AppLog.MaskMessage(message)));
+                logWarning: message => AppLog.Warn("[AccHomePageValueStore] " + AppLog.MaskMessage(message)));
             _accHomePageResponseObserver = new AccHomePageResponseObserver(_accHomePageValueStore);
             _accHomePageStartupValue = _accHomePageValueStore.Load();
             _driverHomePageValueStore = new DriverHomePageValueStore(
-                logError: message => AppLog.Warn("[DriverHomePageValueStore] " + AppLog.MaskMessage(message)));
+                logWarning: message => AppLog.Warn("[DriverHomePageValueStore] " + AppLog.MaskMessage(message)));
             _driverHomePageRepairAccumulator = new DriverHomePageRepairAccumulator(_driverHomePageValueStore);
             _driverHomePageStartupValue = _driverHomePageValueStore.Load();
             _autoRunDiskSpaceReminderCoordinator = new AutoRunDiskSpaceReminderCoordinator(
                 WaitForBusinessCallbackRegistrationAsync,
                 RequestDiskSpaceReminderCheckAsync);
             _smartSharePowerSaveModeReconciler = new RenroRix.Services.SmartShare.SmartSharePowerSaveModeReconciler(
-                isConnected: RenroRix.Services.SmartShare.SmartShareService.Instance.IsConnected,
-                syncPowerSaveModeAsync: SyncSmartSharePowerSaveModeAsync,
-                logWarning: (message, exception) =>
+                initiallyConnected: RenroRix.Services.SmartShare.SmartShareService.Instance.IsConnected,
+                syncAsync: SyncSmartSharePowerSaveModeAsync,
+                logFailure: (message, exception) =>
                 {
                     if (exception is null)
                     {
@@ -203,7 +185,7 @@ namespace RenroRix.Services
                         _log.Warn(message + ": " + AppLog.MaskMessage(exception.Message), exception);
                     }
                 },
-                syncTimeout: SmartSharePowerSaveModeSyncTimeout,
+                timeout: SmartSharePowerSaveModeSyncTimeout,
                 initialRetryDelay: SmartSharePowerSaveModeInitialRetryDelay,
                 maxRetryDelay: SmartSharePowerSaveModeMaxRetryDelay);
             _privacyRefused = privacyRefused;

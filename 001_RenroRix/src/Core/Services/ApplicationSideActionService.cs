@@ -8,6 +8,7 @@ using RenroRix;
 using RenroRix.ControlCenter;
 using RenroRix.ControlCenter.Models;
 using RenroRix.Interop;
+using RenroRix.Services.SmartShare;
 using RenroRix.WebView;
 
 namespace RenroRix.Services;
@@ -465,13 +466,13 @@ public sealed class ApplicationSideActionService
 
             var responseJson = JsonSerializer.Serialize(new
             {
-                retcode = 0,
+                code = 0,
                 data = new
                 {
-                    isEnable = enabled ? 1 : 0,
+                    on_off = enabled ? 1 : 0,
                     type
                 },
-                message = ""
+                msg = ""
             });
             mainWindow.WebViewService.HandleJsResponse(
                 "register_eye_protection_change",

@@ -20,6 +20,10 @@ internal sealed record VoiceprintOperationJsResult(
     [property: JsonPropertyName("result")] int Code,
     [property: JsonPropertyName("message")] string Message);
 
+internal sealed record VoiceprintInfoJsResult(
+    [property: JsonPropertyName("result")] int Result,
+    [property: JsonPropertyName("record_time")] string RecordTime);
+
 internal sealed class VoiceprintRecordingMetadata
 {
     public int Version { get; set; } = 1;

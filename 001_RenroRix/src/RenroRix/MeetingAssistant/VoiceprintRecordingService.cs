@@ -11,6 +11,7 @@ using Microsoft.Win32;
 using RenroRix.ControlCenter.Models;
 using RenroRix.ControlCenter.Services;
 using RenroRix.Interop;
+using RenroRix.Services.SmartShare;
 using RenroRix.Settings;
 using RenroRix.WebView;
 
@@ -330,7 +331,7 @@ internal sealed class VoiceprintRecordingService : IDisposable
             }
 
             Log.Warn($"Voiceprint enrollment timed out: session={session}");
-            FinishEnrollmentWithFailure(VoiceprintRecordingIssue.EnrollmentTimeout);
+            FinishEnrollmentWithFailure(VoiceprintRecordingIssue.Timeout);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
@@ -629,7 +630,7 @@ internal sealed class VoiceprintRecordingService : IDisposable
         _lastProgress = decision.Progress;
         if (progressAdvanced)
         {
-            if (decision.Action == VoiceprintRecordingAction.KeepRecording ||
+            if (decision.Action == VoiceprintRecordingAction.ContinueRecording ||
                 VoiceprintRecordingPolicy.ShouldDelayEnrollmentFailure(decision.Issue))
             {
                 Log.Info($"Voiceprint enrollment progress advanced; restarting timeout: session={session}, progress={decision.Progress}");
@@ -642,12 +643,12 @@ internal sealed class VoiceprintRecordingService : IDisposable
 
         switch (decision.Action)
         {
-            case VoiceprintRecordingAction.KeepRecording:
+            case VoiceprintRecordingAction.ContinueRecording:
                 _abnormal = false;
                 PublishVoiceprintLive();
                 break;
 
-            case VoiceprintRecordingAction.Completed:
+            case VoiceprintRecordingAction.Complete:
                 StopSessionTimeouts();
                 _checkingMicrophone = false;
                 _recording = false;
@@ -688,7 +689,7 @@ internal sealed class VoiceprintRecordingService : IDisposable
         _startPending = false;
     }
 
-    private void FinishEnrollmentWithFailure(VoiceprintRecordingIssue issue = VoiceprintRecordingIssue.CannotStart)
+    private void FinishEnrollmentWithFailure(VoiceprintRecordingIssue issue = VoiceprintRecordingIssue.System)
     {
         StopSessionTimeouts();
         _checkingMicrophone = false;
@@ -696,7 +697,7 @@ internal sealed class VoiceprintRecordingService : IDisposable
         _enrollmentCleanupRequired = true;
         _abnormal = false;
         _lastResult = 2;
-        if (issue == VoiceprintRecordingIssue.EnrollmentTimeout)
+        if (issue == VoiceprintRecordingIssue.Timeout)
         {
             _lastNoise = 3;
         }
@@ -734,11 +735,11 @@ internal sealed class VoiceprintRecordingService : IDisposable
             delayTime);
         switch (decision.Action)
         {
-            case VoiceprintRecordingAction.WaitForMicrophone:
+            case VoiceprintRecordingAction.Wait:
                 Log.Debug($"Voiceprint microphone not ready: status={status}, delay_time={delayTime}");
                 break;
 
-            case VoiceprintRecordingAction.EnrollmentReady:
+            case VoiceprintRecordingAction.BeginEnrollment:
                 Log.Info($"Voiceprint microphone ready: delay_time={delayTime}");
                 StopMicrophoneWarmupTimeout();
                 _checkingMicrophone = false;

@@ -1,16 +1,11 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Web.WebView2.Core;
-using Bratelix.Breeno.Libservicedevice;
-using RenroRix.AppDeviceSearch;
-using RenroRix.AudioEffect;
+using RenroRix.ControlCenter.Services;
 using RenroRix.Interop;
 using RenroRix.Logging;
-using RenroRix.Scenes;
 using RenroRix.Settings;
-using RenroRix.Svrc.Business;
 using RenroRix.WebView;
-using RenroRix.WebView.Background;
 
 namespace RenroRix.Services;
 
@@ -237,7 +232,7 @@ internal partial class WebViewService : IWebViewService
                 {
                     var persistent = msg.Persistent ?? false;
                     var enabled = _osdSwitchRequestHandler.Register(persistent);
-                    _jsCallbackManager.Add(method, msg.Id, responseNeeded: true);
+                    _jsCallbackManager.Add(method, msg.Id, persistent: true);
                     PostOsdResponse(msg.Id, enabled);
                     _log.Info($"OSD switch subscription registered: id={msg.Id}, enabled={enabled}");
                     return true;
@@ -270,7 +265,7 @@ internal partial class WebViewService : IWebViewService
                 {
                     var persistent = msg.Persistent ?? false;
                     var enabled = _osdCapsLockRequestHandler.Register(persistent);
-                    _jsCallbackManager.Add(method, msg.Id, responseNeeded: true);
+                    _jsCallbackManager.Add(method, msg.Id, persistent: true);
                     PostOsdResponse(msg.Id, enabled);
                     _log.Info($"OSD CapsLock switch subscription registered: id={msg.Id}, enabled={enabled}");
                     return true;
@@ -303,7 +298,7 @@ internal partial class WebViewService : IWebViewService
                 {
                     var persistent = msg.Persistent ?? false;
                     var enabled = _osdNumLockRequestHandler.Register(persistent);
-                    _jsCallbackManager.Add(method, msg.Id, responseNeeded: true);
+                    _jsCallbackManager.Add(method, msg.Id, persistent: true);
                     PostOsdResponse(msg.Id, enabled);
                     _log.Info($"OSD NumLock switch subscription registered: id={msg.Id}, enabled={enabled}");
                     return true;

@@ -73,8 +73,8 @@ namespace RenroRix.Services
                     _log.Warn(ex, "HandleCookiesEvent: invalid JSON, skip cookie update");
                     return;
                 }
-                _cUserId = cookieResponse!.CUserId;
-                _serviceToken = cookieResponse.ServiceToken;
+                _cUserId = cookieResponse!.Value.CUserId;
+                _serviceToken = cookieResponse.Value.ServiceToken;
                 var logUserId = _cUserId?.Length > 4 ? "****" + _cUserId[^4..] : "****";
                 _log.Debug($"HandleCookiesEvent: set cookies, userId={logUserId}");
 
@@ -540,12 +540,12 @@ namespace RenroRix.Services
 
             switch (ClientWindowCloseProtocol.ParseCloseClientWindow(parameters))
             {
-                case ClientWindowCloseDecision.Reject:
+                case ClientWindowCloseDecision.KeepOpen:
                     _clientWindowCloseHandshake.RejectClose();
                     _log.Info("[CloseFlow] close_client_window is_closed=false: main window remains visible");
                     ClientWindowCloseRejected?.Invoke();
                     break;
-                case ClientWindowCloseDecision.Approve:
+                case ClientWindowCloseDecision.CloseClient:
                     _clientWindowCloseHandshake.ApproveClose();
                     _log.Info("[CloseFlow] close_client_window is_closed=true approved: dispatching the only legal MainWindow.Hide path");
                     ClientWindowCloseApproved?.Invoke();

@@ -29,5 +29,6 @@ public enum LanviRaTransferVisualState
     Rejected,
     Busy,
     Canceled,
-    Waiting
+    Waiting,
+    Negotiating
 }

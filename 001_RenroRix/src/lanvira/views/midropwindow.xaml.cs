@@ -1,4 +1,3 @@
-using Emoji.Wpf;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -15,7 +14,6 @@ using RenroRix.ControlCenter.Converters;
 using RenroRix.ControlCenter.Models;
 using RenroRix.ControlCenter.Services;
 using RenroRix.LanviRa.ViewModels;
-using RenroRix.LanviRa.Services;
 using RenroRix.Resources;
 using RenroRix.Services.SmartShare;
 using RenroRix.Themes;
@@ -405,7 +403,7 @@ namespace RenroRix.LanviRa.Views
             MainContentScrollViewer.Visibility = Visibility.Collapsed;
             var isSearching = state == LanviRaExceptionState.Searching;
             ExceptionStateControl.IllustrationMode = isSearching
-                ? PageStateIllustrationMode.LottieAnimation
+                ? PageStateIllustrationMode.Searching
                 : PageStateIllustrationMode.Image;
             var illustrationFileName = state switch
             {

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using RenroRix.Interop;
+using RenroRix.Services.SmartShare;
 using RenroRix.Resources;
 using RenroRix.Settings;
 using RenroRix.Tray;
@@ -374,6 +375,31 @@ public sealed partial class IotService
         catch (Exception ex) when (ex is JsonException or InvalidOperationException or FormatException)
         {
             AppLog.Warn("IotService.TryParseBind: invalid response", ex);
+            return false;
+        }
+    }
+
+    /// <summary>iot.get.module.wifi.status answers {code, data:{connected: 0|1}}, as iot.evt.connected reports it.</summary>
+    internal static bool TryParseWifiStatus(string? responseJson, out bool connectStatus, out int code)
+    {
+        connectStatus = false;
+        code = 0;
+        if (string.IsNullOrWhiteSpace(responseJson))
+            return false;
+
+        try
+        {
+            if (JsonNode.Parse(responseJson) is not JsonObject root || !TryGetInt32(root["code"], out code) || code != 0)
+                return false;
+            if (root["data"] is not JsonObject data || !TryGetInt32(data["connected"], out var connected))
+                return false;
+
+            connectStatus = connected == 1;
+            return true;
+        }
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException or FormatException)
+        {
+            AppLog.Warn("IotService.TryParseWifiStatus: invalid response", ex);
             return false;
         }
     }

@@ -57,6 +57,29 @@ internal sealed class CurrentUserCleanHomePageValueRegistry : ICleanHomePageValu
 public static class CleanHomePageResponseParser {
     private const int FinishedStage = 1;
 
+    public static bool TryParse(
+        CleanHomePageOperation operation,
+        string responseJson,
+        out CleanHomePageState state,
+        out long value) {
+        state = default;
+        value = 0;
+        try {
+            using var document = JsonDocument.Parse(responseJson);
+            if (!document.RootElement.TryGetProperty("data", out var data)) {
+                return false;
+            }
+            return operation switch {
+                CleanHomePageOperation.Scan => TryParseScan(data, out state, out value),
+                CleanHomePageOperation.RubbishDetail => TryParseRubbishDetail(data, out state, out value),
+                CleanHomePageOperation.Cleanup => TryParseCleanup(data, out state, out value),
+                _ => false,
+            };
+        } catch (Exception ex) when (ex is JsonException or InvalidOperationException or FormatException) {
+            return false;
+        }
+    }
+
     private static bool TryParseScan(
         JsonElement data,
         out CleanHomePageState state,

@@ -157,7 +157,7 @@ public abstract class LanviRaDeviceItemViewModel : ObservableObject
 
     public bool IsSending => TransferVisualState == LanviRaTransferVisualState.Sending;
     public bool IsTransferProgressVisible => TransferVisualState is LanviRaTransferVisualState.Waiting or LanviRaTransferVisualState.Negotiating;
-    public bool HasTransferError => TransferVisualState is LanviRaTransferVisualState.Failed or LanviRaTransferVisualState.Busy or LanviRaTransferVisualState.Rejected or LanviRaTransferVisualState.Cancelled;
+    public bool HasTransferError => TransferVisualState is LanviRaTransferVisualState.Failed or LanviRaTransferVisualState.Busy or LanviRaTransferVisualState.Rejected or LanviRaTransferVisualState.Canceled;
 
     public string IconKey => LanviRaDeviceTypeMapper.GetIconKey(DeviceType);
 

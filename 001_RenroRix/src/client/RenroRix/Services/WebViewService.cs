@@ -2,8 +2,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using RenroRix.Avd;
-using RenroRix.Controls;
 using RenroRix.WebView;
 using RenroRix.ControlCenter.Models;
 using RenroRix.ControlCenter.Services;
@@ -12,19 +10,12 @@ using RenroRix.Tray;
 using RenroRix.Interop;
 using RenroRix.Services.Miracast;
 using RenroRix.Services.SmartShare;
-using RenroRix.Services.Override;
 using RenroRix.Logging;
 using RenroRix.MeetingAssistant;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
-using RenroRix.Dolby;
-using RenroRix.ServiceCenter.Services;
-using RenroRix.Utils;
-using RenroRix.WnpHDR;
 using RenroRix.Popups;
-using RenroRix.DataStandard.Models;
-using RenroRix.DataStandard.Services;
 using RenroRix.Notifications;
 
 namespace RenroRix.Services;
@@ -164,7 +155,7 @@ partial class WebViewService : IWebViewService
     public void Uninit()
     {
         // 客户端退出时终止可能残留的录音进程
-        VoiceprintRecordingService.Instance.TerminateRecordingAsync(waitForExit: true);
+        VoiceprintRecordingService.Instance.TerminateRecordingAsync(restoreMicMode: true);
         CancelMiServicePrivacyRequests();
         StopBusinessCallback();
         StopSmartSharePowerSaveModeReconciliation();
@@ -520,18 +511,16 @@ partial class WebViewService : IWebViewService
                 "scan_rubbish" =>
                     CleanHomePageOperation.Scan,
                 "get_rubbish_detail" =>
-                    CleanHomePageOperation.Detail,
+                    CleanHomePageOperation.RubbishDetail,
                 "clean_rubbish" =>
-                    CleanHomePageOperation.Clean,
+                    CleanHomePageOperation.Cleanup,
                 _ => throw new UnreachableException()
             };
-            CleanHomePageState state = default;
-            long value = default;
             if (!CleanHomePageResponseParser.TryParse(
                     cleanOperation,
                     response,
-                    ref state,
-                    ref value))
+                    out var state,
+                    out var value))
             {
                 return;
             }
@@ -627,28 +616,28 @@ partial class WebViewService : IWebViewService
                         progress,
                         driverStatus,
                         IsDriverIssue(driverStatus),
-                        ref state,
-                        ref value))
+                        out state,
+                        out value))
                 {
                     return;
                 }
             }
             else
             {
-                if (!DriverHomePageResponseParser.TryParse(response, ref state, ref value))
+                if (!DriverHomePageResponseParser.TryParse(response, out state, out value))
                 {
                     return;
                 }
 
-                if (state == DriverHomePageState.ScanFinished)
+                if (state == DriverHomePageState.ScanEnd)
                 {
                     // Keep the previous scan value unless the scan completed.
-                    if (!_driverHomePageScanAccumulator.TryComplete(ref value))
+                    if (!_driverHomePageScanAccumulator.TryComplete(out value))
                     {
                         return;
                     }
                 }
-                else if (state == DriverHomePageState.OptimizationFinished)
+                else if (state == DriverHomePageState.RepairEnd)
                 {
                     // Finalize one summary per repair batch; the home page value is kept.
                     var repairOperationCount = _driverHomePageRepairAccumulator.Complete(out summaryOnComplete);

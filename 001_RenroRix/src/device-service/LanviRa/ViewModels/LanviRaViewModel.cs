@@ -1415,7 +1415,7 @@ namespace RenroRix.LanviRa.ViewModels
 
             if (!string.IsNullOrWhiteSpace(_sendingDeviceId) &&
                 TransferVisualState is
-                    not LanviRaTransferVisualState.Idle and
+                    not LanviRaTransferVisualState.Initial and
                     not LanviRaTransferVisualState.Ready)
             {
                 var statusText =
@@ -1937,7 +1937,7 @@ namespace RenroRix.LanviRa.ViewModels
 
         public int SelectedFileCount => _selectedFileCount;
 
-        public bool ShowExceptionPage => ExceptionState != LanviRaExceptionState.Normal;
+        public bool ShowExceptionPage => ExceptionState != LanviRaExceptionState.None;
 
         public bool ShowExceptionActionButton =>
             ExceptionState is LanviRaExceptionState.ServiceDisconnected or LanviRaExceptionState.RadioOff;
@@ -2298,7 +2298,7 @@ namespace RenroRix.LanviRa.ViewModels
             TransferProgress = 0;
             TransferStatusText = null;
             TransferErrorText = null;
-            TransferVisualState = HasSelectedFile ? LanviRaTransferVisualState.Ready : LanviRaTransferVisualState.Idle;
+            TransferVisualState = HasSelectedFile ? LanviRaTransferVisualState.Ready : LanviRaTransferVisualState.Initial;
             _currentTaskId = 0;
             _sendingDeviceId = null;
             _currentTransferItem = null;
