@@ -56,6 +56,7 @@ internal sealed partial class Dispatcher
         };
         _businessRules = new(StringComparer.Ordinal);
         AddControlCenterRules();
+        AddWebBridgeRules();
     }
 
     // xpm2_lansara_host_thrift_v1: InvokeJson("Invoke", <JSON-RPC request>).
@@ -149,6 +150,9 @@ internal sealed partial class Dispatcher
                     Program.Log($"event {eventParts[0]} -> {count} client(s)");
                     break;
                 }
+                case "business":
+                    PushBusinessLine(rest);
+                    break;
                 case "device":
                 {
                     var device = JsonNode.Parse(rest) as JsonObject;
@@ -312,6 +316,11 @@ internal sealed partial class Dispatcher
     private JsonNode? Generic(string method, JsonObject parameters)
     {
         var match = AccessorWord().Match(method);
+        if (IsSubscription(method))
+        {
+            return null;
+        }
+
         if (!match.Success)
         {
             throw new RpcException(MethodNotFound, "method not found: " + method);
