@@ -414,6 +414,6 @@ public class SingleFuncButton : Control
     {
         IconSource = FunctionIconMap.Resolve(
             FuncType,
-            active: !ForceNormalState && (Opened || Opening));
+            opened: !ForceNormalState && (Opened || Opening));
     }
 }

@@ -9,5 +9,6 @@ public enum DeviceSubWorkState
     Openning = 1,
     Openned = 2,
     InActive = 0,
-    OpenState = 2
+    OpenState = 2,
+    Closing = 4
 }

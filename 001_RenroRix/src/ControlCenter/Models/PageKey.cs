@@ -10,5 +10,7 @@ public enum PageKey
     DeviceCar = 5,
     NoiseSuppression = 6,
     EyeProtection = 7,
+    PadShareEdge = 8,
+    PadShareEdgeTeaching = 9,
     DeviceListPage = DeviceCenter
 }

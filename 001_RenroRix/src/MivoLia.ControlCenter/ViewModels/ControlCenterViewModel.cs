@@ -82,7 +82,7 @@ namespace RenroRix.ControlCenter.ViewModels
         /// <summary>设备中心协同态（当前 / 次级）</summary>
         private void UpdateDeviceSynergyState(string deviceId, DeviceSynergyState state, bool opened)
         {
-            UpdateDeviceSynergyState(deviceId, state, opened ? DeviceSubWorkState.Opened : DeviceSubWorkState.NotOpen);
+            UpdateDeviceSynergyState(deviceId, state, opened ? DeviceSubWorkState.Opened : DeviceSubWorkState.Normal);
         }
 
         private void UpdateDeviceSynergyState(string deviceId, DeviceSynergyState state, DeviceSubWorkState subState)
@@ -355,34 +355,34 @@ namespace RenroRix.ControlCenter.ViewModels
             _currentIconTheme = theme;
             SvgIconConverter.ClearCache();
 
-            AddIcon(FunctionType.LanviRa, "LanviRa.svg");
-            AddIcon(FunctionType.Miracast, "Miracast.svg");
-            AddIcon(FunctionType.SmartShareDesktop, "SmartShareDesktop.svg");
-            AddIcon(FunctionType.HotSpotShare, "HotSpotShare.svg");
-            AddIcon(FunctionType.KeyboardMouseShare, "KeyboardMouseShare.svg");
-            AddIcon(FunctionType.Clipboard, "Clipboard.svg");
+            AddFunctionType(FunctionType.LanviRa, "LanviRa.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.Miracast, "Miracast.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.SmartShareDesktop, "SmartShareDesktop.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.HotSpotShare, "HotSpotShare.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.KeyboardMouseShare, "KeyboardMouseShare.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.Clipboard, "Clipboard.svg", null, _currentIconTheme);
 
-            AddIcon(FunctionType.NoiseReduction, "NoiseReduction.svg");
-            AddIcon(FunctionType.SubtitleTranscription, "SubtitleTranscription.svg");
-            AddIcon(FunctionType.PortraitCenter, "PortraitCenter.svg");
+            AddFunctionType(FunctionType.NoiseReduction, "NoiseReduction.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.SubtitleTranscription, "SubtitleTranscription.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.PortraitCenter, "PortraitCenter.svg", null, _currentIconTheme);
 
-            AddIcon(FunctionType.ElteriaApp, ResolveElteriaIconFile());
-            AddIcon(FunctionType.BratelixAISearch, "BratelixAISearch.svg");
-            AddIcon(FunctionType.ScreenTouch, "ScreenTouch.svg");
-            AddIcon(FunctionType.EyeProtection, "EyeProtection.svg");
-            AddIcon(FunctionType.Calc, "Calc.svg");
-            AddIcon(FunctionType.Notebook, "Notebook.svg");
-            AddIcon(FunctionType.ScreenShot, "ScreenShot.svg");
-            AddIcon(FunctionType.TaskManager, "TaskManager.svg");
-            AddIcon(FunctionType.Recorder, "Recorder.svg");
-            AddIcon(FunctionType.Magnifier, "Magnifier.svg");
-            AddIcon(FunctionType.LiveCaption, "LiveCaption.svg");
-            AddIcon(FunctionType.PersonalKnowledgeBase, "PersonalKnowledgeBase.svg");
-            AddIcon(FunctionType.AiXX, "AiDocument.svg");
+            AddFunctionType(FunctionType.ElteriaApp, ResolveElteriaIconFile(), null, _currentIconTheme);
+            AddFunctionType(FunctionType.BratelixAISearch, "BratelixAISearch.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.ScreenTouch, "ScreenTouch.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.EyeProtection, "EyeProtection.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.Calc, "Calc.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.Notebook, "Notebook.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.ScreenShot, "ScreenShot.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.TaskManager, "TaskManager.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.Recorder, "Recorder.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.Magnifier, "Magnifier.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.LiveCaption, "LiveCaption.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.PersonalKnowledgeBase, "PersonalKnowledgeBase.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.AiXX, "AiDocument.svg", null, _currentIconTheme);
 
-            AddIcon(FunctionType.PcCleaner, "SystemOptimization_Normal.svg");
-            AddIcon(FunctionType.SystemAccelerate, "SystemAccelerate.svg");
-            AddIcon(FunctionType.SystemOptimization, "SystemOptimization_Normal.svg");
+            AddFunctionType(FunctionType.PcCleaner, "SystemOptimization_Normal.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.SystemAccelerate, "SystemAccelerate.svg", null, _currentIconTheme);
+            AddFunctionType(FunctionType.SystemOptimization, "SystemOptimization_Normal.svg", null, _currentIconTheme);
 
             FunctionIconMap.NotifyRefreshed();
         }

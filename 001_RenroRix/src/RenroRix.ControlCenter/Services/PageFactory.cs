@@ -34,6 +34,8 @@ namespace RenroRix.ControlCenter.Models
             Register(PageKey.EyeProtection, parameter => parameter is EyeProtectionService service
                 ? new EyeProtectionPage(service)
                 : new EyeProtectionPage());
+            Register(PageKey.PadShareEdge, p => new PadShareEdgePage(p as IEnumerable<DeviceModel> ?? []));
+            Register(PageKey.PadShareEdgeTeaching, p => new PadShareEdgeTeachingPage(p is true));
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -549,7 +550,7 @@ public partial class ControlCenterViewModel : ObservableObject, IDisposable
                 FirstPowerSaveNotificationService.RequestPrompt(
                     FirstPowerSavePromptSource.PendingModeChange,
                     previousMode!.Value,
-                    pending: true);
+                    isFirstPowerSave: true);
                 return;
             }
         }
@@ -762,5 +763,52 @@ public partial class ControlCenterViewModel : ObservableObject, IDisposable
         }
 
         ApplyPerformanceModeSelection(CurrentPerformanceMode);
+    }
+
+    private void ApplyPerformanceModeSelection(PerformanceModeValue? selectedMode)
+    {
+        foreach (var option in _performanceModeOptions)
+        {
+            option.ApplySelected(selectedMode.HasValue && option.Value == selectedMode.Value);
+        }
+    }
+
+    private void NotifyPerformanceModeAvailabilityChanged()
+    {
+        OnPropertyChanged(nameof(CanSelectPerformanceMode));
+        _selectPerformanceModeCommand?.NotifyCanExecuteChanged();
+    }
+
+    private static bool IsAcPowerConnected()
+    {
+        return System.Windows.Forms.SystemInformation.PowerStatus.PowerLineStatus
+            == System.Windows.Forms.PowerLineStatus.Online;
+    }
+
+    private string GetVisiblePerformanceModesLogValue()
+    {
+        return $"[{string.Join(",", _performanceModeOptions.Select(option => option.Value))}]";
+    }
+
+    private static string GetPerformanceModeDisplayName(PerformanceModeValue mode)
+    {
+        return mode switch
+        {
+            PerformanceModeValue.Silence => Strings.BatteryMode_Silence,
+            PerformanceModeValue.Balance => Strings.BatteryMode_Balance,
+            PerformanceModeValue.Speed => Strings.BatteryMode_Performance,
+            PerformanceModeValue.Decepticon => Strings.BatteryMode_Decepticon,
+            PerformanceModeValue.Intelligent => Strings.BatteryMode_Smart,
+            PerformanceModeValue.LongBatteryLife => Strings.BatteryMode_PowerSave,
+            _ => mode.ToString()
+        };
+    }
+
+
+    [SuppressMessage("Roslynator", "RCS1213:Remove unused member declaration.", Justification = "<Pending>")]
+    partial void OnIsLoggedInChanged(bool value)
+    {
+        EnsureDeviceCenterStatusInitialized();
+        RebuildDeviceCenterStatusTips();
     }
 }

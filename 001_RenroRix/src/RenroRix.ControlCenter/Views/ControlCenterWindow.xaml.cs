@@ -868,7 +868,6 @@ public partial class ControlCenterWindow : Window
     {
         if (e.Key != Key.Escape)
         {
-            e.Handled = true;
             return;
         }
 

@@ -372,7 +372,7 @@ public partial class ControlCenterViewModel : ObservableObject, IDisposable
             _isHdrEnabled = hdrState.IsEnabled ?? false;
             if (!state.IsSupported)
             {
-                if (_eyeProtectionInfo.Version == EyeProtectionVersion.Physical)
+                if (_eyeProtectionInfo.Version == EyeProtectionVersion.Dynamic)
                 {
                     SetFunctionButtonEnable(FunctionType.EyeProtection, true);
                     _log.Warn($"EyeProtection dynamic state unavailable: {AppLog.MaskMessage(state.Error ?? string.Empty)}");
@@ -431,7 +431,7 @@ public partial class ControlCenterViewModel : ObservableObject, IDisposable
 
     private bool HasEyeProtectionSubPage { 
         get {
-            return _eyeProtectionInfo?.Version == EyeProtectionVersion.Physical;
+            return _eyeProtectionInfo?.Version == EyeProtectionVersion.Dynamic;
         }
     }
 
@@ -508,9 +508,9 @@ public partial class ControlCenterViewModel : ObservableObject, IDisposable
             mainWindow.WebViewService.HandleJsResponse(
                 "register_eye_protection_change",
                 responseData,
-                callbackId: -1,
-                reqCode: 0,
-                reqData: null);
+                queryId: -1,
+                errorCode: 0,
+                requestParamsJson: null);
         }
     }
 

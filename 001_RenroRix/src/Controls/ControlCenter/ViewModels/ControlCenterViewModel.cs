@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using SharpVectors.Converters;
 using SharpVectors.Renderers.Wpf;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Text.Json;
 using System.Windows;
@@ -11,13 +12,12 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media.TextFormatting;
 using System.Windows.Threading;
-using RenroRix.Behaviors;
 using RenroRix.ControlCenter.Models;
 using RenroRix.ControlCenter.Services;
-using RenroRix.ControlCenter.Services.Fan;
-using RenroRix.DeviceManager.Services.Ipc;
 using RenroRix.Resources;
 using RenroRix.Services;
+using RenroRix.Services.Miracast;
+using RenroRix.Services.SmartShare;
 using static System.Text.Json.JsonSerializer;
 
 namespace RenroRix.ControlCenter.ViewModels;
@@ -81,7 +81,7 @@ public partial class ControlCenterViewModel
             oldTimeout.Dispose();
         }
 
-        var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(FunctionErrorTipTimeoutSeconds));
+        var timeout = new CancellationTokenSource(TimeSpan.FromMilliseconds(FunctionErrorTipDurationMilliseconds));
         _functionErrorTipTimeouts[type] = timeout;
 
         timeout.Token.Register(() =>
@@ -167,6 +167,221 @@ public partial class ControlCenterViewModel
         {
             _avatarLoadCts = null;
             cts.Dispose();
+        }
+    }
+
+    private IAsyncRelayCommand? elteriaAppCommand;
+    private IRelayCommand? personalKnowledgeBaseCommand;
+    private IAsyncRelayCommand? bratelixAISearchCommand;
+    private IRelayCommand? aiXXCommand;
+    private IAsyncRelayCommand? pcCleanerCommand;
+    private IAsyncRelayCommand? systemAccelerateCommand;
+    private IAsyncRelayCommand? eyeProtectionCommand;
+    private IRelayCommand? openDeviceCenterCommand;
+    private IRelayCommand<DeviceModel>? devicePanelClickCommand;
+
+    public ObservableCollection<DeviceCenterStatusTip> DeviceCenterStatusTips => _deviceCenterStatusTips;
+
+    public Task RefreshDeviceCenterStatusAsync()
+    {
+        lock (_deviceCenterStatusRefreshSync)
+        {
+            if (_deviceCenterStatusRefreshTask is { IsCompleted: false } running)
+            {
+                return running;
+            }
+
+            return _deviceCenterStatusRefreshTask = RefreshDeviceCenterStatusCoreAsync();
+        }
+    }
+
+    private Task ElteriaApp() => RunEntryActionAsync(FunctionType.ElteriaApp, _actionService.OpenElteriaAsync);
+
+    private Task BratelixAISearch() => RunEntryActionAsync(FunctionType.BratelixAISearch, _actionService.OpenBratelixAISearchAsync);
+
+    private Task PcCleaner() => RunEntryActionAsync(FunctionType.PcCleaner, _actionService.OpenPcCleanerAsync);
+
+    private Task SystemAccelerate() => RunEntryActionAsync(FunctionType.SystemAccelerate, _actionService.OpenSystemAccelerateAsync);
+
+    // Neither entry has a program behind it in this product: the button only says so.
+    private void PersonalKnowledgeBase() => ShowFunctionButtonErrorTip(FunctionType.PersonalKnowledgeBase, Strings.ControlCenter_OpenFailed);
+
+    private void AiXX() => ShowFunctionButtonErrorTip(FunctionType.AiXX, Strings.ControlCenter_OpenFailed);
+
+    private Task EyeProtection()
+    {
+        OpenEyeProtectionRequested?.Invoke();
+        return Task.CompletedTask;
+    }
+
+    private void OpenDeviceCenter() => OpenDeviceCenterRequested?.Invoke();
+
+    private void DevicePanelClick(DeviceModel? device)
+    {
+        if (device is not null)
+        {
+            DevicePanelDetailRequested?.Invoke(device);
+        }
+    }
+
+    [RelayCommand]
+    private void KeyboardMouseShare() => OpenKeyboardMouseShareDeviceListRequested?.Invoke();
+
+    private async Task RunEntryActionAsync(FunctionType type, Func<Task<bool>> action)
+    {
+        bool opened;
+        try
+        {
+            opened = await action().ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            _log.Error(ex, $"Entry action failed: type={type}");
+            opened = false;
+        }
+
+        if (opened)
+        {
+            RequestHideControlCenter(type);
+            return;
+        }
+
+        ShowFunctionButtonErrorTip(type, Strings.ControlCenter_OpenFailed);
+    }
+
+    private Task CloseMiracastAsync() =>
+        CloseFunctionAsync(FunctionType.Miracast, MiracastRuntimeService.Instance.StopAsync);
+
+    private Task CloseSmartShareDesktopAsync() =>
+        CloseFunctionAsync(FunctionType.SmartShareDesktop, SmartShareService.Instance.CloseDesktopAsync);
+
+    private Task CloseHotSpotShareAsync() =>
+        CloseFunctionAsync(FunctionType.HotSpotShare, SmartShareService.Instance.DisconnectNetCollabAsync);
+
+    // Asks the host to close the function on its remembered device; the host's state event then closes the button.
+    private async Task CloseFunctionAsync(FunctionType type, Func<string, Task<bool>> close)
+    {
+        if (!_openedFunctionDeviceIds.TryGetValue(type, out var deviceId))
+        {
+            SetFunctionButtonClosed(type);
+            return;
+        }
+
+        _closingFunctionTypes.Add(type);
+        SetFunctionButtonBusy(type, true);
+        bool closed;
+        try
+        {
+            closed = await close(deviceId).ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            _log.Error($"Close function failed: type={type}, error={AppLog.MaskMessage(ex.Message)}", ex);
+            closed = false;
+        }
+
+        if (!closed)
+        {
+            _closingFunctionTypes.Remove(type);
+            SetFunctionButtonBusy(type, false);
+            ShowFunctionButtonErrorTip(type, Strings.ControlCenter_DisconnectFailed);
+        }
+    }
+
+    private void EnsureSmartShareConnected()
+    {
+        _ = ConnectSmartShareAsync();
+
+        static async Task ConnectSmartShareAsync()
+        {
+            try
+            {
+                await SmartShareService.Instance.ConnectAsync().ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                _log.Warn("EnsureSmartShareConnected failed: " + AppLog.MaskMessage(ex.Message));
+            }
+        }
+    }
+
+    private static string GetStringResource(string key, string fallback) =>
+        Strings.ResourceManager.GetString(key, Strings.Culture) ?? fallback;
+
+    private bool IsFunctionButtonOpened(FunctionType type) =>
+        _functionLookup.TryGetValue(type, out var model) && model.Opened;
+
+    private bool IsFunctionButtonOpening(FunctionType type) =>
+        _functionLookup.TryGetValue(type, out var model) && model.Opening;
+
+    private void SetFunctionButtonOpened(FunctionType type) => SetFunctionButtonState(type, opened: true, opening: false);
+
+    private void SetFunctionButtonOpening(FunctionType type) => SetFunctionButtonState(type, opened: false, opening: true);
+
+    private void SetFunctionButtonClosed(FunctionType type)
+    {
+        _openedFunctionDeviceIds.Remove(type);
+        SetFunctionButtonState(type, opened: false, opening: false);
+    }
+
+    private void SetFunctionButtonState(FunctionType type, bool opened, bool opening)
+    {
+        if (_functionLookup.TryGetValue(type, out var model))
+        {
+            model.Opened = opened;
+            model.Opening = opening;
+            model.IsBusy = false;
+        }
+    }
+
+    private void SetFunctionButtonBusy(FunctionType type, bool busy)
+    {
+        if (_functionLookup.TryGetValue(type, out var model))
+        {
+            model.IsBusy = busy;
+        }
+    }
+
+    private void SetFunctionButtonEnable(FunctionType type, bool enable)
+    {
+        if (_functionLookup.TryGetValue(type, out var model))
+        {
+            model.Enable = enable;
+        }
+    }
+
+    private void ShowFunctionButtonErrorTip(FunctionType type, string text)
+    {
+        if (!_functionLookup.TryGetValue(type, out var model))
+        {
+            return;
+        }
+
+        model.ErrorTipText = text;
+        model.Description = text;
+        ScheduleTemporaryFunctionErrorTipClear(model);
+    }
+
+    private void RememberFunctionDevice(FunctionType type, string deviceId)
+    {
+        if (!string.IsNullOrWhiteSpace(deviceId))
+        {
+            _openedFunctionDeviceIds[type] = deviceId;
+        }
+    }
+
+    private bool IsRememberedFunctionDevice(FunctionType type, string deviceId) =>
+        _openedFunctionDeviceIds.TryGetValue(type, out var remembered)
+        && string.Equals(remembered, deviceId, StringComparison.Ordinal);
+
+    private bool IsCancelledNetCollabDevice(string deviceId) =>
+        !string.IsNullOrWhiteSpace(deviceId) && _cancelledNetCollabDevices.Contains(deviceId);
+
+    private void RemoveCancelledNetCollabDevice(string deviceId)
+    {
+        if (!string.IsNullOrWhiteSpace(deviceId))
+        {
+            _cancelledNetCollabDevices.Remove(deviceId);
         }
     }
 }

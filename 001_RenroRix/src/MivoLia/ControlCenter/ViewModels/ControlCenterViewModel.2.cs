@@ -59,45 +59,6 @@ namespace RenroRix.ControlCenter.ViewModels;
 
 public partial class ControlCenterViewModel : ObservableObject, IDisposable
 {
-    private void ApplyPerformanceModeSelection(PerformanceModeValue? selectedMode)
-    {
-        foreach (var option in _performanceModeOptions)
-        {
-            option.ApplySelected(selectedMode.HasValue && option.Value == selectedMode.Value);
-        }
-    }
-
-    private void NotifyPerformanceModeAvailabilityChanged()
-    {
-        OnPropertyChanged(nameof(CanSelectPerformanceMode));
-        _selectPerformanceModeCommand?.NotifyCanExecuteChanged();
-    }
-
-    private static bool IsAcPowerConnected()
-    {
-        return System.Windows.Forms.SystemInformation.PowerStatus.PowerLineStatus
-            == System.Windows.Forms.PowerLineStatus.Online;
-    }
-
-    private string GetVisiblePerformanceModesLogValue()
-    {
-        return $"[{string.Join(",", _performanceModeOptions.Select(option => option.Value))}]";
-    }
-
-    private static string GetPerformanceModeDisplayName(PerformanceModeValue mode)
-    {
-        return mode switch
-        {
-            PerformanceModeValue.Silence => Strings.BatteryMode_Silence,
-            PerformanceModeValue.Balance => Strings.BatteryMode_Balance,
-            PerformanceModeValue.Speed => Strings.BatteryMode_Performance,
-            PerformanceModeValue.Decepticon => Strings.BatteryMode_Decepticon,
-            PerformanceModeValue.Intelligent => Strings.BatteryMode_Smart,
-            PerformanceModeValue.LongBatteryLife => Strings.BatteryMode_PowerSave,
-            _ => mode.ToString()
-        };
-    }
-
     [ObservableProperty]
     public partial ImageSource DeviceCenterLogo { get; set; }
 
@@ -144,12 +105,6 @@ public partial class ControlCenterViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     public partial string UserId { get; set; }
 
-    [SuppressMessage("Roslynator", "RCS1213:Remove unused member declaration.", Justification = "<Pending>")]
-    partial void OnIsLoggedInChanged(bool value)
-    {
-        EnsureDeviceCenterStatusInitialized();
-        RebuildDeviceCenterStatusTips();
-    }
 
     [RelayCommand]
     private async Task AvatarClickAsync()

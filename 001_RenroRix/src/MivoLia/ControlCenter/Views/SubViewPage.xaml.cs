@@ -116,7 +116,7 @@ public partial class SubViewPage : Page
         {
             var targetClusterType = parameter is DeviceListClusterType clusterType
                 ? clusterType
-                : DeviceListClusterType.Device;
+                : DeviceListClusterType.None;
             if (listViewModel.ClusterType != targetClusterType)
                 ReleaseCachedDeviceListPage();
         }

@@ -1666,9 +1666,10 @@ public partial class DeviceCenterListViewModel : ObservableObject, IDisposable
 
                 var selection = CameraCooperationProtocol.ResolveCameraSelection(camera.Id, camera.Facing);
                 await SmartShareService.Instance.SelectCombinedCameraAsync(
-                    selection.DeviceId,
+                    selection.CameraId,
                     selection.Facing,
-                    enable: true);
+                    isSelected: true,
+                    isReset: false);
             }
             else
             {
@@ -1679,9 +1680,10 @@ public partial class DeviceCenterListViewModel : ObservableObject, IDisposable
 
                 var selection = CameraCooperationProtocol.ResolveCameraSelection(camera.Id, camera.Facing);
                 await SmartShareService.Instance.SelectCombinedCameraAsync(
-                    selection.DeviceId,
+                    selection.CameraId,
                     selection.Facing,
-                    enable: false);
+                    isSelected: false,
+                    isReset: false);
             }
         }
         catch (Exception ex)
@@ -1712,10 +1714,10 @@ public partial class DeviceCenterListViewModel : ObservableObject, IDisposable
                       $"facing={selection.Facing}");
 
             await SmartShareService.Instance.SelectCombinedCameraAsync(
-                selection.DeviceId,
+                selection.CameraId,
                 selection.Facing,
-                enable: false,
-                suppressUi: true);
+                isSelected: false,
+                isReset: true);
 
             CameraSelectionStateCoordinator.ApplyDisconnected(
                 camera,

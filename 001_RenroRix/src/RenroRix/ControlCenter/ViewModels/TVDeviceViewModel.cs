@@ -195,9 +195,9 @@ public sealed class TVDeviceViewModel : DeviceDetailViewModelBase
 
     private void OnDeviceSynergyStagePropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(DeviceSynergyStageModel.SubWorkStates))
+        if (e.PropertyName == nameof(DeviceSynergyStage.SubWorkStates))
             AttachSubWorkStates(Device.CurDeviceSynergyStage.SubWorkStates);
-        if (e.PropertyName is nameof(DeviceSynergyStageModel.State) or nameof(DeviceSynergyStageModel.SubWorkStates))
+        if (e.PropertyName is nameof(DeviceSynergyStage.State) or nameof(DeviceSynergyStage.SubWorkStates))
             RunOnUi(RefreshFromDeviceSynergyState);
     }
 

@@ -80,7 +80,7 @@ namespace RenroRix.ControlCenter.ViewModels
             SetBusy(true);
             try
             {
-                var stateTask = _service.GetStateAsync(EyeProtectionVersion.New);
+                var stateTask = _service.GetStateAsync(EyeProtectionVersion.Dynamic);
                 var hdrTask = _service.GetHdrStateAsync();
                 await Task.WhenAll(stateTask, hdrTask);
                 if (_disposed)

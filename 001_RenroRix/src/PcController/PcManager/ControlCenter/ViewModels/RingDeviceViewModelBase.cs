@@ -7,10 +7,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using RenroRix.ControlCenter;
 using RenroRix.ControlCenter.Localization;
 using RenroRix.ControlCenter.Models;
-using RenroRix.ControlCenter.Picture;
 using RenroRix.ControlCenter.Views;
 using RenroRix.Themes;
-using RenroRix.WebViewContracts.Models;
 
 namespace RenroRix.ControlCenter.ViewModels;
 

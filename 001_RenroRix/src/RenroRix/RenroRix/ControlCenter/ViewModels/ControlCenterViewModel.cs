@@ -12,22 +12,13 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using RenroRix.Nfc;
-using RenroRix.Services.Discovery.Mdns;
-using RenroRix.Services.Discovery.QuickConnect;
 using RenroRix.ControlCenter.Converters;
 using RenroRix.ControlCenter.Models;
-using RenroRix.ControlCenter.Models.DeviceModelConfig;
 using RenroRix.ControlCenter.Services;
-using RenroRix.ControlCenter.Utils;
 using RenroRix.ControlCenter.Views;
 using AccountService = RenroRix.Services.AccountService;
 using LoginInfo = RenroRix.Services.LoginInfo;
 using RenroRix.Resources;
-using AppLanguageService = RenroRix.Services.LanguageService;
-using DiscoveredAuthDevice = RenroRix.Services.Discovery.QuickConnect.DiscoveredAuthDevice;
-using DiscoveredDevice = RenroRix.Services.Discovery.Mdns.DiscoveredDevice;
-using AudioEntryModel = RenroRix.ControlCenter.Models.AudioEntryModel;
 using SmartShare = RenroRix.Services.SmartShare;
 using AppThemeManager = RenroRix.Themes.ThemeManager;
 using WebViewService = RenroRix.Services.WebViewService;
@@ -171,7 +162,7 @@ namespace RenroRix.ControlCenter.ViewModels
                         IsFusionDeviceCenterDevice(device)
                         && !ReferenceEquals(device, _cameraBallDevice)),
                     _currentAccountPinnedDeviceIds,
-                    device => device.CurDeviceSynergyStage.State != Models.DeviceSynergySpaceStageStreamProgressState.None,
+                    device => device.CurDeviceSynergyStage.State != DeviceSynergyState.None,
                     device => device.Id,
                     SmartShare.SmartShareService.Instance.AreMiracastDeviceIdsEquivalent)
                 .Take(_cameraBallDevice is null ? 3 : 2)

@@ -380,7 +380,7 @@ public partial class PadDeviceViewModel : RingDeviceViewModelBase
     {
         if (action is PadAction.Clone or PadAction.Extend)
         {
-            var presentation = PadCooperationFailureNotificationPolicy.GetPresentation();
+            var presentation = PadCooperationFailureNotificationPolicy.GetPresentation(exceptionCode: -1);
             HandleOperationFailure(action, desired, presentation.Content, showToast: false);
             PadCooperationFailureNotificationService.ShowOperationFailure(Device.Id);
         }
@@ -400,6 +400,8 @@ public partial class PadDeviceViewModel : RingDeviceViewModelBase
         _pendingDesired = false;
         SetItemsEnabled(true);
     }
+
+    private bool HasPendingOperation() => _pendingAction.HasValue;
 
     private void ClearOtherActionVisuals(PadAction activeAction)
     {
@@ -537,7 +539,7 @@ public partial class PadDeviceViewModel : RingDeviceViewModelBase
 
         if (action is PadAction.Clone or PadAction.Extend)
         {
-            var presentation = PadCooperationFailureNotificationPolicy.GetPresentation();
+            var presentation = PadCooperationFailureNotificationPolicy.GetPresentation(exceptionCode: -1);
             HandleOperationFailure(action, desired, presentation.Content, showToast: false);
             PadCooperationFailureNotificationService.ShowOperationFailure(Device.Id);
         }
