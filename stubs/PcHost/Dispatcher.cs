@@ -56,6 +56,7 @@ internal sealed partial class Dispatcher
         };
         _businessRules = new(StringComparer.Ordinal);
         AddControlCenterRules();
+        AddFlyoutRules();
     }
 
     // xpm2_lansara_host_thrift_v1: InvokeJson("Invoke", <JSON-RPC request>).
