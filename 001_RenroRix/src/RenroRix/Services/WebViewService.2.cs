@@ -5,6 +5,7 @@ using RenroRix.ControlCenter.Services;
 using RenroRix.Interop;
 using RenroRix.Logging;
 using RenroRix.Settings;
+using RenroRix.Svrc.Business;
 using RenroRix.WebView;
 
 namespace RenroRix.Services;
