@@ -283,6 +283,18 @@ partial class WebViewService : IWebViewService
                 PortraitCenterService.Instance.HandleStateChanged(response);
             }
 
+            if (queryId == -1 &&
+                method == "register_ai_noise_canceling_mode_change")
+            {
+                NoiseSuppressionRpcService.Instance.HandleMicrophoneNoiseStateChanged(response);
+            }
+
+            if (queryId == -1 &&
+                method == "register_spk_noise_canceling_mode_change")
+            {
+                NoiseSuppressionRpcService.Instance.HandleSpeakerNoiseStateChanged(response);
+            }
+
             if (method == "get_rubbish_detail")
             {
                 response = RememberRubbishCleanupIconNamesAndSanitize(response);
