@@ -1,6 +1,5 @@
 using RenroRix.ControlCenter.Models;
 using RenroRix.ControlCenter.Services;
-using RenroRix.ControlCenter.ViewModels.DeviceDetailTab;
 using RenroRix.ControlCenter.Views;
 using RenroRix.Logging;
 using RenroRix.Services.SmartShare;
