@@ -9,8 +9,7 @@ public class SmartShareTests
 {
     private const string Phone = "ph-3f9a1c20";
     private const string Pad = "pd-81c07e45";
-    private const string Tv = "tv-07aa4f93";
-    private const string GoneTv = "tv-00000000";
+    private const string Tv = MiracastTestRuntime.Tv;
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     private readonly PcHostFixture _host;
 
@@ -54,61 +53,15 @@ public class SmartShareTests
     }
 
     [Fact]
-    public async Task MiracastEventsReachTheRuntimeServiceThroughTheCallbackPipe()
-    {
-        var runtime = new MiracastRuntimeService(
-            MiracastRuntimeProductionDependencies.Create() with { Devices = new TvStore(), Dispatcher = new InlineDispatcher() });
-        runtime.Initialize();
-        var connected = new TaskCompletionSource<MiracastStateChange>(TaskCreationOptions.RunContinuationsAsynchronously);
-        runtime.StateChanged += change =>
-        {
-            if (change.State == MiracastRuntimeState.Connected) connected.TrySetResult(change);
-        };
-        try
-        {
-            Assert.True(await runtime.StartOrSwitchAsync(Tv, MiracastProjectionMode.Extend));
-
-            var change = await connected.Task.WaitAsync(Wait);
-            Assert.Equal((Tv, MiracastProjectionMode.Extend), (change.DeviceId, change.Mode));
-        }
-        finally
-        {
-            await SmartShareService.Instance.StopMiracastAsync();
-            runtime.Shutdown();
-        }
-    }
-
-    [Fact]
     public async Task AnErrorReplyFailsTheMiracastOperation()
     {
-        var runtime = new MiracastRuntimeService(
-            MiracastRuntimeProductionDependencies.Create() with { Devices = new TvStore(), Dispatcher = new InlineDispatcher() });
+        var runtime = MiracastTestRuntime.Create();
         var states = new List<MiracastRuntimeState>();
         runtime.StateChanged += change => states.Add(change.State);
 
-        Assert.False(await runtime.StartOrSwitchAsync(GoneTv, MiracastProjectionMode.Clone));
+        Assert.False(await runtime.StartOrSwitchAsync(MiracastTestRuntime.GoneTv, MiracastProjectionMode.Clone));
 
         Assert.Equal([MiracastRuntimeState.Connecting, MiracastRuntimeState.Failed], states);
-    }
-
-    // The device list that the Control Center keeps (DeviceService) holds just the TV here.
-    private sealed class TvStore : IMiracastDeviceStore
-    {
-        public MiracastDeviceSnapshot? Find(string deviceId) =>
-            deviceId is Tv or GoneTv ? new MiracastDeviceSnapshot(deviceId, MiracastProjectionMode.Unknown, false, false) : null;
-
-        public void SetOpening(string deviceId, MiracastProjectionMode mode) { }
-
-        public void SetConnected(string deviceId, MiracastProjectionMode mode, bool rememberMode = true) { }
-
-        public void SetError(string deviceId, string statusText) { }
-
-        public void SetDisconnected(string deviceId, bool error, string statusText) { }
-    }
-
-    private sealed class InlineDispatcher : IMiracastDispatcher
-    {
-        public void Post(Action action) => action();
     }
 }
 

@@ -12,7 +12,7 @@ namespace RenroRix.Tests;
 [Collection("PcHost")]
 public class StartTests
 {
-    private const string Tv = "tv-07aa4f93";
+    private const string Tv = MiracastTestRuntime.Tv;
 
     [Fact]
     public async Task TheFirstInstanceStays_ASecondHandsItsCommandLineOverAndExits()
@@ -52,8 +52,7 @@ public class StartTests
     [Fact]
     public async Task TheModePopupsChoiceStartsTheProjectionOnTheHost()
     {
-        var runtime = new MiracastRuntimeService(
-            MiracastRuntimeProductionDependencies.Create() with { Devices = new TvStore(), Dispatcher = new InlineDispatcher() });
+        var runtime = MiracastTestRuntime.Create();
         runtime.Initialize();
         var connected = new TaskCompletionSource<MiracastStateChange>(TaskCreationOptions.RunContinuationsAsynchronously);
         runtime.StateChanged += change =>
@@ -87,24 +86,5 @@ public class StartTests
         }
 
         public void ShowFunctionKeyLaunchFailure(FunctionKeyLaunchFailureType failure, string source) => Failure = (failure, source);
-    }
-
-    private sealed class TvStore : IMiracastDeviceStore
-    {
-        public MiracastDeviceSnapshot? Find(string deviceId) =>
-            deviceId == Tv ? new MiracastDeviceSnapshot(deviceId, MiracastProjectionMode.Unknown, false, false) : null;
-
-        public void SetOpening(string deviceId, MiracastProjectionMode mode) { }
-
-        public void SetConnected(string deviceId, MiracastProjectionMode mode, bool rememberMode = true) { }
-
-        public void SetError(string deviceId, string statusText) { }
-
-        public void SetDisconnected(string deviceId, bool error, string statusText) { }
-    }
-
-    private sealed class InlineDispatcher : IMiracastDispatcher
-    {
-        public void Post(Action action) => action();
     }
 }
