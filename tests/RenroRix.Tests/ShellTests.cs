@@ -36,15 +36,19 @@ public class ShellTests
     public async Task SingleInstance_ForwardsCommandLineToFirstInstance()
     {
         // The first instance's pipe carries a Windows ACL; here the test stands at its end of the pipe.
-        using var first = SingleInstanceManager.Create();
         await using var pipe = new NamedPipeServerStream(
             $"RenroRix_SingleInstance_Pipe_{Process.GetCurrentProcess().SessionId}",
             PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         var accepted = pipe.WaitForConnectionAsync();
 
-        using var second = SingleInstanceManager.Create();
-        Assert.False(second.IsFirstInstance);
-        await second.ForwardCommandLineAsync(["--open", "mi://device center"]);
+        // A mutex belongs to the thread that took it: both instances start and end on one thread.
+        await Task.Run(() =>
+        {
+            using var first = SingleInstanceManager.Create();
+            using var second = SingleInstanceManager.Create();
+            Assert.False(second.IsFirstInstance);
+            second.ForwardCommandLineAsync(["--open", "mi://device center"]).GetAwaiter().GetResult();
+        });
 
         await accepted.WaitAsync(TimeSpan.FromSeconds(10));
         var line = await new StreamReader(pipe).ReadLineAsync();

@@ -14,15 +14,16 @@ public class StartTests
 {
     private const string Tv = MiracastTestRuntime.Tv;
 
+    // A mutex belongs to the thread that took it: both instances start and end on one thread.
     [Fact]
-    public async Task TheFirstInstanceStays_ASecondHandsItsCommandLineOverAndExits()
+    public Task TheFirstInstanceStays_ASecondHandsItsCommandLineOverAndExits() => Task.Run(() =>
     {
         using var first = SingleInstanceManager.Create();
         using var second = SingleInstanceManager.Create();
 
-        Assert.True(await StartupCommandLine.ClaimOrForwardAsync(first, [], _ => { }));
-        Assert.False(await StartupCommandLine.ClaimOrForwardAsync(second, [StartupCommandLine.OpenClipboardSettings], _ => { }));
-    }
+        Assert.True(StartupCommandLine.ClaimOrForwardAsync(first, [], _ => { }).GetAwaiter().GetResult());
+        Assert.False(StartupCommandLine.ClaimOrForwardAsync(second, [StartupCommandLine.OpenClipboardSettings], _ => { }).GetAwaiter().GetResult());
+    });
 
     [Fact]
     public void CommandLinesReachTheirHandlers()
