@@ -4,11 +4,15 @@ using Tests.Shared;
 using TalneLin.Models;
 using Xunit;
 
+// The host's fixture points TMPDIR at its own folder for its lifetime: no other test runs meanwhile.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TalneLin.Tests;
 
 // Starts stubs/PcHost in a TMPDIR of this test process's own (named pipes are sockets there).
 public sealed class PcHostFixture : IDisposable
 {
+    private readonly string? _previousTmp = Environment.GetEnvironmentVariable("TMPDIR");
     private readonly string _tmp = Directory.CreateTempSubdirectory("talnelin-pipes-").FullName;
     private readonly PcHostProcess _host;
 
@@ -21,6 +25,7 @@ public sealed class PcHostFixture : IDisposable
     public void Dispose()
     {
         _host.Dispose();
+        Environment.SetEnvironmentVariable("TMPDIR", _previousTmp);
         Directory.Delete(_tmp, recursive: true);
     }
 }
