@@ -80,7 +80,8 @@ namespace RenroRix.Notifications
         {
             NotificationService.Instance.Close(item);
         }
-            private static void OnToastShow(TelephoneToastShowEvent e)
+
+        private static void OnToastShow(TelephoneToastShowEvent e)
         {
             if (SwitchToUiThreadOrDrop(() => OnToastShow(e))) return;
             if (_viewModel is not null && TelephoneNotificationPolicy.IsCurrentCall(_deviceId, e.DeviceId))
