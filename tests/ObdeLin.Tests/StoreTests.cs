@@ -26,6 +26,8 @@ public sealed class StoreFixture : IDisposable
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
+        // the stand-in is on loopback: a proxy that the environment names must not stand between
+        Environment.SetEnvironmentVariable("no_proxy", "127.0.0.1");
         Server = StoreServer.Start(CatalogPath, port);
         // ApiClient reads the setting once, when it is first used
         Environment.SetEnvironmentVariable("OBDELIN_STORE_URL", Server.BaseUrl.TrimEnd('/'));
