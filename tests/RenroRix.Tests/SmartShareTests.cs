@@ -53,6 +53,54 @@ public class SmartShareTests
     }
 
     [Fact]
+    public async Task TheHostsUpdateEventsReachTheProgram()
+    {
+        var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Action<string> onEvent = json =>
+        {
+            if (json.Contains("smartshare.update.event.downloadProgress")) received.TrySetResult(json);
+        };
+        SmartShareService.Instance.CallbackEventReceived += onEvent;
+        try
+        {
+            _host.Control("event smartshare.update.event.downloadProgress {\"progress\":42}");
+
+            Assert.Contains("42", await received.Task.WaitAsync(Wait));
+        }
+        finally
+        {
+            SmartShareService.Instance.CallbackEventReceived -= onEvent;
+        }
+    }
+
+    [Fact]
+    public async Task AWebMiracastStartMovesTheRuntimesState()
+    {
+        var runtime = MiracastTestRuntime.Create();
+        runtime.Initialize();
+        var states = new List<MiracastRuntimeState>();
+        var connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        runtime.StateChanged += change =>
+        {
+            states.Add(change.State);
+            if (change.State == MiracastRuntimeState.Connected) connected.TrySetResult();
+        };
+        try
+        {
+            var result = await runtime.InvokeOperationResultRawAsync("smartshare.miracast.start", $"{{\"idhash\":\"{Tv}\",\"mode\":1}}");
+
+            Assert.Contains("\"ok\":true", result);
+            await connected.Task.WaitAsync(Wait);
+            Assert.Equal(MiracastRuntimeState.Connecting, states[0]);
+        }
+        finally
+        {
+            await SmartShareService.Instance.StopMiracastAsync();
+            runtime.Shutdown();
+        }
+    }
+
+    [Fact]
     public async Task AnErrorReplyFailsTheMiracastOperation()
     {
         var runtime = MiracastTestRuntime.Create();

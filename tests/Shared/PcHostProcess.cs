@@ -43,6 +43,13 @@ public sealed class PcHostProcess : IDisposable
         return host;
     }
 
+    // A control line on the stand-in's stdin (`event <method> <params-json>`, `device <json>`, `business …`).
+    public void Control(string line)
+    {
+        _host.StandardInput.WriteLine(line);
+        _host.StandardInput.Flush();
+    }
+
     public void Dispose()
     {
         _host.Kill(entireProcessTree: true);

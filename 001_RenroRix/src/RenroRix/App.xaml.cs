@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
+using RenroRix.ControlCenter.Models;
 using RenroRix.ControlCenter.Services;
 using RenroRix.ControlCenter.ViewModels;
 using RenroRix.ControlCenter.Views;
@@ -225,10 +226,19 @@ public partial class App : Application, IStartupCommandTarget
         _exitConfirmHandler.ExitConfirmed += ExitApplication;
     }
 
-    private static void StartHostServices()
+    private void StartHostServices()
     {
         MiracastRuntimeService.Instance.Initialize();
         SmartShareService.Instance.SetCameraBallService(new CameraBallService());
+        SmartShareService.Instance.ClipboardSyncShowClipboardWindow += () => _ = OpenClipboardWindowAsync("host");
+        SmartShareService.Instance.LanviRaMenuSelectionRequested += (_, args) =>
+            Dispatcher.BeginInvoke(() => ControlCenterWindow.GetInstance()?.ShowLanviRaWindow(args.Selection));
+        SmartShareService.Instance.EarphonePopupReceived += (id, _, _, _, _) => Dispatcher.BeginInvoke(() =>
+        {
+            // The popup names the earphone by its local id; the handler finds it by its device id.
+            var deviceId = DeviceService.Instance.Devices.FirstOrDefault(d => d.DeviceType == DeviceType.Earphone && d.LocalId == id)?.Id;
+            PopWindowRouter.Instance.Handle(PopupType.EarphonePair, JsonSerializer.SerializeToElement(new { deviceId }));
+        });
     }
 
     private static void StartNotificationServices()

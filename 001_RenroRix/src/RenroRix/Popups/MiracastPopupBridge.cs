@@ -19,10 +19,18 @@ internal sealed class MiracastPopupBridge(MiracastRuntimeService runtime)
         MiracastLanviRaConflictHandler lanviRaConflict,
         MiracastDriverUpdateHandler driverUpdate)
     {
-        mode.ModeConfirmed += (deviceId, modeType) => _ = ConfirmModeAsync(deviceId, modeType);
+        mode.ModeConfirmed += (deviceId, modeType) =>
+        {
+            // Single-window mode projects the window that the user picks first.
+            if (modeType == MiracastModeType.Window)
+                PopWindowRouter.Instance.Handle(PopupType.MiracastWindowSelect, JsonSerializer.SerializeToElement(new PopupDeviceIdPayload(deviceId)));
+            else
+                _ = ConfirmModeAsync(deviceId, modeType);
+        };
         windowSelect.WindowSelected += (deviceId, hwnd) => _ = SelectWindowAsync(deviceId, hwnd);
         verifyCode.VerifyCodeSubmitted += (deviceId, code) => _ = runtime.InputVerifyCodeAsync(code);
         verifyCode.VerifyCodeTimedOut += deviceId => _ = runtime.NotifyVerifyCodeTimeoutAsync(deviceId);
+        verifyCode.VerifyCodeCancelled += deviceId => _ = runtime.CancelAsync(deviceId);
         lanviRaConflict.DecisionRequested += (requestId, confirmed) => _ = runtime.ResolveLanviRaProcessingAsync(requestId, confirmed);
         driverUpdate.UpdateRequested += (deviceId, cancel) => _ = runtime.UpdateDriverAsync(deviceId, cancel);
 

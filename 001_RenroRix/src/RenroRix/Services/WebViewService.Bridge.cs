@@ -7,6 +7,7 @@ using RenroRix.Logging;
 using RenroRix.MeetingAssistant;
 using RenroRix.Notifications;
 using RenroRix.Popups;
+using RenroRix.Services.Miracast;
 using RenroRix.Services.SmartShare;
 using RenroRix.WebView;
 
@@ -392,6 +393,12 @@ internal partial class WebViewService : IWebViewService
         if (!smartShare.IsConnected)
         {
             await smartShare.ConnectAsync(null, (int)SmartShareRpcTimeout.TotalSeconds, cancellationToken).ConfigureAwait(false);
+        }
+
+        // Miracast start/switch/stop/cancel go through the runtime so that the TV card and popups follow them.
+        if (MiracastRuntimeService.IsOperationMethod(method))
+        {
+            return await MiracastRuntimeService.Instance.InvokeOperationResultRawAsync(method, paramsJson, cancellationToken).ConfigureAwait(false);
         }
 
         return await smartShare.InvokeRawAsync(method, paramsJson, cancellationToken).ConfigureAwait(false);

@@ -10,6 +10,7 @@ using RenroRix.ControlCenter.Services;
 using RenroRix.ControlCenter.Views;
 using RenroRix.Logging;
 using RenroRix.MeetingAssistant;
+using RenroRix.Popups;
 using RenroRix.Resources;
 using RenroRix.Settings;
 using RenroRix.Themes;
@@ -379,7 +380,24 @@ internal static class JsRequestHandler
             req => OpenLanviRaFileSelector("open_lanvira_file_selector", req?.DeviceId)
         );
 
+        // 反馈提交结果弹窗
+        RegisterPopup(map, JsMethodDefine.kFeedbackSuccessPopup, PopupType.FeedbackSuccess);
+        RegisterPopup(map, JsMethodDefine.kFeedbackFailedPopup, PopupType.FeedbackFailed);
+
         return map;
+    }
+
+    /// <summary>
+    /// Popup 形态：把 params 原样交给 PopWindowRouter。
+    /// </summary>
+    private static void RegisterPopup(Dictionary<string, Handler> map, string method, PopupType type)
+    {
+        map[method] = (object? requestParams, out string? responseJson) =>
+        {
+            responseJson = null;
+            PopWindowRouter.Instance.Handle(type, requestParams as JsonElement?);
+            return true;
+        };
     }
 
     private static void RegisterVoiceprintRecording(Dictionary<string, Handler> map)

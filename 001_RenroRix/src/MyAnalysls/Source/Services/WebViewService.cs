@@ -227,7 +227,7 @@ internal partial class WebViewService : IWebViewService
             }
 
             string? version = paramsNode["version"]?.GetValue<string>();
-            FileVersionInfo fileVersion = FileVersionInfo.GetVersionInfo(Path.Combine(AppContext.BaseDirectory, "MivoLia.exe"));
+            FileVersionInfo fileVersion = FileVersionInfo.GetVersionInfo(Environment.ProcessPath!);
             if (string.IsNullOrEmpty(fileVersion.ProductVersion) ||
                 fileVersion.ProductMajorPart < 0 ||
                 fileVersion.ProductMinorPart < 0 ||

@@ -17,7 +17,8 @@ public sealed partial class SmartShareService
         "smartshare.netcollab.event.*", "smartshare.padshare.event.*", "smartshare.power.event.*",
         "smartshare.miracast.event.*", "smartshare.telephoneCooperation.event.*",
         "smartshare.cameraCooperation.event.*", "smartshare.handoff.event.*", "smartshare.audioShare.event.*",
-        "smartshare.nfcShare.event.*", "smartshare.distributedFile.event.*", "smartshare.firewall.event.*"
+        "smartshare.nfcShare.event.*", "smartshare.distributedFile.event.*", "smartshare.firewall.event.*",
+        "smartshare.update.event.*", "register_smart_share_service_error"
     ];
 
     private void ThrowIfConnectionBackoffActive()
