@@ -170,7 +170,7 @@ namespace App.Maintenance {
                 text = Resources.StringTable.GetString413();
                 flag = false;
             } else if (text2.EndsWith(Resources.StringTable.GetString52())) {
-                Process.Start(text2);
+                Process.Start(new ProcessStartInfo(text2) { UseShellExecute = true });
             } else {
                 Process.Start(Resources.StringTable.GetString414(), text2);
             }
