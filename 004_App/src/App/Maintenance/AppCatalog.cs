@@ -113,7 +113,7 @@ namespace App.Maintenance
             {
                 PackageName = name.Trim(),
                 VersionNo = key.GetValue("DisplayVersion") as string,
-                StartUp = startUp != null && startUp.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? startUp : null,
+                StartUp = startUp != null && startUp.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && !CacheManager.ContainsKeyword(Path.GetFileName(startUp).ToLowerInvariant()) ? startUp : null,
                 UnstallPath = key.GetValue("UninstallString") as string,
                 IconPath = icon,
                 InstallDate = key.GetValue("InstallDate") as string,
