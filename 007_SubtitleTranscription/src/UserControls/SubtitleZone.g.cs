@@ -67,9 +67,16 @@ namespace SubtitleTranscription.UserControls
 
             // x:Bind 绑定控件自身的属性：{Binding} 的数据源是控件自己（设在内容根上，不影响 MainWindow 对控件的绑定）
             ((FrameworkElement)this.Content).DataContext = this;
-            // x:Bind 经属性的 set 访问器赋值；{Binding} 直接设依赖属性，set 中切换显示的工作改在属性变化时做
-            RegisterPropertyChangedCallback(SubtitleZoneTypeProperty, (sender, dp) => ModifyType(SubtitleZoneType));
-            RegisterPropertyChangedCallback(SubtitleWorkStateProperty, (sender, dp) => ModifyState(SubtitleWorkState));
+            // 显隐的 x:Bind 经属性的 get 访问器取值（只显示一侧时另一侧收起），控件加载时及依赖属性变化时赋给目标
+            void Bind(DependencyProperty source, Action update)
+            {
+                Loading += (sender, e) => update();
+                RegisterPropertyChangedCallback(source, (sender, dp) => update());
+            }
+            Bind(OriginTxtZoneVisibilityProperty, () => OriginTxtZone.Visibility = OriginTxtZoneVisibility);
+            Bind(OriginSuspendZoneVisibilityProperty, () => OriginSuspendZone.Visibility = OriginSuspendZoneVisibility);
+            Bind(TranslationTxtZoneVisibilityProperty, () => TranslationTxtZone.Visibility = TranslationTxtZoneVisibility);
+            Bind(TranslationSuspendZoneVisibilityProperty, () => TranslationSuspendZone.Visibility = TranslationSuspendZoneVisibility);
         }
     }
 }

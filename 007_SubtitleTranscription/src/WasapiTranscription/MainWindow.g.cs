@@ -2,6 +2,7 @@
 // load the XAML, find the named elements, hook the events, and give the {Binding}s their source.
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using SubtitleTranscription.UserControls;
 
 namespace SubtitleTranscription
 {
@@ -77,6 +78,45 @@ namespace SubtitleTranscription
             ExportBtn.Click += ExportBtn_Click;
             TranslationToggle.Checked += TranslationToggle_Checked;
             TranslationToggle.Unchecked += TranslationToggle_Unchecked;
+            // SubtitleZone 的 x:Bind 经控件属性的 set 访问器赋值（其中的逻辑才会执行）：窗口首次激活时赋初值，之后 ViewModel 通知
+            // 哪个属性变化就再赋哪个；TwoWay 的属性在控件上变化时经 get 访问器写回 ViewModel
+            var subtitleZone = (SubtitleZone)root.FindName("SubtitleZone");
+            var subtitleZoneBindings = new Dictionary<string, Action>
+            {
+                [nameof(ViewModel.PreOriginalTxt)] = () => subtitleZone.PreOriginalTxt = ViewModel.PreOriginalTxt.ToString(),
+                [nameof(ViewModel.NewOriginalTxt)] = () => subtitleZone.NewOriginalTxt = ViewModel.NewOriginalTxt,
+                [nameof(ViewModel.PreTranslationTxt)] = () => subtitleZone.PreTranslationTxt = ViewModel.PreTranslationTxt.ToString(),
+                [nameof(ViewModel.NewTranslationTxt)] = () => subtitleZone.NewTranslationTxt = ViewModel.NewTranslationTxt,
+                [nameof(ViewModel.ZoneFontSize)] = () => subtitleZone.ZoneFontSize = ViewModel.ZoneFontSize,
+                [nameof(ViewModel.ZoneLineHeight)] = () => subtitleZone.ZoneLineHeight = ViewModel.ZoneLineHeight,
+                [nameof(ViewModel.ZoneType)] = () => subtitleZone.SubtitleZoneType = ViewModel.ZoneType,
+                [nameof(ViewModel.WorkState)] = () => subtitleZone.SubtitleWorkState = ViewModel.WorkState,
+                [nameof(ViewModel.ZoneLanguage)] = () => subtitleZone.SubtitleZoneLanguage = ViewModel.ZoneLanguage,
+                [nameof(ViewModel.OriginSuspendTxt)] = () => subtitleZone.OriginalSuspendTxt = ViewModel.OriginSuspendTxt.ToString(),
+                [nameof(ViewModel.TranslationSuspendTxt)] = () => subtitleZone.TranslationSuspendTxt = ViewModel.TranslationSuspendTxt.ToString(),
+                [nameof(ViewModel.PreOriginTxts)] = () => subtitleZone.PreOriginTxts = ViewModel.PreOriginTxts,
+                [nameof(ViewModel.PreTranslationTxts)] = () => subtitleZone.PreTranslationTxts = ViewModel.PreTranslationTxts,
+                [nameof(ViewModel.TimeTipLists)] = () => subtitleZone.TimeTipLists = ViewModel.TimeTipLists,
+            };
+            var subtitleZoneBound = false;
+            this.Activated += (sender, e) =>
+            {
+                if (subtitleZoneBound)
+                {
+                    return;
+                }
+                subtitleZoneBound = true;
+                foreach (var update in subtitleZoneBindings.Values)
+                {
+                    update();
+                }
+                ViewModel.PropertyChanged += (s, args) => subtitleZoneBindings.GetValueOrDefault(args.PropertyName ?? string.Empty)?.Invoke();
+                subtitleZone.RegisterPropertyChangedCallback(SubtitleZone.ZoneFontSizeProperty, (s, dp) => ViewModel.ZoneFontSize = subtitleZone.ZoneFontSize);
+                subtitleZone.RegisterPropertyChangedCallback(SubtitleZone.ZoneLineHeightProperty, (s, dp) => ViewModel.ZoneLineHeight = subtitleZone.ZoneLineHeight);
+                subtitleZone.RegisterPropertyChangedCallback(SubtitleZone.SubtitleZoneTypeProperty, (s, dp) => ViewModel.ZoneType = subtitleZone.SubtitleZoneType);
+                subtitleZone.RegisterPropertyChangedCallback(SubtitleZone.SubtitleWorkStateProperty, (s, dp) => ViewModel.WorkState = subtitleZone.SubtitleWorkState);
+                subtitleZone.RegisterPropertyChangedCallback(SubtitleZone.SubtitleZoneLanguageProperty, (s, dp) => ViewModel.ZoneLanguage = subtitleZone.SubtitleZoneLanguage);
+            };
         }
     }
 }
