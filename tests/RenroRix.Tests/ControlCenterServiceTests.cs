@@ -96,6 +96,21 @@ public class ControlCenterServiceTests(PcHostFixture host)
         Assert.True(await rpc.InvokeOkAsync("jump_system_accelerate"));
         Assert.False(await rpc.InvokeOkAsync("open_nothing"));
     }
+
+    [Fact]
+    public async Task EyeProtectionOfABasicModelSwitchesWithoutItsPage()
+    {
+        var service = new EyeProtectionService();
+        var changes = new List<bool>();
+        service.StateChanged += (on, _) => changes.Add(on);
+
+        Assert.Equal(EyeProtectionVersion.Basic, EyeProtectionProtocol.ResolveVersion("TM2205"));
+        var result = await service.SetBasicStateAsync(true);
+
+        Assert.Equal((true, true), (result.Success, result.IsEnabled));
+        Assert.Equal([true], changes);
+        Assert.Contains("\"on_off\":1", host.TakePush("register_eye_protection_change"));
+    }
 }
 
 public class ControlCenterRulesTests

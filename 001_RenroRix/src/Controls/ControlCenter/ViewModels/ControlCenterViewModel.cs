@@ -208,10 +208,46 @@ public partial class ControlCenterViewModel
 
     private void AiXX() => ShowFunctionButtonErrorTip(FunctionType.AiXX, Strings.ControlCenter_OpenFailed);
 
-    private Task EyeProtection()
+    // Dynamic models set their eye protection on its page; every other model switches it here.
+    private async Task EyeProtection()
     {
-        OpenEyeProtectionRequested?.Invoke();
-        return Task.CompletedTask;
+        if (HasEyeProtectionSubPage)
+        {
+            OpenEyeProtectionRequested?.Invoke();
+            return;
+        }
+
+        if (_isEyeProtectionBusy)
+        {
+            return;
+        }
+
+        _isEyeProtectionBusy = true;
+        var oldOpened = IsFunctionButtonOpened(FunctionType.EyeProtection);
+        try
+        {
+            SetFunctionButtonOpening(FunctionType.EyeProtection);
+            var result = await _eyeProtectionService.SetBasicStateAsync(!oldOpened);
+            if (!result.Success)
+            {
+                RestoreEyeProtectionState(oldOpened);
+                ShowFunctionButtonErrorTip(FunctionType.EyeProtection, Strings.ControlCenter_FunctionDisabledTip);
+                _log.Warn($"EyeProtection set failed: {AppLog.MaskMessage(result.Error ?? string.Empty)}");
+                return;
+            }
+
+            ApplyEyeProtectionState(result.IsEnabled ?? !oldOpened);
+        }
+        catch (Exception ex)
+        {
+            RestoreEyeProtectionState(oldOpened);
+            ShowFunctionButtonErrorTip(FunctionType.EyeProtection, Strings.ControlCenter_FunctionDisabledTip);
+            _log.Error($"EyeProtection toggle failed: {AppLog.MaskMessage(ex.Message)}", ex);
+        }
+        finally
+        {
+            _isEyeProtectionBusy = false;
+        }
     }
 
     private void OpenDeviceCenter() => OpenDeviceCenterRequested?.Invoke();
