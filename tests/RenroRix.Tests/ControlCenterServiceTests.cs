@@ -111,6 +111,18 @@ public class ControlCenterServiceTests(PcHostFixture host)
         Assert.Equal([true], changes);
         Assert.Contains("\"on_off\":1", host.TakePush("register_eye_protection_change"));
     }
+
+    [Fact]
+    public async Task SystemEntriesAreOfferedOnEveryModelAndReachTheBusinessService()
+    {
+        var actions = new ControlCenterActionService();
+
+        Assert.All(new[] { null, "TM2424" }, model => Assert.All(
+            new[] { FunctionType.SystemOptimization, FunctionType.SystemAccelerate, FunctionType.PcCleaner },
+            type => Assert.True(DeviceModelConfig.GetControlCenterFunctionConfig(model).Supports(type))));
+        Assert.True(await actions.OpenSystemOptimizationAsync());
+        Assert.True(await actions.OpenSystemAccelerateAsync());
+    }
 }
 
 public class ControlCenterRulesTests

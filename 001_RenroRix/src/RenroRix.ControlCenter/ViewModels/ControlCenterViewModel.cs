@@ -66,6 +66,9 @@ public partial class ControlCenterViewModel : ObservableObject, IDisposable
         AddCatalog(FunctionType.Recorder, Strings.Func_Recorder, RecorderCommand, addedByDefault: false);
         AddCatalog(FunctionType.Magnifier, Strings.Func_Magnifier, MagnifierCommand, addedByDefault: false);
         AddCatalog(FunctionType.LiveCaption, Strings.Func_LiveCaption, LiveCaptionCommand, addedByDefault: false);
+        AddCatalog(FunctionType.SystemOptimization, Strings.Func_SystemOptimization, SystemOptimizationCommand, addedByDefault: false);
+        AddCatalog(FunctionType.SystemAccelerate, Strings.Func_SystemAccelerate, SystemAccelerateCommand, addedByDefault: false);
+        AddCatalog(FunctionType.PcCleaner, Strings.Func_PcCleaner, PcCleanerCommand, addedByDefault: false);
         var defaultTypes = _controlCenterFunctionConfig.DefaultFunctions
             .Where(_buttonCatalog.ContainsKey)
             .ToHashSet();

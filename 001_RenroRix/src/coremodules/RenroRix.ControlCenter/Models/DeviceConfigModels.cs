@@ -31,7 +31,10 @@ public static class DeviceModelConfig
             FunctionType.TaskManager,
             FunctionType.Recorder,
             FunctionType.Magnifier,
-            FunctionType.LiveCaption
+            FunctionType.LiveCaption,
+            FunctionType.SystemOptimization,
+            FunctionType.SystemAccelerate,
+            FunctionType.PcCleaner
         ]);
 
     private static readonly IReadOnlyDictionary<string, ControlCenterFunctionConfig> ControlCenterFunctionConfigs = new Dictionary<string, ControlCenterFunctionConfig>(StringComparer.OrdinalIgnoreCase)
