@@ -113,6 +113,31 @@ public class ControlCenterServiceTests(PcHostFixture host)
     }
 
     [Fact]
+    public async Task APadChosenInTheEdgeWindowIsConfirmedAndTheHostClosesTheWindow()
+    {
+        const string pad = "pd-81c07e45";
+        var service = SmartShareService.Instance;
+        var confirmed = new TaskCompletionSource<(string, bool)>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        Action<string, bool> onConfirmed = (deviceId, canStart) => confirmed.TrySetResult((deviceId, canStart));
+        Action onClosed = () => closed.TrySetResult();
+        service.MouseTriggerConfirmResult += onConfirmed;
+        service.MouseTriggerWindowClose += onClosed;
+        try
+        {
+            Assert.True(await service.ConfirmPadShareMouseAsync(pad));
+
+            Assert.Equal((pad, true), await confirmed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+            await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            service.MouseTriggerConfirmResult -= onConfirmed;
+            service.MouseTriggerWindowClose -= onClosed;
+        }
+    }
+
+    [Fact]
     public async Task SystemEntriesAreOfferedOnEveryModelAndReachTheBusinessService()
     {
         var actions = new ControlCenterActionService();

@@ -229,6 +229,7 @@ public partial class App : Application, IStartupCommandTarget
     {
         MiracastRuntimeService.Instance.Initialize();
         SmartShareService.Instance.SetCameraBallService(new CameraBallService());
+        new PadShareEdgeWindow(SmartShareService.Instance);
     }
 
     private static void StartNotificationServices()
