@@ -96,6 +96,58 @@ public class ControlCenterServiceTests(PcHostFixture host)
         Assert.True(await rpc.InvokeOkAsync("jump_system_accelerate"));
         Assert.False(await rpc.InvokeOkAsync("open_nothing"));
     }
+
+    [Fact]
+    public async Task EyeProtectionOfABasicModelSwitchesWithoutItsPage()
+    {
+        var service = new EyeProtectionService();
+        var changes = new List<bool>();
+        service.StateChanged += (on, _) => changes.Add(on);
+
+        Assert.Equal(EyeProtectionVersion.Basic, EyeProtectionProtocol.ResolveVersion("TM2205"));
+        var result = await service.SetBasicStateAsync(true);
+
+        Assert.Equal((true, true), (result.Success, result.IsEnabled));
+        Assert.Equal([true], changes);
+        Assert.Contains("\"on_off\":1", host.TakePush("register_eye_protection_change"));
+    }
+
+    [Fact]
+    public async Task APadChosenInTheEdgeWindowIsConfirmedAndTheHostClosesTheWindow()
+    {
+        const string pad = "pd-81c07e45";
+        var service = SmartShareService.Instance;
+        var confirmed = new TaskCompletionSource<(string, bool)>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        Action<string, bool> onConfirmed = (deviceId, canStart) => confirmed.TrySetResult((deviceId, canStart));
+        Action onClosed = () => closed.TrySetResult();
+        service.MouseTriggerConfirmResult += onConfirmed;
+        service.MouseTriggerWindowClose += onClosed;
+        try
+        {
+            Assert.True(await service.ConfirmPadShareMouseAsync(pad));
+
+            Assert.Equal((pad, true), await confirmed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+            await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            service.MouseTriggerConfirmResult -= onConfirmed;
+            service.MouseTriggerWindowClose -= onClosed;
+        }
+    }
+
+    [Fact]
+    public async Task SystemEntriesAreOfferedOnEveryModelAndReachTheBusinessService()
+    {
+        var actions = new ControlCenterActionService();
+
+        Assert.All(new[] { null, "TM2424" }, model => Assert.All(
+            new[] { FunctionType.SystemOptimization, FunctionType.SystemAccelerate, FunctionType.PcCleaner },
+            type => Assert.True(DeviceModelConfig.GetControlCenterFunctionConfig(model).Supports(type))));
+        Assert.True(await actions.OpenSystemOptimizationAsync());
+        Assert.True(await actions.OpenSystemAccelerateAsync());
+    }
 }
 
 public class ControlCenterRulesTests

@@ -239,6 +239,7 @@ public partial class App : Application, IStartupCommandTarget
             var deviceId = DeviceService.Instance.Devices.FirstOrDefault(d => d.DeviceType == DeviceType.Earphone && d.LocalId == id)?.Id;
             PopWindowRouter.Instance.Handle(PopupType.EarphonePair, JsonSerializer.SerializeToElement(new { deviceId }));
         });
+        new PadShareEdgeWindow(SmartShareService.Instance);
     }
 
     private static void StartNotificationServices()
