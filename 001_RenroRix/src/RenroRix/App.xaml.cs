@@ -41,6 +41,7 @@ public partial class App : Application, IStartupCommandTarget
     {
         base.OnStartup(e);
         AppLog.Initialize();
+        RenroRix.Logging.CrashDumpWriter.Initialize(this, "BratelixPCManager", AppLog.Logger, AppLog.Flush);
         StartupProbe.Mark("app_startup");
 
         _singleInstance = SingleInstanceManager.Create();
