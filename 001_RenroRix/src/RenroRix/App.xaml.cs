@@ -177,6 +177,8 @@ public partial class App : Application, IStartupCommandTarget
         {
             RemoteControlMenuTextProvider = () => RemoteService.Instance.ConnectedDevice is { Length: > 0 } device
                 ? new TrayManager.RemoteControlMenuText(RenroRix.Resources.Strings.TrayMenu_RemoteControlConnected, device)
+                : !RemoteService.Instance.IsEnabled
+                ? new TrayManager.RemoteControlMenuText(RenroRix.Resources.Strings.TrayMenu_RemoteControlOff, RenroRix.Resources.Strings.TrayMenu_ControlDevice)
                 : new TrayManager.RemoteControlMenuText(RenroRix.Resources.Strings.TrayMenu_RemoteControlNormal, RenroRix.Resources.Strings.TrayMenu_ControlDevice)
         };
         _tray.SingleClick += () =>
@@ -189,7 +191,13 @@ public partial class App : Application, IStartupCommandTarget
 
             controlCenter.TogglePanel();
         };
-        _tray.DoubleClick += ShowMainWindow;
+        _tray.DoubleClick += () =>
+        {
+            if (new TraySettingsStore().LoadDoubleClickActivateWindow())
+            {
+                ShowMainWindow();
+            }
+        };
         _tray.OpenClientRequested += ShowMainWindow;
         _tray.RemoteControlRequested += () => _ = OpenMainWindowIntentAsync(WebIntent.OpenRemoteControl);
         _tray.ExitRequested += OnTrayExitRequested;
