@@ -91,6 +91,7 @@ public sealed class TrayManager : IDisposable
             || e.Category == UserPreferenceCategory.Desktop)
         {
             RefreshTrayIcon();
+            ThemeManager.Instance.RefreshSystemTheme();
         }
     }
 

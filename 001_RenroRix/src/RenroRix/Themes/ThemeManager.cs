@@ -12,6 +12,7 @@ public sealed class ThemeManager
     private const string PersonalizeRegistryKey = @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Themes\Personalize";
     private static readonly Lazy<ThemeManager> _instance = new(() => new ThemeManager(new ThemeSettingsStore()));
     private readonly IThemeSettingsStore _store;
+    private bool _systemDark = IsSystemDark("AppsUseLightTheme");
 
     public static ThemeManager Instance => _instance.Value;
 
@@ -50,6 +51,23 @@ public sealed class ThemeManager
         var isDark = IsDark;
         AppLog.Info($"[ThemeManager] theme applied: mode={theme}, isDark={isDark}");
         ThemeChanged?.Invoke(isDark);
+    }
+
+    /// <summary>Windows' app theme may have changed: in the system mode <see cref="IsDark"/> follows it.</summary>
+    public void RefreshSystemTheme()
+    {
+        var systemDark = IsSystemDark("AppsUseLightTheme");
+        if (systemDark == _systemDark)
+        {
+            return;
+        }
+
+        _systemDark = systemDark;
+        if (CurrentTheme == ThemeType.System)
+        {
+            AppLog.Info($"[ThemeManager] system theme changed: isDark={systemDark}");
+            ThemeChanged?.Invoke(systemDark);
+        }
     }
 
     private static bool IsSystemDark(string valueName)

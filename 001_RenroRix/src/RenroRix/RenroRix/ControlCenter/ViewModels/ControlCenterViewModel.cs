@@ -250,6 +250,7 @@ namespace RenroRix.ControlCenter.ViewModels
         {
             // 清除图标缓存
             SvgIconConverter.ClearCache();
+            InitIconMap(isDark ? "Dark" : "Light");
             RefreshAccountIcons(isDark);
             DeviceCenterMoreIcon = LoadSvg("general-more.svg", isDark ? "Dark" : "Light");
             // 触发设备图标刷新
