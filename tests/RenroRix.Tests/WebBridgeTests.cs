@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using RenroRix.Services;
 using RenroRix.Services.SmartShare;
@@ -141,6 +142,28 @@ public class WebBridgeTests
         Assert.False(PersistentAckPolicy.ShouldSuppress("scan_rubbish", true, """{"code":0,"data":{"scan_stage":1}}"""));
         Assert.False(PersistentAckPolicy.ShouldSuppress("register_login_changed", true, """{"code":-32601,"data":{}}"""));
         Assert.False(PersistentAckPolicy.ShouldSuppress("get_login_info", false, """{"code":0,"data":{}}"""));
+    }
+
+    [Fact]
+    public async Task IotState_IsReadOnceTheBusinessLinkIsUp()
+    {
+        var service = new WebViewService();
+        try
+        {
+            service.StartIotStateRefresh();
+            for (var i = 0; i < 100 && IotService.Instance.ConnectStatus is null; i++)
+            {
+                await Task.Delay(50);
+            }
+
+            Assert.Equal((IotModuleEnableState.Enabled, 0L, true), (IotService.Instance.IOTEnabled, IotService.Instance.Uid, IotService.Instance.ConnectStatus));
+        }
+        finally
+        {
+            // Uninit reads the voiceprint state from the registry: only the callback pipe is taken down, so that the
+            // stand-in's later pushes (login) don't reach this service.
+            typeof(WebViewService).GetMethod("StopBusinessCallback", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(service, null);
+        }
     }
 
     private static ClientWindowCloseDecision Parse(string json) =>

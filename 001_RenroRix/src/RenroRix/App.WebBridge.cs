@@ -14,6 +14,7 @@ public partial class App
         _mainWindow = new MainWindow(webViewService);
         MainWindow = _mainWindow;
         webViewService.PrivacyAccepted += OnPrivacyAccepted;
+        webViewService.PrivacyAccepted += webViewService.StartIotStateRefresh;
         webViewService.StartBackgroundServices();
         webViewService.StartAutoRunDiskSpaceReminderCheck();
         webViewService.StartBatteryNotOriginalStartupCheck();
@@ -28,6 +29,11 @@ public partial class App
         }
 
         SmartShareService.Instance.SetPrivacyAllowed(webViewService.IsPrivacyAccepted);
+        if (webViewService.IsPrivacyAccepted)
+        {
+            webViewService.StartIotStateRefresh();
+        }
+
         await SmartShareService.InitializeAsync();
     }
 

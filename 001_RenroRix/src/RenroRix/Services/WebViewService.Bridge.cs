@@ -555,6 +555,18 @@ internal partial class WebViewService : IWebViewService
             "battery not original startup check");
     }
 
+    /// <summary>Reads the IoT state (module, binding, Wi-Fi) once the business link is up; later changes come as iot.evt.* events.</summary>
+    public void StartIotStateRefresh()
+    {
+        ObserveBackgroundTask(RefreshIotStateAsync(_backgroundServicesCts.Token), "IoT state refresh");
+    }
+
+    private async Task RefreshIotStateAsync(CancellationToken cancellationToken)
+    {
+        await WaitForBusinessCallbackRegistrationAsync(cancellationToken).ConfigureAwait(false);
+        await IotService.Instance.RefreshAsync(cancellationToken).ConfigureAwait(false);
+    }
+
     /// <summary>The business service answers battery_no_original_popup through the callback when the battery is not original.</summary>
     private static async Task<bool> RequestBatteryNotOriginalCheckAsync(CancellationToken cancellationToken)
     {
