@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Windows;
 using Microsoft.Web.WebView2.Core;
 using RenroRix.Services;
+using RenroRix.Services.SmartShare;
 
 namespace RenroRix;
 
@@ -22,6 +23,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         WebViewService.ClientWindowCloseApproved += OnClientWindowCloseApproved;
         Loaded += OnLoaded;
+        IsVisibleChanged += OnIsVisibleChanged;
     }
 
     public IWebViewService WebViewService { get; }
@@ -74,6 +76,19 @@ public partial class MainWindow : Window
         WebViewService.ClientWindowCloseApproved -= OnClientWindowCloseApproved;
         WebViewService.Uninit();
         base.OnClosed(e);
+    }
+
+    // The SmartShare host's common and system parts are told when the client window is shown or hidden ({visible}).
+    private void OnIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+    {
+        var visible = (bool)e.NewValue;
+        Task.Run(async () =>
+            {
+                SmartShareService.Instance.NotifyWindowVisibility(visible);
+                await SmartShareService.Instance.NotifySystemWindowVisibilityAsync(visible);
+            })
+            .ContinueWith(t => AppLog.Warn($"Main window visibility notification failed: {AppLog.MaskMessage(t.Exception?.GetBaseException().Message)}"),
+                TaskContinuationOptions.OnlyOnFaulted);
     }
 
     private void OnClientWindowCloseApproved()
