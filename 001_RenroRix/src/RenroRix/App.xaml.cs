@@ -42,6 +42,7 @@ public partial class App : Application, IStartupCommandTarget
     {
         base.OnStartup(e);
         AppLog.Initialize();
+        RenroRix.Logging.CrashDumpWriter.Initialize(this, "BratelixPCManager", AppLog.Logger, AppLog.Flush);
         StartupProbe.Mark("app_startup");
 
         _singleInstance = SingleInstanceManager.Create();
@@ -177,6 +178,8 @@ public partial class App : Application, IStartupCommandTarget
         {
             RemoteControlMenuTextProvider = () => RemoteService.Instance.ConnectedDevice is { Length: > 0 } device
                 ? new TrayManager.RemoteControlMenuText(RenroRix.Resources.Strings.TrayMenu_RemoteControlConnected, device)
+                : !RemoteService.Instance.IsEnabled
+                ? new TrayManager.RemoteControlMenuText(RenroRix.Resources.Strings.TrayMenu_RemoteControlOff, RenroRix.Resources.Strings.TrayMenu_ControlDevice)
                 : new TrayManager.RemoteControlMenuText(RenroRix.Resources.Strings.TrayMenu_RemoteControlNormal, RenroRix.Resources.Strings.TrayMenu_ControlDevice)
         };
         _tray.SingleClick += () =>
@@ -189,7 +192,13 @@ public partial class App : Application, IStartupCommandTarget
 
             controlCenter.TogglePanel();
         };
-        _tray.DoubleClick += ShowMainWindow;
+        _tray.DoubleClick += () =>
+        {
+            if (new TraySettingsStore().LoadDoubleClickActivateWindow())
+            {
+                ShowMainWindow();
+            }
+        };
         _tray.OpenClientRequested += ShowMainWindow;
         _tray.RemoteControlRequested += () => _ = OpenMainWindowIntentAsync(WebIntent.OpenRemoteControl);
         _tray.ExitRequested += OnTrayExitRequested;
