@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json;
 using RenroRix.Services;
 using RenroRix.Services.SmartShare;
@@ -162,7 +161,7 @@ public class WebBridgeTests
         {
             // Uninit reads the voiceprint state from the registry: only the callback pipe is taken down, so that the
             // stand-in's later pushes (login) don't reach this service.
-            typeof(WebViewService).GetMethod("StopBusinessCallback", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(service, null);
+            service.StopBusinessCallback();
         }
     }
 

@@ -128,7 +128,7 @@ internal partial class WebViewService : IWebViewService
         }
     }
 
-    private void StopBusinessCallback()
+    internal void StopBusinessCallback()
     {
         UiBusinessCallbackServer? server;
         lock (_businessCallbackServerSync)
