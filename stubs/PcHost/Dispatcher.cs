@@ -58,6 +58,7 @@ internal sealed partial class Dispatcher
         AddControlCenterRules();
         AddWebBridgeRules();
         AddFlyoutRules();
+        AddPromptRules();
     }
 
     // xpm2_lansara_host_thrift_v1: InvokeJson("Invoke", <JSON-RPC request>).
@@ -146,6 +147,7 @@ internal sealed partial class Dispatcher
                     lock (_state)
                     {
                         count = _pusher.Push(eventParts[0], parameters);
+                        KeepPromptState(eventParts[0], parameters);
                     }
 
                     Program.Log($"event {eventParts[0]} -> {count} client(s)");
