@@ -212,6 +212,20 @@ public partial class DeviceCenterListItemControl : UserControl
         set => SetValue(UseSolidConnectingVisualProperty, value);
     }
 
+    /// <summary>
+    /// 是否显示 NFC 角标
+    /// </summary>
+    public static readonly DependencyProperty ShowNfcIconProperty =
+        DependencyProperty.Register(nameof(ShowNfcIcon), typeof(bool), typeof(DeviceCenterListItemControl), new PropertyMetadata(false));
+
+    public bool ShowNfcIcon
+    {
+        get => (bool)GetValue(ShowNfcIconProperty);
+        set => SetValue(ShowNfcIconProperty, value);
+    }
+
+    public ImageSource? NfcIcon => CornerIconService.Load("nfc_intersect.svg", RenroRix.Themes.ThemeManager.Instance.IsDark);
+
     public DeviceCenterListItemControl()
     {
         InitializeComponent();
