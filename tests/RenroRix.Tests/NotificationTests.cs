@@ -110,3 +110,42 @@ public class NotificationTests
             (command!.PopupActionRequest.PluginName, command.PopupActionRequest.Id, command.PopupActionRequest.Action, command.PopupActionRequest.Context));
     }
 }
+
+// Host prompts pushed by the host stand-in, up to the items their services show.
+[Collection("PcHost")]
+public class HostPromptNotificationTests(PcHostFixture host)
+{
+    private const string Phone = "{\"deviceId\":\"ph-3f9a1c20\",\"deviceName\":\"Bratelix Phone 14\"";
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+
+    [Fact]
+    public async Task NfcShare_ArrivalPromptsAndItsAcceptReachesTheHost()
+    {
+        var service = SmartShareService.Instance;
+        var arrived = new TaskCompletionSource<(int Count, string Name)>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Action<int, string, string> onArrived = (count, _, name) => arrived.TrySetResult((count, name));
+        Action<int, string, string> onSucceeded = (_, _, name) => received.TrySetResult(name);
+        service.NfcShareArrived += onArrived;
+        service.NfcShareSucceeded += onSucceeded;
+        try
+        {
+            host.Control("event smartshare.nfcShare.event.arrived " + Phone + ",\"count\":2}");
+            var (count, name) = await arrived.Task.WaitAsync(Wait);
+            NotificationItem? closed = null;
+            var item = NfcShareNotificationService.CreateArrivalItem(count, name, i => closed = i);
+            Assert.Equal((Strings.NfcShare_Accept, Strings.NfcShare_Reject), (item.LeftButtonText, item.RightButtonText));
+            Assert.Contains("Bratelix Phone 14", item.Content);
+
+            item.LeftButtonCommand!.Execute(null);
+
+            Assert.Same(item, closed);
+            Assert.Equal("Bratelix Phone 14", await received.Task.WaitAsync(Wait));
+        }
+        finally
+        {
+            service.NfcShareArrived -= onArrived;
+            service.NfcShareSucceeded -= onSucceeded;
+        }
+    }
+}

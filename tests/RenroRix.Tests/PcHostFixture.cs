@@ -57,6 +57,8 @@ public sealed class PcHostFixture : IAsyncLifetime
         throw new TimeoutException("no push of " + eventName);
     }
 
+    public void Control(string line) => _host!.Control(line);
+
     public Task DisposeAsync()
     {
         _callback.Dispose();

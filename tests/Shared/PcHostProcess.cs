@@ -43,6 +43,9 @@ public sealed class PcHostProcess : IDisposable
         return host;
     }
 
+    // A control line on the host's stdin: `event <method> <params-json>`, `device <device-json>`, `business …`.
+    public void Control(string line) => _host.StandardInput.WriteLine(line);
+
     public void Dispose()
     {
         _host.Kill(entireProcessTree: true);

@@ -245,6 +245,7 @@ public partial class App : Application, IStartupCommandTarget
         MiracastFailureNotificationService.Initialize();
         TelephoneNotificationService.Initialize();
         AudioShareNotificationService.Initialize();
+        NfcShareNotificationService.Initialize();
         NetCollabNotificationService.Initialize();
         BratelixPcHostPopupNotificationService.Initialize();
     }
