@@ -117,6 +117,47 @@ public class HostPromptNotificationTests(PcHostFixture host)
 {
     private const string Phone = "{\"deviceId\":\"ph-3f9a1c20\",\"deviceName\":\"Bratelix Phone 14\"";
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+    private static readonly BlockingCollection<NotificationItem> Shown = new();
+    private static readonly BlockingCollection<NotificationItem> Closed = new();
+    private static readonly Lazy<bool> PromptsJoined = new(() =>
+    {
+        SmartSharePromptNotificationService.Join(SmartShareService.Instance, Shown.Add, Closed.Add);
+        return true;
+    });
+
+    [Fact]
+    public void DesktopShare_HostPromptsShowTheirTexts()
+    {
+        var permission = NextPrompt("event smartshare.desktop.event.screenSharePermission {\"deviceName\":\"Bratelix Phone 14\"}");
+        Assert.Equal(Strings.SmartShareDesktopPermissionTitle, permission.Title);
+        Assert.Contains("Bratelix Phone 14", permission.Content);
+
+        var tip = NextPrompt("event smartshare.desktop.event.showRunPinAppTips {\"type\":1}");
+        Assert.Equal((Strings.RunPinAppNotSameAccountTitle, Strings.RunPinAppNotSameAccount), (tip.Title, tip.Content));
+        Assert.Equal(Strings.SmartShareDesktopClosedButton, NextPrompt("event smartshare.desktop.event.showRemoteSwitchOffWindow").LeftButtonText);
+    }
+
+    [Fact]
+    public void Firewall_RepairFromThePromptReachesTheHostWhichWithdrawsIt()
+    {
+        var prompt = NextPrompt("event smartshare.firewall.event.promptRepair {\"show\":true}");
+        Assert.Equal(Strings.Firewall_RepairButton, prompt.LeftButtonText);
+
+        prompt.LeftButtonCommand!.Execute(null);
+
+        // Closed by its button, then again when the repaired host withdraws the prompt.
+        Assert.True(Closed.TryTake(out var byButton, Wait));
+        Assert.True(Closed.TryTake(out var byHost, Wait));
+        Assert.All([byButton, byHost], item => Assert.Same(prompt, item));
+    }
+
+    [Fact]
+    public void HwRadio_RepairFailureNamesTheRadio()
+    {
+        var failure = NextPrompt("event smartshare.hwRadio.event.repairFailed {\"type\":1}");
+
+        Assert.Equal((Strings.DeviceCenter_WiFiOff, Strings.DeviceCenter_WiFiOffDes), (failure.Title, failure.Content));
+    }
 
     [Fact]
     public async Task NfcShare_ArrivalPromptsAndItsAcceptReachesTheHost()
@@ -147,5 +188,13 @@ public class HostPromptNotificationTests(PcHostFixture host)
             service.NfcShareArrived -= onArrived;
             service.NfcShareSucceeded -= onSucceeded;
         }
+    }
+
+    private NotificationItem NextPrompt(string controlLine)
+    {
+        _ = PromptsJoined.Value;
+        host.Control(controlLine);
+        Assert.True(Shown.TryTake(out var item, Wait));
+        return item!;
     }
 }

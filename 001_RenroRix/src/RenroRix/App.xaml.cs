@@ -246,6 +246,7 @@ public partial class App : Application, IStartupCommandTarget
         TelephoneNotificationService.Initialize();
         AudioShareNotificationService.Initialize();
         NfcShareNotificationService.Initialize();
+        SmartSharePromptNotificationService.Initialize();
         NetCollabNotificationService.Initialize();
         BratelixPcHostPopupNotificationService.Initialize();
     }
