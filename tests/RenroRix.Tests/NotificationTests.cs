@@ -190,6 +190,32 @@ public class HostPromptNotificationTests(PcHostFixture host)
         }
     }
 
+    [Fact]
+    public async Task Handoff_TransferShowsTheHostsProgressAndItsCancelClosesIt()
+    {
+        var service = SmartShareService.Instance;
+        var progress = new TaskCompletionSource<(double Transferred, double Total)>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Action<double, double> onProgress = (transferred, total) => progress.TrySetResult((transferred, total));
+        service.HandoffUpdateProgress += onProgress;
+        try
+        {
+            NotificationItem? closed = null;
+            var item = HandoffInstallNotificationService.CreateTransferItem(i => closed = i);
+            host.Control("event smartshare.handoff.event.updateProgress {\"transferred\":30,\"total\":120}");
+            var (transferred, total) = await progress.Task.WaitAsync(Wait);
+
+            HandoffInstallNotificationService.UpdateTransferProgress(item, transferred, total);
+            Assert.Equal((25, "25%"), (item.ProgressValue, item.ProgressText));
+
+            item.LeftButtonCommand!.Execute(null);
+            Assert.Same(item, closed);
+        }
+        finally
+        {
+            service.HandoffUpdateProgress -= onProgress;
+        }
+    }
+
     private NotificationItem NextPrompt(string controlLine)
     {
         _ = PromptsJoined.Value;

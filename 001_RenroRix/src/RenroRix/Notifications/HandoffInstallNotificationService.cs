@@ -20,6 +20,7 @@ public static class HandoffInstallNotificationService
     private static NotificationItem? _installItem;
     private static NotificationItem? _installingItem;
     private static bool _installingPaused;
+    private static NotificationItem? _transferItem;
 
     public static void Initialize()
     {
@@ -34,6 +35,87 @@ public static class HandoffInstallNotificationService
         smartShare.HandoffShowInstallingWindow += OnShowInstallingWindow;
         smartShare.HandoffUpdateInstallingProgress += OnUpdateInstallingProgress;
         smartShare.HandoffCloseInstallingWindow += OnCloseInstallingWindow;
+        smartShare.HandoffShowProgressWindow += OnShowProgressWindow;
+        smartShare.HandoffHideProgressWindow += OnHideProgressWindow;
+        smartShare.HandoffUpdateProgress += OnUpdateProgress;
+        smartShare.HandoffPreemtFailed += OnPreemtFailed;
+    }
+
+    /// <summary>接续传输进度；主机没有取消传输的接口，取消只关掉这条通知。</summary>
+    internal static NotificationItem CreateTransferItem(Action<NotificationItem> close)
+    {
+        var item = new NotificationItem
+        {
+            Type = NotificationType.Progress,
+            Title = Strings.Handoff_TransferTitle,
+            ShowProgress = true,
+            LeftButtonText = Strings.Handoff_CancelTransfer,
+        };
+        item.LeftButtonCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(() => close(item));
+        return item;
+    }
+
+    internal static void UpdateTransferProgress(NotificationItem item, double transferred, double total)
+    {
+        item.ProgressValue = HandoffInstallNotificationPolicy.GetProgressValue(transferred, total, 0);
+        item.ProgressText = string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0:0}%", item.ProgressValue);
+    }
+
+    private static void OnShowProgressWindow()
+    {
+        if (SwitchToUiThread(OnShowProgressWindow))
+        {
+            return;
+        }
+
+        OnHideProgressWindow();
+        var item = CreateTransferItem(NotificationService.Instance.Close);
+        item.OnClosed = () =>
+        {
+            if (ReferenceEquals(_transferItem, item))
+            {
+                _transferItem = null;
+            }
+        };
+        _transferItem = NotificationService.Instance.Show(item);
+    }
+
+    private static void OnHideProgressWindow()
+    {
+        if (SwitchToUiThread(OnHideProgressWindow))
+        {
+            return;
+        }
+
+        if (_transferItem is { } item)
+        {
+            _transferItem = null;
+            NotificationService.Instance.Close(item);
+        }
+    }
+
+    private static void OnUpdateProgress(double transferred, double total)
+    {
+        if (SwitchToUiThread(() => OnUpdateProgress(transferred, total)))
+        {
+            return;
+        }
+
+        if (_transferItem is { } item)
+        {
+            UpdateTransferProgress(item, transferred, total);
+        }
+    }
+
+    private static void OnPreemtFailed(int businessType, int reason)
+    {
+        if (SwitchToUiThread(() => OnPreemtFailed(businessType, reason)))
+        {
+            return;
+        }
+
+        NotificationService.Instance.ShowToast(Strings.Handoff_TransferTitle, Strings.Handoff_PreemtFailed, timeout: 3);
+        _log.Info($"Handoff preempt failure shown: businessType={businessType}, reason={reason}");
     }
 
     private static bool SwitchToUiThread(Action action)
