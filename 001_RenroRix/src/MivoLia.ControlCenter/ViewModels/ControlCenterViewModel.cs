@@ -181,6 +181,7 @@ namespace RenroRix.ControlCenter.ViewModels
             SmartShareService.Instance.DeviceMetadataUpdated -= OnSmartShareDeviceMetadataUpdated;
             SmartShareService.Instance.PhoneLockStateChanged -= OnSmartSharePhoneLockStateChanged;
             SmartShareService.Instance.PhoneNameUpdated -= OnSmartSharePhoneNameUpdated;
+            SmartShareService.Instance.ActiveAppUpdated -= OnSmartShareActiveAppUpdated;
             SmartShareService.Instance.DesktopScreenShareStateChanged -= OnDesktopScreenShareStateChanged;
             SmartShareService.Instance.NetCollabStateChanged -= OnNetCollabStateChanged;
             SmartShareService.Instance.NetCollabConnectStarted -= OnNetCollabConnectStarted;

@@ -243,6 +243,24 @@ public partial class ControlCenterViewModel : CommunityObservableObject, IDispos
             }
         }
 
+        // 手机当前前台应用：设备中心的投屏状态显示它的名字（DeviceSynergyVisualService）。
+        private void OnSmartShareActiveAppUpdated(string deviceId, string appName, string packageName, string icon, string activity, int taskId)
+        {
+            var dispatcher = CommunityApp.Current?.Dispatcher;
+            if (dispatcher is not null && !dispatcher.CheckAccess())
+            {
+                dispatcher.BeginInvoke(() => OnSmartShareActiveAppUpdated(deviceId, appName, packageName, icon, activity, taskId));
+                return;
+            }
+
+            var device = DeviceService.Instance.Devices.FirstOrDefault(d => d.Id == deviceId);
+            if (device is not null)
+            {
+                device.CurDeviceSynergyStage.OnScreenApp.Name = appName;
+                device.CurDeviceSynergyStage.OnScreenApp.Icon = icon;
+            }
+        }
+
         private void OnDesktopScreenShareStateChanged(string deviceId, DesktopShareRuntimeState state)
         {
             var dispatcher = CommunityApp.Current?.Dispatcher;

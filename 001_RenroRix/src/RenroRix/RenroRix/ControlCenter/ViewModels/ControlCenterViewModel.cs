@@ -105,6 +105,7 @@ namespace RenroRix.ControlCenter.ViewModels
             SmartShare.SmartShareService.Instance.DeviceMetadataUpdated += OnSmartShareDeviceMetadataUpdated;
             SmartShare.SmartShareService.Instance.PhoneLockStateChanged += OnSmartSharePhoneLockStateChanged;
             SmartShare.SmartShareService.Instance.PhoneNameUpdated += OnSmartSharePhoneNameUpdated;
+            SmartShare.SmartShareService.Instance.ActiveAppUpdated += OnSmartShareActiveAppUpdated;
             SmartShare.SmartShareService.Instance.DesktopScreenShareStateChanged += OnDesktopScreenShareStateChanged;
             SmartShare.SmartShareService.Instance.NetCollabStateChanged += OnNetCollabStateChanged;
             SmartShare.SmartShareService.Instance.NetCollabConnectStarted += OnNetCollabConnectStarted;
