@@ -3,6 +3,8 @@
 // The pad-share edge window's choice, smartshare.padshare.mouseTrigger.confirmShare {deviceId}: a known device with the
 // padShare feature can start; the host pushes mouseTrigger.confirmResult and, when it starts, connectResult and
 // triggerWindowClose.
+// The earphone page's auto-flow switch lives in the earphone's device entry (found by its localId): `autoFlowSupported`
+// answers isSupportAutoFlowPod {support}, `autoFlow` answers isEnableAutoFlow {enable} and keeps enableAutoFlow {enable}.
 using System.Text.Json.Nodes;
 
 namespace PcHost;
@@ -17,6 +19,28 @@ internal sealed partial class Dispatcher
             return [];
         };
         _smartShareRules["smartshare.padshare.mouseTrigger.confirmShare"] = ConfirmPadShareMouse;
+        _smartShareRules["smartshare.earphone.devices.isSupportAutoFlowPod"] = p => new JsonObject { ["support"] = Bool(Earphone(p), "autoFlowSupported") };
+        _smartShareRules["smartshare.earphone.devices.isEnableAutoFlow"] = p => new JsonObject { ["enable"] = Bool(Earphone(p), "autoFlow") };
+        _smartShareRules["smartshare.earphone.devices.enableAutoFlow"] = p =>
+        {
+            var earphone = Earphone(p);
+            if (!Bool(earphone, "autoFlowSupported"))
+            {
+                return new JsonObject { ["ok"] = false, ["error"] = "auto flow is not supported" };
+            }
+
+            earphone["autoFlow"] = Bool(p, "enable");
+            return [];
+        };
+    }
+
+    private JsonObject Earphone(JsonObject p)
+    {
+        var localId = Int(p, "localId");
+        var copy = _state.DevicesJson().OfType<JsonObject>()
+            .FirstOrDefault(d => d["localId"] is JsonValue value && value.TryGetValue<int>(out var known) && known == localId);
+        return _state.FindDevice(copy is null ? string.Empty : HostState.IdOf(copy))
+            ?? throw new RpcException(InvalidParams, "unknown earphone: " + localId);
     }
 
     private JsonObject ConfirmPadShareMouse(JsonObject p)

@@ -110,3 +110,117 @@ public class NotificationTests
             (command!.PopupActionRequest.PluginName, command.PopupActionRequest.Id, command.PopupActionRequest.Action, command.PopupActionRequest.Context));
     }
 }
+
+// Host prompts pushed by the host stand-in, up to the items their services show.
+[Collection("PcHost")]
+public class HostPromptNotificationTests(PcHostFixture host)
+{
+    private const string Phone = "{\"deviceId\":\"ph-3f9a1c20\",\"deviceName\":\"Bratelix Phone 14\"";
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+    private static readonly BlockingCollection<NotificationItem> Shown = new();
+    private static readonly BlockingCollection<NotificationItem> Closed = new();
+    private static readonly Lazy<bool> PromptsJoined = new(() =>
+    {
+        SmartSharePromptNotificationService.Join(SmartShareService.Instance, Shown.Add, Closed.Add);
+        return true;
+    });
+
+    [Fact]
+    public void DesktopShare_HostPromptsShowTheirTexts()
+    {
+        var permission = NextPrompt("event smartshare.desktop.event.screenSharePermission {\"deviceName\":\"Bratelix Phone 14\"}");
+        Assert.Equal(Strings.SmartShareDesktopPermissionTitle, permission.Title);
+        Assert.Contains("Bratelix Phone 14", permission.Content);
+
+        var tip = NextPrompt("event smartshare.desktop.event.showRunPinAppTips {\"type\":1}");
+        Assert.Equal((Strings.RunPinAppNotSameAccountTitle, Strings.RunPinAppNotSameAccount), (tip.Title, tip.Content));
+        Assert.Equal(Strings.SmartShareDesktopClosedButton, NextPrompt("event smartshare.desktop.event.showRemoteSwitchOffWindow").LeftButtonText);
+    }
+
+    [Fact]
+    public void Firewall_RepairFromThePromptReachesTheHostWhichWithdrawsIt()
+    {
+        var prompt = NextPrompt("event smartshare.firewall.event.promptRepair {\"show\":true}");
+        Assert.Equal(Strings.Firewall_RepairButton, prompt.LeftButtonText);
+
+        prompt.LeftButtonCommand!.Execute(null);
+
+        // Closed by its button, then again when the repaired host withdraws the prompt.
+        Assert.True(Closed.TryTake(out var byButton, Wait));
+        Assert.True(Closed.TryTake(out var byHost, Wait));
+        Assert.All([byButton, byHost], item => Assert.Same(prompt, item));
+    }
+
+    [Fact]
+    public void HwRadio_RepairFailureNamesTheRadio()
+    {
+        var failure = NextPrompt("event smartshare.hwRadio.event.repairFailed {\"type\":1}");
+
+        Assert.Equal((Strings.DeviceCenter_WiFiOff, Strings.DeviceCenter_WiFiOffDes), (failure.Title, failure.Content));
+    }
+
+    [Fact]
+    public async Task NfcShare_ArrivalPromptsAndItsAcceptReachesTheHost()
+    {
+        var service = SmartShareService.Instance;
+        var arrived = new TaskCompletionSource<(int Count, string Name)>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Action<int, string, string> onArrived = (count, _, name) => arrived.TrySetResult((count, name));
+        Action<int, string, string> onSucceeded = (_, _, name) => received.TrySetResult(name);
+        service.NfcShareArrived += onArrived;
+        service.NfcShareSucceeded += onSucceeded;
+        try
+        {
+            host.Control("event smartshare.nfcShare.event.arrived " + Phone + ",\"count\":2}");
+            var (count, name) = await arrived.Task.WaitAsync(Wait);
+            NotificationItem? closed = null;
+            var item = NfcShareNotificationService.CreateArrivalItem(count, name, i => closed = i);
+            Assert.Equal((Strings.NfcShare_Accept, Strings.NfcShare_Reject), (item.LeftButtonText, item.RightButtonText));
+            Assert.Contains("Bratelix Phone 14", item.Content);
+
+            item.LeftButtonCommand!.Execute(null);
+
+            Assert.Same(item, closed);
+            Assert.Equal("Bratelix Phone 14", await received.Task.WaitAsync(Wait));
+        }
+        finally
+        {
+            service.NfcShareArrived -= onArrived;
+            service.NfcShareSucceeded -= onSucceeded;
+        }
+    }
+
+    [Fact]
+    public async Task Handoff_TransferShowsTheHostsProgressAndItsCancelClosesIt()
+    {
+        var service = SmartShareService.Instance;
+        var progress = new TaskCompletionSource<(double Transferred, double Total)>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Action<double, double> onProgress = (transferred, total) => progress.TrySetResult((transferred, total));
+        service.HandoffUpdateProgress += onProgress;
+        try
+        {
+            NotificationItem? closed = null;
+            var item = HandoffInstallNotificationService.CreateTransferItem(i => closed = i);
+            host.Control("event smartshare.handoff.event.updateProgress {\"transferred\":30,\"total\":120}");
+            var (transferred, total) = await progress.Task.WaitAsync(Wait);
+
+            HandoffInstallNotificationService.UpdateTransferProgress(item, transferred, total);
+            Assert.Equal((25, "25%"), (item.ProgressValue, item.ProgressText));
+
+            item.LeftButtonCommand!.Execute(null);
+            Assert.Same(item, closed);
+        }
+        finally
+        {
+            service.HandoffUpdateProgress -= onProgress;
+        }
+    }
+
+    private NotificationItem NextPrompt(string controlLine)
+    {
+        _ = PromptsJoined.Value;
+        host.Control(controlLine);
+        Assert.True(Shown.TryTake(out var item, Wait));
+        return item!;
+    }
+}

@@ -265,6 +265,8 @@ public partial class App : Application, IStartupCommandTarget
         MiracastFailureNotificationService.Initialize();
         TelephoneNotificationService.Initialize();
         AudioShareNotificationService.Initialize();
+        NfcShareNotificationService.Initialize();
+        SmartSharePromptNotificationService.Initialize();
         NetCollabNotificationService.Initialize();
         BratelixPcHostPopupNotificationService.Initialize();
     }
