@@ -37,9 +37,7 @@ internal sealed partial class Dispatcher
     private JsonObject Earphone(JsonObject p)
     {
         var localId = Int(p, "localId");
-        var copy = _state.DevicesJson().OfType<JsonObject>()
-            .FirstOrDefault(d => d["localId"] is JsonValue value && value.TryGetValue<int>(out var known) && known == localId);
-        return _state.FindDevice(copy is null ? string.Empty : HostState.IdOf(copy))
+        return _state.FindDevice(d => d["localId"] is JsonValue value && value.TryGetValue<int>(out var known) && known == localId)
             ?? throw new RpcException(InvalidParams, "unknown earphone: " + localId);
     }
 

@@ -68,6 +68,8 @@ internal sealed class HostState
 
     public JsonObject? FindDevice(string id) => _devices.FirstOrDefault(d => IdOf(d) == id);
 
+    public JsonObject? FindDevice(Func<JsonObject, bool> match) => _devices.FirstOrDefault(match);
+
     // Adds the device or merges its fields into the known one; `pinned: true/false` pins or unpins it
     // (true when that changed the pinned list).
     public bool UpsertDevice(JsonObject device)
