@@ -178,7 +178,7 @@ public partial class App : Application, IStartupCommandTarget
         {
             RemoteControlMenuTextProvider = () => RemoteService.Instance.ConnectedDevice is { Length: > 0 } device
                 ? new TrayManager.RemoteControlMenuText(RenroRix.Resources.Strings.TrayMenu_RemoteControlConnected, device)
-                : !RemoteService.Instance.IsEnabled
+                : RemoteService.Instance.IsEnabled == false
                 ? new TrayManager.RemoteControlMenuText(RenroRix.Resources.Strings.TrayMenu_RemoteControlOff, RenroRix.Resources.Strings.TrayMenu_ControlDevice)
                 : new TrayManager.RemoteControlMenuText(RenroRix.Resources.Strings.TrayMenu_RemoteControlNormal, RenroRix.Resources.Strings.TrayMenu_ControlDevice)
         };

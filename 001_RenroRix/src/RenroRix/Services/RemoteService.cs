@@ -7,7 +7,8 @@ internal sealed class RemoteService
 
     public static RemoteService Instance { get; } = new();
 
-    public bool IsEnabled { get; private set; }
+    /// <summary>The switch, or null until the program has heard it.</summary>
+    public bool? IsEnabled { get; private set; }
 
     public string? ConnectedDevice { get; private set; }
 
