@@ -84,6 +84,11 @@ public partial class MainWindow : Window
         var visible = (bool)e.NewValue;
         Task.Run(async () =>
             {
+                if (!SmartShareService.Instance.IsConnected)
+                {
+                    await SmartShareService.Instance.ConnectAsync().ConfigureAwait(false);
+                }
+
                 SmartShareService.Instance.NotifyWindowVisibility(visible);
                 await SmartShareService.Instance.NotifySystemWindowVisibilityAsync(visible);
             })
