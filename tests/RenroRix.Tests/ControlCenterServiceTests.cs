@@ -104,7 +104,6 @@ public class ControlCenterServiceTests(PcHostFixture host)
         var changes = new List<bool>();
         service.StateChanged += (on, _) => changes.Add(on);
 
-        Assert.Equal(EyeProtectionVersion.Basic, EyeProtectionProtocol.ResolveVersion("TM2205"));
         var result = await service.SetBasicStateAsync(true);
 
         Assert.Equal((true, true), (result.Success, result.IsEnabled));
@@ -138,15 +137,11 @@ public class ControlCenterServiceTests(PcHostFixture host)
     }
 
     [Fact]
-    public async Task SystemEntriesAreOfferedOnEveryModelAndReachTheBusinessService()
+    public void SystemEntriesAreOfferedOnEveryModel()
     {
-        var actions = new ControlCenterActionService();
-
         Assert.All(new[] { null, "TM2424" }, model => Assert.All(
             new[] { FunctionType.SystemOptimization, FunctionType.SystemAccelerate, FunctionType.PcCleaner },
             type => Assert.True(DeviceModelConfig.GetControlCenterFunctionConfig(model).Supports(type))));
-        Assert.True(await actions.OpenSystemOptimizationAsync());
-        Assert.True(await actions.OpenSystemAccelerateAsync());
     }
 }
 

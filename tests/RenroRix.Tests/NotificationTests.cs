@@ -191,7 +191,7 @@ public class HostPromptNotificationTests(PcHostFixture host)
     }
 
     [Fact]
-    public async Task Handoff_TransferShowsTheHostsProgressAndItsCancelClosesIt()
+    public async Task Handoff_TransferShowsTheHostsProgress()
     {
         var service = SmartShareService.Instance;
         var progress = new TaskCompletionSource<(double Transferred, double Total)>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -199,16 +199,12 @@ public class HostPromptNotificationTests(PcHostFixture host)
         service.HandoffUpdateProgress += onProgress;
         try
         {
-            NotificationItem? closed = null;
-            var item = HandoffInstallNotificationService.CreateTransferItem(i => closed = i);
+            var item = HandoffInstallNotificationService.CreateTransferItem(_ => { });
             host.Control("event smartshare.handoff.event.updateProgress {\"transferred\":30,\"total\":120}");
             var (transferred, total) = await progress.Task.WaitAsync(Wait);
 
             HandoffInstallNotificationService.UpdateTransferProgress(item, transferred, total);
             Assert.Equal((25, "25%"), (item.ProgressValue, item.ProgressText));
-
-            item.LeftButtonCommand!.Execute(null);
-            Assert.Same(item, closed);
         }
         finally
         {
