@@ -219,6 +219,7 @@ public partial class ControlCenterViewModel : ObservableObject, IDisposable
 
             button.SortOrder = Math.Max(maxGroupSortOrder, maxAvailableSortOrder) + 1;
             TaskBarButtons.Add(button);
+            AvailableButtons.Remove(button);
             _ = SaveButtonGroupSettingsAsync();
         }
         catch (Exception e)
@@ -462,6 +463,8 @@ public partial class ControlCenterViewModel : ObservableObject, IDisposable
         }
 
         DummyBluetooth.DevicesChanged += HandleBluetoothDevicesChanged;
+        try
+        {
 
         await using var stream = device.Open();
 
@@ -562,7 +565,11 @@ public partial class ControlCenterViewModel : ObservableObject, IDisposable
                  .WithBluetoothStream(stream).ConfigureAwait(false);
         }
 
-        DummyBluetooth.DevicesChanged -= HandleBluetoothDevicesChanged;
+        }
+        finally
+        {
+            DummyBluetooth.DevicesChanged -= HandleBluetoothDevicesChanged;
+        }
     }
 
     [RelayCommand]
