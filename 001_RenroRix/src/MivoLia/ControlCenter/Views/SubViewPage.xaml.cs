@@ -134,7 +134,7 @@ public partial class SubViewPage : Page
             ? Visibility.Visible
             : Visibility.Collapsed;
 
-        ReleaseCurrentContent();
+        CurrentDetailViewModel = null;
 
         FrameworkElement? page = null;
         if (pageKey == PageKey.DeviceListPage && _cachedDeviceListPage is not null)
