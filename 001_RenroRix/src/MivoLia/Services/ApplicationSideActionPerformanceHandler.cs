@@ -200,7 +200,7 @@ internal sealed class ApplicationSideActionPerformanceHandler
             }
         }
 
-        var effectiveAc = isAcPower && isRatedPowerAdapter == true;
+        var effectiveAc = isAcPower && isRatedPowerAdapter != false;
         var visibleModes = PerformanceModeMapping.GetVisibleModes(
             model, supportsModernModes.Value, effectiveAc, isRatedPowerAdapter);
         var candidateModes = PerformanceModeMapping.GetVisibleModes(
