@@ -72,7 +72,8 @@ public static class EmojiTextTrimmer
                 SetFullText(target, adapter.Read(target));
             }
 
-            target.Loaded += OnLayoutChanged;
+            target.Loaded += OnLoaded;
+            target.Unloaded += OnUnloaded;
             target.SizeChanged += OnLayoutChanged;
             adapter.TextValueChanged += OnTextValueChanged;
             adapter.Subscribe(target);
@@ -81,7 +82,8 @@ public static class EmojiTextTrimmer
         }
         else
         {
-            target.Loaded -= OnLayoutChanged;
+            target.Loaded -= OnLoaded;
+            target.Unloaded -= OnUnloaded;
             target.SizeChanged -= OnLayoutChanged;
 
             if (target.GetValue(AdapterProperty) is ITextAdapter adapter)
@@ -98,6 +100,28 @@ public static class EmojiTextTrimmer
     private static void OnLayoutChanged(object sender, RoutedEventArgs e)
     {
         ApplyTrim((TextBlock)sender);
+    }
+
+    private static void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        var target = (TextBlock)sender;
+        if (target.GetValue(AdapterProperty) is ITextAdapter adapter)
+        {
+            adapter.Unsubscribe(target);
+            adapter.Subscribe(target);
+            OnTextValueChanged(target, EventArgs.Empty);
+        }
+
+        ApplyTrim(target);
+    }
+
+    private static void OnUnloaded(object sender, RoutedEventArgs e)
+    {
+        var target = (TextBlock)sender;
+        if (target.GetValue(AdapterProperty) is ITextAdapter adapter)
+        {
+            adapter.Unsubscribe(target);
+        }
     }
 
     private static void OnTextValueChanged(object? sender, EventArgs e)
