@@ -88,12 +88,12 @@ public class GlassCardBorder : ContentControl
         _presenter.Content = newContent;
     }
 
-    // 保留 Padding 在边框内侧
+    // 为边框笔宽预留内缩（Padding 由 ContentPresenter 的 Margin 保留在边框内侧）
     private Thickness GetInset() => new(
-        Padding.Left + StrokeThickness,
-        Padding.Top + StrokeThickness,
-        Padding.Right + StrokeThickness,
-        Padding.Bottom + StrokeThickness);
+        StrokeThickness,
+        StrokeThickness,
+        StrokeThickness,
+        StrokeThickness);
 
     protected override Size MeasureOverride(Size constraint)
     {
