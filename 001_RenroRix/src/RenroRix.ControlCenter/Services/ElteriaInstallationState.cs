@@ -28,7 +28,7 @@ public sealed record ElteriaInstallationSnapshot(
 
 public static class ElteriaInstallationStateResolver
 {
-    private static readonly Version SuperElteriaMinimumVersion = new(3, 0, 0, 0);
+    private static readonly Version SuperElteriaMinimumVersion = new(3, 0);
 
     public static ElteriaInstallationState Resolve(
         string? versionText,
