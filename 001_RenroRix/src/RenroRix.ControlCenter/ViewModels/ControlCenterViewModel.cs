@@ -182,6 +182,7 @@ public partial class ControlCenterViewModel : ObservableObject, IDisposable
 
     private void ApplyAddedButtonTypes(IEnumerable<FunctionType> addedTypes)
     {
+        var previousModels = SingleFunctionModels.GroupBy(x => x.FuncType).ToDictionary(g => g.Key, g => g.First());
         SingleFunctionModels.Clear();
         _functionLookup.Clear();
 
@@ -193,7 +194,11 @@ public partial class ControlCenterViewModel : ObservableObject, IDisposable
             }
 
             FunctionSingleCommandModel model;
-            if (_removedButtonStates.Remove(type, out var removedModel))
+            if (previousModels.TryGetValue(type, out var previousModel))
+            {
+                model = previousModel;
+            }
+            else if (_removedButtonStates.Remove(type, out var removedModel))
             {
                 model = removedModel;
             }
