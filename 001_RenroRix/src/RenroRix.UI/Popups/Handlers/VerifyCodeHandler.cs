@@ -86,7 +86,7 @@ public class VerifyCodeHandler : IPopupHandler
     public void Close()
     {
         // 由处理器关闭时不触发取消事件。
-        _isSystemClose = true;
+        _isSystemClose = _window is not null;
 
         if (_viewModel is not null)
         {
