@@ -153,7 +153,8 @@ internal static class SmartShareProtocol
                 }
             }
 
-            if (result.TryGetProperty("data", out var data))
+            if (result.ValueKind == JsonValueKind.Object
+                && result.TryGetProperty("data", out var data))
             {
                 if (TryReadCode(data, out var dataCode) && dataCode != 0)
                 {
