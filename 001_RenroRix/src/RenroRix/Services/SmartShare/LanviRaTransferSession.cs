@@ -645,7 +645,8 @@ public sealed class LanviRaTransferSessionStore
                 LanviRaTransferSessionState.Succeeded or
                 LanviRaTransferSessionState.Cancelled or
                 LanviRaTransferSessionState.Failed or
-                LanviRaTransferSessionState.Rejected)
+                LanviRaTransferSessionState.Rejected ||
+                session.CancelRequested)
             {
                 return;
             }
