@@ -45,6 +45,7 @@ internal static class PinnedDevicesProtocol
         }
 
         if (!payload.TryGetProperty("version", out var versionElement) ||
+            versionElement.ValueKind != JsonValueKind.Number ||
             !versionElement.TryGetInt32(out var version) ||
             version <= 0)
         {
