@@ -222,7 +222,10 @@ public sealed partial class SmartShareService : IDisposable
                         {
                             TaskId = parameters.TryGetProperty("taskId", out var taskSucceededId)
                                 ? ReadInt32(taskSucceededId)
-                                : 0
+                                : 0,
+                            DeviceId = parameters.TryGetProperty("deviceId", out var taskSucceededDeviceId)
+                                ? ReadString(taskSucceededDeviceId)
+                                : string.Empty
                         };
                     }
                     LanviRaTaskType rememberedType = GetLanviRaTaskType(task.Key);
