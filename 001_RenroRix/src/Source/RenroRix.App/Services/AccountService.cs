@@ -50,7 +50,10 @@ public sealed class AccountService
                 .ConfigureAwait(false);
 
             var info = ParseLoginInfo(json);
-            UpdateCurrentLoginInfo(info);
+            if (info is not null)
+            {
+                UpdateCurrentLoginInfo(info);
+            }
             LogLoginResult("GetLoginInfoAsync", info);
             return info;
         }
