@@ -761,7 +761,8 @@ public sealed partial class SmartShareService : IDisposable
             {
                 var knownFeatures = _knownDevices
                     .Where(d => d.Features != DeviceFeatureType.None)
-                    .ToDictionary(d => d.IdHash, d => d.Features);
+                    .GroupBy(d => d.IdHash, StringComparer.Ordinal)
+                    .ToDictionary(group => group.Key, group => group.Last().Features, StringComparer.Ordinal);
                 var knownDevices = _knownDevices
                     .GroupBy(d => d.IdHash, StringComparer.Ordinal)
                     .ToDictionary(group => group.Key, group => group.Last(), StringComparer.Ordinal);
