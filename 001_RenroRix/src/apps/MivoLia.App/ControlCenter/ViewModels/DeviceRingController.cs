@@ -132,8 +132,8 @@ internal sealed class DeviceRingController : IDisposable
             return;
         RunOnUi(() =>
         {
-            Item.IsVisible = true;
-            Item.IsEnabled = true;
+            Item.IsVisible = deviceSupportRing;
+            Item.IsEnabled = deviceSupportRing && pcSupportRing;
         });
     }
 
