@@ -2061,9 +2061,18 @@ namespace RenroRix.LanviRa.ViewModels
                         _cancelledTaskId = taskId;
                     }
 
+                    var isCurrentTransfer = _currentTransferItem == null ||
+                                            ReferenceEquals(targetItem, _currentTransferItem);
                     RemoveTransferRecordByIdentity(deviceId, taskId);
-                    ClearSelectedFileState();
-                    ResetTransferState();
+                    if (isCurrentTransfer)
+                    {
+                        ClearSelectedFileState();
+                        ResetTransferState();
+                    }
+                    else
+                    {
+                        ResetCancellationRequest();
+                    }
                     SetDeviceTransferVisualState(
                         deviceId,
                         LanviRaTransferVisualState.Canceled,
