@@ -89,6 +89,11 @@ public sealed partial class IotService
         try
         {
             var iotEnabled = await GetModuleEnableAsync(ct).ConfigureAwait(false);
+            if (iotEnabled is null)
+            {
+                LogIotResult(nameof(RefreshAsync), null);
+                return null;
+            }
             if (iotEnabled != IotModuleEnableState.Enabled)
             {
                 var disabled = new IotInfo { IOTEnabled = iotEnabled };
