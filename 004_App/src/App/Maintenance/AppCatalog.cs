@@ -82,7 +82,7 @@ namespace App.Maintenance
                                 using (RegistryKey sub = key.OpenSubKey(name))
                                 {
                                     InstalledAppInfo info = ReadProgram(sub);
-                                    if (info != null && FindProgram(list, info.PackageName) == null)
+                                    if (info != null && !list.Exists(p => p.PackageName.Equals(info.PackageName, StringComparison.OrdinalIgnoreCase)))
                                     {
                                         list.Add(info);
                                     }
