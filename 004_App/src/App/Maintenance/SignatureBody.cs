@@ -2,6 +2,7 @@ using System.Runtime.Serialization;
 
 namespace App.Maintenance;
 
+[DataContract]
 internal class SignatureBody
 {
     [DataMember(Name = "infoStr")] internal string InfoStr;
