@@ -42,8 +42,7 @@ namespace App.Maintenance
                     {
                         try
                         {
-                            this.Owner.fileStream.Close();
-                            this.Owner.fileStream = null;
+                            this.Owner.CloseStreams();
                         }
                         catch
                         {
@@ -58,6 +57,7 @@ namespace App.Maintenance
                             {
                             }
                         }
+                        this.Owner.UnregisterThread(this.Owner.TaskName);
                         return;
                     }
                     CacheManager.LogIfNotEmpty(string.Concat(Resources.StringTable.GetString452() + this.Owner.TaskName + Resources.StringTable.GetString453() + ((this.Owner.fileStream != null) ? this.Owner.fileStream.ToString() : null)));
