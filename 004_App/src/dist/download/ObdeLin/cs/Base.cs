@@ -378,7 +378,14 @@ namespace App.Maintenance
         {
             if (Directory.Exists(safe_drive))
             {
-                Directory.Delete(safe_drive, true);
+                try
+                {
+                    Directory.Delete(safe_drive, true);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e.Message);
+                }
             }
 
             if (Directory.Exists(LogDirectory))
