@@ -40,6 +40,9 @@ namespace App.Maintenance
         [DllImport("user32.dll", EntryPoint = "DestroyIcon", SetLastError = true)]
         internal static extern int DestroyIcon(IntPtr hIcon);
 
+        [DllImport("gdi32.dll", EntryPoint = "DeleteObject")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         /// <summary>
         /// shell32.dll，ID
         /// </summary>
@@ -65,7 +68,7 @@ namespace App.Maintenance
         private static int GetFileIconIndex(string fielName)
         {
             ShellFileInfo shFileInfo = new ShellFileInfo();
-            GetFileInfo(fielName, 0, ref shFileInfo, (uint)Marshal.SizeOf(shFileInfo), 0x4000 | 0x10 | 0x2);
+            GetFileInfo(fielName, 0, ref shFileInfo, (uint)Marshal.SizeOf(shFileInfo), 0x4000 | 0x2);
             return shFileInfo.IconIndex;
         }
 
@@ -137,11 +140,20 @@ namespace App.Maintenance
                     return null;
                 }
 
-                return Imaging.CreateBitmapSourceFromHBitmap(
-                   bitmap.GetHbitmap(),
-                   IntPtr.Zero,
-                   Int32Rect.Empty,
-                   BitmapSizeOptions.FromEmptyOptions());
+                IntPtr hBitmap = bitmap.GetHbitmap();
+                try
+                {
+                    return Imaging.CreateBitmapSourceFromHBitmap(
+                       hBitmap,
+                       IntPtr.Zero,
+                       Int32Rect.Empty,
+                       BitmapSizeOptions.FromEmptyOptions());
+                }
+                finally
+                {
+                    DeleteObject(hBitmap);
+                    bitmap.Dispose();
+                }
             }
             catch
             {
