@@ -150,6 +150,10 @@ public static class RpcLogSanitizer
                 {
                     obj[key] = SanitizeStringValue(key, text);
                 }
+                else if (SensitiveKeys.Contains(key) && child is JsonObject)
+                {
+                    obj[key] = SummarizeString(child.ToJsonString(), forceRedact: true);
+                }
                 else
                 {
                     SanitizeNode(child, key);
