@@ -52,8 +52,8 @@ namespace SubtitleTranscription.UserControls
         public static readonly DependencyProperty NewTranslationTxtProperty = DependencyProperty.Register(nameof(NewTranslationTxt), typeof(string), typeof(SubtitleZone), new PropertyMetadata(default(string)));
         public static readonly DependencyProperty OriginalSuspendTxtProperty = DependencyProperty.Register(nameof(OriginalSuspendTxt), typeof(string), typeof(SubtitleZone), new PropertyMetadata(_suspendZhTxt));
         public static readonly DependencyProperty TranslationSuspendTxtProperty = DependencyProperty.Register(nameof(TranslationSuspendTxt), typeof(string), typeof(SubtitleZone), new PropertyMetadata(_suspendEnTxt));
-        public static readonly DependencyProperty ZoneFontSizeProperty = DependencyProperty.Register(nameof(ZoneFontSize), typeof(int), typeof(SubtitleZone), new PropertyMetadata(null));
-        public static readonly DependencyProperty ZoneLineHeightProperty = DependencyProperty.Register(nameof(ZoneLineHeight), typeof(int), typeof(SubtitleZone), new PropertyMetadata(null));
+        public static readonly DependencyProperty ZoneFontSizeProperty = DependencyProperty.Register(nameof(ZoneFontSize), typeof(int), typeof(SubtitleZone), new PropertyMetadata(default(int)));
+        public static readonly DependencyProperty ZoneLineHeightProperty = DependencyProperty.Register(nameof(ZoneLineHeight), typeof(int), typeof(SubtitleZone), new PropertyMetadata(default(int)));
         public static readonly DependencyProperty SubtitleZoneTypeProperty = DependencyProperty.Register(nameof(SubtitleZoneType), typeof(SubtitleZoneType), typeof(SubtitleZone), new PropertyMetadata(SubtitleZoneType.kOnlyShowOriginZone));
         public static readonly DependencyProperty SubtitleWorkStateProperty = DependencyProperty.Register(nameof(SubtitleWorkState), typeof(SubtitleWorkState), typeof(SubtitleZone), new PropertyMetadata(SubtitleWorkState.kListening));
         public static readonly DependencyProperty SubtitleZoneLanguageProperty = DependencyProperty.Register(nameof(SubtitleZoneLanguage), typeof(DllHelper.LanguageType), typeof(SubtitleZone), new PropertyMetadata(DllHelper.LanguageType.kZhcn));
@@ -121,8 +121,12 @@ namespace SubtitleTranscription.UserControls
             set
             {
                 originVisible = value;
-                OriginTxtZoneVisibility = (Microsoft.UI.Xaml.Visibility)GetValue(OriginTxtZoneVisibilityProperty);
-                OriginSuspendZoneVisibility = (Microsoft.UI.Xaml.Visibility)GetValue(OriginSuspendZoneVisibilityProperty);
+                Microsoft.UI.Xaml.Visibility originTxtVisibility = (Microsoft.UI.Xaml.Visibility)GetValue(OriginTxtZoneVisibilityProperty);
+                Microsoft.UI.Xaml.Visibility originSuspendVisibility = (Microsoft.UI.Xaml.Visibility)GetValue(OriginSuspendZoneVisibilityProperty);
+                OriginTxtZoneVisibility = originTxtVisibility == Microsoft.UI.Xaml.Visibility.Visible ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
+                OriginTxtZoneVisibility = originTxtVisibility;
+                OriginSuspendZoneVisibility = originSuspendVisibility == Microsoft.UI.Xaml.Visibility.Visible ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
+                OriginSuspendZoneVisibility = originSuspendVisibility;
             }
         }
 
@@ -132,8 +136,12 @@ namespace SubtitleTranscription.UserControls
             set
             {
                 translationVisible = value;
-                TranslationTxtZoneVisibility = (Microsoft.UI.Xaml.Visibility)GetValue(TranslationTxtZoneVisibilityProperty);
-                TranslationSuspendZoneVisibility = (Microsoft.UI.Xaml.Visibility)GetValue(TranslationSuspendZoneVisibilityProperty);
+                Microsoft.UI.Xaml.Visibility translationTxtVisibility = (Microsoft.UI.Xaml.Visibility)GetValue(TranslationTxtZoneVisibilityProperty);
+                Microsoft.UI.Xaml.Visibility translationSuspendVisibility = (Microsoft.UI.Xaml.Visibility)GetValue(TranslationSuspendZoneVisibilityProperty);
+                TranslationTxtZoneVisibility = translationTxtVisibility == Microsoft.UI.Xaml.Visibility.Visible ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
+                TranslationTxtZoneVisibility = translationTxtVisibility;
+                TranslationSuspendZoneVisibility = translationSuspendVisibility == Microsoft.UI.Xaml.Visibility.Visible ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
+                TranslationSuspendZoneVisibility = translationSuspendVisibility;
             }
         }
 
@@ -469,7 +477,7 @@ namespace SubtitleTranscription.UserControls
             double originZoneVerticalOffset = OriginTxtZone.VerticalOffset;
             double originZoneScrollableHeight = OriginTxtZone.ScrollableHeight;
 
-            zoneScale = originZoneVerticalOffset / originZoneScrollableHeight;
+            zoneScale = originZoneScrollableHeight > 0d ? originZoneVerticalOffset / originZoneScrollableHeight : 1d;
 
             this.TimeTipPanel.Margin = new Thickness(this.TimeTipPanel.Margin.Left, originZoneActualHeight * zoneScale, this.TimeTipPanel.Margin.Right, this.TimeTipPanel.Margin.Bottom);
 
@@ -487,7 +495,7 @@ namespace SubtitleTranscription.UserControls
             double translationTxtZoneVerticalOffset = TranslationTxtZone.VerticalOffset;
             double translationTxtZoneScrollableHeight = TranslationTxtZone.ScrollableHeight;
 
-            double translationZoneScale = translationTxtZoneVerticalOffset / translationTxtZoneScrollableHeight;
+            double translationZoneScale = translationTxtZoneScrollableHeight > 0d ? translationTxtZoneVerticalOffset / translationTxtZoneScrollableHeight : 1d;
 
             if (SubtitleZoneType == SubtitleZoneType.kOnlyShowTranslationZone)
             {
