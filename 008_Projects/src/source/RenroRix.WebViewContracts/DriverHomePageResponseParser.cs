@@ -32,7 +32,7 @@ public static class DriverHomePageResponseParser
                 return DriverHomePageValueStore.IsValidValue(state, value);
             }
 
-            var stage = data["stage"]?.GetValue<string>();
+            var stage = data["stage"] is JsonValue stageValue && stageValue.TryGetValue(out string? stageText) ? stageText : null;
             if (string.IsNullOrWhiteSpace(stage))
             {
                 return false;
