@@ -10,6 +10,7 @@ public class RpcLogSanitizerTests
     [InlineData("""{"token":"s3cr3t-value"}""", "<redacted string len=12", "s3cr3t-value")]
     [InlineData("""{"items":[{"filePath":"C:\\Users\\bob\\a.txt"}]}""", "<redacted string", "bob")]
     [InlineData("""{"data":["alpha-secret","beta"]}""", "<redacted string len=12", "alpha-secret")]
+    [InlineData("""{"clipboard":{"body":"my words"}}""", "<redacted string", "my words")]
     [InlineData("""{"result":"private answer"}""", "<redacted string", "private answer")]
     [InlineData("""{"deviceId":"ABCDEF123456"}""", "\"AB***56\"", "ABCDEF123456")]
     [InlineData("""{"deviceId":"ABC"}""", "\"***\"", "ABC")]

@@ -246,6 +246,8 @@ public class ControlCenterRulesTests
         Assert.False(PerformanceModeProtocol.TryParseMode("""{"code":1,"data":{"mode":2}}""", out _));
         Assert.False(PerformanceModeProtocol.TryParseMode("""{"code":0,"data":{"mode":7}}""", out _));
         Assert.False(ControlCenterBusinessRpcResponseParser.IsOkResponse("""{"ok":false,"method":"x","error":"Timeout"}"""));
+        Assert.False(SmartShareProtocol.ParseOkResult("""{"result":true}"""));
+        Assert.Null(PinnedDevicesProtocol.Parse("""{"version":"2","currentAccountId":"a","accounts":[]}"""));
 
         var screenTouch = new ScreenTouchService((method, _) => Task.FromResult(method == "get_screen_touch"
             ? """{"code":1,"message":"method not found"}"""

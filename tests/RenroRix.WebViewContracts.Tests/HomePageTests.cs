@@ -38,6 +38,7 @@ public class HomePageTests
     [InlineData("""{"data":{"state":4,"value":1}}""", false, default(DriverHomePageState), 0)]
     [InlineData("""{"data":{"state":1,"value":3}}""", false, default(DriverHomePageState), 0)]
     [InlineData("""{"data":{"stage":"paused"}}""", false, default(DriverHomePageState), 0)]
+    [InlineData("""{"data":{"stage":5}}""", false, default(DriverHomePageState), 0)]
     [InlineData("not json", false, default(DriverHomePageState), 0)]
     public void DriverResponseParser_ReadsStateAndValue(string json, bool ok, DriverHomePageState state, long value)
     {
