@@ -110,9 +110,9 @@ namespace WelleZa
                     writer.WriteNumber("id", id);
 
                     string method = string.Empty;
-                    if (root.TryGetProperty("method", out JsonElement paramsElement))
+                    if (root.TryGetProperty("method", out JsonElement methodElement))
                     {
-                        method = paramsElement.GetString() ?? string.Empty;
+                        method = methodElement.GetString() ?? string.Empty;
                     }
 
                     switch (method)
@@ -120,16 +120,16 @@ namespace WelleZa
                         case "StartSambaServer":
                             logger.Info($"case {method}");
                             string param = string.Empty;
-                            if (root.TryGetProperty("params", out JsonElement methodElement))
+                            if (root.TryGetProperty("params", out JsonElement paramsElement))
                             {
-                                if (methodElement.ValueKind == JsonValueKind.String)
+                                if (paramsElement.ValueKind == JsonValueKind.String)
                                 {
-                                    param = methodElement.GetString() ?? string.Empty;
+                                    param = paramsElement.GetString() ?? string.Empty;
                                 }
-                                else if (methodElement.ValueKind == JsonValueKind.Object &&
-                                        methodElement.TryGetProperty("params", out JsonElement paramsElement_30fps))
+                                else if (paramsElement.ValueKind == JsonValueKind.Object &&
+                                        paramsElement.TryGetProperty("params", out JsonElement innerParamsElement))
                                 {
-                                    param = paramsElement_30fps.GetRawText();
+                                    param = innerParamsElement.GetRawText();
                                 }
                             }
 
