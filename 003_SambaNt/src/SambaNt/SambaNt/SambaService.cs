@@ -148,7 +148,7 @@ namespace WelleZa
 
                         default:
                             writer.WriteStartObject("error");
-                            writer.WriteNumber("code", -32601);
+                            writer.WriteNumber("code", (int)JsonRpcErrorCode.MethodNotFound);
                             writer.WriteString("message", "Method not found");
                             writer.WriteEndObject();
                             break;
@@ -159,7 +159,7 @@ namespace WelleZa
                     logger.Error(ex, "Samba pipe server JSON parse error");
 
                     writer.WriteStartObject("error");
-                    writer.WriteNumber("code", -32700);
+                    writer.WriteNumber("code", (int)JsonRpcErrorCode.ParseError);
                     writer.WriteString("message", "Invalid JSON format");
                     writer.WriteEndObject();
                 }
@@ -168,7 +168,7 @@ namespace WelleZa
                     logger.Error(ex, "Samba pipe server handle error");
 
                     writer.WriteStartObject("error");
-                    writer.WriteNumber("code", -32603);
+                    writer.WriteNumber("code", (int)JsonRpcErrorCode.InternalError);
                     writer.WriteString("message", ex.Message);
                     writer.WriteEndObject();
                 }
