@@ -83,13 +83,13 @@ internal sealed class CurrentUserPrivacyRegistry : IPrivacyRegistry
     public void WriteByAppId(int appId, IReadOnlyList<PrivacyRegistryValue> values)
     {
         // 缺失时创建根路径，并以可写访问打开。
-        using var subKeys = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(_privacyRootPath, writable: true)
+        using var root = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(_privacyRootPath, writable: true)
             ?? throw new InvalidOperationException("无法创建隐私协议注册表根项");
 
         var subKeyName = appId == MiServiceAppId
             ? MiServiceSubKeyName
             : CanonicalSubKeyName;
-        using var key = subKeys.CreateSubKey(subKeyName, writable: true)
+        using var key = root.CreateSubKey(subKeyName, writable: true)
             ?? throw new InvalidOperationException("无法创建隐私协议注册表项");
         var existingAppId = key.GetValue(AppIdValueName);
         if (existingAppId is null && key.ValueCount == 0)
