@@ -199,19 +199,19 @@ namespace TalneLin.ViewModels
                         else//单个对象
                         {
                             Log("Single File");
-                            var itemData1 = list.FirstOrDefault();
-                            if (itemData1 != null)
+                            var thumbnail = list.FirstOrDefault();
+                            if (thumbnail != null)
                             {
-                                switch (itemData1.DataType)
+                                switch (thumbnail.DataType)
                                 {
                                     case ThumbnailDataType.Thumbnail_IMAGE:
                                         model = new ClipDataModel()
                                         {
                                             DataType = DataTypes.ImageType,
-                                            FileName = itemData1.FileName,
+                                            FileName = thumbnail.FileName,
                                             ThumbImages = itemData.Source != CopySource.LOCAL_DATA
-                                                ? ReadImagesFromBytes(itemData1.TransferData)
-                                                : ReadImages(itemData1.FileName),
+                                                ? ReadImagesFromBytes(thumbnail.TransferData)
+                                                : ReadImages(thumbnail.FileName),
                                         };
                                         model.Title = (itemData.Source == CopySource.LOCAL_DATA
                                             ? Path.GetFileName(model.FileName)
@@ -220,15 +220,15 @@ namespace TalneLin.ViewModels
                                     case ThumbnailDataType.Thumbnail_FILE:
                                         model = new ClipDataModel()
                                         {
-                                            FileName = itemData1.FileName,
+                                            FileName = thumbnail.FileName,
                                         };
                                         model.Title = (itemData.Source == CopySource.LOCAL_DATA
                                             ? Path.GetFileName(model.FileName)
                                             : model.FileName);
-                                        if (FileTypeHelper.Instance.IsVideoFile(itemData1.FileName) && !string.IsNullOrEmpty(itemData1.TransferData))
+                                        if (FileTypeHelper.Instance.IsVideoFile(thumbnail.FileName) && !string.IsNullOrEmpty(thumbnail.TransferData))
                                         {
                                             model.DataType = DataTypes.VideoType;
-                                            model.ThumbImages = ReadImagesFromBytes(itemData1.TransferData);
+                                            model.ThumbImages = ReadImagesFromBytes(thumbnail.TransferData);
                                         }
                                         else
                                         {
@@ -239,14 +239,14 @@ namespace TalneLin.ViewModels
                                     case ThumbnailDataType.Thumbnail_TEXT:
                                         model = new TextModel()
                                         {
-                                            Title = itemData1.TransferData,
-                                            IsCompleteData = itemData1.IsCompleteData,
+                                            Title = thumbnail.TransferData,
+                                            IsCompleteData = thumbnail.IsCompleteData,
                                         };
                                         break;
                                     case ThumbnailDataType.Thumbnail_HTML:
                                         model = new MixedModel()
                                         {
-                                            Title = itemData1.TransferData,
+                                            Title = thumbnail.TransferData,
                                         };
                                         break;
                                 }
@@ -254,7 +254,7 @@ namespace TalneLin.ViewModels
                                 {
                                     model.IsMultipleFile = false;
                                 }
-                                Log($"DataType:{itemData1.DataType}");
+                                Log($"DataType:{thumbnail.DataType}");
                             }
                         }
                         if (model != null)

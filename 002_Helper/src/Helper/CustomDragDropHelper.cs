@@ -353,14 +353,14 @@ namespace TalneLin.Helper
             DragDropEffects effects = DragDropEffects.None;
 
             //判断是否按下左边shift或control
-            bool leftShiftKeyDown = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
-            bool leftCtrlKeyDown = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl);
+            bool shiftKeyDown = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
+            bool ctrlKeyDown = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl);
 
-            if (leftShiftKeyDown && leftCtrlKeyDown && AllowsLink)
+            if (shiftKeyDown && ctrlKeyDown && AllowsLink)
             {
                 effects |= DragDropEffects.Link;
             }
-            else if (leftCtrlKeyDown && AllowsCopy)
+            else if (ctrlKeyDown && AllowsCopy)
             {
                 effects |= DragDropEffects.Copy;
             }
@@ -504,18 +504,18 @@ namespace TalneLin.Helper
                     return;
                 }
 
-                IntPtr mainHandle = new WindowInteropHelper(_dragdropWindow).Handle;
+                IntPtr dragWindowHandle = new WindowInteropHelper(_dragdropWindow).Handle;
 
-                if (mainHandle == IntPtr.Zero || !WindowExtends.TryGetWindowRect(mainHandle, out WindowExtends.RECT r0))
+                if (dragWindowHandle == IntPtr.Zero || !WindowExtends.TryGetWindowRect(dragWindowHandle, out WindowExtends.RECT windowRect))
                 {
                     return;
                 }
-                int w = r0.Right - r0.Left;
-                int h = r0.Bottom - r0.Top;
+                int w = windowRect.Right - windowRect.Left;
+                int h = windowRect.Bottom - windowRect.Top;
                 int x = mousePos.X - w / 2;
                 int y = mousePos.Y - h / 2;
 
-                WindowExtends.SetWindowPositionWithoutActivation(mainHandle, x, y);
+                WindowExtends.SetWindowPositionWithoutActivation(dragWindowHandle, x, y);
                 _dragdropWindow.Topmost = true;
             }
         }

@@ -203,11 +203,11 @@ namespace TalneLin
 
         private void SetTrayIconCore()
         {
-            var appsLightTheme = _themeManager.IsTrayDark;
+            var isTrayDark = _themeManager.IsTrayDark;
             LogHelper.Info(
                 LogTag,
-                $"Tray theme refreshed: mode={_themeManager.CurrentTheme}, isDark={appsLightTheme}");
-            var iconUri = new Uri(appsLightTheme ? "pack://application:,,,/Assets/Icons/logo_dark.ico" : "pack://application:,,,/Assets/Icons/logo_light.ico");
+                $"Tray theme refreshed: mode={_themeManager.CurrentTheme}, isDark={isTrayDark}");
+            var iconUri = new Uri(isTrayDark ? "pack://application:,,,/Assets/Icons/logo_dark.ico" : "pack://application:,,,/Assets/Icons/logo_light.ico");
             NotifyViewModel.IconSource = new System.Windows.Media.Imaging.BitmapImage(iconUri);
         }
 
@@ -490,8 +490,8 @@ namespace TalneLin
             {
                 lock (IconVisibleGate)
                 {
-                    bool val = NotifyViewModel.IconVisible;
-                    if (iconVisible == val)
+                    bool isVisible = NotifyViewModel.IconVisible;
+                    if (iconVisible == isVisible)
                     {
                         return;
                     }
@@ -513,8 +513,8 @@ namespace TalneLin
                         var path = executablePath[lastDirSeparator..];
                         if (Process.GetCurrentProcess().MainModule?.FileName?.EndsWith(path) ?? false)
                         {
-                            subKey?.SetValue("IsPromoted", val ? 1 : 0);
-                            iconVisible = val;
+                            subKey?.SetValue("IsPromoted", isVisible ? 1 : 0);
+                            iconVisible = isVisible;
                             break;
                         }
                     }

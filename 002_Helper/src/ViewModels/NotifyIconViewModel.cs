@@ -54,13 +54,13 @@ namespace TalneLin.ViewModels
         {
             ToolTipText = Resources.TipNoData;
 
-            string? flag = Environment.GetCommandLineArgs()
+            string? showTrayArg = Environment.GetCommandLineArgs()
                 .FirstOrDefault(a => a.StartsWith("--show-tray=", StringComparison.OrdinalIgnoreCase));
 
-            if (flag != null)
+            if (showTrayArg != null)
             {
-                var parts = flag.Split('=', 2);
-                _iconVisible = parts.Length == 2 && bool.TryParse(parts[1], out bool val) && val;
+                var parts = showTrayArg.Split('=', 2);
+                _iconVisible = parts.Length == 2 && bool.TryParse(parts[1], out bool showTray) && showTray;
             }
         }
 
