@@ -670,18 +670,18 @@ namespace TalneLin.ViewModels
                 try
                 {
                     byte[] imageBytes = Convert.FromBase64String(transferData);
-                    var bitemp = new BitmapImage();
+                    var bitmap = new BitmapImage();
                     using (var stream = new MemoryStream(imageBytes))
                     {
-                        bitemp.BeginInit();
-                        bitemp.CacheOption = BitmapCacheOption.OnLoad;
-                        bitemp.StreamSource = stream;
-                        bitemp.DecodePixelHeight = 42;
-                        bitemp.DecodePixelWidth = 42;
-                        bitemp.EndInit();
+                        bitmap.BeginInit();
+                        bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                        bitmap.StreamSource = stream;
+                        bitmap.DecodePixelHeight = 42;
+                        bitmap.DecodePixelWidth = 42;
+                        bitmap.EndInit();
                     }
-                    bitemp.Freeze();
-                    result[i] = bitemp;
+                    bitmap.Freeze();
+                    result[i] = bitmap;
                 }
                 catch (FormatException ex)
                 {
@@ -741,20 +741,20 @@ namespace TalneLin.ViewModels
                 return drawingImage;
             }
 
-            var bitemp = new BitmapImage();
+            var bitmap = new BitmapImage();
             bool isError = false;
             try
             {
-                bitemp.BeginInit();
-                bitemp.DecodePixelHeight = 42;
-                bitemp.DecodePixelWidth = 42;
-                bitemp.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.BeginInit();
+                bitmap.DecodePixelHeight = 42;
+                bitmap.DecodePixelWidth = 42;
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
                 using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    bitemp.StreamSource = stream;
-                    bitemp.EndInit();
+                    bitmap.StreamSource = stream;
+                    bitmap.EndInit();
                 }
-                bitemp.Freeze();
+                bitmap.Freeze();
             }
             catch (Exception ex)
             {
@@ -762,7 +762,7 @@ namespace TalneLin.ViewModels
                 LogHelper.Error("MainViewModel.LoadImage", LogHelper.MaskMessage(ex.Message), "LoadImage", 761);
             }
 
-            return isError ? drawingImage : bitemp;
+            return isError ? drawingImage : bitmap;
         }
 
         private BitmapImage LoadImageFromWeb(string imageUrl)

@@ -5,7 +5,7 @@ namespace TalneLin.Helper
 {
     public class LocalSettingsHelper
     {
-        private static string s_registerPath = @"Software\MI\BratelixPCManager";
+        private static string s_registryPath = @"Software\MI\BratelixPCManager";
 
         public static bool RemindVisible
         {
@@ -21,37 +21,37 @@ namespace TalneLin.Helper
 
         private static void WriteValue(string key, object value)
         {
-            RegistryKey registerKey = null;
+            RegistryKey registryKey = null;
             try
             {
-                registerKey = Registry.CurrentUser.OpenSubKey(s_registerPath, true);
-                if (registerKey == null)
+                registryKey = Registry.CurrentUser.OpenSubKey(s_registryPath, true);
+                if (registryKey == null)
                 {
-                    registerKey = Registry.CurrentUser.CreateSubKey(s_registerPath, true);
+                    registryKey = Registry.CurrentUser.CreateSubKey(s_registryPath, true);
                 }
-                registerKey.SetValue(key, value);
+                registryKey.SetValue(key, value);
             }
             finally
             {
-                registerKey?.Dispose();
+                registryKey?.Dispose();
             }
         }
 
         private static T ReadValueWithDefault<T>(string key, T defaultValue)
         {
             T result = defaultValue;
-            RegistryKey registerKey = null;
+            RegistryKey registryKey = null;
             try
             {
-                registerKey = Registry.CurrentUser.OpenSubKey(s_registerPath);
-                if (registerKey == null)
+                registryKey = Registry.CurrentUser.OpenSubKey(s_registryPath);
+                if (registryKey == null)
                 {
                     WriteValue(key, defaultValue);
                     return result;
                 }
                 try
                 {
-                    result = (T)Convert.ChangeType(registerKey.GetValue(key, defaultValue), typeof(T));
+                    result = (T)Convert.ChangeType(registryKey.GetValue(key, defaultValue), typeof(T));
                 }
                 catch (Exception ex)
                 {
@@ -61,7 +61,7 @@ namespace TalneLin.Helper
             }
             finally
             {
-                registerKey?.Dispose();
+                registryKey?.Dispose();
             }
             return result;
         }

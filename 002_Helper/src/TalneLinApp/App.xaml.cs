@@ -496,14 +496,14 @@ namespace TalneLin
                         return;
                     }
 
-                    using var notifyIconSettingssRegKey = Registry.CurrentUser.OpenSubKey(@"Control Panel\NotifyIconSettings", true);
-                    if (notifyIconSettingssRegKey is null)
+                    using var notifyIconSettingsRegKey = Registry.CurrentUser.OpenSubKey(@"Control Panel\NotifyIconSettings", true);
+                    if (notifyIconSettingsRegKey is null)
                     {
                         return;
                     }
-                    foreach (var subKeyName in notifyIconSettingssRegKey.GetSubKeyNames())
+                    foreach (var subKeyName in notifyIconSettingsRegKey.GetSubKeyNames())
                     {
-                        var subKey = notifyIconSettingssRegKey.OpenSubKey(subKeyName, true);
+                        var subKey = notifyIconSettingsRegKey.OpenSubKey(subKeyName, true);
                         if (subKey?.GetValue("ExecutablePath") is not string executablePath)
                         {
                             continue;

@@ -740,9 +740,9 @@ internal sealed class SmartShareRpcClient : ISmartShareRpcClient, IDisposable
             if (root.TryGetProperty("error", out var error) && error.ValueKind == JsonValueKind.Object)
             {
                 summary += ", hasError=true";
-                if (error.TryGetProperty("code", out var errCodeElement) && errCodeElement.TryGetInt32(out var errectCode))
+                if (error.TryGetProperty("code", out var errCodeElement) && errCodeElement.TryGetInt32(out var errorCode))
                 {
-                    summary += $", errorCode={errectCode}";
+                    summary += $", errorCode={errorCode}";
                 }
             }
         }
