@@ -52,7 +52,7 @@ namespace TalneLin.Helper
             colorBackTransparent.A = 1;
 
             //find main handle
-            HwndSource hwndSource = PresentationSource.FromVisual((Visual)source) as HwndSource;
+            HwndSource hwndSource = PresentationSource.FromVisual(source) as HwndSource;
             if (hwndSource != null)
             {
                 _mainHandle = hwndSource.Handle;

@@ -427,8 +427,7 @@ namespace TalneLin
 
         private static void OnShowClipboardMessage(string message)
         {
-            const string CallerTag = LogTag;
-            LogHelper.Debug(CallerTag, $"ShowClipboardMessage: messageLen={message?.Length ?? 0}");
+            LogHelper.Debug(LogTag, $"ShowClipboardMessage: messageLen={message?.Length ?? 0}");
             MainViewModel?.ShowNotification(message);
         }
 
