@@ -319,7 +319,7 @@ namespace SubtitleTranscription.DialogManager
                     break;
                 case ContentDialogManager.ContentDialogType.SubtitleExporting:
                     //取消字幕导出
-                    InterfaceManager.GetInstance().BusinessFunction.CancleSubtitleExport();
+                    InterfaceManager.GetInstance().BusinessFunction.CancelSubtitleExport();
                     UIManager.UIManager.GetInstance().UIDispatcherQueue.TryEnqueue(delegate ()
                     {//处理导出失败情况 
                         SwitchToNextType(ContentDialogManager.ContentDialogType.SubtitleExportFail);

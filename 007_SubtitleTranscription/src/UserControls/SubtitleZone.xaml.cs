@@ -420,7 +420,7 @@ namespace SubtitleTranscription.UserControls
                     OnlyShowTranslationZone();
                     break;
                 case SubtitleZoneType.kShowBotnZones:
-                    ShowBotnZones();
+                    ShowBothZones();
                     break;
                 default:
                     break;
@@ -453,9 +453,9 @@ namespace SubtitleTranscription.UserControls
             ResetSubtitleZone();
         }
 
-        private void ShowBotnZones()
+        private void ShowBothZones()
         {
-            LogHelper.Info(tag, nameof(ShowBotnZones));
+            LogHelper.Info(tag, nameof(ShowBothZones));
             OriginVisible = true;
             Grid.SetRow(this.OriginTxtZone, 0);
             Grid.SetRowSpan(this.OriginTxtZone, 1);

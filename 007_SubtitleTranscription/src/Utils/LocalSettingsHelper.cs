@@ -6,7 +6,7 @@ namespace SubtitleTranscription.Utils
 {
     public class LocalSettingsHelper
     {
-        private static string registerPath = "Software\\Contoso\\SvrCModule\\Subtitle"; 
+        private static string registryPath = "Software\\Contoso\\SvrCModule\\Subtitle"; 
         static string notNoticeExiting = "NotNoticeExiting";
         static string exportFilePath = "ExportFilePath";
         static string defaultExportPath = Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.Desktop)).FullName + "\\Downloads";
@@ -30,17 +30,17 @@ namespace SubtitleTranscription.Utils
 
         public static void WriteValue(string key, object value)
         {
-            RegistryKey regKey = Registry.CurrentUser.OpenSubKey(registerPath, true);
+            RegistryKey regKey = Registry.CurrentUser.OpenSubKey(registryPath, true);
             if (regKey == null)
             {
-                regKey = Registry.CurrentUser.CreateSubKey(registerPath, true);
+                regKey = Registry.CurrentUser.CreateSubKey(registryPath, true);
             }
             regKey.SetValue(key, value);
         }
 
         public static T ReadValueWithDefault<T>(string key, T defaultValue)
         {
-            RegistryKey regKey = Registry.CurrentUser.OpenSubKey(registerPath);
+            RegistryKey regKey = Registry.CurrentUser.OpenSubKey(registryPath);
             if (regKey == null)
             {
                 WriteValue(key, defaultValue);

@@ -278,12 +278,12 @@ namespace SubtitleTranscription
         {
             LogHelper.Info(tag, "TranslationToggle_Checked", "TranslationToggle_Checked", 240);
             var scalingFactor = PInvoke.User32.GetDpiForWindow(curHWnd) / 96f; // cal scale
-            var curminImumWidth = AppGlobalConsts.MinWidth * scalingFactor;
-            var curminImumHeight = AppGlobalConsts.MinHeight * scalingFactor;
-            var curminImumLongHei = AppGlobalConsts.TwoLanguageMinHeight * scalingFactor;
-            if (m_AppWindow.Size.Width == curminImumWidth && m_AppWindow.Size.Height == curminImumHeight)
+            var curMinimumWidth = AppGlobalConsts.MinWidth * scalingFactor;
+            var curMinimumHeight = AppGlobalConsts.MinHeight * scalingFactor;
+            var curTwoLanguageMinimumHeight = AppGlobalConsts.TwoLanguageMinHeight * scalingFactor;
+            if (m_AppWindow.Size.Width == curMinimumWidth && m_AppWindow.Size.Height == curMinimumHeight)
             {
-                m_AppWindow.Resize(new SizeInt32(Convert.ToInt32(curminImumWidth), Convert.ToInt32(curminImumLongHei)));
+                m_AppWindow.Resize(new SizeInt32(Convert.ToInt32(curMinimumWidth), Convert.ToInt32(curTwoLanguageMinimumHeight)));
             }
         }
 
@@ -291,12 +291,12 @@ namespace SubtitleTranscription
         {
             LogHelper.Info(tag, "UnTranslationToggle_Checked", "TranslationToggle_Unchecked", 254);
             var scalingFactor = PInvoke.User32.GetDpiForWindow(curHWnd) / 96f; // cal scale
-            var curminImumWidth = AppGlobalConsts.MinWidth * scalingFactor;
-            var curminImumHeight = AppGlobalConsts.MinHeight * scalingFactor;
-            var curminImumLongHei = AppGlobalConsts.TwoLanguageMinHeight * scalingFactor;
-            if (m_AppWindow.Size.Width == curminImumWidth && m_AppWindow.Size.Height == curminImumLongHei)
+            var curMinimumWidth = AppGlobalConsts.MinWidth * scalingFactor;
+            var curMinimumHeight = AppGlobalConsts.MinHeight * scalingFactor;
+            var curTwoLanguageMinimumHeight = AppGlobalConsts.TwoLanguageMinHeight * scalingFactor;
+            if (m_AppWindow.Size.Width == curMinimumWidth && m_AppWindow.Size.Height == curTwoLanguageMinimumHeight)
             {
-                m_AppWindow.Resize(new SizeInt32(Convert.ToInt32(curminImumWidth), Convert.ToInt32(curminImumHeight)));
+                m_AppWindow.Resize(new SizeInt32(Convert.ToInt32(curMinimumWidth), Convert.ToInt32(curMinimumHeight)));
             }
         }
 

@@ -31,7 +31,7 @@ namespace SubtitleTranscription.WorkManager
         public BusinessImplement()
         {
             OnArriveNewDataDelegate = new ArriveNewData(OnArriveNewData);
-            OnAivsEventInvokeDelegate = new AivsEventInvoke(OnAivsEvenInvoke);
+            OnAivsEventInvokeDelegate = new AivsEventInvoke(OnAivsEventInvoke);
             OnBusinessEventInvokeDelegate = new BusinessEventInvoke(OnBusinessEventInvoke);
         }
 
@@ -114,7 +114,7 @@ namespace SubtitleTranscription.WorkManager
             return DllHelper.ExportSubtitleFile(destDir,exportAudio,destFile);
         }
 
-        public void CancleSubtitleExport()
+        public void CancelSubtitleExport()
         {
             LogHelper.Info(tag, "CancleSubtitleExport");
             DllHelper.CancelExportSubtitleFile();
@@ -133,7 +133,7 @@ namespace SubtitleTranscription.WorkManager
             InterfaceManager.GetInstance().UIFunction.NewDataArrived(Marshal.PtrToStringUni(originTxt), Marshal.PtrToStringUni(translationTxt), ref segId);
         }
 
-        private void OnAivsEvenInvoke(AivsEventType type, IntPtr context)
+        private void OnAivsEventInvoke(AivsEventType type, IntPtr context)
         {
             if (type == AivsEventType.kEmptyDataTimeout)
             {

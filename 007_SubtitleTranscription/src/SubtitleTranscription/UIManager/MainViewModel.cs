@@ -117,7 +117,7 @@ namespace SubtitleTranscription.UIManager
         private bool isNetConnected;
 
         private bool isMicAvailable;
-        private bool isMicPrivaryAvailable;
+        private bool isMicPrivacyAvailable;
 
         private int subtitleIndex;
 
@@ -365,27 +365,27 @@ namespace SubtitleTranscription.UIManager
                 if (value)
                 {
                     ZoneType = _hideOriginChecked ? SubtitleZoneType.kOnlyShowTranslationZone : SubtitleZoneType.kShowBotnZones;
-                    ZoneVisibleSetVisiblity = Microsoft.UI.Xaml.Visibility.Visible;
+                    ZoneVisibleSetVisibility = Microsoft.UI.Xaml.Visibility.Visible;
                 }
                 else
                 {
                     ZoneType = SubtitleZoneType.kOnlyShowOriginZone;
-                    ZoneVisibleSetVisiblity = Microsoft.UI.Xaml.Visibility.Collapsed;
+                    ZoneVisibleSetVisibility = Microsoft.UI.Xaml.Visibility.Collapsed;
                 }
                 InterfaceManager.GetInstance().BusinessFunction.SubtitleTranslationSwitch(value);
             }
         }
 
-        private Microsoft.UI.Xaml.Visibility _zoneVisibleSetVisiblity = Microsoft.UI.Xaml.Visibility.Collapsed;
-        public Microsoft.UI.Xaml.Visibility ZoneVisibleSetVisiblity
+        private Microsoft.UI.Xaml.Visibility _zoneVisibleSetVisibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+        public Microsoft.UI.Xaml.Visibility ZoneVisibleSetVisibility
         {
             get
             {
-                return _zoneVisibleSetVisiblity;
+                return _zoneVisibleSetVisibility;
             }
             set
             {
-                Set(ref _zoneVisibleSetVisiblity, value, nameof(ZoneVisibleSetVisiblity));
+                Set(ref _zoneVisibleSetVisibility, value, nameof(ZoneVisibleSetVisibility));
             }
         }
 
@@ -706,7 +706,7 @@ namespace SubtitleTranscription.UIManager
             UIManager.GetInstance().UIDispatcherQueue.TryEnqueue(new DispatcherQueueHandler(async () =>
             {
                 //检查麦克风隐私权限
-                if (CheckMicrophonePrivary())
+                if (CheckMicrophonePrivacy())
                 {
                     //麦克风权限允许后，检查网络状态
                     CheckWorkCondition();
@@ -803,8 +803,8 @@ namespace SubtitleTranscription.UIManager
 
         private bool CheckNetStatus()
         {
-            var connetionProfile = NetworkInformation.GetInternetConnectionProfile();
-            isNetConnected = connetionProfile != null ? connetionProfile.GetNetworkConnectivityLevel() == NetworkConnectivityLevel.InternetAccess : false;
+            var connectionProfile = NetworkInformation.GetInternetConnectionProfile();
+            isNetConnected = connectionProfile != null ? connectionProfile.GetNetworkConnectivityLevel() == NetworkConnectivityLevel.InternetAccess : false;
             return isNetConnected;
         }
 
@@ -812,8 +812,8 @@ namespace SubtitleTranscription.UIManager
         {
             NetworkInformation.NetworkStatusChanged += OnNetworkStatusChanged;
             //更新网络状态
-            var connetionProfile = NetworkInformation.GetInternetConnectionProfile();
-            isNetConnected = connetionProfile != null;
+            var connectionProfile = NetworkInformation.GetInternetConnectionProfile();
+            isNetConnected = connectionProfile != null;
         }
 
         private void UnRegisterNetworkHandler()
@@ -824,9 +824,9 @@ namespace SubtitleTranscription.UIManager
         private void OnNetworkStatusChanged(object sender)
         {
             LogHelper.Info(tag, "OnNetworkStatusChanged");
-            var connetionProfile = NetworkInformation.GetInternetConnectionProfile();
+            var connectionProfile = NetworkInformation.GetInternetConnectionProfile();
             var oldValue = isNetConnected;
-            isNetConnected = connetionProfile != null ? connetionProfile.GetNetworkConnectivityLevel() == NetworkConnectivityLevel.InternetAccess : false;
+            isNetConnected = connectionProfile != null ? connectionProfile.GetNetworkConnectivityLevel() == NetworkConnectivityLevel.InternetAccess : false;
             if (oldValue != isNetConnected)
             {
                 LogHelper.Info(tag, "OnNetworkStatusChanged-Check and Restart");
@@ -893,10 +893,10 @@ namespace SubtitleTranscription.UIManager
         /// 检查麦克风音频使用权限
         /// </summary>
         /// <returns></returns>
-        private bool CheckMicrophonePrivary()
+        private bool CheckMicrophonePrivacy()
         {
-            isMicPrivaryAvailable = MicrophoneCapability.CheckAccess() == AppCapabilityAccessStatus.Allowed;
-            return isMicPrivaryAvailable;
+            isMicPrivacyAvailable = MicrophoneCapability.CheckAccess() == AppCapabilityAccessStatus.Allowed;
+            return isMicPrivacyAvailable;
         }
 
         private void RegisterMicrophonePrivacyHandler()
@@ -921,9 +921,9 @@ namespace SubtitleTranscription.UIManager
             LogHelper.Info(tag, "OnMicrophonePrivacyChanged");
             UIManager.GetInstance().UIDispatcherQueue.TryEnqueue(new DispatcherQueueHandler(() =>
             {
-                var oldValue = isMicPrivaryAvailable;
-                isMicPrivaryAvailable = capability.CheckAccess() == AppCapabilityAccessStatus.Allowed;
-                if (oldValue != isMicPrivaryAvailable)
+                var oldValue = isMicPrivacyAvailable;
+                isMicPrivacyAvailable = capability.CheckAccess() == AppCapabilityAccessStatus.Allowed;
+                if (oldValue != isMicPrivacyAvailable)
                 {
                     LogHelper.Info(tag, "OnMicrophonePrivacyChanged-Check and Restart");
                     StartSubtitleWork();

@@ -27,6 +27,6 @@ namespace SubtitleTranscription.WorkManager
 
         bool SubtitleTranslationSwitch(bool flag);
 
-        void CancleSubtitleExport();
+        void CancelSubtitleExport();
     }
 }
