@@ -369,16 +369,16 @@ namespace SubtitleTranscription.DialogManager
                         SwitchToNextType(ContentDialogManager.ContentDialogType.SubtitleExporting);
                         new Thread(new ThreadStart(() =>
                         {
-                            var ansPtr = Marshal.AllocHGlobal(256);
+                            var destFilePtr = Marshal.AllocHGlobal(256);
                             if (!string.IsNullOrEmpty(ViewModel.ExportPath))
                             {
-                                var result = InterfaceManager.GetInstance().BusinessFunction.SubtitleExport(ViewModel.ExportPath, ViewModel.ControlContentChecked, ansPtr);
+                                var result = InterfaceManager.GetInstance().BusinessFunction.SubtitleExport(ViewModel.ExportPath, ViewModel.ControlContentChecked, destFilePtr);
                                 switch (result)
                                 {
                                     case DllHelper.ExportResult.kSuccess:
                                         {
                                             LogHelper.Info(tag, $"ExportResult.kSuccess");
-                                            _destFile = Marshal.PtrToStringUni(ansPtr);
+                                            _destFile = Marshal.PtrToStringUni(destFilePtr);
                                             UIManager.UIManager.GetInstance().UIDispatcherQueue.TryEnqueue(delegate ()
                                             {
                                                 SwitchToNextType(ContentDialogManager.ContentDialogType.SubtitleExportSuccess);
@@ -427,7 +427,7 @@ namespace SubtitleTranscription.DialogManager
                                     MainViewModel.GetInstance().ExportEnable = true;
                                 });
                             }
-                            Marshal.FreeHGlobal(ansPtr);
+                            Marshal.FreeHGlobal(destFilePtr);
                         })).Start();
                     }
                     else

@@ -68,9 +68,9 @@ namespace SubtitleTranscription.DialogManager
                 return;
             }
             LogHelper.Info("ContentDialogManager", $"ShowContentDialogAsync{type}");
-            ContentDialogContainer cdc = new ContentDialogContainer(type, leftAction, rightAction, exitAction);
+            ContentDialogContainer container = new ContentDialogContainer(type, leftAction, rightAction, exitAction);
 
-            cdc.Activate();
+            container.Activate();
         }
 
         public void AddDialogRecord(ContentDialogType type, ContentDialogContainer container)

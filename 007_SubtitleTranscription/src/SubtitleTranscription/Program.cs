@@ -19,12 +19,12 @@ namespace SubtitleTranscription
         [STAThread]
         static void Main(string[] args)
         {
-            bool IfFirst = false;  //检测是首次运行程序，初始化时为false
+            bool isFirstInstance = false;  //检测是首次运行程序，初始化时为false
 			
-            //用监听事件命名并判断是否为第一次运行程序，如果为第一次运行，IfFirst为true
-            AppGlobalConsts.CurMutex = new Mutex(true, AppGlobalConsts.MutexName, out IfFirst);
+            //用监听事件命名并判断是否为第一次运行程序，如果为第一次运行，isFirstInstance为true
+            AppGlobalConsts.CurMutex = new Mutex(true, AppGlobalConsts.MutexName, out isFirstInstance);
 
-            if (IfFirst)  //第一次运行程序的话就开始后面的操作
+            if (isFirstInstance)  //第一次运行程序的话就开始后面的操作
             {
                 WinRT.ComWrappersSupport.InitializeComWrappers();
 

@@ -124,7 +124,7 @@ namespace SubtitleTranscription.Utils
         /// 切换翻译功能开关，开启或关闭翻译功能。调用后无内定效果。
         /// </summary>
         [DllImport("LibSubtitleBusiness.dll", EntryPoint = "PostSwitchTranslationChecked")]
-        public static extern void PostSwitchTranslationChecked(bool flag);
+        public static extern void PostSwitchTranslationChecked(bool isChecked);
 
         /// <summary>
         /// 导出当前已上屏字幕数据到指定目录下，目录由上层传入。该接口调用时不会主动停止上屏服务，但会

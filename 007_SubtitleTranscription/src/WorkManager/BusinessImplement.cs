@@ -120,10 +120,10 @@ namespace SubtitleTranscription.WorkManager
             DllHelper.CancelExportSubtitleFile();
         }
 
-        public bool SubtitleTranslationSwitch(bool flag)
+        public bool SubtitleTranslationSwitch(bool isChecked)
         {
-            LogHelper.Info(tag, $"SubtitleTranslationSwitch,checked:{flag}");
-            DllHelper.PostSwitchTranslationChecked(flag);
+            LogHelper.Info(tag, $"SubtitleTranslationSwitch,checked:{isChecked}");
+            DllHelper.PostSwitchTranslationChecked(isChecked);
             return true;
         }
 

@@ -7,15 +7,15 @@ namespace SubtitleTranscription.ResourcesManager
         /// <summary>
         /// 获取program.resw中的字符
         /// </summary>
-        /// <param name="str"></param>
+        /// <param name="key"></param>
         /// <returns></returns>
-        public static string Resources(string str) 
+        public static string Resources(string key) 
         {
             ResourceContext resourceContext = ResourceContext.GetForViewIndependentUse();
             var candidate = ResourceManager.Current
             .MainResourceMap
             .GetSubtree("Resources")
-            .GetValue(str, resourceContext);
+            .GetValue(key, resourceContext);
 
             if (candidate != null)
             {

@@ -25,7 +25,7 @@ namespace SubtitleTranscription.WorkManager
 
         DllHelper.ExportResult SubtitleExport(string destDir, bool exportAudio, IntPtr destFile);
 
-        bool SubtitleTranslationSwitch(bool flag);
+        bool SubtitleTranslationSwitch(bool isChecked);
 
         void CancelSubtitleExport();
     }
