@@ -571,7 +571,7 @@ namespace SubtitleTranscription.UserControls
             _stopTextBind = true;
             if (_stopTextBindTimer != null)
             {
-                _stopTextBindTimer.Change(-1, 0);
+                _stopTextBindTimer.Change(Timeout.Infinite, 0);
             }
         }
 
@@ -590,7 +590,7 @@ namespace SubtitleTranscription.UserControls
             _stopTextBind = false;
             if(_stopTextBindTimer != null)
             {
-                _stopTextBindTimer.Change(-1, 0);
+                _stopTextBindTimer.Change(Timeout.Infinite, 0);
             }
             if (PreOriginTxts != null && PreOriginTxts.Count > 0)
             {
