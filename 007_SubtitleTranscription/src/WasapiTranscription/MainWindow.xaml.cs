@@ -46,9 +46,9 @@ namespace SubtitleTranscription
                 // update curxamlroot
                 UIManager.UIManager.GetInstance().CurXamlRoot = Content.XamlRoot;
 
-                var p = m_AppWindow.Presenter as OverlappedPresenter;
-                p.IsMinimizable = false;
-                p.IsMaximizable = false;
+                var presenter = m_AppWindow.Presenter as OverlappedPresenter;
+                presenter.IsMinimizable = false;
+                presenter.IsMaximizable = false;
                 if (AppWindowTitleBar.IsCustomizationSupported())
                 {
                     var titleBar = m_AppWindow.TitleBar;
