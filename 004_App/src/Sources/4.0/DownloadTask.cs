@@ -67,34 +67,34 @@ namespace App.Maintenance
                     {
                         this.Owner.responseStream.ReadTimeout = 2000;
                     }
-                    byte[] array = new byte[1024];
-                    int num = this.Owner.responseStream.Read(array, 0, array.Length);
-                    while (num > 0 && this.Owner.isRunning)
+                    byte[] buffer = new byte[1024];
+                    int bytesRead = this.Owner.responseStream.Read(buffer, 0, buffer.Length);
+                    while (bytesRead > 0 && this.Owner.isRunning)
                     {
                         SystemHelper.SetKeepAwake(true);
                         this.Owner.chunkCount += 1L;
                         if (this.Owner.fileStream != null)
                         {
-                            this.Owner.fileStream.Write(array, 0, num);
+                            this.Owner.fileStream.Write(buffer, 0, bytesRead);
                         }
                         if (this.Owner.responseStream != null)
                         {
-                            num = this.Owner.responseStream.Read(array, 0, array.Length);
+                            bytesRead = this.Owner.responseStream.Read(buffer, 0, buffer.Length);
                         }
                         if (this.Owner.isRunning)
                         {
-                            int num2 = (int)(this.Owner.fileStream.Length * 100L / this.Owner.totalLength);
-                            long num3 = DateTime.Now.Ticks - this.Owner.speedStartTicks;
-                            if (this.Owner.chunkCount >= 10L && num3 >= 10000L)
+                            int percent = (int)(this.Owner.fileStream.Length * 100L / this.Owner.totalLength);
+                            long elapsedTicks = DateTime.Now.Ticks - this.Owner.speedStartTicks;
+                            if (this.Owner.chunkCount >= 10L && elapsedTicks >= 10000L)
                             {
-                                this.Owner.speed = this.Owner.chunkCount * 10000L * 1000L / num3;
+                                this.Owner.speed = this.Owner.chunkCount * 10000L * 1000L / elapsedTicks;
                                 if (this.Owner.chunkCount >= 1000L)
                                 {
                                     this.Owner.chunkCount = 0L;
                                     this.Owner.speedStartTicks = DateTime.Now.Ticks;
                                 }
                             }
-                            this.Owner.ReportProgress(this.Owner.fileStream.Length, num2, this.Owner.speed);
+                            this.Owner.ReportProgress(this.Owner.fileStream.Length, percent, this.Owner.speed);
                         }
                     }
                 }
@@ -115,8 +115,8 @@ namespace App.Maintenance
                     }
                     if (ex is WebException)
                     {
-                        WebException ex2 = (WebException)ex;
-                        if (ex2.Response != null && ex2.Response is HttpWebResponse && ((HttpWebResponse)ex2.Response).StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
+                        WebException webException = (WebException)ex;
+                        if (webException.Response != null && webException.Response is HttpWebResponse && ((HttpWebResponse)webException.Response).StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
                         {
                             try
                             {
@@ -183,9 +183,9 @@ namespace App.Maintenance
                     {
                         File.Delete(this.Owner.tempPath);
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        CacheManager.LogIfNotEmpty(ex3.Message);
+                        CacheManager.LogIfNotEmpty(ex.Message);
                     }
                 }
                 this.Owner.UnregisterThread(this.Owner.TaskName);
@@ -319,13 +319,13 @@ namespace App.Maintenance
                 CacheManager.LogIfNotEmpty(Resources.StringTable.GetString265());
                 if (response != null && !string.IsNullOrEmpty(response.ResponseUri.AbsoluteUri))
                 {
-                    string[] array = response.ResponseUri.AbsoluteUri.Split(new char[]
+                    string[] parts = response.ResponseUri.AbsoluteUri.Split(new char[]
                     {
                         '.'
                     });
                     httpWebRequest.Abort();
                     response.Close();
-                    return array[array.Length - 1];
+                    return parts[parts.Length - 1];
                 }
             }
             catch (Exception ex)
@@ -497,13 +497,13 @@ namespace App.Maintenance
             try
             {
                 FileStream fileStream = new FileStream(this.tempPath, FileMode.Open, FileAccess.Read);
-                bool flag = this.expectedLength == 0L || fileStream.Length == this.expectedLength;
+                bool lengthMatches = this.expectedLength == 0L || fileStream.Length == this.expectedLength;
                 fileStream.Close();
-                if (!flag)
+                if (!lengthMatches)
                 {
                     this.expectedLength = 0L;
                 }
-                return flag;
+                return lengthMatches;
             }
             catch
             {
