@@ -507,7 +507,7 @@ namespace App.Maintenance
                 if (string_File == null)
                 {
                     // 进度
-                    OnDownloadProgress(ObservableCollection_New_DownInfo.AppName, (long)-100, -100, -100);
+                    OnDownloadProgress(ObservableCollection_New_DownInfo.AppName, -100, -100, -100);
                     if (errorCallback != null)
                     {
                         errorCallback(ManagerErrCode.DownloadUrlError, StringTable.GetString194());
@@ -1031,7 +1031,7 @@ namespace App.Maintenance
                     var item = waitingTasks[0];
                     waitingTasks.Remove(item);
                     downloadingTasks.Add(item);
-                    OnDownloadProgress(item.AppName, (long)-99, 0, -100);// 正在下载
+                    OnDownloadProgress(item.AppName, -99, 0, -100);// 正在下载
                     RefreshAppInfo(item.AppId, item.AppName, true, item.Install);
                 }
             }
@@ -1748,11 +1748,11 @@ namespace App.Maintenance
             }
             if (realF != null)
             {
-                Notify(index, dshow, 2, true, (int)0, realF.PeaceStr, realF.Size, realF.AppId, sure: StringTable.GetString12());
+                Notify(index, dshow, 2, true, 0, realF.PeaceStr, realF.Size, realF.AppId, sure: StringTable.GetString12());
             }
             else
             {
-                Notify(index, dshow, 2, true, (int)0, StringTable.GetString249(), (long)0, (int)0, sure: StringTable.GetString12());
+                Notify(index, dshow, 2, true, 0, StringTable.GetString249(), 0, 0, sure: StringTable.GetString12());
             }
             SaveTasks(true);
         }
@@ -1794,12 +1794,12 @@ namespace App.Maintenance
             if (ObservableCollection_New_DownInfo2 != null)
             {
                 CacheManager.LogIfNotEmpty(StringTable.GetString255() + ObservableCollection_New_DownInfo);
-                Notify(ObservableCollection_New_DownInfo, (int)0, 0, true, true, (int)0, ObservableCollection_New_DownInfo2.PeaceStr, ObservableCollection_New_DownInfo2.Size, ObservableCollection_New_DownInfo2.AppId, sure: StringTable.GetString12());
+                Notify(ObservableCollection_New_DownInfo, 0, 0, true, true, 0, ObservableCollection_New_DownInfo2.PeaceStr, ObservableCollection_New_DownInfo2.Size, ObservableCollection_New_DownInfo2.AppId, sure: StringTable.GetString12());
             }
             else
             {
                 CacheManager.LogIfNotEmpty(StringTable.GetString256() + ObservableCollection_New_DownInfo);
-                Notify(ObservableCollection_New_DownInfo, (int)0, 0, true, true, (int)0, StringTable.GetString244(), (long)0, (int)0, sure: StringTable.GetString12());
+                Notify(ObservableCollection_New_DownInfo, 0, 0, true, true, 0, StringTable.GetString244(), 0, 0, sure: StringTable.GetString12());
             }
             SaveTasks(true);
         }

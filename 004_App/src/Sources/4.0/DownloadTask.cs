@@ -29,7 +29,7 @@ namespace App.Maintenance
                         this.Owner.speedStartTicks = DateTime.Now.Ticks;
                     }
                     this.Owner.fileStream = new FileStream(this.Owner.tempPath, FileMode.Append, FileAccess.Write);
-                    this.Owner.request = (HttpWebRequest)WebRequest.CreateHttp(this.Owner.url);
+                    this.Owner.request = WebRequest.CreateHttp(this.Owner.url);
                     this.Owner.request.UserAgent = Resources.StringTable.GetString272();
                     this.Owner.request.Method = Resources.StringTable.GetString264();
                     this.Owner.request.AddRange(this.Owner.fileStream.Length);
@@ -312,7 +312,7 @@ namespace App.Maintenance
         {
             try
             {
-                HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.CreateHttp(url);
+                HttpWebRequest httpWebRequest = WebRequest.CreateHttp(url);
                 httpWebRequest.Method = Resources.StringTable.GetString264();
                 httpWebRequest.Timeout = 2000;
                 WebResponse response = httpWebRequest.GetResponse();
@@ -339,7 +339,7 @@ namespace App.Maintenance
         {
             try
             {
-                HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.CreateHttp(url);
+                HttpWebRequest httpWebRequest = WebRequest.CreateHttp(url);
                 httpWebRequest.Method = Resources.StringTable.GetString264();
                 httpWebRequest.Timeout = 2000;
                 CacheManager.LogIfNotEmpty(Resources.StringTable.GetString266());
@@ -553,7 +553,7 @@ namespace App.Maintenance
             try
             {
                 WebRequest.CreateHttp(url);
-                HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.CreateHttp(url);
+                HttpWebRequest httpWebRequest = WebRequest.CreateHttp(url);
                 httpWebRequest.UserAgent = Resources.StringTable.GetString272();
                 httpWebRequest.Method = Resources.StringTable.GetString264();
                 httpWebRequest.Timeout = 2000;
