@@ -272,9 +272,9 @@ namespace App.Maintenance
         /// 开始下载
         /// </summary>
         /// <returns></returns>
-        internal void Download(AppInfo2 ObservableCollection_New_DownInfo)
+        internal void Download(AppInfo2 task)
         {
-            this.StartDownload(ObservableCollection_New_DownInfo);
+            this.StartDownload(task);
         }
 
         /// <summary>
@@ -319,25 +319,25 @@ namespace App.Maintenance
         /// 下载
         /// </summary>
         /// <returns></returns>
-        private bool StartDownload(AppInfo2 ObservableCollection_New_DownInfo)
+        private bool StartDownload(AppInfo2 task)
         {
-            CacheManager.LogIfNotEmpty(StringTable.GetString188() + ObservableCollection_New_DownInfo.AppName);
+            CacheManager.LogIfNotEmpty(StringTable.GetString188() + task.AppName);
             lock (this.taskLock)
             {
-                var tempObservableCollection_New_DownInfo = AppQueryService.GetDownloadInfo(ObservableCollection_New_DownInfo.AppId);
-                if (tempObservableCollection_New_DownInfo != null && !string.IsNullOrEmpty(tempObservableCollection_New_DownInfo.DownloadUrl))
+                var downloadInfo = AppQueryService.GetDownloadInfo(task.AppId);
+                if (downloadInfo != null && !string.IsNullOrEmpty(downloadInfo.DownloadUrl))
                 {
                     // 队列数据刷新
-                    ObservableCollection_New_DownInfo.DownloadUrl = tempObservableCollection_New_DownInfo.DownloadUrl;
+                    task.DownloadUrl = downloadInfo.DownloadUrl;
                 }
-                ObservableCollection_New_DownInfo.DownloadUrl = GetRedirectedUrl(ObservableCollection_New_DownInfo.DownloadUrl);
-                CacheManager.LogIfNotEmpty(StringTable.GetString189() + ObservableCollection_New_DownInfo.AppName);
-                var result = QueueDownload(ObservableCollection_New_DownInfo, tempObservableCollection_New_DownInfo);
-                CacheManager.LogIfNotEmpty(StringTable.GetString190() + ObservableCollection_New_DownInfo.AppName);
+                task.DownloadUrl = GetRedirectedUrl(task.DownloadUrl);
+                CacheManager.LogIfNotEmpty(StringTable.GetString189() + task.AppName);
+                var result = QueueDownload(task, downloadInfo);
+                CacheManager.LogIfNotEmpty(StringTable.GetString190() + task.AppName);
                 new Thread(() =>
                 {
-                    AppQueryService.GetDownloadUrl(ObservableCollection_New_DownInfo.AppId);
-                }){Name = StringTable.GetString191() + ObservableCollection_New_DownInfo.AppId.ToString(), IsBackground = true}.Start();
+                    AppQueryService.GetDownloadUrl(task.AppId);
+                }){Name = StringTable.GetString191() + task.AppId.ToString(), IsBackground = true}.Start();
                 return result;
             }
         }
@@ -354,15 +354,15 @@ namespace App.Maintenance
                 callback(false, StringTable.GetString12(), StringTable.GetString12());
                 return;
             }
-            var tempObservableCollection_New_DownInfo = AppQueryService.GetDownloadInfo(appId);
-            if (tempObservableCollection_New_DownInfo != null && !string.IsNullOrEmpty(tempObservableCollection_New_DownInfo.DownloadUrl))
+            var downloadInfo = AppQueryService.GetDownloadInfo(appId);
+            if (downloadInfo != null && !string.IsNullOrEmpty(downloadInfo.DownloadUrl))
             {
                 // 队列数据刷新
-                item.DownloadUrl = tempObservableCollection_New_DownInfo.DownloadUrl;
+                item.DownloadUrl = downloadInfo.DownloadUrl;
             }
             item.DownloadUrl = GetRedirectedUrl(item.DownloadUrl);
 
-            var ji = GetFilePath(item, tempObservableCollection_New_DownInfo);
+            var ji = GetFilePath(item, downloadInfo);
             if (ji == null)
             {
                 callback(false, StringTable.GetString12(), item.AppName);
@@ -419,12 +419,12 @@ namespace App.Maintenance
         /// 获取文件路径
         /// </summary>
         /// <returns></returns>
-        private string GetFilePath(AppInfo2 ObservableCollection_New_DownInfo, DownloadInfo tempObservableCollection_New_DownInfo)
+        private string GetFilePath(AppInfo2 task, DownloadInfo downloadInfo)
         {
-            var ji = BuildFilePath(ObservableCollection_New_DownInfo.DownloadUrl, 0, CacheManager.CurrentDirectory);
-            if (tempObservableCollection_New_DownInfo != null && !string.IsNullOrEmpty(tempObservableCollection_New_DownInfo.FileName))
+            var ji = BuildFilePath(task.DownloadUrl, 0, CacheManager.CurrentDirectory);
+            if (downloadInfo != null && !string.IsNullOrEmpty(downloadInfo.FileName))
             {
-                ji = CacheManager.CurrentDirectory + StringTable.GetString91() + tempObservableCollection_New_DownInfo.FileName;
+                ji = CacheManager.CurrentDirectory + StringTable.GetString91() + downloadInfo.FileName;
             }
             return ji;
         }
@@ -495,7 +495,7 @@ namespace App.Maintenance
         /// 加入下载任务
         /// </summary>
         /// <returns></returns>
-        private bool QueueDownload(AppInfo2 ObservableCollection_New_DownInfo, DownloadInfo tempObservableCollection_New_DownInfo)
+        private bool QueueDownload(AppInfo2 task, DownloadInfo downloadInfo)
         {
             var waitItem = true;
             var isAddItem = false;
@@ -503,11 +503,11 @@ namespace App.Maintenance
             lock (this.queueLock)
             {
                 //文件名称
-                var string_File = GetFilePath(ObservableCollection_New_DownInfo, tempObservableCollection_New_DownInfo);
+                var string_File = GetFilePath(task, downloadInfo);
                 if (string_File == null)
                 {
                     // 进度
-                    OnDownloadProgress(ObservableCollection_New_DownInfo.AppName, -100, -100, -100);
+                    OnDownloadProgress(task.AppName, -100, -100, -100);
                     if (errorCallback != null)
                     {
                         errorCallback(ManagerErrCode.DownloadUrlError, StringTable.GetString194());
@@ -517,9 +517,9 @@ namespace App.Maintenance
                 string_File = string_File.Replace(StringTable.GetString192(), StringTable.GetString193());
                 if (File.Exists(string_File))
                 {
-                    CacheManager.LogIfNotEmpty(StringTable.GetString195() + ObservableCollection_New_DownInfo.AppName);
+                    CacheManager.LogIfNotEmpty(StringTable.GetString195() + task.AppName);
                     //安装包文件存在 + 需要验证的配置文件
-                    var log = CheckPackage(string_File, ObservableCollection_New_DownInfo.VersionNo);
+                    var log = CheckPackage(string_File, task.VersionNo);
                     if (log == 0)
                     {
                         waitItem = false;
@@ -535,39 +535,39 @@ namespace App.Maintenance
                 }
                 CacheManager.LogIfNotEmpty(StringTable.GetString197() + waitItem.ToString());
 
-                ObservableCollection_New_DownInfo.State = 1;
-                ObservableCollection_New_DownInfo.DownLoadPath = string_File;
+                task.State = 1;
+                task.DownLoadPath = string_File;
 
 
                 if (!waitItem)
                 {
                     //已存在，下载完毕
-                    OnDownloadCompleted(ObservableCollection_New_DownInfo.AppName, string_File);
+                    OnDownloadCompleted(task.AppName, string_File);
                     return false;
                 }
 
-                app = FindDownloadTask(ObservableCollection_New_DownInfo.AppName);
+                app = FindDownloadTask(task.AppName);
                 if (app == null)
                 {
                     isAddItem = true;
                     //初始化下载
-                    app = new DownloadTask(ObservableCollection_New_DownInfo.AppName, ObservableCollection_New_DownInfo.DownloadUrl, string_File, new DownloadTask.DownloadCompletedHandler(OnDownloadCompleted), new DownloadTask.DownloadProgressHandler(this.OnDownloadProgress));
+                    app = new DownloadTask(task.AppName, task.DownloadUrl, string_File, new DownloadTask.DownloadCompletedHandler(OnDownloadCompleted), new DownloadTask.DownloadProgressHandler(this.OnDownloadProgress));
                     this.downloadTasks.Add(app);
                 }
                 else
                 {
-                    app.SetPaths(ObservableCollection_New_DownInfo.DownloadUrl, string_File);
+                    app.SetPaths(task.DownloadUrl, string_File);
                 }
-                IsNotDownloaded(ObservableCollection_New_DownInfo.AppName);
+                IsNotDownloaded(task.AppName);
             }
             if (isAddItem)
             {
-                ObservableCollection_New_DownInfo.RealSize = app.SetExpectedLength(ObservableCollection_New_DownInfo.RealSize);
-                CacheManager.LogIfNotEmpty(StringTable.GetString198() + ObservableCollection_New_DownInfo.AppName + DateTime.Now.ToString(StringTable.GetString183()));
+                task.RealSize = app.SetExpectedLength(task.RealSize);
+                CacheManager.LogIfNotEmpty(StringTable.GetString198() + task.AppName + DateTime.Now.ToString(StringTable.GetString183()));
             }
             app.Start(true, true);
-            ObservableCollection_New_DownInfo.State = 1;
-            CacheManager.LogIfNotEmpty(StringTable.GetString199() + ObservableCollection_New_DownInfo.AppName + DateTime.Now.ToString(StringTable.GetString183()));
+            task.State = 1;
+            CacheManager.LogIfNotEmpty(StringTable.GetString199() + task.AppName + DateTime.Now.ToString(StringTable.GetString183()));
             return true;
         }
 
@@ -616,16 +616,16 @@ namespace App.Maintenance
             auxThreads = tempaa;
 
 
-            List<AppInfo2> MyObservableCollection_New_DownInfoTemp = new List<AppInfo2>(runningTasks);
-            foreach (AppInfo2 item in MyObservableCollection_New_DownInfoTemp)
+            List<AppInfo2> remainingTasks = new List<AppInfo2>(runningTasks);
+            foreach (AppInfo2 item in remainingTasks)
             {
                 if (item.AppName.Equals(string2017))
                 {
-                    MyObservableCollection_New_DownInfoTemp.Remove(item);
+                    remainingTasks.Remove(item);
                     break;
                 }
             }
-            runningTasks = MyObservableCollection_New_DownInfoTemp;
+            runningTasks = remainingTasks;
 
             return;
 
@@ -654,44 +654,44 @@ namespace App.Maintenance
         /// 启动安装线程
         /// </summary>
         /// <returns></returns>
-        private void StartInstallThread(AppInfo2 ObservableCollection_New_DownInfo, string body_DownLoad)
+        private void StartInstallThread(AppInfo2 task, string body_DownLoad)
         {
             var t = new Thread(() =>
             {
-                Install(ObservableCollection_New_DownInfo, body_DownLoad);
-            }){ IsBackground = true, Name = ObservableCollection_New_DownInfo.AppName};
+                Install(task, body_DownLoad);
+            }){ IsBackground = true, Name = task.AppName};
 
-            CacheManager.LogIfNotEmpty(StringTable.GetString200() + ObservableCollection_New_DownInfo.AppName);
+            CacheManager.LogIfNotEmpty(StringTable.GetString200() + task.AppName);
 
             t.Start();
             installThreads.Add(t);
-            runningTasks.Add(ObservableCollection_New_DownInfo);
+            runningTasks.Add(task);
         }
 
         /// <summary>
         /// 静默安装的参数
         /// </summary>
-        private void ApplySilentArguments(AppInfo2 ObservableCollection_New_DownInfo, bool b, ProcessStartInfo processStartInfo)
+        private void ApplySilentArguments(AppInfo2 task, bool b, ProcessStartInfo processStartInfo)
         {
-            if (ObservableCollection_New_DownInfo.IsSilent)
+            if (task.IsSilent)
             {
-                if (string.IsNullOrEmpty(ObservableCollection_New_DownInfo.SilentParams))
+                if (string.IsNullOrEmpty(task.SilentParams))
                 {
                     processStartInfo.Arguments = b ? StringTable.GetString202() : StringTable.GetString201();
                 }
                 else
                 {
-                    processStartInfo.Arguments = ObservableCollection_New_DownInfo.SilentParams;
+                    processStartInfo.Arguments = task.SilentParams;
                 }
                 if (!string.IsNullOrEmpty(config.Note))
                 {
-                    if (string.IsNullOrEmpty(ObservableCollection_New_DownInfo.SilentPathParams))
+                    if (string.IsNullOrEmpty(task.SilentPathParams))
                     {
-                        processStartInfo.Arguments += (b ? StringTable.GetString204() : StringTable.GetString203()) + config.Note + StringTable.GetString41() + ObservableCollection_New_DownInfo.AppId;
+                        processStartInfo.Arguments += (b ? StringTable.GetString204() : StringTable.GetString203()) + config.Note + StringTable.GetString41() + task.AppId;
                     }
                     else
                     {
-                        processStartInfo.Arguments += StringTable.GetString193() + ObservableCollection_New_DownInfo.SilentPathParams + config.Note + StringTable.GetString41() + ObservableCollection_New_DownInfo.AppId;
+                        processStartInfo.Arguments += StringTable.GetString193() + task.SilentPathParams + config.Note + StringTable.GetString41() + task.AppId;
                     }
                 }
             }
@@ -701,7 +701,7 @@ namespace App.Maintenance
         /// 修复窗口
         /// </summary>
         /// <returns></returns>
-        private void ScheduleWindowFix(AppInfo2 ObservableCollection_New_DownInfo, Process process_Setup, int thisCount)
+        private void ScheduleWindowFix(AppInfo2 task, Process process_Setup, int thisCount)
         {
             new Thread(() =>
             {
@@ -710,7 +710,7 @@ namespace App.Maintenance
                     Thread.Sleep(1000);
                 }
                 catch { }
-                FixSetupWindow(ObservableCollection_New_DownInfo, process_Setup, thisCount + 1);
+                FixSetupWindow(task, process_Setup, thisCount + 1);
 
             }){ IsBackground = true}.Start();
         }
@@ -736,11 +736,11 @@ namespace App.Maintenance
             Max = 11,
         }
 
-        private void FixSetupWindow(AppInfo2 ObservableCollection_New_DownInfo, Process process_Setup, int thisCount)
+        private void FixSetupWindow(AppInfo2 task, Process process_Setup, int thisCount)
         {
             try
             {
-                if (ObservableCollection_New_DownInfo.AppName.Contains(StringTable.GetString205()))
+                if (task.AppName.Contains(StringTable.GetString205()))
                 {
                     // 部分安装程序还有一次可见的跳转，需要额外2秒
                     IntPtr c = WindowHelper.WaitForMainWindow(process_Setup, 2000);
@@ -756,7 +756,7 @@ namespace App.Maintenance
                 }
                 if (thisCount < 5)
                 {
-                    ScheduleWindowFix(ObservableCollection_New_DownInfo, process_Setup, thisCount);
+                    ScheduleWindowFix(task, process_Setup, thisCount);
                 }
             }
             catch (Exception e)
@@ -770,19 +770,19 @@ namespace App.Maintenance
         /// 运行安装包并等待安装结束
         /// </summary>
         /// <returns></returns>
-        private void Install(AppInfo2 ObservableCollection_New_DownInfo, string path)
+        private void Install(AppInfo2 task, string path)
         {
-            var isInstall = AppCatalog.ContainsEntry(ObservableCollection_New_DownInfo.AppName);
+            var isInstall = AppCatalog.ContainsEntry(task.AppName);
             CacheManager.LogIfNotEmpty(StringTable.GetString209() + isInstall.ToString());
             if (isInstall)
             {
-                ObservableCollection_New_DownInfo.UpdateFlg = 1;
+                task.UpdateFlg = 1;
             }
             var t = new Thread(() =>
             {
-                progressSteps.Remove(ObservableCollection_New_DownInfo.AppName);
+                progressSteps.Remove(task.AppName);
 
-                AppQueryService.ReportAppAction(ObservableCollection_New_DownInfo.AppId, isInstall);
+                AppQueryService.ReportAppAction(task.AppId, isInstall);
             });
             t.IsBackground = true;
             t.Start();
@@ -800,50 +800,50 @@ namespace App.Maintenance
                 CacheManager.LogIfNotEmpty(StringTable.GetString210() + extenString);
                 Process process_SuccessSetup = null;
     #region 处理方式
-                if (ObservableCollection_New_DownInfo.Install == 0)
+                if (task.Install == 0)
                 {
                     // 直接运行
                     var fp = Path.GetFullPath(path);
-                    RemoveThreads(ObservableCollection_New_DownInfo.AppName, 0);
-                    Notify(ObservableCollection_New_DownInfo.AppName, 100, 7, true, 0, ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo.AppId, fp);
+                    RemoveThreads(task.AppName, 0);
+                    Notify(task.AppName, 100, 7, true, 0, task.PeaceStr, task.Size, task.AppId, fp);
                     return;
                 }
 
                 if (string.IsNullOrEmpty(extenString))
                 {
                     //下载异常
-                    RemoveThreads(ObservableCollection_New_DownInfo.AppName, 0);
-                    Notify(ObservableCollection_New_DownInfo.AppName, 0, 0, true, 4, ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo.AppId, StringTable.GetString12());
+                    RemoveThreads(task.AppName, 0);
+                    Notify(task.AppName, 0, 0, true, 4, task.PeaceStr, task.Size, task.AppId, StringTable.GetString12());
                     return;
                 }
 
                 if (extenString.ToLower().Equals(StringTable.GetString211()))
                 {
-                    Notify(ObservableCollection_New_DownInfo.AppName, 100, 5, true, 0, ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo.AppId, StringTable.GetString12());
+                    Notify(task.AppName, 100, 5, true, 0, task.PeaceStr, task.Size, task.AppId, StringTable.GetString12());
                     ProcessStartInfo processStartInfoX = new ProcessStartInfo(path);
                     processStartInfoX.UseShellExecute = true;
-                    ApplySilentArguments(ObservableCollection_New_DownInfo, false, processStartInfoX);
+                    ApplySilentArguments(task, false, processStartInfoX);
                     process_SuccessSetup = Process.Start(processStartInfoX);
                 }
                 else
                 {
                     ProcessStartInfo processStartInfo = new ProcessStartInfo(path);
                     processStartInfo.UseShellExecute = true;
-                    Console.WriteLine(StringTable.GetString212() + ObservableCollection_New_DownInfo.IsSilent);
-                    ApplySilentArguments(ObservableCollection_New_DownInfo, true, processStartInfo);
+                    Console.WriteLine(StringTable.GetString212() + task.IsSilent);
+                    ApplySilentArguments(task, true, processStartInfo);
                     Console.WriteLine(StringTable.GetString213() + processStartInfo.Arguments);
                     process_SuccessSetup = Process.Start(processStartInfo);
 
-                    Notify(ObservableCollection_New_DownInfo.AppName, 100, 5, true, 0, ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo.AppId, StringTable.GetString12());
+                    Notify(task.AppName, 100, 5, true, 0, task.PeaceStr, task.Size, task.AppId, StringTable.GetString12());
 
                 }
 
     #endregion
                 CacheManager.LogIfNotEmpty(StringTable.GetString214() + process_SuccessSetup);
 
-                bool NeedExtract = CheckInstalled(ObservableCollection_New_DownInfo, false);
+                bool NeedExtract = CheckInstalled(task, false);
                 var TaskStatus_Time = DateTime.Now;
-                FixSetupWindow(ObservableCollection_New_DownInfo, process_SuccessSetup, 0);
+                FixSetupWindow(task, process_SuccessSetup, 0);
                 //等待安装结束。
                 process_SuccessSetup.WaitForExit();
 
@@ -851,14 +851,14 @@ namespace App.Maintenance
                 CacheManager.LogIfNotEmpty(StringTable.GetString216());
 
                 //用户取消识别
-                if (!VerifyInstall(ObservableCollection_New_DownInfo, path, (NeedExtract ? TaskStatus_Time : DateTime.MinValue)))
+                if (!VerifyInstall(task, path, (NeedExtract ? TaskStatus_Time : DateTime.MinValue)))
                 {
                     var ABCD = DateTime.Now.Ticks;// 轮询安装出口程序，最长15分钟
                     List<Process> pListnow = ProcessFinder.FindRelatedProcesses(process_SuccessSetup, pList);
                     if (pListnow == null)
                     {
-                        RemoveThreads(ObservableCollection_New_DownInfo.AppName, 0);
-                        Notify(ObservableCollection_New_DownInfo.AppName, 100, 8, true, 5, ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo.AppId, StringTable.GetString12());
+                        RemoveThreads(task.AppName, 0);
+                        Notify(task.AppName, 100, 8, true, 5, task.PeaceStr, task.Size, task.AppId, StringTable.GetString12());
                     }
                     else
                     {
@@ -870,13 +870,13 @@ namespace App.Maintenance
                             {
                                 break;
                             }
-                            FixSetupWindow(ObservableCollection_New_DownInfo, pListnow[0], 0);
+                            FixSetupWindow(task, pListnow[0], 0);
                             try
                             {
                                 pListnow[0].WaitForExit();
                             }
                             catch { };
-                            if (VerifyInstall(ObservableCollection_New_DownInfo, path, (NeedExtract ? TaskStatus_Time : DateTime.MinValue)))
+                            if (VerifyInstall(task, path, (NeedExtract ? TaskStatus_Time : DateTime.MinValue)))
                             {
                                 isSucc2 = true;
                                 break;
@@ -885,8 +885,8 @@ namespace App.Maintenance
                         }
                         if (!isSucc2)
                         {
-                            RemoveThreads(ObservableCollection_New_DownInfo.AppName, 0);
-                            Notify(ObservableCollection_New_DownInfo.AppName, 100, 8, true, 6, ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo.AppId, StringTable.GetString12());
+                            RemoveThreads(task.AppName, 0);
+                            Notify(task.AppName, 100, 8, true, 6, task.PeaceStr, task.Size, task.AppId, StringTable.GetString12());
                         }
                     }
                 }
@@ -901,16 +901,16 @@ namespace App.Maintenance
                 if (e.NativeErrorCode == 1223)
                 {
                     // 用户取消
-                    Notify(ObservableCollection_New_DownInfo.AppName, 0, 8, true, 5, ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo.AppId, StringTable.GetString12());
+                    Notify(task.AppName, 0, 8, true, 5, task.PeaceStr, task.Size, task.AppId, StringTable.GetString12());
                 }
             }
             catch (Exception e)
             {
                 CacheManager.LogIfNotEmpty(StringTable.GetString217() + e.ToString());
                 // 安装中断
-                Notify(ObservableCollection_New_DownInfo.AppName, 0, 8, true, 7, ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo.AppId, StringTable.GetString12());
+                Notify(task.AppName, 0, 8, true, 7, task.PeaceStr, task.Size, task.AppId, StringTable.GetString12());
             }
-            RemoveThreads(ObservableCollection_New_DownInfo.AppName, 0);
+            RemoveThreads(task.AppName, 0);
         }
 
         /// <summary>
@@ -964,20 +964,20 @@ namespace App.Maintenance
         /// <summary>
         /// 其中一个 终止单独下载
         /// </summary>
-        private bool StopTask(string ObservableCollection_New_DownInfo, int status_Code)
+        private bool StopTask(string name, int status_Code)
         {
             lock (stopLock)
             {
-                return StopTaskCore(ObservableCollection_New_DownInfo, status_Code);
+                return StopTaskCore(name, status_Code);
             }
         }
 
         /// <summary>
         /// 其中一个 终止单独下载
         /// </summary>
-        private bool StopTaskCore(string ObservableCollection_New_DownInfo, int status_Code)
+        private bool StopTaskCore(string name, int status_Code)
         {
-            CacheManager.LogIfNotEmpty(StringTable.GetString219() + ObservableCollection_New_DownInfo + StringTable.GetString220() + status_Code.ToString());
+            CacheManager.LogIfNotEmpty(StringTable.GetString219() + name + StringTable.GetString220() + status_Code.ToString());
             CacheManager.LogIfNotEmpty(StringTable.GetString221() + waitingTasks.Count);
             if (isClosing) return false;
             var waitMove = false;
@@ -986,7 +986,7 @@ namespace App.Maintenance
             #region   处理等待状态常规下载任务
             foreach (AppInfo2 item in downloadingTasks)
             {
-                if (item.AppName.Equals(ObservableCollection_New_DownInfo))
+                if (item.AppName.Equals(name))
                 {
                     downloadingTasks.Remove(item);
                     waitMove = true;
@@ -995,7 +995,7 @@ namespace App.Maintenance
             }
             foreach (AppInfo2 item in waitingTasks)
             {
-                if (item.AppName.Equals(ObservableCollection_New_DownInfo))
+                if (item.AppName.Equals(name))
                 {
                     waitingTasks.Remove(item);
                     break;
@@ -1007,7 +1007,7 @@ namespace App.Maintenance
             #region  处理下载任务
             foreach (DownloadTask item in downloadTasks)
             {
-                if (item.TaskName.Equals(ObservableCollection_New_DownInfo))
+                if (item.TaskName.Equals(name))
                 {
                     if (status_Code == 0)
                     {
@@ -1064,12 +1064,12 @@ namespace App.Maintenance
         /// <summary>
         /// 是否已经安装
         /// </summary>
-        private bool CheckInstalled(AppInfo2 ObservableCollection_New_DownInfo, bool b)
+        private bool CheckInstalled(AppInfo2 task, bool b)
         {
-            CacheManager.LogIfNotEmpty(StringTable.GetString226() + ObservableCollection_New_DownInfo.AppName + StringTable.GetString227());
-            if (ObservableCollection_New_DownInfo.AppName.Equals(StringTable.GetString228()))
+            CacheManager.LogIfNotEmpty(StringTable.GetString226() + task.AppName + StringTable.GetString227());
+            if (task.AppName.Equals(StringTable.GetString228()))
             {
-                return AppCatalog.AddProgramFolder(ObservableCollection_New_DownInfo.AppName);
+                return AppCatalog.AddProgramFolder(task.AppName);
             }
             // 读取安装信息
             List<InstalledAppInfo> Qlst = AppCatalog.GetInstalledPrograms(b);
@@ -1079,31 +1079,31 @@ namespace App.Maintenance
             }
             foreach (InstalledAppInfo item in Qlst)
             {
-                if (item.PackageName.Equals(ObservableCollection_New_DownInfo.AppName.Trim()) || item.PackageName.StartsWith(ObservableCollection_New_DownInfo.AppName.Trim()))
+                if (item.PackageName.Equals(task.AppName.Trim()) || item.PackageName.StartsWith(task.AppName.Trim()))
                 {
                     // 发现了对应的程序，判断版本
-                    if (AppCatalog.IsVersionAtLeast(item.VersionNo, ObservableCollection_New_DownInfo.VersionNo))
+                    if (AppCatalog.IsVersionAtLeast(item.VersionNo, task.VersionNo))
                     {
                         CacheManager.LogIfNotEmpty(StringTable.GetString229() + item.StartUp);
-                        ObservableCollection_New_DownInfo.CanOpen = !string.IsNullOrEmpty(item.StartUp);
-                        CacheManager.LogIfNotEmpty(string.Format(StringTable.GetString230(), ObservableCollection_New_DownInfo.CanOpen));
-                        CacheManager.LogIfNotEmpty(StringTable.GetString226() + ObservableCollection_New_DownInfo.AppName + StringTable.GetString231());
+                        task.CanOpen = !string.IsNullOrEmpty(item.StartUp);
+                        CacheManager.LogIfNotEmpty(string.Format(StringTable.GetString230(), task.CanOpen));
+                        CacheManager.LogIfNotEmpty(StringTable.GetString226() + task.AppName + StringTable.GetString231());
                         return true;
                     }
                 }
             }
-            CacheManager.LogIfNotEmpty(StringTable.GetString226() + ObservableCollection_New_DownInfo.AppName + StringTable.GetString232());
+            CacheManager.LogIfNotEmpty(StringTable.GetString226() + task.AppName + StringTable.GetString232());
             return false;
         }
 
         /// <summary>
         /// 安装完成
         /// </summary>
-        private void CompleteInstall(AppInfo2 ObservableCollection_New_DownInfo, string string_Dest)
+        private void CompleteInstall(AppInfo2 task, string string_Dest)
         {
-            RemoveThreads(ObservableCollection_New_DownInfo.AppName, 0);
-            Notify(ObservableCollection_New_DownInfo.AppName, 100, 3, true, 0, ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo.AppId, StringTable.GetString12());//进度为安装
-            AppQueryService.SendAppAction(ObservableCollection_New_DownInfo.AppId, ObservableCollection_New_DownInfo.UpdateFlg == 1);
+            RemoveThreads(task.AppName, 0);
+            Notify(task.AppName, 100, 3, true, 0, task.PeaceStr, task.Size, task.AppId, StringTable.GetString12());//进度为安装
+            AppQueryService.SendAppAction(task.AppId, task.UpdateFlg == 1);
 
             if (this.config.Count == 0) // 绿色模式
             {
@@ -1171,23 +1171,23 @@ namespace App.Maintenance
         /// <summary>
         /// 验证安装结果
         /// </summary>
-        private bool VerifyInstall(AppInfo2 ObservableCollection_New_DownInfo, string downLoadFile, DateTime processStart)
+        private bool VerifyInstall(AppInfo2 task, string downLoadFile, DateTime processStart)
         {
-            var installed = CheckInstalled(ObservableCollection_New_DownInfo, true);
+            var installed = CheckInstalled(task, true);
             Console.WriteLine(StringTable.GetString233() + installed.ToString());
             if (installed)
             {
                 Console.WriteLine(StringTable.GetString234() + processStart.ToString(StringTable.GetString183()));
-                AppCatalog.RescanShortcuts(ObservableCollection_New_DownInfo, false);
+                AppCatalog.RescanShortcuts(task, false);
                 if (processStart != DateTime.MinValue)
                 {
                     // 返回匹配的路径
-                    var xpath = AppCatalog.FindShortcutPath(ObservableCollection_New_DownInfo.AppName);
+                    var xpath = AppCatalog.FindShortcutPath(task.AppName);
                     Console.WriteLine(StringTable.GetString234() + xpath);
                     if (string.IsNullOrEmpty(xpath))
                     {
                         // 动态计算获取路径
-                        xpath = AppCatalog.ResolveTargetPath(ObservableCollection_New_DownInfo.AppName);
+                        xpath = AppCatalog.ResolveTargetPath(task.AppName);
                     }
 
                     if (xpath != null && File.Exists(xpath))
@@ -1228,7 +1228,7 @@ namespace App.Maintenance
                             }
                             if (xpath2)
                             {
-                                CompleteInstall(ObservableCollection_New_DownInfo, downLoadFile);  ///存在新包或者修改包
+                                CompleteInstall(task, downLoadFile);  ///存在新包或者修改包
                             }
                             else
                             {
@@ -1244,7 +1244,7 @@ namespace App.Maintenance
                         }
                     }
                 }
-                CompleteInstall(ObservableCollection_New_DownInfo, downLoadFile);  ///存在新包或者修改包
+                CompleteInstall(task, downLoadFile);  ///存在新包或者修改包
             }
             return installed;
         }
@@ -1405,8 +1405,8 @@ namespace App.Maintenance
                 // 立刻触发
                 this.SetWaiting(name);
             }
-            var ObservableCollection_New_DownInfo = UpdateTaskProgress(name, status, nowProgress, b == -100 ? 0 : b);
-            var down = ObservableCollection_New_DownInfo == null ? nowProgress : ObservableCollection_New_DownInfo.UpPercent;
+            var task = UpdateTaskProgress(name, status, nowProgress, b == -100 ? 0 : b);
+            var down = task == null ? nowProgress : task.UpPercent;
             if (down >= 0)
             {
                 var status1 = 1;
@@ -1424,7 +1424,7 @@ namespace App.Maintenance
                 }
 
 
-                Notify(name, down, status1 % 10, b == -100, ObservableCollection_New_DownInfo == null ? 0 : ObservableCollection_New_DownInfo.ErrCode, ObservableCollection_New_DownInfo == null ? null : ObservableCollection_New_DownInfo.PeaceStr, ObservableCollection_New_DownInfo == null ? 0 : ObservableCollection_New_DownInfo.Size, ObservableCollection_New_DownInfo == null ? 0 : ObservableCollection_New_DownInfo.AppId, StringTable.GetString12());
+                Notify(name, down, status1 % 10, b == -100, task == null ? 0 : task.ErrCode, task == null ? null : task.PeaceStr, task == null ? 0 : task.Size, task == null ? 0 : task.AppId, StringTable.GetString12());
             }
 
 
@@ -1587,23 +1587,23 @@ namespace App.Maintenance
         /// <summary>
         /// 重新下载任务
         /// </summary>
-        private void RefreshTask(string ObservableCollection_New_DownInfo)
+        private void RefreshTask(string name)
         {
-            AppInfo2 ObservableCollection_New_DownInfo2 = null;
+            AppInfo2 task = null;
             // 下载队列
             bool num = false;
             foreach (AppInfo2 item in allTasks)
             {
-                if (item.AppName.Equals(ObservableCollection_New_DownInfo))
+                if (item.AppName.Equals(name))
                 {
-                    ObservableCollection_New_DownInfo2 = item;
+                    task = item;
                     break;
                 }
             }
 
-            if (ObservableCollection_New_DownInfo2 != null)
+            if (task != null)
             {
-                num = StartDownload(ObservableCollection_New_DownInfo2);
+                num = StartDownload(task);
             }
             if (num)
             {
@@ -1614,11 +1614,11 @@ namespace App.Maintenance
         /// <summary>
         /// 是否刚刚操作过（频繁操作过滤）
         /// </summary>
-        private bool IsRecentAction(string ObservableCollection_New_DownInfo)
+        private bool IsRecentAction(string name)
         {
             foreach (TimestampedValue d in recentActions)
             {
-                if (d.Value.Equals(ObservableCollection_New_DownInfo))
+                if (d.Value.Equals(name))
                 {
                     if (d.Timestamp.AddMilliseconds(500) > DateTime.Now)//频繁刷新（过滤）
                     {
@@ -1637,17 +1637,17 @@ namespace App.Maintenance
         /// <summary>
         /// 记录触发事件
         /// </summary>
-        private void RecordAction(string ObservableCollection_New_DownInfo)
+        private void RecordAction(string name)
         {
             foreach (TimestampedValue d in recentActions)
             {
-                if (d.Value.Equals(ObservableCollection_New_DownInfo))
+                if (d.Value.Equals(name))
                 {
                     d.Timestamp = DateTime.Now;
                     break;
                 }
             }
-            recentActions.Add(new TimestampedValue() { Value = ObservableCollection_New_DownInfo, Timestamp = DateTime.Now });
+            recentActions.Add(new TimestampedValue() { Value = name, Timestamp = DateTime.Now });
         }
 
         /// <summary>
@@ -1760,18 +1760,18 @@ namespace App.Maintenance
         /// <summary>
         /// 任务是被取消等操作，直接删除队列。
         /// </summary>
-        internal void RemoveTask(string ObservableCollection_New_DownInfo)
+        internal void RemoveTask(string name)
         {
-            CacheManager.LogIfNotEmpty(StringTable.GetString253() + ObservableCollection_New_DownInfo);
+            CacheManager.LogIfNotEmpty(StringTable.GetString253() + name);
             bool num = false;
-            this.StopTask(ObservableCollection_New_DownInfo, 1);
+            this.StopTask(name, 1);
             // 下载队列
-            AppInfo2 ObservableCollection_New_DownInfo2 = null;
+            AppInfo2 task = null;
             foreach (AppInfo2 item in allTasks)
             {
-                if (item.AppName.Equals(ObservableCollection_New_DownInfo))
+                if (item.AppName.Equals(name))
                 {
-                    ObservableCollection_New_DownInfo2 = item;
+                    task = item;
                     if (!num)
                     {
                         // 清理缓存
@@ -1784,22 +1784,22 @@ namespace App.Maintenance
                         {  
                         }
                     }
-                    CacheManager.LogIfNotEmpty(StringTable.GetString254() + ObservableCollection_New_DownInfo);
+                    CacheManager.LogIfNotEmpty(StringTable.GetString254() + name);
                     allTasks.Remove(item);
                     break;
                 }
             }
 
 
-            if (ObservableCollection_New_DownInfo2 != null)
+            if (task != null)
             {
-                CacheManager.LogIfNotEmpty(StringTable.GetString255() + ObservableCollection_New_DownInfo);
-                Notify(ObservableCollection_New_DownInfo, 0, 0, true, true, 0, ObservableCollection_New_DownInfo2.PeaceStr, ObservableCollection_New_DownInfo2.Size, ObservableCollection_New_DownInfo2.AppId, sure: StringTable.GetString12());
+                CacheManager.LogIfNotEmpty(StringTable.GetString255() + name);
+                Notify(name, 0, 0, true, true, 0, task.PeaceStr, task.Size, task.AppId, sure: StringTable.GetString12());
             }
             else
             {
-                CacheManager.LogIfNotEmpty(StringTable.GetString256() + ObservableCollection_New_DownInfo);
-                Notify(ObservableCollection_New_DownInfo, 0, 0, true, true, 0, StringTable.GetString244(), 0, 0, sure: StringTable.GetString12());
+                CacheManager.LogIfNotEmpty(StringTable.GetString256() + name);
+                Notify(name, 0, 0, true, true, 0, StringTable.GetString244(), 0, 0, sure: StringTable.GetString12());
             }
             SaveTasks(true);
         }
@@ -1838,35 +1838,35 @@ namespace App.Maintenance
         /// <summary>
         /// 刷新下载信息和重新下载
         /// </summary>
-        internal void StartTask(AppInfo2 ObservableCollection_New_DownInfo, bool waitStatus = true)
+        internal void StartTask(AppInfo2 task, bool waitStatus = true)
         {
-            if (ObservableCollection_New_DownInfo == null) return;
-            if (IsRecentAction(ObservableCollection_New_DownInfo.AppName)) return;
-            RecordAction(ObservableCollection_New_DownInfo.AppName);
+            if (task == null) return;
+            if (IsRecentAction(task.AppName)) return;
+            RecordAction(task.AppName);
 
-            AppInfo2 item = this.AddToQueue(ObservableCollection_New_DownInfo, waitStatus);
+            AppInfo2 item = this.AddToQueue(task, waitStatus);
             if (item == null)
             {
-                CacheManager.LogIfNotEmpty(StringTable.GetString257() + ObservableCollection_New_DownInfo.AppName + StringTable.GetString258());
+                CacheManager.LogIfNotEmpty(StringTable.GetString257() + task.AppName + StringTable.GetString258());
                 return;
             }
             int thenStatus = item.State;
-            CacheManager.LogIfNotEmpty(StringTable.GetString257() + ObservableCollection_New_DownInfo.AppName + StringTable.GetString259() + thenStatus.ToString());
+            CacheManager.LogIfNotEmpty(StringTable.GetString257() + task.AppName + StringTable.GetString259() + thenStatus.ToString());
 
             if (thenStatus == 6)
             {
-                OnDownloadProgress(ObservableCollection_New_DownInfo.AppName, -55, 0, -100);
+                OnDownloadProgress(task.AppName, -55, 0, -100);
             }
             else if (thenStatus == 1 || thenStatus == 11)
             {
-                OnDownloadProgress(ObservableCollection_New_DownInfo.AppName, -99, 0, -100);//正在下载
+                OnDownloadProgress(task.AppName, -99, 0, -100);//正在下载
             }
             new Thread(() =>
             {
-                CacheManager.LogIfNotEmpty(StringTable.GetString446() + ObservableCollection_New_DownInfo.AppName + StringTable.GetString447() + ObservableCollection_New_DownInfo.AppId.ToString());
+                CacheManager.LogIfNotEmpty(StringTable.GetString446() + task.AppName + StringTable.GetString447() + task.AppId.ToString());
                 if (thenStatus == 12)
                 {
-                    Pause(ObservableCollection_New_DownInfo.AppName);
+                    Pause(task.AppName);
                     return;
                 }
                 if (thenStatus == 6)
@@ -1878,23 +1878,23 @@ namespace App.Maintenance
                     RefreshAppInfo(item.AppId, item.AppName, true, item.Install);
                 }
             })
-            { Name = StringTable.GetString260() + ObservableCollection_New_DownInfo.AppId.ToString(), IsBackground = true }.Start();
+            { Name = StringTable.GetString260() + task.AppId.ToString(), IsBackground = true }.Start();
         }
-        private void EnqueueAndStart(AppInfo2 ObservableCollection_New_DownInfo)
+        private void EnqueueAndStart(AppInfo2 task)
         {
             if (downloadingTasks.Count < 300)
             {
-                ObservableCollection_New_DownInfo.State = 11;
-                downloadingTasks.Add(ObservableCollection_New_DownInfo);
+                task.State = 11;
+                downloadingTasks.Add(task);
             }
             else
             {
-                ObservableCollection_New_DownInfo.State = 6;
-                waitingTasks.Add(ObservableCollection_New_DownInfo);
+                task.State = 6;
+                waitingTasks.Add(task);
             }
-            if (ObservableCollection_New_DownInfo.State == 11)
+            if (task.State == 11)
             {
-                RefreshAppInfo(ObservableCollection_New_DownInfo.AppId, ObservableCollection_New_DownInfo.AppName, true, ObservableCollection_New_DownInfo.Install);
+                RefreshAppInfo(task.AppId, task.AppName, true, task.Install);
             }
             return;
         }
@@ -1973,18 +1973,18 @@ namespace App.Maintenance
         /// <summary>
         /// 添加下载队列
         /// </summary>
-        internal AppInfo2 AddToQueue(AppInfo2 ObservableCollection_New_DownInfo, bool waitStatus)
+        internal AppInfo2 AddToQueue(AppInfo2 task, bool waitStatus)
         {
-            CacheManager.LogIfNotEmpty(StringTable.GetString261() + ObservableCollection_New_DownInfo.AppName);
+            CacheManager.LogIfNotEmpty(StringTable.GetString261() + task.AppName);
             lock (queueLock)
             {
-                AppInfo2 existMyObservableCollection_New_DownInfo = null;
+                AppInfo2 taskToQueue = null;
                 //1 判断进度队列是否存在
                 foreach (AppInfo2 exist_Code in allTasks)
                 {
-                    if (exist_Code.AppName.Equals(ObservableCollection_New_DownInfo.AppName))
+                    if (exist_Code.AppName.Equals(task.AppName))
                     {
-                        CopyInstallSettings(exist_Code, ObservableCollection_New_DownInfo);
+                        CopyInstallSettings(exist_Code, task);
                         if (exist_Code.State > 10)
                         {
                             return null;
@@ -2000,7 +2000,7 @@ namespace App.Maintenance
                         }
                         else if (exist_Code.State == 2 || exist_Code.State == 0)
                         {
-                            existMyObservableCollection_New_DownInfo = exist_Code;
+                            taskToQueue = exist_Code;
                             break;
                         }
 
@@ -2013,9 +2013,9 @@ namespace App.Maintenance
                 //2 发现下载队列存在。
                 foreach (AppInfo2 _parent in downloadingTasks)
                 {
-                    if (_parent.AppName.Equals(ObservableCollection_New_DownInfo.AppName))
+                    if (_parent.AppName.Equals(task.AppName))
                     {
-                        CopyInstallSettings(_parent, ObservableCollection_New_DownInfo);
+                        CopyInstallSettings(_parent, task);
                         _parent.State = 11;//等待下载
                         return _parent;
                     }
@@ -2025,9 +2025,9 @@ namespace App.Maintenance
                 // 3 下载队列不存在且等待队列存在
                 foreach (AppInfo2 _parent in waitingTasks)
                 {
-                    if (_parent.AppName.Equals(ObservableCollection_New_DownInfo.AppName))
+                    if (_parent.AppName.Equals(task.AppName))
                     {
-                        CopyInstallSettings(_parent, ObservableCollection_New_DownInfo);
+                        CopyInstallSettings(_parent, task);
                         _parent.State = 6;//等待下载
                         return _parent;
                     }
@@ -2037,34 +2037,34 @@ namespace App.Maintenance
                 //4 更新安装管理队列
                 foreach (AppInfo2 item in runningTasks)
                 {
-                    if (item.AppName.Equals(ObservableCollection_New_DownInfo.AppName))
+                    if (item.AppName.Equals(task.AppName))
                     {
-                        CopyInstallSettings(item, ObservableCollection_New_DownInfo);
+                        CopyInstallSettings(item, task);
                         item.State = 5;//等待安装
                         return item;
                     }
                 }
 
                 // 发现都不存在，直接加入队列
-                if (existMyObservableCollection_New_DownInfo == null)
+                if (taskToQueue == null)
                 {
-                    existMyObservableCollection_New_DownInfo = ObservableCollection_New_DownInfo;
-                    allTasks.Add(existMyObservableCollection_New_DownInfo);//添加到队列
-                    RefreshAppInfo(ObservableCollection_New_DownInfo.AppId, ObservableCollection_New_DownInfo.AppName, false, ObservableCollection_New_DownInfo.Install);
+                    taskToQueue = task;
+                    allTasks.Add(taskToQueue);//添加到队列
+                    RefreshAppInfo(task.AppId, task.AppName, false, task.Install);
                 }
 
 
                 if (downloadingTasks.Count < DownloadLimit)
                 {
-                    existMyObservableCollection_New_DownInfo.State = 11;
-                    downloadingTasks.Add(existMyObservableCollection_New_DownInfo);
-                    return existMyObservableCollection_New_DownInfo;
+                    taskToQueue.State = 11;
+                    downloadingTasks.Add(taskToQueue);
+                    return taskToQueue;
                 }
                 else
                 {
-                    existMyObservableCollection_New_DownInfo.State = 6;
-                    waitingTasks.Add(existMyObservableCollection_New_DownInfo);//放入等待队列中
-                    return existMyObservableCollection_New_DownInfo;
+                    taskToQueue.State = 6;
+                    waitingTasks.Add(taskToQueue);//放入等待队列中
+                    return taskToQueue;
                 }
             }
         }
@@ -2107,19 +2107,19 @@ namespace App.Maintenance
         /// <summary>
         /// 更新列表中各程序的下载和安装状态
         /// </summary>
-        internal void UpdateStates(List<AppInfo2> Three_AssortObservableCollection_New_DownInfo, bool LocalInfo = false, bool qwe = false)
+        internal void UpdateStates(List<AppInfo2> apps, bool LocalInfo = false, bool qwe = false)
         {
-            if (Three_AssortObservableCollection_New_DownInfo == null) return;
+            if (apps == null) return;
 
-            List<AppInfo2> myMyObservableCollection_New_DownInfo = this.GetAllTasks();
+            List<AppInfo2> tasks = this.GetAllTasks();
             List<InstalledAppInfo> as5 = AppCatalog.GetInstalledPrograms(false);
             List<AppInfo2> as6 = this.GetRunningTasks();
-            if (myMyObservableCollection_New_DownInfo == null && as5 == null && as6 == null)
+            if (tasks == null && as5 == null && as6 == null)
             {
                 return;
             }
 
-            foreach (AppInfo2 item in Three_AssortObservableCollection_New_DownInfo)
+            foreach (AppInfo2 item in apps)
             {
                 if (qwe)
                 {
@@ -2142,9 +2142,9 @@ namespace App.Maintenance
 
                     bool flag = false;
                     // 下载队列状态参与状态判断
-                    if (myMyObservableCollection_New_DownInfo != null)
+                    if (tasks != null)
                     {
-                        foreach (AppInfo2 cfg in myMyObservableCollection_New_DownInfo)
+                        foreach (AppInfo2 cfg in tasks)
                         {
                             if (!string.IsNullOrEmpty(cfg.AppName) && cfg.AppName.Equals(item.AppName))
                             {
