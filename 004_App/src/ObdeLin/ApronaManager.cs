@@ -141,8 +141,8 @@ namespace App.Maintenance
 
             errorCallback = onError;
 
-            var pspl = Defaults.DefaultValue.Split(';');
-            foreach (var name in pspl)
+            var defaultNames = Defaults.DefaultValue.Split(';');
+            foreach (var name in defaultNames)
             {
                 ignoredNames.Add(name);
             }
@@ -256,11 +256,11 @@ namespace App.Maintenance
         /// <summary>
         /// 根据ID搜索任务
         /// </summary>
-        internal AppInfo2 FindTask(int obj_id)
+        internal AppInfo2 FindTask(int appId)
         {
             foreach (var oi in this.allTasks)
             {
-                if (oi.AppId.Equals(obj_id))
+                if (oi.AppId.Equals(appId))
                 {
                     return oi;
                 }
@@ -308,9 +308,9 @@ namespace App.Maintenance
             }
         }
 
-        private string GetRedirectedUrl(string ps)
+        private string GetRedirectedUrl(string url)
         {
-            var task = Task.Run(() => GetRedirectedUrlAsync(ps));
+            var task = Task.Run(() => GetRedirectedUrlAsync(url));
             task.Wait();
             return task.Result;
         }
@@ -362,21 +362,21 @@ namespace App.Maintenance
             }
             item.DownloadUrl = GetRedirectedUrl(item.DownloadUrl);
 
-            var ji = GetFilePath(item, downloadInfo);
-            if (ji == null)
+            var filePath = GetFilePath(item, downloadInfo);
+            if (filePath == null)
             {
                 callback(false, StringTable.GetString12(), item.AppName);
                 return;
             }
-            ji = ji.Replace(StringTable.GetString192(), StringTable.GetString193());
+            filePath = filePath.Replace(StringTable.GetString192(), StringTable.GetString193());
 
-            if (File.Exists(ji))
+            if (File.Exists(filePath))
             {
                 ///是否有安装
-                var svcode = this.CheckPackage(ji, item.VersionNo);
-                if (svcode == 0)
+                var packageCheck = this.CheckPackage(filePath, item.VersionNo);
+                if (packageCheck == 0)
                 {
-                    var fullPath = Path.GetFullPath(ji);
+                    var fullPath = Path.GetFullPath(filePath);
                     callback(true, fullPath, item.AppName);
                     return;
                 }
@@ -391,26 +391,26 @@ namespace App.Maintenance
                 return null;
             }
             var filename = StringTable.GetString12();
-            var nurl = downUrl.Split('/');
-            if (nurl.Length > 1 && nurl[nurl.Length - 1].Length > 5)
+            var urlParts = downUrl.Split('/');
+            if (urlParts.Length > 1 && urlParts[urlParts.Length - 1].Length > 5)
             {
-                filename = nurl[nurl.Length - 1].Split('?')[0];
+                filename = urlParts[urlParts.Length - 1].Split('?')[0];
             }
-            var nfil = filename.Split('.');
-            if (nfil.Length <= 1 || nfil[nfil.Length - 1].Length >= 4)
+            var nameParts = filename.Split('.');
+            if (nameParts.Length <= 1 || nameParts[nameParts.Length - 1].Length >= 4)
             {
                 filename = StringTable.GetString12();
             }
             if (filename.Length <= 5)
             {
                 // 代表下载链接非最终安装链接
-                var downUrlX = DownloadTask.ResolveFinalUrl(downUrl);
+                var finalUrl = DownloadTask.ResolveFinalUrl(downUrl);
                 if (level >= 5)
                 {
                     return null;
                 }
                 level++;
-                return BuildFilePath(downUrlX, level, downName);
+                return BuildFilePath(finalUrl, level, downName);
             }
             return downName + StringTable.GetString91() + filename;
         }
@@ -421,20 +421,20 @@ namespace App.Maintenance
         /// <returns></returns>
         private string GetFilePath(AppInfo2 task, DownloadInfo downloadInfo)
         {
-            var ji = BuildFilePath(task.DownloadUrl, 0, CacheManager.CurrentDirectory);
+            var filePath = BuildFilePath(task.DownloadUrl, 0, CacheManager.CurrentDirectory);
             if (downloadInfo != null && !string.IsNullOrEmpty(downloadInfo.FileName))
             {
-                ji = CacheManager.CurrentDirectory + StringTable.GetString91() + downloadInfo.FileName;
+                filePath = CacheManager.CurrentDirectory + StringTable.GetString91() + downloadInfo.FileName;
             }
-            return ji;
+            return filePath;
         }
 
         /// <summary>
         /// 验证安装包：0 已缓存且一致，1 不一致，2 无法生成缓存信息
         /// </summary>
-        private int CheckPackage(string string_File, string extenString)
+        private int CheckPackage(string filePath, string version)
         {
-            CacheEntry entry = CacheManager.CreateEntry(string_File, extenString);
+            CacheEntry entry = CacheManager.CreateEntry(filePath, version);
             if (entry == null)
             {
                 return 2;
@@ -447,7 +447,7 @@ namespace App.Maintenance
                     if (item.Size == entry.Size
                         && item.Hash == entry.Hash
                         && item.Version != null
-                        && item.Version.Equals(extenString))
+                        && item.Version.Equals(version))
                     {
                         return 0;
                     }
@@ -503,8 +503,8 @@ namespace App.Maintenance
             lock (this.queueLock)
             {
                 //文件名称
-                var string_File = GetFilePath(task, downloadInfo);
-                if (string_File == null)
+                var filePath = GetFilePath(task, downloadInfo);
+                if (filePath == null)
                 {
                     // 进度
                     OnDownloadProgress(task.AppName, -100, -100, -100);
@@ -514,17 +514,17 @@ namespace App.Maintenance
                     }
                     return false;
                 }
-                string_File = string_File.Replace(StringTable.GetString192(), StringTable.GetString193());
-                if (File.Exists(string_File))
+                filePath = filePath.Replace(StringTable.GetString192(), StringTable.GetString193());
+                if (File.Exists(filePath))
                 {
                     CacheManager.LogIfNotEmpty(StringTable.GetString195() + task.AppName);
                     //安装包文件存在 + 需要验证的配置文件
-                    var log = CheckPackage(string_File, task.VersionNo);
-                    if (log == 0)
+                    var packageCheck = CheckPackage(filePath, task.VersionNo);
+                    if (packageCheck == 0)
                     {
                         waitItem = false;
                     }
-                    else if (log == 2)
+                    else if (packageCheck == 2)
                     {
                         if (errorCallback != null)
                         {
@@ -536,13 +536,13 @@ namespace App.Maintenance
                 CacheManager.LogIfNotEmpty(StringTable.GetString197() + waitItem.ToString());
 
                 task.State = 1;
-                task.DownLoadPath = string_File;
+                task.DownLoadPath = filePath;
 
 
                 if (!waitItem)
                 {
                     //已存在，下载完毕
-                    OnDownloadCompleted(task.AppName, string_File);
+                    OnDownloadCompleted(task.AppName, filePath);
                     return false;
                 }
 
@@ -551,12 +551,12 @@ namespace App.Maintenance
                 {
                     isAddItem = true;
                     //初始化下载
-                    app = new DownloadTask(task.AppName, task.DownloadUrl, string_File, new DownloadTask.DownloadCompletedHandler(OnDownloadCompleted), new DownloadTask.DownloadProgressHandler(this.OnDownloadProgress));
+                    app = new DownloadTask(task.AppName, task.DownloadUrl, filePath, new DownloadTask.DownloadCompletedHandler(OnDownloadCompleted), new DownloadTask.DownloadProgressHandler(this.OnDownloadProgress));
                     this.downloadTasks.Add(app);
                 }
                 else
                 {
-                    app.SetPaths(task.DownloadUrl, string_File);
+                    app.SetPaths(task.DownloadUrl, filePath);
                 }
                 IsNotDownloaded(task.AppName);
             }
@@ -575,12 +575,12 @@ namespace App.Maintenance
         /// 终止线程池
         /// </summary>
         /// <param name="status_Code">0 终止辅助线程 1 终止安装线程</param>
-        private void RemoveThreads(string string2017, int status_Code)
+        private void RemoveThreads(string name, int status_Code)
         {
-            List<Thread> tempaa = new List<Thread>(installThreads);
-            foreach (Thread item in tempaa)
+            List<Thread> remaining = new List<Thread>(installThreads);
+            foreach (Thread item in remaining)
             {
-                if (item.Name.Equals(string2017))
+                if (item.Name.Equals(name))
                 {
                     if (item.IsAlive && status_Code == 1)
                     {
@@ -590,16 +590,16 @@ namespace App.Maintenance
                         }
                         catch { }
                     }
-                    tempaa.Remove(item);
+                    remaining.Remove(item);
                     break;
                 }
             }
-            installThreads = tempaa;
+            installThreads = remaining;
 
-            tempaa = new List<Thread>(auxThreads);
-            foreach (Thread item in tempaa)
+            remaining = new List<Thread>(auxThreads);
+            foreach (Thread item in remaining)
             {
-                if (item.Name.Equals(string2017))
+                if (item.Name.Equals(name))
                 {
                     if (item.IsAlive && status_Code == 0)
                     {
@@ -609,17 +609,17 @@ namespace App.Maintenance
                         }
                         catch { }
                     }
-                    tempaa.Remove(item);
+                    remaining.Remove(item);
                     break;
                 }
             }
-            auxThreads = tempaa;
+            auxThreads = remaining;
 
 
             List<AppInfo2> remainingTasks = new List<AppInfo2>(runningTasks);
             foreach (AppInfo2 item in remainingTasks)
             {
-                if (item.AppName.Equals(string2017))
+                if (item.AppName.Equals(name))
                 {
                     remainingTasks.Remove(item);
                     break;
@@ -654,11 +654,11 @@ namespace App.Maintenance
         /// 启动安装线程
         /// </summary>
         /// <returns></returns>
-        private void StartInstallThread(AppInfo2 task, string body_DownLoad)
+        private void StartInstallThread(AppInfo2 task, string path)
         {
             var t = new Thread(() =>
             {
-                Install(task, body_DownLoad);
+                Install(task, path);
             }){ IsBackground = true, Name = task.AppName};
 
             CacheManager.LogIfNotEmpty(StringTable.GetString200() + task.AppName);
@@ -701,7 +701,7 @@ namespace App.Maintenance
         /// 修复窗口
         /// </summary>
         /// <returns></returns>
-        private void ScheduleWindowFix(AppInfo2 task, Process process_Setup, int thisCount)
+        private void ScheduleWindowFix(AppInfo2 task, Process setupProcess, int thisCount)
         {
             new Thread(() =>
             {
@@ -710,7 +710,7 @@ namespace App.Maintenance
                     Thread.Sleep(1000);
                 }
                 catch { }
-                FixSetupWindow(task, process_Setup, thisCount + 1);
+                FixSetupWindow(task, setupProcess, thisCount + 1);
 
             }){ IsBackground = true}.Start();
         }
@@ -736,18 +736,18 @@ namespace App.Maintenance
             Max = 11,
         }
 
-        private void FixSetupWindow(AppInfo2 task, Process process_Setup, int thisCount)
+        private void FixSetupWindow(AppInfo2 task, Process setupProcess, int thisCount)
         {
             try
             {
                 if (task.AppName.Contains(StringTable.GetString205()))
                 {
                     // 部分安装程序还有一次可见的跳转，需要额外2秒
-                    IntPtr c = WindowHelper.WaitForMainWindow(process_Setup, 2000);
-                    if (c != IntPtr.Zero)
+                    IntPtr window = WindowHelper.WaitForMainWindow(setupProcess, 2000);
+                    if (window != IntPtr.Zero)
                     {
-                        Console.WriteLine(StringTable.GetString206() + process_Setup.MainWindowTitle);
-                        WindowHelper.ActivateWindow(c);
+                        Console.WriteLine(StringTable.GetString206() + setupProcess.MainWindowTitle);
+                        WindowHelper.ActivateWindow(window);
                     }
                     else
                     {
@@ -756,7 +756,7 @@ namespace App.Maintenance
                 }
                 if (thisCount < 5)
                 {
-                    ScheduleWindowFix(task, process_Setup, thisCount);
+                    ScheduleWindowFix(task, setupProcess, thisCount);
                 }
             }
             catch (Exception e)
@@ -794,11 +794,11 @@ namespace App.Maintenance
 
             try
             {
-                List<Process> pList = Process.GetProcesses().ToList();
+                List<Process> processesBefore = Process.GetProcesses().ToList();
 
-                var extenString = Path.GetExtension(path);
-                CacheManager.LogIfNotEmpty(StringTable.GetString210() + extenString);
-                Process process_SuccessSetup = null;
+                var extension = Path.GetExtension(path);
+                CacheManager.LogIfNotEmpty(StringTable.GetString210() + extension);
+                Process setupProcess = null;
     #region 处理方式
                 if (task.Install == 0)
                 {
@@ -809,7 +809,7 @@ namespace App.Maintenance
                     return;
                 }
 
-                if (string.IsNullOrEmpty(extenString))
+                if (string.IsNullOrEmpty(extension))
                 {
                     //下载异常
                     RemoveThreads(task.AppName, 0);
@@ -817,13 +817,13 @@ namespace App.Maintenance
                     return;
                 }
 
-                if (extenString.ToLower().Equals(StringTable.GetString211()))
+                if (extension.ToLower().Equals(StringTable.GetString211()))
                 {
                     Notify(task.AppName, 100, 5, true, 0, task.PeaceStr, task.Size, task.AppId, StringTable.GetString12());
-                    ProcessStartInfo processStartInfoX = new ProcessStartInfo(path);
-                    processStartInfoX.UseShellExecute = true;
-                    ApplySilentArguments(task, false, processStartInfoX);
-                    process_SuccessSetup = Process.Start(processStartInfoX);
+                    ProcessStartInfo processStartInfo = new ProcessStartInfo(path);
+                    processStartInfo.UseShellExecute = true;
+                    ApplySilentArguments(task, false, processStartInfo);
+                    setupProcess = Process.Start(processStartInfo);
                 }
                 else
                 {
@@ -832,58 +832,58 @@ namespace App.Maintenance
                     Console.WriteLine(StringTable.GetString212() + task.IsSilent);
                     ApplySilentArguments(task, true, processStartInfo);
                     Console.WriteLine(StringTable.GetString213() + processStartInfo.Arguments);
-                    process_SuccessSetup = Process.Start(processStartInfo);
+                    setupProcess = Process.Start(processStartInfo);
 
                     Notify(task.AppName, 100, 5, true, 0, task.PeaceStr, task.Size, task.AppId, StringTable.GetString12());
 
                 }
 
     #endregion
-                CacheManager.LogIfNotEmpty(StringTable.GetString214() + process_SuccessSetup);
+                CacheManager.LogIfNotEmpty(StringTable.GetString214() + setupProcess);
 
-                bool NeedExtract = CheckInstalled(task, false);
-                var TaskStatus_Time = DateTime.Now;
-                FixSetupWindow(task, process_SuccessSetup, 0);
+                bool wasInstalled = CheckInstalled(task, false);
+                var setupStartTime = DateTime.Now;
+                FixSetupWindow(task, setupProcess, 0);
                 //等待安装结束。
-                process_SuccessSetup.WaitForExit();
+                setupProcess.WaitForExit();
 
                 CacheManager.LogIfNotEmpty(StringTable.GetString215());
                 CacheManager.LogIfNotEmpty(StringTable.GetString216());
 
                 //用户取消识别
-                if (!VerifyInstall(task, path, (NeedExtract ? TaskStatus_Time : DateTime.MinValue)))
+                if (!VerifyInstall(task, path, (wasInstalled ? setupStartTime : DateTime.MinValue)))
                 {
-                    var ABCD = DateTime.Now.Ticks;// 轮询安装出口程序，最长15分钟
-                    List<Process> pListnow = ProcessFinder.FindRelatedProcesses(process_SuccessSetup, pList);
-                    if (pListnow == null)
+                    var waitStartTicks = DateTime.Now.Ticks;// 轮询安装出口程序，最长15分钟
+                    List<Process> relatedProcesses = ProcessFinder.FindRelatedProcesses(setupProcess, processesBefore);
+                    if (relatedProcesses == null)
                     {
                         RemoveThreads(task.AppName, 0);
                         Notify(task.AppName, 100, 8, true, 5, task.PeaceStr, task.Size, task.AppId, StringTable.GetString12());
                     }
                     else
                     {
-                        bool isSucc2 = false;
-                        while (pListnow != null)
+                        bool installed = false;
+                        while (relatedProcesses != null)
                         {
                             // 防止卡死
-                            if ((DateTime.Now.Ticks - ABCD) / 10000 > 900000)
+                            if ((DateTime.Now.Ticks - waitStartTicks) / 10000 > 900000)
                             {
                                 break;
                             }
-                            FixSetupWindow(task, pListnow[0], 0);
+                            FixSetupWindow(task, relatedProcesses[0], 0);
                             try
                             {
-                                pListnow[0].WaitForExit();
+                                relatedProcesses[0].WaitForExit();
                             }
                             catch { };
-                            if (VerifyInstall(task, path, (NeedExtract ? TaskStatus_Time : DateTime.MinValue)))
+                            if (VerifyInstall(task, path, (wasInstalled ? setupStartTime : DateTime.MinValue)))
                             {
-                                isSucc2 = true;
+                                installed = true;
                                 break;
                             }
-                            pListnow = ProcessFinder.FindRelatedProcesses(process_SuccessSetup, pList);
+                            relatedProcesses = ProcessFinder.FindRelatedProcesses(setupProcess, processesBefore);
                         }
-                        if (!isSucc2)
+                        if (!installed)
                         {
                             RemoveThreads(task.AppName, 0);
                             Notify(task.AppName, 100, 8, true, 6, task.PeaceStr, task.Size, task.AppId, StringTable.GetString12());
@@ -916,24 +916,24 @@ namespace App.Maintenance
         /// <summary>
         /// 写入安装包缓存信息 - 确认完全写入
         /// </summary>
-        /// <param name="Status_Code">应用编号</param>
-        private void RecordPackage(int Status_Code, string string_File, string ABCD)
+        /// <param name="appId">应用编号</param>
+        private void RecordPackage(int appId, string filePath, string version)
         {
-            if (!File.Exists(string_File)) return;// 验证是否在上个队列安装掉的
+            if (!File.Exists(filePath)) return;// 验证是否在上个队列安装掉的
             //先删除原有
             CacheEntry entry;
             foreach (var item in this.cacheEntries)
             {
-                if (!string.IsNullOrEmpty(item.Path) && item.Path.Equals(string_File))
+                if (!string.IsNullOrEmpty(item.Path) && item.Path.Equals(filePath))
                 {
                     this.cacheEntries.Remove(item);
                     break;
                 }
             }
-            entry = CacheManager.CreateEntry(string_File, ABCD);
+            entry = CacheManager.CreateEntry(filePath, version);
             if (entry != null)
             {
-                entry.AppId = Status_Code;
+                entry.AppId = appId;
                 if (this.cacheEntries.Count == 500)
                 {
                     this.cacheEntries.RemoveAt(0);
@@ -946,13 +946,13 @@ namespace App.Maintenance
         /// <summary>
         /// 删除安装包缓存信息
         /// </summary>
-        private void RemoveCacheEntry(string string_File)
+        private void RemoveCacheEntry(string filePath)
         {
-            if (string.IsNullOrEmpty(string_File)) return;
-            if (!File.Exists(string_File)) return;
+            if (string.IsNullOrEmpty(filePath)) return;
+            if (!File.Exists(filePath)) return;
             foreach (var item in this.cacheEntries)
             {
-                if (!string.IsNullOrEmpty(item.Path) && item.Path.Equals(string_File))
+                if (!string.IsNullOrEmpty(item.Path) && item.Path.Equals(filePath))
                 {
                     this.cacheEntries.Remove(item);
                     break;
@@ -1046,15 +1046,15 @@ namespace App.Maintenance
             CacheManager.LogIfNotEmpty(StringTable.GetString222() + name);
             CacheManager.LogIfNotEmpty(StringTable.GetString223() + allTasks.Count.ToString());
             this.StopTask(name, 3);
-            for (int ci = 0; ci < allTasks.Count; ci++)
+            for (int i = 0; i < allTasks.Count; i++)
             {
-                AppInfo2 _parent = allTasks[ci];
-                CacheManager.LogIfNotEmpty(StringTable.GetString224() + _parent.AppName);
-                if (_parent.AppName.Equals(name))
+                AppInfo2 task = allTasks[i];
+                CacheManager.LogIfNotEmpty(StringTable.GetString224() + task.AppName);
+                if (task.AppName.Equals(name))
                 {
-                    RecordPackage(_parent.AppId, download, _parent.VersionNo);
-                    allTasks.Remove(_parent);
-                    StartInstallThread(_parent, download);
+                    RecordPackage(task.AppId, download, task.VersionNo);
+                    allTasks.Remove(task);
+                    StartInstallThread(task, download);
                     return;
                 }
             }
@@ -1072,12 +1072,12 @@ namespace App.Maintenance
                 return AppCatalog.AddProgramFolder(task.AppName);
             }
             // 读取安装信息
-            List<InstalledAppInfo> Qlst = AppCatalog.GetInstalledPrograms(b);
-            if (Qlst == null || Qlst.Count == 0)
+            List<InstalledAppInfo> installedPrograms = AppCatalog.GetInstalledPrograms(b);
+            if (installedPrograms == null || installedPrograms.Count == 0)
             {
                 return false;
             }
-            foreach (InstalledAppInfo item in Qlst)
+            foreach (InstalledAppInfo item in installedPrograms)
             {
                 if (item.PackageName.Equals(task.AppName.Trim()) || item.PackageName.StartsWith(task.AppName.Trim()))
                 {
@@ -1099,7 +1099,7 @@ namespace App.Maintenance
         /// <summary>
         /// 安装完成
         /// </summary>
-        private void CompleteInstall(AppInfo2 task, string string_Dest)
+        private void CompleteInstall(AppInfo2 task, string packagePath)
         {
             RemoveThreads(task.AppName, 0);
             Notify(task.AppName, 100, 3, true, 0, task.PeaceStr, task.Size, task.AppId, StringTable.GetString12());//进度为安装
@@ -1107,7 +1107,7 @@ namespace App.Maintenance
 
             if (this.config.Count == 0) // 绿色模式
             {
-                DeleteFileLater(string_Dest);
+                DeleteFileLater(packagePath);
             }
         }
 
@@ -1182,39 +1182,39 @@ namespace App.Maintenance
                 if (processStart != DateTime.MinValue)
                 {
                     // 返回匹配的路径
-                    var xpath = AppCatalog.FindShortcutPath(task.AppName);
-                    Console.WriteLine(StringTable.GetString234() + xpath);
-                    if (string.IsNullOrEmpty(xpath))
+                    var targetPath = AppCatalog.FindShortcutPath(task.AppName);
+                    Console.WriteLine(StringTable.GetString234() + targetPath);
+                    if (string.IsNullOrEmpty(targetPath))
                     {
                         // 动态计算获取路径
-                        xpath = AppCatalog.ResolveTargetPath(task.AppName);
+                        targetPath = AppCatalog.ResolveTargetPath(task.AppName);
                     }
 
-                    if (xpath != null && File.Exists(xpath))
+                    if (targetPath != null && File.Exists(targetPath))
                     {
-                        if (xpath.EndsWith(StringTable.GetString235()))
+                        if (targetPath.EndsWith(StringTable.GetString235()))
                         {
-                            var sv = AppCatalog.FindShortcut(xpath);
-                            if(sv != null && !string.IsNullOrEmpty(sv.Path)){
-                                xpath = sv.Path;
+                            var shortcut = AppCatalog.FindShortcut(targetPath);
+                            if(shortcut != null && !string.IsNullOrEmpty(shortcut.Path)){
+                                targetPath = shortcut.Path;
                             }
                         }
-                        Console.WriteLine(StringTable.GetString236() + xpath);
+                        Console.WriteLine(StringTable.GetString236() + targetPath);
                         try
                         {
-                            FileInfo fileInfo = new FileInfo(xpath);
+                            FileInfo fileInfo = new FileInfo(targetPath);
                             Console.WriteLine(StringTable.GetString237() + fileInfo.LastWriteTime.ToString());
                             Console.WriteLine(StringTable.GetString238() + fileInfo.CreationTime.ToString());
                             Console.WriteLine(StringTable.GetString239() + processStart.ToString());
-                            var xpath2 = fileInfo.LastWriteTime > processStart || fileInfo.CreationTime > processStart;
-                            if (!xpath2)
+                            var isModified = fileInfo.LastWriteTime > processStart || fileInfo.CreationTime > processStart;
+                            if (!isModified)
                             {
                                 try
                                 {
-                                    string parentDirectory = Path.GetDirectoryName(xpath);
+                                    string parentDirectory = Path.GetDirectoryName(targetPath);
                                     DirectoryInfo directoryInfo = new DirectoryInfo(parentDirectory);
                                     Console.WriteLine(StringTable.GetString240() + directoryInfo.LastWriteTime.ToString());
-                                    xpath2 = directoryInfo.LastWriteTime > processStart || directoryInfo.CreationTime > processStart;
+                                    isModified = directoryInfo.LastWriteTime > processStart || directoryInfo.CreationTime > processStart;
                                 }
                                 catch
                                 {
@@ -1222,21 +1222,21 @@ namespace App.Maintenance
                                 }
 
                             }
-                            if (!xpath2)
+                            if (!isModified)
                             {
-                                xpath2 = HasModifiedFiles(xpath, processStart);
+                                isModified = HasModifiedFiles(targetPath, processStart);
                             }
-                            if (xpath2)
+                            if (isModified)
                             {
                                 CompleteInstall(task, downLoadFile);  ///存在新包或者修改包
                             }
                             else
                             {
-                                fileInfo = new FileInfo(xpath);
-                                xpath2 = fileInfo.LastWriteTime > processStart;
+                                fileInfo = new FileInfo(targetPath);
+                                isModified = fileInfo.LastWriteTime > processStart;
                             }
 
-                            return xpath2;
+                            return isModified;
                         }
                         catch (Exception e)
                         {
@@ -1254,20 +1254,20 @@ namespace App.Maintenance
         /// <summary>
         /// 延时删除安装包
         /// </summary>
-        private void DeleteFileLater(string t)
+        private void DeleteFileLater(string path)
         {
-            var t1 = new Thread(() =>
+            var thread = new Thread(() =>
             {
-                var dot = true;
-                while (dot)
+                var pending = true;
+                while (pending)
                 {
                     try
                     {
                         Thread.Sleep(2000);
-                        dot = File.Exists(t);
-                        File.Delete(t);
-                        dot = false;
-                        RemoveCacheEntry(t);
+                        pending = File.Exists(path);
+                        File.Delete(path);
+                        pending = false;
+                        RemoveCacheEntry(path);
                     }
                     catch (Exception e)
                     {
@@ -1286,11 +1286,11 @@ namespace App.Maintenance
                     }
                 }
             });
-            CacheManager.LogIfNotEmpty(StringTable.GetString242() + t);
+            CacheManager.LogIfNotEmpty(StringTable.GetString242() + path);
 
-            t1.IsBackground = true;
-            t1.Name = StringTable.GetString243();
-            t1.Start();
+            thread.IsBackground = true;
+            thread.Name = StringTable.GetString243();
+            thread.Start();
         }
 
 
@@ -1303,10 +1303,10 @@ namespace App.Maintenance
             StopTask(name, 2);
             for (int i = 0; i < allTasks.Count; i++)
             {
-                AppInfo2 __parent = allTasks[i];
-                if (__parent.AppName.Equals(name))
+                AppInfo2 task = allTasks[i];
+                if (task.AppName.Equals(name))
                 {
-                    __parent.State = 2;
+                    task.State = 2;
                     return;
                 }
             }
@@ -1378,7 +1378,7 @@ namespace App.Maintenance
         /// <summary>
         /// 下载进度
         /// </summary>
-        internal void OnDownloadProgress(string name, long status, int nowProgress, long b)
+        internal void OnDownloadProgress(string name, long status, int nowProgress, long speed)
         {
             if (status < 0)
             {
@@ -1405,91 +1405,91 @@ namespace App.Maintenance
                 // 立刻触发
                 this.SetWaiting(name);
             }
-            var task = UpdateTaskProgress(name, status, nowProgress, b == -100 ? 0 : b);
-            var down = task == null ? nowProgress : task.UpPercent;
-            if (down >= 0)
+            var task = UpdateTaskProgress(name, status, nowProgress, speed == -100 ? 0 : speed);
+            var progress = task == null ? nowProgress : task.UpPercent;
+            if (progress >= 0)
             {
-                var status1 = 1;
+                var state = 1;
                 if (status == -100)
                 {
-                    status1 = 2;//下载完毕
+                    state = 2;//下载完毕
                 }
                 else if (status == -55)
                 {
-                    status1 = 6;//安装完毕
+                    state = 6;//安装完毕
                 }
                 else if (status == -77)
                 {
-                    status1 = 2;//发送安装中
+                    state = 2;//发送安装中
                 }
 
 
-                Notify(name, down, status1 % 10, b == -100, task == null ? 0 : task.ErrCode, task == null ? null : task.PeaceStr, task == null ? 0 : task.Size, task == null ? 0 : task.AppId, StringTable.GetString12());
+                Notify(name, progress, state % 10, speed == -100, task == null ? 0 : task.ErrCode, task == null ? null : task.PeaceStr, task == null ? 0 : task.Size, task == null ? 0 : task.AppId, StringTable.GetString12());
             }
 
 
             if (!isClosing)
             {
-                SaveTasks(down == 100 || status == -100);
+                SaveTasks(progress == 100 || status == -100);
             }
 
             this.isNotifying = false;
         }
 
-        private AppInfo2 UpdateTaskProgress(string name, long status, int nowProgress, long b)
+        private AppInfo2 UpdateTaskProgress(string name, long status, int nowProgress, long speed)
         {
             // 进度队列
             for (int i = 0; i < allTasks.Count; i++)
             {
-                AppInfo2 azone = allTasks[i];
-                if (azone.AppName.Equals(name))
+                AppInfo2 task = allTasks[i];
+                if (task.AppName.Equals(name))
                 {
                     if (status == -55)
                     {
                         //表示有卸载命令了
-                        azone.State = 6;
-                        azone.ErrCode = 0;
-                        azone.PeaceStr = StringTable.GetString247();
+                        task.State = 6;
+                        task.ErrCode = 0;
+                        task.PeaceStr = StringTable.GetString247();
                     }
                     else if (status == -100)
                     {
-                        azone.State = 2;
-                        azone.ErrCode = nowProgress == -100 ? 3 : 4;
-                        azone.PeaceStr = StringTable.GetString248();
+                        task.State = 2;
+                        task.ErrCode = nowProgress == -100 ? 3 : 4;
+                        task.PeaceStr = StringTable.GetString248();
 
                     }
                     else if (status == -99)
                     {
-                        azone.State = 11;
-                        azone.ErrCode = 0;//进度变回0
-                        azone.PeaceStr = StringTable.GetString248();
+                        task.State = 11;
+                        task.ErrCode = 0;//进度变回0
+                        task.PeaceStr = StringTable.GetString248();
                     }
                     else if (status == -98)
                     {
-                        azone.State = 1;
-                        azone.ErrCode = 1;
-                        azone.PeaceStr = StringTable.GetString248();
+                        task.State = 1;
+                        task.ErrCode = 1;
+                        task.PeaceStr = StringTable.GetString248();
                     }
                     else if (status == -77)
                     {
-                        azone.State = 2;
-                        azone.ErrCode = 0;
-                        azone.PeaceStr = StringTable.GetString249();
+                        task.State = 2;
+                        task.ErrCode = 0;
+                        task.PeaceStr = StringTable.GetString249();
                     }
                     else
                     {
-                        azone.ErrCode = 0;
-                        azone.State = 1;
+                        task.ErrCode = 0;
+                        task.State = 1;
 
                         if (nowProgress >= 100)
                         {
                             nowProgress = 100;
                         }
-                        azone.UpPercent = nowProgress;
-                        string string_Speed = string.Format(StringTable.GetString250(), b / 1024d);
-                        azone.PeaceStr = string_Speed + StringTable.GetString251();
+                        task.UpPercent = nowProgress;
+                        string speedText = string.Format(StringTable.GetString250(), speed / 1024d);
+                        task.PeaceStr = speedText + StringTable.GetString251();
                     }
-                    return azone;
+                    return task;
                 }
             }
             return null;
@@ -1518,10 +1518,10 @@ namespace App.Maintenance
             if (xself == 1)
             {
                 // 下载步长支持
-                int minY = 0;
+                int lastProgress = 0;
                 try
                 {
-                    minY = progressSteps[name];
+                    lastProgress = progressSteps[name];
                 }
                 catch
                 {
@@ -1530,9 +1530,9 @@ namespace App.Maintenance
                         progressSteps.Add(name, timenow);
                     }
                     catch { }
-                    minY = -100;
+                    lastProgress = -100;
                 }
-                if (timenow != 100 && timenow - minY < 1 && !f)
+                if (timenow != 100 && timenow - lastProgress < 1 && !f)
                 {
                     return true;
                 }
@@ -1555,33 +1555,33 @@ namespace App.Maintenance
         /// <summary>
         /// 执行通知
         /// </summary>
-        private void Notify(string name, int output, int howSucceed, bool f, bool force, int BackGroundCounter, string string_Speed, long speed, int Phase, string sure)
+        private void Notify(string name, int progress, int state, bool f, bool force, int errCode, string speedText, long size, int appId, string path)
         {
 
 
-            if (string.IsNullOrEmpty(string_Speed) || !string_Speed.EndsWith(StringTable.GetString251()))
+            if (string.IsNullOrEmpty(speedText) || !speedText.EndsWith(StringTable.GetString251()))
             {
-                string_Speed = StringTable.GetString252();
+                speedText = StringTable.GetString252();
             }
-            if (howSucceed == 0)
+            if (state == 0)
             {
                 if (AppCatalog.IsInstalled(name))
                 {
-                    howSucceed = 3;//已经安装。
+                    state = 3;//已经安装。
                 }
             }
             for (int i = 0; i < notifiers.Count; i++)
             {
-                notifiers[i](name, howSucceed, output, force, BackGroundCounter, string_Speed, speed, Phase, sure);//执行通知
+                notifiers[i](name, state, progress, force, errCode, speedText, size, appId, path);//执行通知
             }
         }
 
         /// <summary>
         /// 执行通知（非强制）
         /// </summary>
-        private void Notify(string name, int output, int howSucceed, bool f, int BackGroundCounter, string string_Speed, long speed, int Phase, string sure)
+        private void Notify(string name, int progress, int state, bool f, int errCode, string speedText, long size, int appId, string path)
         {
-            Notify(name, output, howSucceed, f, false, BackGroundCounter, string_Speed, speed, Phase, sure);
+            Notify(name, progress, state, f, false, errCode, speedText, size, appId, path);
         }
 
         /// <summary>
@@ -1591,7 +1591,7 @@ namespace App.Maintenance
         {
             AppInfo2 task = null;
             // 下载队列
-            bool num = false;
+            bool started = false;
             foreach (AppInfo2 item in allTasks)
             {
                 if (item.AppName.Equals(name))
@@ -1603,9 +1603,9 @@ namespace App.Maintenance
 
             if (task != null)
             {
-                num = StartDownload(task);
+                started = StartDownload(task);
             }
-            if (num)
+            if (started)
             {
                 SaveTasks(true);
             }
@@ -1653,11 +1653,11 @@ namespace App.Maintenance
         /// <summary>
         /// 暂停下载
         /// </summary>
-        internal int PauseById(int BackGroupdCounter)
+        internal int PauseById(int appId)
         {
             for (int i = 0; i < allTasks.Count; i++)
             {
-                if (allTasks[i].AppId == BackGroupdCounter)
+                if (allTasks[i].AppId == appId)
                 {
                     Pause(allTasks[i].AppName);//暂停
                     return 0;
@@ -1669,11 +1669,11 @@ namespace App.Maintenance
         /// <summary>
         /// 继续任务
         /// </summary>
-        internal int ResumeById(int BackGroupdCounter)
+        internal int ResumeById(int appId)
         {
             for (int i = 0; i < allTasks.Count; i++)
             {
-                if (allTasks[i].AppId == BackGroupdCounter)
+                if (allTasks[i].AppId == appId)
                 {
                     StartTask(allTasks[i], false);
                     return 0;
@@ -1685,13 +1685,13 @@ namespace App.Maintenance
         /// <summary>
         /// 删除任务
         /// </summary>
-        internal int DeleteById(int Input_SoftID)
+        internal int DeleteById(int appId)
         {
             lock (taskLock)
             {
                 for (int i = 0; i < allTasks.Count; i++)
                 {
-                    if (allTasks[i].AppId == Input_SoftID)
+                    if (allTasks[i].AppId == appId)
                     {
                         RemoveTask(allTasks[i].AppName);
                         return 0;
@@ -1699,19 +1699,19 @@ namespace App.Maintenance
                 }
                 if (cacheEntries != null)
                 {
-                    foreach (CacheEntry t in cacheEntries)
+                    foreach (CacheEntry entry in cacheEntries)
                     {
-                        if (t.AppId == Input_SoftID)
+                        if (entry.AppId == appId)
                         {
                             // 删除缓存的安装包
                             try
                             {
-                                File.Delete(t.Path);
+                                File.Delete(entry.Path);
                             }
                             catch
                             {
                             }
-                            cacheEntries.Remove(t);
+                            cacheEntries.Remove(entry);
                             break;
                         }
                     }
@@ -1723,36 +1723,36 @@ namespace App.Maintenance
         /// <summary>
         /// 暂停下载
         /// </summary>
-        internal void Pause(string index)
+        internal void Pause(string name)
         {
-            if (IsRecentAction(index))
+            if (IsRecentAction(name))
             {
                 return;
             }
-            RecordAction(index);
-            StopTask(index, 0);
-            int dshow = 100;
-            AppInfo2 realF = null;
+            RecordAction(name);
+            StopTask(name, 0);
+            int progress = 100;
+            AppInfo2 task = null;
             //下载队列
             int i;
             for (i = 0; i < allTasks.Count; i++)
             {
-                if (allTasks[i].AppName.Equals(index))
+                if (allTasks[i].AppName.Equals(name))
                 {
-                    dshow = allTasks[i].UpPercent;
+                    progress = allTasks[i].UpPercent;
                     allTasks[i].State = 2;
                     allTasks[i].PeaceStr = StringTable.GetString249();
-                    realF = allTasks[i];
+                    task = allTasks[i];
                     break;
                 }
             }
-            if (realF != null)
+            if (task != null)
             {
-                Notify(index, dshow, 2, true, 0, realF.PeaceStr, realF.Size, realF.AppId, sure: StringTable.GetString12());
+                Notify(name, progress, 2, true, 0, task.PeaceStr, task.Size, task.AppId, path: StringTable.GetString12());
             }
             else
             {
-                Notify(index, dshow, 2, true, 0, StringTable.GetString249(), 0, 0, sure: StringTable.GetString12());
+                Notify(name, progress, 2, true, 0, StringTable.GetString249(), 0, 0, path: StringTable.GetString12());
             }
             SaveTasks(true);
         }
@@ -1794,12 +1794,12 @@ namespace App.Maintenance
             if (task != null)
             {
                 CacheManager.LogIfNotEmpty(StringTable.GetString255() + name);
-                Notify(name, 0, 0, true, true, 0, task.PeaceStr, task.Size, task.AppId, sure: StringTable.GetString12());
+                Notify(name, 0, 0, true, true, 0, task.PeaceStr, task.Size, task.AppId, path: StringTable.GetString12());
             }
             else
             {
                 CacheManager.LogIfNotEmpty(StringTable.GetString256() + name);
-                Notify(name, 0, 0, true, true, 0, StringTable.GetString244(), 0, 0, sure: StringTable.GetString12());
+                Notify(name, 0, 0, true, true, 0, StringTable.GetString244(), 0, 0, path: StringTable.GetString12());
             }
             SaveTasks(true);
         }
@@ -1825,11 +1825,11 @@ namespace App.Maintenance
         /// </summary>
         internal AppInfo2 GetTask(int appId)
         {
-            foreach (AppInfo2 __parent in this.allTasks)
+            foreach (AppInfo2 task in this.allTasks)
             {
-                if (__parent.AppId == appId)
+                if (task.AppId == appId)
                 {
-                    return __parent;
+                    return task;
                 }
             }
             return null;
@@ -1899,17 +1899,17 @@ namespace App.Maintenance
             return;
         }
 
-        internal void RefreshAppInfo(int dobj_id, string hou_Action, bool beginDowload, int outTime)
+        internal void RefreshAppInfo(int appId, string name, bool beginDownload, int install)
         {
             new Thread(() =>
             {
                 bool wait = true;
-                AppInfo2 iaa = null;
+                AppInfo2 task = null;
                 foreach (AppInfo2 item in allTasks)
                 {
-                    if (item.AppName.Equals(hou_Action))
+                    if (item.AppName.Equals(name))
                     {
-                        iaa = item;
+                        task = item;
                         wait = string.IsNullOrEmpty(item.IconImg) || string.IsNullOrEmpty(item.SizeStr) || string.IsNullOrEmpty(item.DownloadUrl);
                         break;
                     }
@@ -1917,57 +1917,57 @@ namespace App.Maintenance
                 if (wait)
                 {
                     //获取版本和文件大小等信息
-                    AppInfo2 _parent2 = AppQueryService.GetAppDetail(dobj_id, true);
-                    if (_parent2 == null)
+                    AppInfo2 detail = AppQueryService.GetAppDetail(appId, true);
+                    if (detail == null)
                     {
                         // 下载链接非法
                         if(errorCallback != null)
                         {
                             errorCallback(ManagerErrCode.DownloadUrlError, StringTable.GetString448());
                         }
-                        RemoveTask(hou_Action);
+                        RemoveTask(name);
                         return;
                     }
 
-                    CacheManager.LogIfNotEmpty(StringTable.GetString446() + _parent2.AppName);
-                    _parent2.Install = outTime;
+                    CacheManager.LogIfNotEmpty(StringTable.GetString446() + detail.AppName);
+                    detail.Install = install;
                     foreach (AppInfo2 item in allTasks)
                     {
-                        if (item.AppName.Equals(hou_Action))
+                        if (item.AppName.Equals(name))
                         {
-                            item.AppId = _parent2.AppId;
-                            item.IconImg = _parent2.IconImg;
-                            item.DownloadUrl = _parent2.DownloadUrl;
-                            item.VersionNo = _parent2.VersionNo;
-                            item.UpdateFlg = _parent2.UpdateFlg == 1 ? 1 : 0;
-                            item.SizeStr = _parent2.SizeStr;
-                            item.AppSubtitle = _parent2.AppSubtitle;
-                            item.IsSilent = _parent2.IsSilent;
-                            item.SilentParams = _parent2.SilentParams;
-                            item.SilentPathParams = _parent2.SilentPathParams;
-                            item.Install = outTime;
-                            iaa = item;
+                            item.AppId = detail.AppId;
+                            item.IconImg = detail.IconImg;
+                            item.DownloadUrl = detail.DownloadUrl;
+                            item.VersionNo = detail.VersionNo;
+                            item.UpdateFlg = detail.UpdateFlg == 1 ? 1 : 0;
+                            item.SizeStr = detail.SizeStr;
+                            item.AppSubtitle = detail.AppSubtitle;
+                            item.IsSilent = detail.IsSilent;
+                            item.SilentParams = detail.SilentParams;
+                            item.SilentPathParams = detail.SilentPathParams;
+                            item.Install = install;
+                            task = item;
                             break;
                         }
                     }
                 }
 
                 // 开始运行路线
-                if (beginDowload && iaa != null)
+                if (beginDownload && task != null)
                 {
-                    Download(iaa);
+                    Download(task);
                 }
             })
             { IsBackground = true }.Start();
         }
 
-        private void CopyInstallSettings(AppInfo2 d0, AppInfo2 dd)
+        private void CopyInstallSettings(AppInfo2 target, AppInfo2 source)
         {
-            d0.AppId = dd.AppId;
-            d0.IsSilent = dd.IsSilent;
-            d0.SilentParams = dd.SilentParams;
-            d0.SilentPathParams = dd.SilentPathParams;
-            d0.Install = dd.Install;
+            target.AppId = source.AppId;
+            target.IsSilent = source.IsSilent;
+            target.SilentParams = source.SilentParams;
+            target.SilentPathParams = source.SilentPathParams;
+            target.Install = source.Install;
         }
 
         /// <summary>
@@ -1980,56 +1980,56 @@ namespace App.Maintenance
             {
                 AppInfo2 taskToQueue = null;
                 //1 判断进度队列是否存在
-                foreach (AppInfo2 exist_Code in allTasks)
+                foreach (AppInfo2 existing in allTasks)
                 {
-                    if (exist_Code.AppName.Equals(task.AppName))
+                    if (existing.AppName.Equals(task.AppName))
                     {
-                        CopyInstallSettings(exist_Code, task);
-                        if (exist_Code.State > 10)
+                        CopyInstallSettings(existing, task);
+                        if (existing.State > 10)
                         {
                             return null;
                         }
-                        if (exist_Code.State == 1)
+                        if (existing.State == 1)
                         {
                             if (waitStatus)
                             {
-                                exist_Code.State = 12;
-                                return exist_Code;
+                                existing.State = 12;
+                                return existing;
                             }
                             return null;
                         }
-                        else if (exist_Code.State == 2 || exist_Code.State == 0)
+                        else if (existing.State == 2 || existing.State == 0)
                         {
-                            taskToQueue = exist_Code;
+                            taskToQueue = existing;
                             break;
                         }
 
-                        return exist_Code;//其他队列信息存在
+                        return existing;//其他队列信息存在
                     }
                 }
 
 
 
                 //2 发现下载队列存在。
-                foreach (AppInfo2 _parent in downloadingTasks)
+                foreach (AppInfo2 queued in downloadingTasks)
                 {
-                    if (_parent.AppName.Equals(task.AppName))
+                    if (queued.AppName.Equals(task.AppName))
                     {
-                        CopyInstallSettings(_parent, task);
-                        _parent.State = 11;//等待下载
-                        return _parent;
+                        CopyInstallSettings(queued, task);
+                        queued.State = 11;//等待下载
+                        return queued;
                     }
                 }
 
 
                 // 3 下载队列不存在且等待队列存在
-                foreach (AppInfo2 _parent in waitingTasks)
+                foreach (AppInfo2 queued in waitingTasks)
                 {
-                    if (_parent.AppName.Equals(task.AppName))
+                    if (queued.AppName.Equals(task.AppName))
                     {
-                        CopyInstallSettings(_parent, task);
-                        _parent.State = 6;//等待下载
-                        return _parent;
+                        CopyInstallSettings(queued, task);
+                        queued.State = 6;//等待下载
+                        return queued;
                     }
                 }
 
@@ -2107,92 +2107,92 @@ namespace App.Maintenance
         /// <summary>
         /// 更新列表中各程序的下载和安装状态
         /// </summary>
-        internal void UpdateStates(List<AppInfo2> apps, bool LocalInfo = false, bool qwe = false)
+        internal void UpdateStates(List<AppInfo2> apps, bool LocalInfo = false, bool markCanOpen = false)
         {
             if (apps == null) return;
 
             List<AppInfo2> tasks = this.GetAllTasks();
-            List<InstalledAppInfo> as5 = AppCatalog.GetInstalledPrograms(false);
-            List<AppInfo2> as6 = this.GetRunningTasks();
-            if (tasks == null && as5 == null && as6 == null)
+            List<InstalledAppInfo> installedPrograms = AppCatalog.GetInstalledPrograms(false);
+            List<AppInfo2> installingTasks = this.GetRunningTasks();
+            if (tasks == null && installedPrograms == null && installingTasks == null)
             {
                 return;
             }
 
             foreach (AppInfo2 item in apps)
             {
-                if (qwe)
+                if (markCanOpen)
                 {
                     item.CanOpen = true;
                 }
                 if (!string.IsNullOrEmpty(item.AppName))
                 {
-                    bool NeedRegistration22 = LocalInfo;
+                    bool isRecognized = LocalInfo;
                     if (AppCatalog.State != null && AppCatalog.State.nq != null)
                     {
-                        foreach (AppInfo2 tempt in AppCatalog.State.nq)
+                        foreach (AppInfo2 recognized in AppCatalog.State.nq)
                         {
-                            if (!string.IsNullOrEmpty(tempt.AppName) && tempt.AppName.Equals(item.AppName))
+                            if (!string.IsNullOrEmpty(recognized.AppName) && recognized.AppName.Equals(item.AppName))
                             {
-                                NeedRegistration22 = true;
+                                isRecognized = true;
                                 break;
                             }
                         }
                     }
 
-                    bool flag = false;
+                    bool stateFromQueue = false;
                     // 下载队列状态参与状态判断
                     if (tasks != null)
                     {
-                        foreach (AppInfo2 cfg in tasks)
+                        foreach (AppInfo2 queued in tasks)
                         {
-                            if (!string.IsNullOrEmpty(cfg.AppName) && cfg.AppName.Equals(item.AppName))
+                            if (!string.IsNullOrEmpty(queued.AppName) && queued.AppName.Equals(item.AppName))
                             {
-                                item.State = cfg.State % 10;
-                                item.UpPercent = cfg.UpPercent;
-                                flag = true;
+                                item.State = queued.State % 10;
+                                item.UpPercent = queued.UpPercent;
+                                stateFromQueue = true;
                                 break;
                             }
                         }
                     }
-                    if (as6 != null && !(flag))
+                    if (installingTasks != null && !(stateFromQueue))
                     {
-                        foreach (AppInfo2 IN in as6)
+                        foreach (AppInfo2 installing in installingTasks)
                         {
-                            if (!string.IsNullOrEmpty(IN.AppName) && IN.AppName.Equals(item.AppName))
+                            if (!string.IsNullOrEmpty(installing.AppName) && installing.AppName.Equals(item.AppName))
                             {
                                 if (string.IsNullOrEmpty(item.VersionNo))
                                 {
                                     item.VersionNo = StringTable.GetString262();
                                 }
                                 item.State = 5;  //等待安装状态
-                                flag = true;
+                                stateFromQueue = true;
                                 break;
                             }
                         }
                     }
 
-                    if (as5 != null)
+                    if (installedPrograms != null)
                     {
-                        foreach (InstalledAppInfo bas in as5)
+                        foreach (InstalledAppInfo installed in installedPrograms)
                         {
-                            if (!string.IsNullOrEmpty(bas.PackageName) && bas.PackageName.Equals(item.AppName))
+                            if (!string.IsNullOrEmpty(installed.PackageName) && installed.PackageName.Equals(item.AppName))
                             {
-                                item.CanOpen = NeedRegistration22 && !string.IsNullOrEmpty(bas.StartUp);
-                                if (string.IsNullOrEmpty(bas.VersionNo))
+                                item.CanOpen = isRecognized && !string.IsNullOrEmpty(installed.StartUp);
+                                if (string.IsNullOrEmpty(installed.VersionNo))
                                 {
                                     item.VersionLocalNo = StringTable.GetString263();
                                 }
                                 else
                                 {
-                                    item.VersionLocalNo = bas.VersionNo;
+                                    item.VersionLocalNo = installed.VersionNo;
                                 }
-                                if (flag)
+                                if (stateFromQueue)
                                 {
                                     break;
                                 }
                                 item.State = 3;
-                                item.UpdateFlg = AppCatalog.IsVersionAtLeast(bas.VersionNo, item.VersionNo) ? 0 : 1;
+                                item.UpdateFlg = AppCatalog.IsVersionAtLeast(installed.VersionNo, item.VersionNo) ? 0 : 1;
                                 break;
                             }
                         }
@@ -2202,7 +2202,7 @@ namespace App.Maintenance
         }
 
 
-        internal void Close(ManangerClosed oCSharpMyLib)
+        internal void Close(ManangerClosed onClosed)
         {
             new Thread(() =>
             {
@@ -2228,9 +2228,9 @@ namespace App.Maintenance
                         DownloadTask.AbortAll();
                     }
                 } while (i < 3);
-                if (oCSharpMyLib != null)
+                if (onClosed != null)
                 {
-                    oCSharpMyLib();
+                    onClosed();
                 }
             })
             {
