@@ -63,12 +63,12 @@ namespace App.Maintenance
         /// <summary>
         /// 获取文件图像列表的序号，获取文件的.exe图标的核心方法
         /// </summary>
-        /// <param name="fielName">目标文件路径</param>
+        /// <param name="fileName">目标文件路径</param>
         /// <date>2019-01-27 18:54:02</date>
-        private static int GetFileIconIndex(string fielName)
+        private static int GetFileIconIndex(string fileName)
         {
             ShellFileInfo shFileInfo = new ShellFileInfo();
-            GetFileInfo(fielName, 0, ref shFileInfo, (uint)Marshal.SizeOf(shFileInfo), 0x4000 | 0x2);
+            GetFileInfo(fileName, 0, ref shFileInfo, (uint)Marshal.SizeOf(shFileInfo), 0x4000 | 0x2);
             return shFileInfo.IconIndex;
         }
 
