@@ -15,13 +15,11 @@ namespace App.Maintenance
 			request.appName = appName;
 			request.pageNum = pageNum;
 			request.pageSize = pageSize;
-			AppSearchRequest body = request;
-			query.packageName = ApiClient.SerializeJson(body);
+			query.packageName = ApiClient.SerializeJson(request);
 			Task<AppListResponse> task = Task.Run<AppListResponse>(() => query.LoadAppList());
 			task.Wait();
-			bool flag = task.Result != null;
 			List<AppInfo2> result;
-			if (flag)
+			if (task.Result != null)
 			{
 				result = task.Result.Apps;
 			}
@@ -39,13 +37,11 @@ namespace App.Maintenance
 			request.appClassifyId = appClassifyId;
 			request.pageNum = pageNum;
 			request.pageSize = pageSize;
-			ClassifyAppsRequest body = request;
-			query.appName = ApiClient.SerializeJson(body);
+			query.appName = ApiClient.SerializeJson(request);
 			Task<AppListResponse> task = Task.Run<AppListResponse>(() => query.LoadClassifyApps());
 			task.Wait();
-			bool flag = task.Result != null;
 			List<AppInfo2> result;
-			if (flag)
+			if (task.Result != null)
 			{
 				result = task.Result.Apps;
 			}
@@ -61,13 +57,11 @@ namespace App.Maintenance
 			AppQueryService.PackageNamesQuery query = new AppQueryService.PackageNamesQuery();
 			PackageNamesRequest request = new PackageNamesRequest();
 			request.packageNames = packageNames;
-			PackageNamesRequest body = request;
-			query.packageNames = ApiClient.SerializeJson(body);
+			query.packageNames = ApiClient.SerializeJson(request);
 			Task<AppListResponse> task = Task.Run<AppListResponse>(() => query.LoadPackageApps());
 			task.Wait();
-			bool flag = task.Result != null;
 			List<AppInfo2> result;
-			if (flag)
+			if (task.Result != null)
 			{
 				result = task.Result.Apps;
 			}
@@ -109,8 +103,7 @@ namespace App.Maintenance
 			query.includeDetails = includeDetails;
 			AppDetailRequest request = new AppDetailRequest();
 			request.appId = appId;
-			AppDetailRequest body = request;
-			query.appId = ApiClient.SerializeJson(body);
+			query.appId = ApiClient.SerializeJson(request);
 			Task<AppInfo2> task = Task.Run<AppInfo2>(() => query.LoadAppDetail());
 			task.Wait();
 			return task.Result;
@@ -122,8 +115,7 @@ namespace App.Maintenance
 			AppActionRequest request = new AppActionRequest();
 			request.appId = appId;
 			request.actionType = (isSecondAction ? 2 : 1);
-			AppActionRequest body = request;
-			query.appAction = ApiClient.SerializeJson(body);
+			query.appAction = ApiClient.SerializeJson(request);
 			Task.Run<AppListResponse>(() => query.LoadAppAction()).Wait();
 		}
 
@@ -133,8 +125,7 @@ namespace App.Maintenance
 			AppActionRequest request = new AppActionRequest();
 			request.appId = appId;
 			request.actionType = (isSecondAction ? 2 : 1);
-			AppActionRequest body = request;
-			query.appAction = ApiClient.SerializeJson(body);
+			query.appAction = ApiClient.SerializeJson(request);
 			Task.Run<AppListResponse>(() => query.LoadAppActionReport()).Wait();
 		}
 
@@ -163,8 +154,7 @@ namespace App.Maintenance
 			AppQueryService.DownloadInfoQuery query = new AppQueryService.DownloadInfoQuery();
 			AppIdRequest request = new AppIdRequest();
 			request.AppId = appId;
-			AppIdRequest body = request;
-			query.appId = ApiClient.SerializeJson(body);
+			query.appId = ApiClient.SerializeJson(request);
 			Task<DownloadInfo> task = Task.Run<DownloadInfo>(() => query.LoadDownloadInfo());
 			task.Wait();
 			return task.Result;
@@ -175,8 +165,7 @@ namespace App.Maintenance
 			AppQueryService.DownloadUrlQuery query = new AppQueryService.DownloadUrlQuery();
 			AppIdRequest request = new AppIdRequest();
 			request.AppId = appId;
-			AppIdRequest body = request;
-			query.appId = ApiClient.SerializeJson(body);
+			query.appId = ApiClient.SerializeJson(request);
 			Task<string> task = Task.Run<string>(() => query.LoadDownloadUrl());
 			task.Wait();
 			return task.Result;
@@ -185,9 +174,8 @@ namespace App.Maintenance
 		internal static string GetConfigValue()
 		{
 			ConfigResponse config = AppQueryService.GetConfig(Resources.StringTable.GetString174());
-			bool flag = config != null && !string.IsNullOrEmpty(config.ConfigValue);
 			string result;
-			if (flag)
+			if (config != null && !string.IsNullOrEmpty(config.ConfigValue))
 			{
 				result = config.ConfigValue;
 			}
@@ -216,13 +204,11 @@ namespace App.Maintenance
 			request.appIds = appIds;
 			request.pageNum = pageNum;
 			request.pageSize = pageSize;
-			AppIdsPageRequest body = request;
-			query.appIds = ApiClient.SerializeJson(body);
+			query.appIds = ApiClient.SerializeJson(request);
 			Task<AppListResponse> task = Task.Run<AppListResponse>(() => query.LoadAppsByIds());
 			task.Wait();
-			bool flag = task.Result != null;
 			List<AppInfo2> result;
-			if (flag)
+			if (task.Result != null)
 			{
 				result = task.Result.Apps;
 			}
