@@ -671,9 +671,9 @@ namespace ObdeLin
         internal List<TagGroup> GetItemsByCsvIds(string ids)
         {
             this.RefreshCatalog();
-            List<string> list = Enumerable.ToList(Enumerable.Select(AppCatalog.GetInstalledPrograms(false), (InstalledAppInfo i) => i.PackageName));
-            List<int> list2 = Enumerable.ToList(Enumerable.Select(ids.Split(','), int.Parse));
-            return AppService.GetTagApps(list, list2);
+            List<string> packageNames = Enumerable.ToList(Enumerable.Select(AppCatalog.GetInstalledPrograms(false), (InstalledAppInfo i) => i.PackageName));
+            List<int> tagIds = Enumerable.ToList(Enumerable.Select(ids.Split(','), int.Parse));
+            return AppService.GetTagApps(packageNames, tagIds);
         }
 
         [ComVisible(true)]
@@ -767,16 +767,16 @@ namespace ObdeLin
             {
                 return Path.GetDirectoryName(appNameOrBundleId);
             }
-            string[] array = appPath.Split('\\');
-            if (array.Length < 2)
+            string[] pathParts = appPath.Split('\\');
+            if (pathParts.Length < 2)
             {
                 return null;
             }
-            if (array.Length == 2)
+            if (pathParts.Length == 2)
             {
-                return appPathPrefix + StringTable.GetString41() + array[0];
+                return appPathPrefix + StringTable.GetString41() + pathParts[0];
             }
-            return appPathPrefix + StringTable.GetString41() + array[0] + StringTable.GetString41() + array[1];
+            return appPathPrefix + StringTable.GetString41() + pathParts[0] + StringTable.GetString41() + pathParts[1];
         }
 
         private bool compareBundleId(string toCompare, string targetBundle)

@@ -145,38 +145,38 @@ namespace App.Maintenance {
         }
 
         public static string OpenPath(string appName) {
-            string text = Resources.StringTable.GetString12();
-            bool flag = true;
-            string text2 = AppCatalog.ResolveTargetPath(appName);
-            Console.WriteLine(Resources.StringTable.GetString411() + text2);
-            if (string.IsNullOrEmpty(text2)) {
+            string errorMessage = Resources.StringTable.GetString12();
+            bool found = true;
+            string targetPath = AppCatalog.ResolveTargetPath(appName);
+            Console.WriteLine(Resources.StringTable.GetString411() + targetPath);
+            if (string.IsNullOrEmpty(targetPath)) {
                 appName = AppCatalog.TrimProgramName(appName, Resources.StringTable.GetString12());
-                text2 = AppCatalog.ResolveTargetPath(appName);
+                targetPath = AppCatalog.ResolveTargetPath(appName);
             }
-            if (string.IsNullOrEmpty(text2) && AppCatalog2.AppEntries != null) {
+            if (string.IsNullOrEmpty(targetPath) && AppCatalog2.AppEntries != null) {
                 Console.WriteLine(Resources.StringTable.GetString412());
                 foreach (PackageMenuInfo item in AppCatalog2.AppEntries) {
                     if (item.LocalName.Equals(appName)) {
-                        text2 = AppCatalog.ResolveTargetPath(item.PackageName);
+                        targetPath = AppCatalog.ResolveTargetPath(item.PackageName);
                         break;
                     }
                     if (item.PackageName.Equals(appName)) {
-                        text2 = AppCatalog.ResolveTargetPath(item.LocalName);
+                        targetPath = AppCatalog.ResolveTargetPath(item.LocalName);
                         break;
                     }
                 }
             }
-            if (string.IsNullOrEmpty(text2)) {
-                text = Resources.StringTable.GetString413();
-                flag = false;
-            } else if (text2.EndsWith(Resources.StringTable.GetString52())) {
-                Process.Start(new ProcessStartInfo(text2) { UseShellExecute = true });
+            if (string.IsNullOrEmpty(targetPath)) {
+                errorMessage = Resources.StringTable.GetString413();
+                found = false;
+            } else if (targetPath.EndsWith(Resources.StringTable.GetString52())) {
+                Process.Start(new ProcessStartInfo(targetPath) { UseShellExecute = true });
             } else {
-                Process.Start(Resources.StringTable.GetString414(), text2);
+                Process.Start(Resources.StringTable.GetString414(), targetPath);
             }
-            if (!flag) {
-                if (!string.IsNullOrEmpty(text)) {
-                    return text;
+            if (!found) {
+                if (!string.IsNullOrEmpty(errorMessage)) {
+                    return errorMessage;
                 }
                 return Resources.StringTable.GetString415();
             }

@@ -47,19 +47,19 @@ namespace App.Maintenance
                     for (int i = 0; i < array.Length; i++)
                     {
                         string name = array[i];
-                        RegistryKey registryKey2 = registryKey.OpenSubKey(name);
-                        if (registryKey2 != null)
+                        RegistryKey subKey = registryKey.OpenSubKey(name);
+                        if (subKey != null)
                         {
-                            object value = registryKey2.GetValue(Resources.StringTable.GetString275());
-                            if (value != null && value is string)
+                            object uninstallString = subKey.GetValue(Resources.StringTable.GetString275());
+                            if (uninstallString != null && uninstallString is string)
                             {
-                                object value2 = registryKey2.GetValue(Resources.StringTable.GetString276());
-                                if (value2 != null && value2 is string)
+                                object displayName = subKey.GetValue(Resources.StringTable.GetString276());
+                                if (displayName != null && displayName is string)
                                 {
                                     InstalledProgram item = new InstalledProgram
                                     {
-                                        DisplayName = (string)value2,
-                                        UninstallString = (string)value
+                                        DisplayName = (string)displayName,
+                                        UninstallString = (string)uninstallString
                                     };
                                     InstalledProgramScanner.Programs.Add(item);
                                 }
