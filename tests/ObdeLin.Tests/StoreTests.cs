@@ -102,7 +102,7 @@ public class StoreTests : IClassFixture<StoreFixture>
     [Fact]
     public void ErrorReply_IsReportedAndGivesNoApp()
     {
-        AppInfo2 app = AppQueryService.GetAppDetail(999, true);
+        StoreAppInfo app = AppQueryService.GetAppDetail(999, true);
 
         Assert.Null(app);
         lock (_store.Errors)

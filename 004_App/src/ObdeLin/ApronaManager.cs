@@ -30,23 +30,23 @@ namespace App.Maintenance
         /// <summary>
         /// 队列信息
         /// </summary>
-        internal List<AppInfo2> allTasks;
+        internal List<StoreAppInfo> allTasks;
 
 
         /// <summary>
         /// 安装队列信息
         /// </summary>
-        private List<AppInfo2> runningTasks = new List<AppInfo2>();
+        private List<StoreAppInfo> runningTasks = new List<StoreAppInfo>();
 
         /// <summary>
         /// 下载等待队列
         /// </summary>
-        readonly List<AppInfo2> waitingTasks = new List<AppInfo2>();
+        readonly List<StoreAppInfo> waitingTasks = new List<StoreAppInfo>();
 
         /// <summary>
         /// 下载直接队列
         /// </summary>
-        readonly List<AppInfo2> downloadingTasks = new List<AppInfo2>();
+        readonly List<StoreAppInfo> downloadingTasks = new List<StoreAppInfo>();
         /// <summary>
         /// 下载任务队列
         /// </summary>
@@ -256,7 +256,7 @@ namespace App.Maintenance
         /// <summary>
         /// 根据ID搜索任务
         /// </summary>
-        internal AppInfo2 FindTask(int appId)
+        internal StoreAppInfo FindTask(int appId)
         {
             foreach (var oi in this.allTasks)
             {
@@ -272,7 +272,7 @@ namespace App.Maintenance
         /// 开始下载
         /// </summary>
         /// <returns></returns>
-        internal void Download(AppInfo2 task)
+        internal void Download(StoreAppInfo task)
         {
             this.StartDownload(task);
         }
@@ -319,7 +319,7 @@ namespace App.Maintenance
         /// 下载
         /// </summary>
         /// <returns></returns>
-        private bool StartDownload(AppInfo2 task)
+        private bool StartDownload(StoreAppInfo task)
         {
             CacheManager.LogIfNotEmpty(StringTable.GetString188() + task.AppName);
             lock (this.taskLock)
@@ -419,7 +419,7 @@ namespace App.Maintenance
         /// 获取文件路径
         /// </summary>
         /// <returns></returns>
-        private string GetFilePath(AppInfo2 task, DownloadInfo downloadInfo)
+        private string GetFilePath(StoreAppInfo task, DownloadInfo downloadInfo)
         {
             var filePath = BuildFilePath(task.DownloadUrl, 0, CacheManager.CurrentDirectory);
             if (downloadInfo != null && !string.IsNullOrEmpty(downloadInfo.FileName))
@@ -495,7 +495,7 @@ namespace App.Maintenance
         /// 加入下载任务
         /// </summary>
         /// <returns></returns>
-        private bool QueueDownload(AppInfo2 task, DownloadInfo downloadInfo)
+        private bool QueueDownload(StoreAppInfo task, DownloadInfo downloadInfo)
         {
             var waitItem = true;
             var isAddItem = false;
@@ -616,8 +616,8 @@ namespace App.Maintenance
             auxThreads = remaining;
 
 
-            List<AppInfo2> remainingTasks = new List<AppInfo2>(runningTasks);
-            foreach (AppInfo2 item in remainingTasks)
+            List<StoreAppInfo> remainingTasks = new List<StoreAppInfo>(runningTasks);
+            foreach (StoreAppInfo item in remainingTasks)
             {
                 if (item.AppName.Equals(name))
                 {
@@ -654,7 +654,7 @@ namespace App.Maintenance
         /// 启动安装线程
         /// </summary>
         /// <returns></returns>
-        private void StartInstallThread(AppInfo2 task, string path)
+        private void StartInstallThread(StoreAppInfo task, string path)
         {
             var t = new Thread(() =>
             {
@@ -671,7 +671,7 @@ namespace App.Maintenance
         /// <summary>
         /// 静默安装的参数
         /// </summary>
-        private void ApplySilentArguments(AppInfo2 task, bool b, ProcessStartInfo processStartInfo)
+        private void ApplySilentArguments(StoreAppInfo task, bool b, ProcessStartInfo processStartInfo)
         {
             if (task.IsSilent)
             {
@@ -701,7 +701,7 @@ namespace App.Maintenance
         /// 修复窗口
         /// </summary>
         /// <returns></returns>
-        private void ScheduleWindowFix(AppInfo2 task, Process setupProcess, int thisCount)
+        private void ScheduleWindowFix(StoreAppInfo task, Process setupProcess, int thisCount)
         {
             new Thread(() =>
             {
@@ -736,7 +736,7 @@ namespace App.Maintenance
             Max = 11,
         }
 
-        private void FixSetupWindow(AppInfo2 task, Process setupProcess, int thisCount)
+        private void FixSetupWindow(StoreAppInfo task, Process setupProcess, int thisCount)
         {
             try
             {
@@ -770,7 +770,7 @@ namespace App.Maintenance
         /// 运行安装包并等待安装结束
         /// </summary>
         /// <returns></returns>
-        private void Install(AppInfo2 task, string path)
+        private void Install(StoreAppInfo task, string path)
         {
             var isInstall = AppCatalog.ContainsEntry(task.AppName);
             CacheManager.LogIfNotEmpty(StringTable.GetString209() + isInstall.ToString());
@@ -984,7 +984,7 @@ namespace App.Maintenance
 
 
             #region   处理等待状态常规下载任务
-            foreach (AppInfo2 item in downloadingTasks)
+            foreach (StoreAppInfo item in downloadingTasks)
             {
                 if (item.AppName.Equals(name))
                 {
@@ -993,7 +993,7 @@ namespace App.Maintenance
                     break;
                 }
             }
-            foreach (AppInfo2 item in waitingTasks)
+            foreach (StoreAppInfo item in waitingTasks)
             {
                 if (item.AppName.Equals(name))
                 {
@@ -1048,7 +1048,7 @@ namespace App.Maintenance
             this.StopTask(name, 3);
             for (int i = 0; i < allTasks.Count; i++)
             {
-                AppInfo2 task = allTasks[i];
+                StoreAppInfo task = allTasks[i];
                 CacheManager.LogIfNotEmpty(StringTable.GetString224() + task.AppName);
                 if (task.AppName.Equals(name))
                 {
@@ -1064,7 +1064,7 @@ namespace App.Maintenance
         /// <summary>
         /// 是否已经安装
         /// </summary>
-        private bool CheckInstalled(AppInfo2 task, bool b)
+        private bool CheckInstalled(StoreAppInfo task, bool b)
         {
             CacheManager.LogIfNotEmpty(StringTable.GetString226() + task.AppName + StringTable.GetString227());
             if (task.AppName.Equals(StringTable.GetString228()))
@@ -1099,7 +1099,7 @@ namespace App.Maintenance
         /// <summary>
         /// 安装完成
         /// </summary>
-        private void CompleteInstall(AppInfo2 task, string packagePath)
+        private void CompleteInstall(StoreAppInfo task, string packagePath)
         {
             RemoveThreads(task.AppName, 0);
             Notify(task.AppName, 100, 3, true, 0, task.PeaceStr, task.Size, task.AppId, StringTable.GetString12());//进度为安装
@@ -1171,7 +1171,7 @@ namespace App.Maintenance
         /// <summary>
         /// 验证安装结果
         /// </summary>
-        private bool VerifyInstall(AppInfo2 task, string downLoadFile, DateTime processStart)
+        private bool VerifyInstall(StoreAppInfo task, string downLoadFile, DateTime processStart)
         {
             var installed = CheckInstalled(task, true);
             Console.WriteLine(StringTable.GetString233() + installed.ToString());
@@ -1303,7 +1303,7 @@ namespace App.Maintenance
             StopTask(name, 2);
             for (int i = 0; i < allTasks.Count; i++)
             {
-                AppInfo2 task = allTasks[i];
+                StoreAppInfo task = allTasks[i];
                 if (task.AppName.Equals(name))
                 {
                     task.State = 2;
@@ -1321,7 +1321,7 @@ namespace App.Maintenance
             if (status == -99 || status > 0)
             {
                 //等待 常规下载
-                foreach (AppInfo2 item in new List<AppInfo2>(downloadingTasks))
+                foreach (StoreAppInfo item in new List<StoreAppInfo>(downloadingTasks))
                 {
                     if (item.AppName.Equals(name))
                     {
@@ -1330,7 +1330,7 @@ namespace App.Maintenance
                 }
 
                 // 结束【安装或下载】
-                foreach (AppInfo2 item in allTasks)
+                foreach (StoreAppInfo item in allTasks)
                 {
                     if (item.AppName.Equals(name))
                     {
@@ -1436,12 +1436,12 @@ namespace App.Maintenance
             this.isNotifying = false;
         }
 
-        private AppInfo2 UpdateTaskProgress(string name, long status, int nowProgress, long speed)
+        private StoreAppInfo UpdateTaskProgress(string name, long status, int nowProgress, long speed)
         {
             // 进度队列
             for (int i = 0; i < allTasks.Count; i++)
             {
-                AppInfo2 task = allTasks[i];
+                StoreAppInfo task = allTasks[i];
                 if (task.AppName.Equals(name))
                 {
                     if (status == -55)
@@ -1589,10 +1589,10 @@ namespace App.Maintenance
         /// </summary>
         private void RefreshTask(string name)
         {
-            AppInfo2 task = null;
+            StoreAppInfo task = null;
             // 下载队列
             bool started = false;
-            foreach (AppInfo2 item in allTasks)
+            foreach (StoreAppInfo item in allTasks)
             {
                 if (item.AppName.Equals(name))
                 {
@@ -1732,7 +1732,7 @@ namespace App.Maintenance
             RecordAction(name);
             StopTask(name, 0);
             int progress = 100;
-            AppInfo2 task = null;
+            StoreAppInfo task = null;
             //下载队列
             int i;
             for (i = 0; i < allTasks.Count; i++)
@@ -1766,8 +1766,8 @@ namespace App.Maintenance
             bool num = false;
             this.StopTask(name, 1);
             // 下载队列
-            AppInfo2 task = null;
-            foreach (AppInfo2 item in allTasks)
+            StoreAppInfo task = null;
+            foreach (StoreAppInfo item in allTasks)
             {
                 if (item.AppName.Equals(name))
                 {
@@ -1807,7 +1807,7 @@ namespace App.Maintenance
         /// <summary>
         /// 获取安装队列信息
         /// </summary>
-        internal List<AppInfo2> GetRunningTasks()
+        internal List<StoreAppInfo> GetRunningTasks()
         {
             return this.runningTasks;
         }
@@ -1815,7 +1815,7 @@ namespace App.Maintenance
         /// <summary>
         /// 获取所有队列信息
         /// </summary>
-        internal List<AppInfo2> GetAllTasks()
+        internal List<StoreAppInfo> GetAllTasks()
         {
             return this.allTasks;
         }
@@ -1823,9 +1823,9 @@ namespace App.Maintenance
         /// <summary>
         /// 根据ID返回队列信息
         /// </summary>
-        internal AppInfo2 GetTask(int appId)
+        internal StoreAppInfo GetTask(int appId)
         {
-            foreach (AppInfo2 task in this.allTasks)
+            foreach (StoreAppInfo task in this.allTasks)
             {
                 if (task.AppId == appId)
                 {
@@ -1838,13 +1838,13 @@ namespace App.Maintenance
         /// <summary>
         /// 刷新下载信息和重新下载
         /// </summary>
-        internal void StartTask(AppInfo2 task, bool waitStatus = true)
+        internal void StartTask(StoreAppInfo task, bool waitStatus = true)
         {
             if (task == null) return;
             if (IsRecentAction(task.AppName)) return;
             RecordAction(task.AppName);
 
-            AppInfo2 item = this.AddToQueue(task, waitStatus);
+            StoreAppInfo item = this.AddToQueue(task, waitStatus);
             if (item == null)
             {
                 CacheManager.LogIfNotEmpty(StringTable.GetString257() + task.AppName + StringTable.GetString258());
@@ -1880,7 +1880,7 @@ namespace App.Maintenance
             })
             { Name = StringTable.GetString260() + task.AppId.ToString(), IsBackground = true }.Start();
         }
-        private void EnqueueAndStart(AppInfo2 task)
+        private void EnqueueAndStart(StoreAppInfo task)
         {
             if (downloadingTasks.Count < 300)
             {
@@ -1904,8 +1904,8 @@ namespace App.Maintenance
             new Thread(() =>
             {
                 bool wait = true;
-                AppInfo2 task = null;
-                foreach (AppInfo2 item in allTasks)
+                StoreAppInfo task = null;
+                foreach (StoreAppInfo item in allTasks)
                 {
                     if (item.AppName.Equals(name))
                     {
@@ -1917,7 +1917,7 @@ namespace App.Maintenance
                 if (wait)
                 {
                     //获取版本和文件大小等信息
-                    AppInfo2 detail = AppQueryService.GetAppDetail(appId, true);
+                    StoreAppInfo detail = AppQueryService.GetAppDetail(appId, true);
                     if (detail == null)
                     {
                         // 下载链接非法
@@ -1931,7 +1931,7 @@ namespace App.Maintenance
 
                     CacheManager.LogIfNotEmpty(StringTable.GetString446() + detail.AppName);
                     detail.Install = install;
-                    foreach (AppInfo2 item in allTasks)
+                    foreach (StoreAppInfo item in allTasks)
                     {
                         if (item.AppName.Equals(name))
                         {
@@ -1961,7 +1961,7 @@ namespace App.Maintenance
             { IsBackground = true }.Start();
         }
 
-        private void CopyInstallSettings(AppInfo2 target, AppInfo2 source)
+        private void CopyInstallSettings(StoreAppInfo target, StoreAppInfo source)
         {
             target.AppId = source.AppId;
             target.IsSilent = source.IsSilent;
@@ -1973,14 +1973,14 @@ namespace App.Maintenance
         /// <summary>
         /// 添加下载队列
         /// </summary>
-        internal AppInfo2 AddToQueue(AppInfo2 task, bool waitStatus)
+        internal StoreAppInfo AddToQueue(StoreAppInfo task, bool waitStatus)
         {
             CacheManager.LogIfNotEmpty(StringTable.GetString261() + task.AppName);
             lock (queueLock)
             {
-                AppInfo2 taskToQueue = null;
+                StoreAppInfo taskToQueue = null;
                 //1 判断进度队列是否存在
-                foreach (AppInfo2 existing in allTasks)
+                foreach (StoreAppInfo existing in allTasks)
                 {
                     if (existing.AppName.Equals(task.AppName))
                     {
@@ -2011,7 +2011,7 @@ namespace App.Maintenance
 
 
                 //2 发现下载队列存在。
-                foreach (AppInfo2 queued in downloadingTasks)
+                foreach (StoreAppInfo queued in downloadingTasks)
                 {
                     if (queued.AppName.Equals(task.AppName))
                     {
@@ -2023,7 +2023,7 @@ namespace App.Maintenance
 
 
                 // 3 下载队列不存在且等待队列存在
-                foreach (AppInfo2 queued in waitingTasks)
+                foreach (StoreAppInfo queued in waitingTasks)
                 {
                     if (queued.AppName.Equals(task.AppName))
                     {
@@ -2035,7 +2035,7 @@ namespace App.Maintenance
 
 
                 //4 更新安装管理队列
-                foreach (AppInfo2 item in runningTasks)
+                foreach (StoreAppInfo item in runningTasks)
                 {
                     if (item.AppName.Equals(task.AppName))
                     {
@@ -2107,19 +2107,19 @@ namespace App.Maintenance
         /// <summary>
         /// 更新列表中各程序的下载和安装状态
         /// </summary>
-        internal void UpdateStates(List<AppInfo2> apps, bool LocalInfo = false, bool markCanOpen = false)
+        internal void UpdateStates(List<StoreAppInfo> apps, bool LocalInfo = false, bool markCanOpen = false)
         {
             if (apps == null) return;
 
-            List<AppInfo2> tasks = this.GetAllTasks();
+            List<StoreAppInfo> tasks = this.GetAllTasks();
             List<InstalledAppInfo> installedPrograms = AppCatalog.GetInstalledPrograms(false);
-            List<AppInfo2> installingTasks = this.GetRunningTasks();
+            List<StoreAppInfo> installingTasks = this.GetRunningTasks();
             if (tasks == null && installedPrograms == null && installingTasks == null)
             {
                 return;
             }
 
-            foreach (AppInfo2 item in apps)
+            foreach (StoreAppInfo item in apps)
             {
                 if (markCanOpen)
                 {
@@ -2130,7 +2130,7 @@ namespace App.Maintenance
                     bool isRecognized = LocalInfo;
                     if (AppCatalog.State != null && AppCatalog.State.nq != null)
                     {
-                        foreach (AppInfo2 recognized in AppCatalog.State.nq)
+                        foreach (StoreAppInfo recognized in AppCatalog.State.nq)
                         {
                             if (!string.IsNullOrEmpty(recognized.AppName) && recognized.AppName.Equals(item.AppName))
                             {
@@ -2144,7 +2144,7 @@ namespace App.Maintenance
                     // 下载队列状态参与状态判断
                     if (tasks != null)
                     {
-                        foreach (AppInfo2 queued in tasks)
+                        foreach (StoreAppInfo queued in tasks)
                         {
                             if (!string.IsNullOrEmpty(queued.AppName) && queued.AppName.Equals(item.AppName))
                             {
@@ -2157,7 +2157,7 @@ namespace App.Maintenance
                     }
                     if (installingTasks != null && !(stateFromQueue))
                     {
-                        foreach (AppInfo2 installing in installingTasks)
+                        foreach (StoreAppInfo installing in installingTasks)
                         {
                             if (!string.IsNullOrEmpty(installing.AppName) && installing.AppName.Equals(item.AppName))
                             {

@@ -121,7 +121,7 @@ namespace ObdeLin
 
         private void CheckForUpdates()
         {
-            List<AppInfo2> la = Instance?.GetPendingItems(filterUninstalled: true);
+            List<StoreAppInfo> la = Instance?.GetPendingItems(filterUninstalled: true);
             if (la != null && la.Count > 0)
             {
                 needUpdateCallback(la.Count);
@@ -175,7 +175,7 @@ namespace ObdeLin
         }
 
         [ComVisible(true)]
-        internal void SubmitItems(List<AppInfo2> aq)
+        internal void SubmitItems(List<StoreAppInfo> aq)
         {
             manager?.UpdateStates(aq, true, true);
         }
@@ -198,7 +198,7 @@ namespace ObdeLin
             return list;
         }
 
-        internal static List<AppInfo2> FindItemsByName([MarshalAs(UnmanagedType.LPStr)] string keyword, int pageSize)
+        internal static List<StoreAppInfo> FindItemsByName([MarshalAs(UnmanagedType.LPStr)] string keyword, int pageSize)
         {
             Console.WriteLine(StringTable.GetString10() + keyword);
             if (Instance == null)
@@ -208,7 +208,7 @@ namespace ObdeLin
             return Instance.SearchItems(keyword, 1, pageSize);
         }
 
-        internal static AppInfo2 GetItemById(int vid)
+        internal static StoreAppInfo GetItemById(int vid)
         {
             Console.WriteLine(StringTable.GetString11() + vid.ToString());
             if (Instance == null)
@@ -292,7 +292,7 @@ namespace ObdeLin
             {
                 return;
             }
-            AppInfo2 at = AppQueryService.GetAppDetail(vid, true);
+            StoreAppInfo at = AppQueryService.GetAppDetail(vid, true);
             if (at == null)
             {
                 Instance.errorCallback?.Invoke(ManagerErrCode.DownloadUrlError, StringTable.GetString15());
@@ -330,7 +330,7 @@ namespace ObdeLin
         }
 
         [ComVisible(true)]
-        internal List<AppInfo2> LoadItems(string jsonConfig, bool forceRescan, bool showAll, bool resetState)
+        internal List<StoreAppInfo> LoadItems(string jsonConfig, bool forceRescan, bool showAll, bool resetState)
         {
             CacheManager.LogIfNotEmpty(StringTable.GetString17() + forceRescan.ToString());
             if (manager == null)
@@ -352,12 +352,12 @@ namespace ObdeLin
             }
 
             CacheManager.LogIfNotEmpty(StringTable.GetString19());
-            List<AppInfo2> apps = AppCatalog.BuildEntryList(showAll);
+            List<StoreAppInfo> apps = AppCatalog.BuildEntryList(showAll);
 
             CacheManager.LogIfNotEmpty(StringTable.GetString20());
             if (resetState)
             {
-                foreach (AppInfo2 appModel in apps)
+                foreach (StoreAppInfo appModel in apps)
                 {
                     appModel.State = 3;
                     appModel.ImageLocalBase64 = StringTable.GetString12();
@@ -367,7 +367,7 @@ namespace ObdeLin
             string toAppend = DateTime.Now.ToString(StringTable.GetString21());
             CacheManager.WriteLog(StringTable.GetString22() + toAppend + StringTable.GetString22());
 
-            foreach (AppInfo2 appModel in apps)
+            foreach (StoreAppInfo appModel in apps)
             {
                 CacheManager.WriteLog(appModel.AppId.ToString() + StringTable.GetString23() + appModel.AppName + StringTable.GetString23() + appModel.StartUp);
             }
@@ -410,29 +410,29 @@ namespace ObdeLin
         }
 
         [ComVisible(true)]
-        internal List<AppInfo2> LoadItemsByRange(int classifyId, int page, int pageSize)
+        internal List<StoreAppInfo> LoadItemsByRange(int classifyId, int page, int pageSize)
         {
             if (manager == null)
             {
                 return null;
             }
-            List<AppInfo2> items = AppQueryService.GetAppsByClassify(classifyId, page, pageSize);
+            List<StoreAppInfo> items = AppQueryService.GetAppsByClassify(classifyId, page, pageSize);
             manager?.UpdateStates(items, true, true);
             return items;
         }
 
         [ComVisible(true)]
-        internal AppInfo2 SelectItem(int vid)
+        internal StoreAppInfo SelectItem(int vid)
         {
             if (manager == null)
             {
                 return null;
             }
-            AppInfo2 task = AppQueryService.GetAppDetail(vid, true);
+            StoreAppInfo task = AppQueryService.GetAppDetail(vid, true);
             if (task != null)
             {
                 task.CanOpen = true;
-                var list = new List<AppInfo2> { task };
+                var list = new List<StoreAppInfo> { task };
                 if (list != null)
                 {
                     Instance.LoadItems(StringTable.GetString12(), false, true, true);
@@ -454,7 +454,7 @@ namespace ObdeLin
         }
 
         [ComVisible(true)]
-        internal List<AppInfo2> SearchItems(string bfKeyWord, int bfDataType, int bfPageSize)
+        internal List<StoreAppInfo> SearchItems(string bfKeyWord, int bfDataType, int bfPageSize)
         {
             if (manager == null)
             {
@@ -462,7 +462,7 @@ namespace ObdeLin
             }
             RefreshCatalog();
 
-            List<AppInfo2> crVID = AppQueryService.SearchApps(bfKeyWord, bfDataType, bfPageSize);
+            List<StoreAppInfo> crVID = AppQueryService.SearchApps(bfKeyWord, bfDataType, bfPageSize);
             Console.WriteLine(StringTable.GetString27() + crVID?.ToString());
             this.LoadItems(StringTable.GetString12(), false, true, true);
             manager?.UpdateStates(crVID, true, true);
@@ -471,7 +471,7 @@ namespace ObdeLin
         }
 
         [ComVisible(true)]
-        internal List<AppInfo2> LoadItemsByIds(int[] dn)
+        internal List<StoreAppInfo> LoadItemsByIds(int[] dn)
         {
             if (manager == null)
             {
@@ -479,7 +479,7 @@ namespace ObdeLin
             }
             RefreshCatalog();
 
-            List<AppInfo2> list = AppQueryService.GetAppsByIds(dn, 1, dn.Length);
+            List<StoreAppInfo> list = AppQueryService.GetAppsByIds(dn, 1, dn.Length);
             manager?.UpdateStates(list, true, true);
 
             return list;
@@ -488,7 +488,7 @@ namespace ObdeLin
         [ComVisible(true)]
         internal void UpdateItemPriority(int vid, int bjPolicyType)
         {
-            AppInfo2 task = AppQueryService.GetAppDetail(vid, true);
+            StoreAppInfo task = AppQueryService.GetAppDetail(vid, true);
             if (task == null)
             {
                 Instance.errorCallback?.Invoke(ManagerErrCode.DownloadUrlError, StringTable.GetString15());
@@ -501,7 +501,7 @@ namespace ObdeLin
         }
 
         [ComVisible(true)]
-        internal void StopItem(AppInfo2 aq)
+        internal void StopItem(StoreAppInfo aq)
         {
             if (manager == null)
             {
@@ -524,7 +524,7 @@ namespace ObdeLin
         [ComVisible(true)]
         internal void ActivateItem(int vid)
         {
-            AppInfo2 task = manager?.FindTask(vid);
+            StoreAppInfo task = manager?.FindTask(vid);
             if (task == null)
             {
                 this.UpdateItemPriority(vid, 1);
@@ -540,15 +540,15 @@ namespace ObdeLin
         }
 
         [ComVisible(true)]
-        internal List<AppInfo2> GetPendingItems(bool filterUninstalled)
+        internal List<StoreAppInfo> GetPendingItems(bool filterUninstalled)
         {
             if (manager == null)
             {
                 return null;
             }
-            List<AppInfo2> list = AppCatalog.GetVisibleEntries(filterUninstalled);
+            List<StoreAppInfo> list = AppCatalog.GetVisibleEntries(filterUninstalled);
             manager?.UpdateStates(list, false, false);
-            foreach (AppInfo2 appModel in list)
+            foreach (StoreAppInfo appModel in list)
             {
                 if (appModel.State == 0)
                 {
@@ -557,7 +557,7 @@ namespace ObdeLin
             }
 
             CacheManager.LogIfNotEmpty(StringTable.GetString28());
-            foreach (AppInfo2 appModel in list)
+            foreach (StoreAppInfo appModel in list)
             {
                 CacheManager.LogIfNotEmpty(appModel.AppName + StringTable.GetString29() + appModel.UpdateFlg.ToString() + StringTable.GetString2() + appModel.State.ToString());
             }
@@ -797,7 +797,7 @@ namespace ObdeLin
             return false;
         }
 
-        internal AppInfo2 FindItemByName(string appNameOrBundleId)
+        internal StoreAppInfo FindItemByName(string appNameOrBundleId)
         {
             CacheManager.LogIfNotEmpty(StringTable.GetString42() + appNameOrBundleId);
             if (string.IsNullOrWhiteSpace(appNameOrBundleId))
@@ -805,8 +805,8 @@ namespace ObdeLin
                 CacheManager.LogIfNotEmpty(StringTable.GetString43());
                 return null;
             }
-            List<AppInfo2> ldApps;
-            AppInfo2 plugApp;
+            List<StoreAppInfo> ldApps;
+            StoreAppInfo plugApp;
             ldApps = this.LoadItems(StringTable.GetString12(), false, false, true);
             plugApp = FindMatchingItem(appNameOrBundleId, ldApps);
             if (plugApp != null && plugApp.AppId != 0)
@@ -819,14 +819,14 @@ namespace ObdeLin
             return FindMatchingItem(appNameOrBundleId, ldApps);
         }
 
-        internal AppInfo2 FindMatchingItem(string appNameOrBundleId, List<AppInfo2> apps)
+        internal StoreAppInfo FindMatchingItem(string appNameOrBundleId, List<StoreAppInfo> apps)
         {
             bool endWithZip = false;
             if (appNameOrBundleId.EndsWith(StringTable.GetString46()))
             {
                 endWithZip = true;
             }
-            foreach (AppInfo2 app in apps)
+            foreach (StoreAppInfo app in apps)
             {
                 if (endWithZip && app.AppName.Equals(StringTable.GetString47()))
                 {
@@ -864,7 +864,7 @@ namespace ObdeLin
                 CacheManager.LogIfNotEmpty(StringTable.GetString55());
                 return null;
             }
-            foreach (AppInfo2 app in apps)
+            foreach (StoreAppInfo app in apps)
             {
                 if (!string.IsNullOrWhiteSpace(app.StartUp))
                 {

@@ -8,7 +8,7 @@ namespace App.Maintenance
 {
 	internal class AppQueryService
 	{
-		internal static List<AppInfo2> SearchApps(string appName, int pageNum, int pageSize)
+		internal static List<StoreAppInfo> SearchApps(string appName, int pageNum, int pageSize)
 		{
 			AppQueryService.AppNameListQuery query = new AppQueryService.AppNameListQuery();
 			AppSearchRequest request = new AppSearchRequest();
@@ -18,7 +18,7 @@ namespace App.Maintenance
 			query.packageName = ApiClient.SerializeJson(request);
 			Task<AppListResponse> task = Task.Run<AppListResponse>(() => query.LoadAppList());
 			task.Wait();
-			List<AppInfo2> result;
+			List<StoreAppInfo> result;
 			if (task.Result != null)
 			{
 				result = task.Result.Apps;
@@ -30,7 +30,7 @@ namespace App.Maintenance
 			return result;
 		}
 
-		internal static List<AppInfo2> GetAppsByClassify(int appClassifyId, int pageNum, int pageSize)
+		internal static List<StoreAppInfo> GetAppsByClassify(int appClassifyId, int pageNum, int pageSize)
 		{
 			AppQueryService.ClassifyAppsQuery query = new AppQueryService.ClassifyAppsQuery();
 			ClassifyAppsRequest request = new ClassifyAppsRequest();
@@ -40,7 +40,7 @@ namespace App.Maintenance
 			query.appName = ApiClient.SerializeJson(request);
 			Task<AppListResponse> task = Task.Run<AppListResponse>(() => query.LoadClassifyApps());
 			task.Wait();
-			List<AppInfo2> result;
+			List<StoreAppInfo> result;
 			if (task.Result != null)
 			{
 				result = task.Result.Apps;
@@ -52,7 +52,7 @@ namespace App.Maintenance
 			return result;
 		}
 
-		internal static List<AppInfo2> GetAppsByPackageNames(string[] packageNames)
+		internal static List<StoreAppInfo> GetAppsByPackageNames(string[] packageNames)
 		{
 			AppQueryService.PackageNamesQuery query = new AppQueryService.PackageNamesQuery();
 			PackageNamesRequest request = new PackageNamesRequest();
@@ -60,7 +60,7 @@ namespace App.Maintenance
 			query.packageNames = ApiClient.SerializeJson(request);
 			Task<AppListResponse> task = Task.Run<AppListResponse>(() => query.LoadPackageApps());
 			task.Wait();
-			List<AppInfo2> result;
+			List<StoreAppInfo> result;
 			if (task.Result != null)
 			{
 				result = task.Result.Apps;
@@ -97,14 +97,14 @@ namespace App.Maintenance
 			Task.Run<InstalledAppsResult>(() => query.SendPackageReport()).Wait();
 		}
 
-		internal static AppInfo2 GetAppDetail(int appId, bool includeDetails = true)
+		internal static StoreAppInfo GetAppDetail(int appId, bool includeDetails = true)
 		{
 			AppQueryService.AppDetailQuery query = new AppQueryService.AppDetailQuery();
 			query.includeDetails = includeDetails;
 			AppDetailRequest request = new AppDetailRequest();
 			request.appId = appId;
 			query.appId = ApiClient.SerializeJson(request);
-			Task<AppInfo2> task = Task.Run<AppInfo2>(() => query.LoadAppDetail());
+			Task<StoreAppInfo> task = Task.Run<StoreAppInfo>(() => query.LoadAppDetail());
 			task.Wait();
 			return task.Result;
 		}
@@ -197,7 +197,7 @@ namespace App.Maintenance
 			return task.Result;
 		}
 
-		internal static List<AppInfo2> GetAppsByIds(int[] appIds, int pageNum, int pageSize)
+		internal static List<StoreAppInfo> GetAppsByIds(int[] appIds, int pageNum, int pageSize)
 		{
 			AppQueryService.AppIdsQuery query = new AppQueryService.AppIdsQuery();
 			AppIdsPageRequest request = new AppIdsPageRequest();
@@ -207,7 +207,7 @@ namespace App.Maintenance
 			query.appIds = ApiClient.SerializeJson(request);
 			Task<AppListResponse> task = Task.Run<AppListResponse>(() => query.LoadAppsByIds());
 			task.Wait();
-			List<AppInfo2> result;
+			List<StoreAppInfo> result;
 			if (task.Result != null)
 			{
 				result = task.Result.Apps;
@@ -315,9 +315,9 @@ namespace App.Maintenance
 
 			public bool includeDetails;
 
-			internal Task<AppInfo2> LoadAppDetail()
+			internal Task<StoreAppInfo> LoadAppDetail()
 			{
-				return ApiClient.FetchItem<AppInfo2>(Resources.StringTable.GetString429(), this.appId, this.includeDetails);
+				return ApiClient.FetchItem<StoreAppInfo>(Resources.StringTable.GetString429(), this.appId, this.includeDetails);
 			}
 		}
 
@@ -462,7 +462,7 @@ namespace App.Maintenance
 	internal class AppListResponse
 	{
 		[DataMember(Name = "list")]
-		internal List<AppInfo2> Apps
+		internal List<StoreAppInfo> Apps
 		{
 			get
 			{
@@ -474,14 +474,14 @@ namespace App.Maintenance
 			}
 		}
 
-		private List<AppInfo2> apps;
+		private List<StoreAppInfo> apps;
 	}
 
 	[DataContract]
 	internal class InstalledAppsResult
 	{
 		[DataMember(Name = "deviceApps")]
-		internal List<AppInfo2> DeviceApps
+		internal List<StoreAppInfo> DeviceApps
 		{
 			get
 			{
@@ -494,7 +494,7 @@ namespace App.Maintenance
 		}
 
 		[DataMember(Name = "myApps")]
-		internal List<AppInfo2> MyApps
+		internal List<StoreAppInfo> MyApps
 		{
 			get
 			{
@@ -519,9 +519,9 @@ namespace App.Maintenance
 			}
 		}
 
-		private List<AppInfo2> deviceApps;
+		private List<StoreAppInfo> deviceApps;
 
-		private List<AppInfo2> myApps;
+		private List<StoreAppInfo> myApps;
 
 		private bool fromServer;
 	}

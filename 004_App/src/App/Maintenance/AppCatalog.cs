@@ -17,7 +17,7 @@ namespace App.Maintenance
         internal class CatalogState
         {
             /// <summary>商店识别出的本机应用</summary>
-            internal List<AppInfo2> nq = new List<AppInfo2>();
+            internal List<StoreAppInfo> nq = new List<StoreAppInfo>();
 
             internal List<InstalledAppInfo> Installed = new List<InstalledAppInfo>();
 
@@ -26,7 +26,7 @@ namespace App.Maintenance
 
         internal static CatalogState State;
 
-        private static List<AppInfo2> savedEntries;
+        private static List<StoreAppInfo> savedEntries;
 
         private static readonly object stateLock = new object();
 
@@ -160,7 +160,7 @@ namespace App.Maintenance
         /// </summary>
         internal static bool ContainsEntry(string appName)
         {
-            List<AppInfo2> entries = State?.nq;
+            List<StoreAppInfo> entries = State?.nq;
             return entries != null && entries.Exists(e => appName.Equals(e.AppName));
         }
 
@@ -196,14 +196,14 @@ namespace App.Maintenance
         /// <summary>
         /// 本机已安装且商店识别出的应用；showAll 时也列出商店未识别的程序
         /// </summary>
-        internal static List<AppInfo2> BuildEntryList(bool showAll)
+        internal static List<StoreAppInfo> BuildEntryList(bool showAll)
         {
             List<InstalledAppInfo> installed = GetInstalledPrograms(false);
-            List<AppInfo2> entries = new List<AppInfo2>();
+            List<StoreAppInfo> entries = new List<StoreAppInfo>();
             InstalledAppsResult result = installed.Count == 0 ? null : AppQueryService.GetPackageUpdates(installed);
             if (result != null && result.DeviceApps != null)
             {
-                foreach (AppInfo2 app in result.DeviceApps)
+                foreach (StoreAppInfo app in result.DeviceApps)
                 {
                     InstalledAppInfo local = FindProgram(installed, app.AppName);
                     if (local != null)
@@ -217,14 +217,14 @@ namespace App.Maintenance
                     entries.Add(app);
                 }
             }
-            State.nq = new List<AppInfo2>(entries);
+            State.nq = new List<StoreAppInfo>(entries);
             if (showAll)
             {
                 foreach (InstalledAppInfo program in installed)
                 {
                     if (!entries.Exists(e => program.PackageName.Equals(e.AppName)))
                     {
-                        entries.Add(new AppInfo2
+                        entries.Add(new StoreAppInfo
                         {
                             AppName = program.PackageName,
                             VersionLocalNo = program.VersionNo,
@@ -243,7 +243,7 @@ namespace App.Maintenance
         /// <summary>
         /// 有新版本的已安装应用，refresh 时重新读取已安装程序
         /// </summary>
-        internal static List<AppInfo2> GetVisibleEntries(bool refresh)
+        internal static List<StoreAppInfo> GetVisibleEntries(bool refresh)
         {
             GetInstalledPrograms(refresh);
             return BuildEntryList(false).FindAll(e => !IsVersionAtLeast(e.VersionLocalNo, e.VersionNo));
@@ -252,10 +252,10 @@ namespace App.Maintenance
         /// <summary>
         /// 读取上次保存的下载队列，未完成的任务恢复为暂停
         /// </summary>
-        internal static List<AppInfo2> LoadSavedEntries()
+        internal static List<StoreAppInfo> LoadSavedEntries()
         {
-            List<AppInfo2> list = ApiClient.DeserializeJson(CacheManager.ReadState() ?? string.Empty, new List<AppInfo2>()) as List<AppInfo2> ?? new List<AppInfo2>();
-            foreach (AppInfo2 app in list)
+            List<StoreAppInfo> list = ApiClient.DeserializeJson(CacheManager.ReadState() ?? string.Empty, new List<StoreAppInfo>()) as List<StoreAppInfo> ?? new List<StoreAppInfo>();
+            foreach (StoreAppInfo app in list)
             {
                 if (app.State == 1 || app.State > 10)
                 {
@@ -266,7 +266,7 @@ namespace App.Maintenance
             return list;
         }
 
-        internal static void SetSavedEntries(List<AppInfo2> entries)
+        internal static void SetSavedEntries(List<StoreAppInfo> entries)
         {
             savedEntries = entries;
         }
@@ -275,14 +275,14 @@ namespace App.Maintenance
         {
             if (savedEntries != null)
             {
-                CacheManager.WriteState(ApiClient.SerializeJson(new List<AppInfo2>(savedEntries)));
+                CacheManager.WriteState(ApiClient.SerializeJson(new List<StoreAppInfo>(savedEntries)));
             }
         }
 
         /// <summary>
         /// 重新收集开始菜单与桌面的快捷方式；给定应用时记下其快捷方式为启动路径
         /// </summary>
-        internal static void RescanShortcuts(AppInfo2 app, bool full)
+        internal static void RescanShortcuts(StoreAppInfo app, bool full)
         {
             List<NamedItem> known = full || State == null ? new List<NamedItem>() : State.Shortcuts;
             List<NamedItem> shortcuts = new List<NamedItem>();

@@ -7,7 +7,7 @@ namespace App.Maintenance;
 
 internal class AppService
 {
-    internal delegate void AppListCallback(List<AppInfo2> apps);
+    internal delegate void AppListCallback(List<StoreAppInfo> apps);
 
     internal static List<AppPage> GetAppList()
     {

@@ -6,7 +6,7 @@ namespace ObdeLin.Model
     /// 应用信息（服务器返回的应用，也是下载队列中的任务）
     /// </summary>
     [DataContract]
-    internal class AppInfo2
+    internal class StoreAppInfo
     {
         [DataMember(Name = "appId")] internal int AppId { get; set; }
 

@@ -50,7 +50,7 @@ namespace ObdeLin.Plugs
         /// 转换方法
         /// </summary>
         #region
-        internal static AppInfo ToAppInfo(AppInfo2 appEntry)
+        internal static AppInfo ToAppInfo(StoreAppInfo appEntry)
         {
             if(appEntry==null)
             {
@@ -75,7 +75,7 @@ namespace ObdeLin.Plugs
 
         }
 
-        internal static List< AppInfo> ToAppInfoList(List<AppInfo2> appEntry)
+        internal static List< AppInfo> ToAppInfoList(List<StoreAppInfo> appEntry)
         {
             List< AppInfo > appInfos = new List<AppInfo > ();            
             if(appEntry==null)
@@ -83,7 +83,7 @@ namespace ObdeLin.Plugs
                 return appInfos;
             }
             
-            foreach (AppInfo2 appEntry2 in appEntry)
+            foreach (StoreAppInfo appEntry2 in appEntry)
             {
                 appInfos.Add(ToAppInfo(appEntry2));
             }
@@ -100,7 +100,7 @@ namespace ObdeLin.Plugs
         [ComVisible(true)]
         internal static int CountUpdatableApps()
         {
-            List<AppInfo2> updata = plugCSharp?.LoadItems(Resources.StringTable.GetString12(), true, false, true);
+            List<StoreAppInfo> updata = plugCSharp?.LoadItems(Resources.StringTable.GetString12(), true, false, true);
 
             if(updata==null)
             {
@@ -117,7 +117,7 @@ namespace ObdeLin.Plugs
         [ComVisible(true)]
         internal static List< AppInfo> GetAppList()
         {
-            List<AppInfo2> update = plugCSharp?.LoadItems(Resources.StringTable.GetString12(), false, false, false);
+            List<StoreAppInfo> update = plugCSharp?.LoadItems(Resources.StringTable.GetString12(), false, false, false);
             return ToAppInfoList(update); 
         }
 
@@ -129,7 +129,7 @@ namespace ObdeLin.Plugs
         [ComVisible(true)]
         internal static int CountApps(bool refrish)
         {
-            List<AppInfo2> updata = plugCSharp?.GetPendingItems(refrish);
+            List<StoreAppInfo> updata = plugCSharp?.GetPendingItems(refrish);
 
             if(updata==null)
             {

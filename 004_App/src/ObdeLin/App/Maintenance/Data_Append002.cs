@@ -100,12 +100,12 @@ namespace App.Maintenance
 
         /// <summary>
         /// 列表应用
-        /// <see cref="AppInfo2"/>
+        /// <see cref="StoreAppInfo"/>
         /// </summary>
-        private List<AppInfo2> appList;
+        private List<StoreAppInfo> appList;
 
         [DataMember(Name = "appList")]
-        internal List<AppInfo2> AppList
+        internal List<StoreAppInfo> AppList
         {
             get { return appList; }
             set { appList = value; }
