@@ -3,7 +3,7 @@ using System.Runtime.Serialization;
 namespace App.Maintenance;
 
 [DataContract]
-internal class AppInfo3
+internal class TagAppInfo
 {
     [DataMember(Name = "appId")] internal int AppId { get; set; }
 

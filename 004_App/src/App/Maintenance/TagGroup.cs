@@ -6,7 +6,7 @@ namespace App.Maintenance;
 [DataContract]
 internal class TagGroup
 {
-    [DataMember(Name = "appList")] internal List<AppInfo3> AppList { get; set; }
+    [DataMember(Name = "appList")] internal List<TagAppInfo> AppList { get; set; }
 
     [DataMember(Name = "tagName")] internal string TagName { get; set; }
 
