@@ -153,7 +153,7 @@ namespace App.Maintenance
 #if !DEBUG
                 try
                 {
-                    AppCatalog2.LoadAppEntries();
+                    AppNameTable.LoadAppEntries();
                 }
                 catch (Exception ex)
                 {

@@ -146,7 +146,7 @@ namespace ObdeLin
             CacheManager.LogIfNotEmpty(StringTable.GetString8());
             try
             {
-                AppCatalog2.LoadAppEntries();
+                AppNameTable.LoadAppEntries();
                 lastLoadTime = DateTime.Now;
             }
             catch

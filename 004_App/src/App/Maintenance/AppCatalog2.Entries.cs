@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 namespace App.Maintenance {
-    internal partial class AppCatalog2 {
+    internal partial class AppNameTable {
         /// <summary>
         /// 读取服务器配置的本地名称与商店包名的对照表，无法解析时返回 null
         /// </summary>

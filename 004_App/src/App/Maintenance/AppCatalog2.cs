@@ -3,7 +3,7 @@ using ObdeLin.Plugs;
 using System.Collections.Generic;
 
 namespace App.Maintenance {
-    internal partial class AppCatalog2 {
+    internal partial class AppNameTable {
         internal static List<PackageMenuInfo> AppEntries;
 
         internal static void LoadAppEntries() {

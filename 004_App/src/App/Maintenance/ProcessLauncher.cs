@@ -153,9 +153,9 @@ namespace App.Maintenance {
                 appName = AppCatalog.TrimProgramName(appName, Resources.StringTable.GetString12());
                 targetPath = AppCatalog.ResolveTargetPath(appName);
             }
-            if (string.IsNullOrEmpty(targetPath) && AppCatalog2.AppEntries != null) {
+            if (string.IsNullOrEmpty(targetPath) && AppNameTable.AppEntries != null) {
                 Console.WriteLine(Resources.StringTable.GetString412());
-                foreach (PackageMenuInfo item in AppCatalog2.AppEntries) {
+                foreach (PackageMenuInfo item in AppNameTable.AppEntries) {
                     if (item.LocalName.Equals(appName)) {
                         targetPath = AppCatalog.ResolveTargetPath(item.PackageName);
                         break;
