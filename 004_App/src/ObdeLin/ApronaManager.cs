@@ -2128,9 +2128,9 @@ namespace App.Maintenance
                 if (!string.IsNullOrEmpty(item.AppName))
                 {
                     bool isRecognized = LocalInfo;
-                    if (AppCatalog.State != null && AppCatalog.State.nq != null)
+                    if (AppCatalog.State != null && AppCatalog.State.Recognized != null)
                     {
-                        foreach (StoreAppInfo recognized in AppCatalog.State.nq)
+                        foreach (StoreAppInfo recognized in AppCatalog.State.Recognized)
                         {
                             if (!string.IsNullOrEmpty(recognized.AppName) && recognized.AppName.Equals(item.AppName))
                             {

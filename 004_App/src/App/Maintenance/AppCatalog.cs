@@ -17,7 +17,7 @@ namespace App.Maintenance
         internal class CatalogState
         {
             /// <summary>商店识别出的本机应用</summary>
-            internal List<StoreAppInfo> nq = new List<StoreAppInfo>();
+            internal List<StoreAppInfo> Recognized = new List<StoreAppInfo>();
 
             internal List<InstalledAppInfo> Installed = new List<InstalledAppInfo>();
 
@@ -50,7 +50,7 @@ namespace App.Maintenance
                 CatalogState state = new CatalogState();
                 if (State != null)
                 {
-                    state.nq = State.nq;
+                    state.Recognized = State.Recognized;
                     state.Shortcuts = State.Shortcuts;
                 }
                 state.Installed = ScanRegistryPrograms();
@@ -160,7 +160,7 @@ namespace App.Maintenance
         /// </summary>
         internal static bool ContainsEntry(string appName)
         {
-            List<StoreAppInfo> entries = State?.nq;
+            List<StoreAppInfo> entries = State?.Recognized;
             return entries != null && entries.Exists(e => appName.Equals(e.AppName));
         }
 
@@ -217,7 +217,7 @@ namespace App.Maintenance
                     entries.Add(app);
                 }
             }
-            State.nq = new List<StoreAppInfo>(entries);
+            State.Recognized = new List<StoreAppInfo>(entries);
             if (showAll)
             {
                 foreach (InstalledAppInfo program in installed)
