@@ -121,10 +121,10 @@ namespace ObdeLin
 
         private void CheckForUpdates()
         {
-            List<StoreAppInfo> la = Instance?.GetPendingItems(filterUninstalled: true);
-            if (la != null && la.Count > 0)
+            List<StoreAppInfo> pendingApps = Instance?.GetPendingItems(filterUninstalled: true);
+            if (pendingApps != null && pendingApps.Count > 0)
             {
-                needUpdateCallback(la.Count);
+                needUpdateCallback(pendingApps.Count);
             }
         }
 
@@ -175,9 +175,9 @@ namespace ObdeLin
         }
 
         [ComVisible(true)]
-        internal void SubmitItems(List<StoreAppInfo> aq)
+        internal void SubmitItems(List<StoreAppInfo> apps)
         {
-            manager?.UpdateStates(aq, true, true);
+            manager?.UpdateStates(apps, true, true);
         }
 
         [ComVisible(true)]
@@ -240,10 +240,10 @@ namespace ObdeLin
 
         internal static string ResolveValue([MarshalAs(UnmanagedType.LPStr)] string appClassName)
         {
-            string at = ProcessLauncher.OpenPath(appClassName);
-            if (!string.IsNullOrEmpty(at))
+            string result = ProcessLauncher.OpenPath(appClassName);
+            if (!string.IsNullOrEmpty(result))
             {
-                return at;
+                return result;
             }
             AppCatalog.RescanShortcuts(null, false);
             Instance.LoadItems(StringTable.GetString12(), false, true, true);
@@ -252,10 +252,10 @@ namespace ObdeLin
 
         internal static string ResolveCachedValue([MarshalAs(UnmanagedType.LPStr)] string vid)
         {
-            string cq = AppCatalog.ResolveTargetPath(vid);
-            if (!string.IsNullOrEmpty(cq))
+            string targetPath = AppCatalog.ResolveTargetPath(vid);
+            if (!string.IsNullOrEmpty(targetPath))
             {
-                return cq;
+                return targetPath;
             }
             AppCatalog.RescanShortcuts(null, false);
             return AppCatalog.ResolveTargetPath(vid);
@@ -282,8 +282,8 @@ namespace ObdeLin
 
         internal static void SetStatusCallback(int appVersionId, IntPtr appResultBlock)
         {
-            StatusCallback bl = Marshal.GetDelegateForFunctionPointer<StatusCallback>(appResultBlock);
-            Instance.AddStatusCallback(appVersionId, bl);
+            StatusCallback callback = Marshal.GetDelegateForFunctionPointer<StatusCallback>(appResultBlock);
+            Instance.AddStatusCallback(appVersionId, callback);
         }
 
         internal static void SetItemState(int vid, int policy)
@@ -292,15 +292,15 @@ namespace ObdeLin
             {
                 return;
             }
-            StoreAppInfo at = AppQueryService.GetAppDetail(vid, true);
-            if (at == null)
+            StoreAppInfo app = AppQueryService.GetAppDetail(vid, true);
+            if (app == null)
             {
                 Instance.errorCallback?.Invoke(ManagerErrCode.DownloadUrlError, StringTable.GetString15());
                 return;
             }
-            at.Install = policy;
-            Console.WriteLine(StringTable.GetString16() + at.IsSilent.ToString());
-            Instance.StopItem(at);
+            app.Install = policy;
+            Console.WriteLine(StringTable.GetString16() + app.IsSilent.ToString());
+            Instance.StopItem(app);
         }
 
         internal static void PauseDownload(int vid)
@@ -318,10 +318,10 @@ namespace ObdeLin
             Instance?.manager?.DeleteById(vid);
         }
 
-        internal static void RegisterClosedCallback(IntPtr cx)
+        internal static void RegisterClosedCallback(IntPtr callBack)
         {
-            ManangerClosed cy = Marshal.GetDelegateForFunctionPointer<ManangerClosed>(cx);
-            Instance?.CloseManager(cy);
+            ManangerClosed closed = Marshal.GetDelegateForFunctionPointer<ManangerClosed>(callBack);
+            Instance?.CloseManager(closed);
         }
 
         internal static void StopInstance()
@@ -454,7 +454,7 @@ namespace ObdeLin
         }
 
         [ComVisible(true)]
-        internal List<StoreAppInfo> SearchItems(string bfKeyWord, int bfDataType, int bfPageSize)
+        internal List<StoreAppInfo> SearchItems(string keyword, int pageNum, int pageSize)
         {
             if (manager == null)
             {
@@ -462,16 +462,16 @@ namespace ObdeLin
             }
             RefreshCatalog();
 
-            List<StoreAppInfo> crVID = AppQueryService.SearchApps(bfKeyWord, bfDataType, bfPageSize);
-            Console.WriteLine(StringTable.GetString27() + crVID?.ToString());
+            List<StoreAppInfo> apps = AppQueryService.SearchApps(keyword, pageNum, pageSize);
+            Console.WriteLine(StringTable.GetString27() + apps?.ToString());
             this.LoadItems(StringTable.GetString12(), false, true, true);
-            manager?.UpdateStates(crVID, true, true);
+            manager?.UpdateStates(apps, true, true);
 
-            return crVID;
+            return apps;
         }
 
         [ComVisible(true)]
-        internal List<StoreAppInfo> LoadItemsByIds(int[] dn)
+        internal List<StoreAppInfo> LoadItemsByIds(int[] appIds)
         {
             if (manager == null)
             {
@@ -479,14 +479,14 @@ namespace ObdeLin
             }
             RefreshCatalog();
 
-            List<StoreAppInfo> list = AppQueryService.GetAppsByIds(dn, 1, dn.Length);
+            List<StoreAppInfo> list = AppQueryService.GetAppsByIds(appIds, 1, appIds.Length);
             manager?.UpdateStates(list, true, true);
 
             return list;
         }
 
         [ComVisible(true)]
-        internal void UpdateItemPriority(int vid, int bjPolicyType)
+        internal void UpdateItemPriority(int vid, int policy)
         {
             StoreAppInfo task = AppQueryService.GetAppDetail(vid, true);
             if (task == null)
@@ -495,19 +495,19 @@ namespace ObdeLin
                 return;
             }
 
-            task.Install = bjPolicyType;
+            task.Install = policy;
 
             manager?.StartTask(task, false);
         }
 
         [ComVisible(true)]
-        internal void StopItem(StoreAppInfo aq)
+        internal void StopItem(StoreAppInfo app)
         {
             if (manager == null)
             {
                 return;
             }
-            manager?.StartTask(aq, false);
+            manager?.StartTask(app, false);
         }
 
         internal void SetConnectionLimit(int limit)
@@ -568,9 +568,9 @@ namespace ObdeLin
         }
 
         [ComVisible(true)]
-        internal void UninstallApp(string cv, int sign, UninstallAppResult result)
+        internal void UninstallApp(string appName, int sign, UninstallAppResult result)
         {
-            CacheManager.LogIfNotEmpty(StringTable.GetString31() + cv + StringTable.GetString32() + sign.ToString());
+            CacheManager.LogIfNotEmpty(StringTable.GetString31() + appName + StringTable.GetString32() + sign.ToString());
             if (manager == null)
             {
                 return;
@@ -578,19 +578,19 @@ namespace ObdeLin
             this.RefreshCatalog();
             if (sign == 0)
             {
-                ProcessLauncher.RunUninstallerAsync(cv, 0, result, false, null);
+                ProcessLauncher.RunUninstallerAsync(appName, 0, result, false, null);
                 return;
             }
-            foreach (string bk in manager.ignoredNames)
+            foreach (string ignoredName in manager.ignoredNames)
             {
-                if (bk.Equals(cv))
+                if (ignoredName.Equals(appName))
                 {
-                    ProcessLauncher.RunUninstallerAsync(cv, 1, result, false, null);
+                    ProcessLauncher.RunUninstallerAsync(appName, 1, result, false, null);
                     return;
                 }
             }
-            CacheManager.LogIfNotEmpty(StringTable.GetString31() + cv + StringTable.GetString33());
-            result(false, StringTable.GetString34(), cv);
+            CacheManager.LogIfNotEmpty(StringTable.GetString31() + appName + StringTable.GetString33());
+            result(false, StringTable.GetString34(), appName);
         }
 
         [ComVisible(true)]
@@ -604,13 +604,13 @@ namespace ObdeLin
         }
 
         [ComVisible(true)]
-        internal void ApplySettings(PendingItem os, bool shareEvent)
+        internal void ApplySettings(PendingItem settings, bool shareEvent)
         {
             if (manager == null)
             {
                 return;
             }
-            manager?.SaveConfig(os, shareEvent);
+            manager?.SaveConfig(settings, shareEvent);
         }
 
         [ComVisible(true)]
