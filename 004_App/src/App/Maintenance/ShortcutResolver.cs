@@ -7,25 +7,25 @@ namespace App.Maintenance {
     internal partial class ShortcutResolver {
         [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown), Guid("000214F9-0000-0000-C000-000000000046")]
         internal interface IShellLinkNative {
-            void GetPath([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder p0, int p1, out FindData p2, PathFlags p3);
-            void GetIdList(out nint p0);
-            void SetIdList(nint p0);
-            void GetDescription([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder p0, int p1);
-            void SetDescription([MarshalAs(UnmanagedType.LPWStr)] string p0);
-            void GetWorkingDirectory([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder p0, int p1);
-            void SetWorkingDirectory([MarshalAs(UnmanagedType.LPWStr)] string p0);
-            void GetArguments([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder p0, int p1);
-            void SetArguments([MarshalAs(UnmanagedType.LPWStr)] string p0);
-            void GetHotkey(out short p0);
-            void SetHotkey(short p0);
-            void GetShowCommand(out int p0);
-            void SetShowCommand(int p0);
-            void GetIconLocation([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder p0, int p1, out int p2);
-            void SetIconLocation([MarshalAs(UnmanagedType.LPWStr)] string p0, int p1);
-            void SetRelativePath([MarshalAs(UnmanagedType.LPWStr)] string p0, int p1);
-            void Resolve(nint p0, ResolveFlags p1);
+            void GetPath([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder pszFile, int cch, out FindData pfd, PathFlags fFlags);
+            void GetIdList(out nint ppidl);
+            void SetIdList(nint pidl);
+            void GetDescription([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder pszName, int cch);
+            void SetDescription([MarshalAs(UnmanagedType.LPWStr)] string pszName);
+            void GetWorkingDirectory([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder pszDir, int cch);
+            void SetWorkingDirectory([MarshalAs(UnmanagedType.LPWStr)] string pszDir);
+            void GetArguments([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder pszArgs, int cch);
+            void SetArguments([MarshalAs(UnmanagedType.LPWStr)] string pszArgs);
+            void GetHotkey(out short pwHotkey);
+            void SetHotkey(short wHotkey);
+            void GetShowCommand(out int piShowCmd);
+            void SetShowCommand(int iShowCmd);
+            void GetIconLocation([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder pszIconPath, int cch, out int piIcon);
+            void SetIconLocation([MarshalAs(UnmanagedType.LPWStr)] string pszIconPath, int iIcon);
+            void SetRelativePath([MarshalAs(UnmanagedType.LPWStr)] string pszPathRel, int dwReserved);
+            void Resolve(nint hwnd, ResolveFlags fFlags);
 
-            void Save([MarshalAs(UnmanagedType.LPWStr)] string p0);
+            void SetPath([MarshalAs(UnmanagedType.LPWStr)] string pszFile);
         }
 
         [Flags]
