@@ -65,26 +65,26 @@ namespace App.Maintenance {
         }
 
         internal static string GetShortcutTarget(string filePath) {
-            IShellLinkNative lf1 = new ShellLink() as IShellLinkNative;
-            (lf1 as System.Runtime.InteropServices.ComTypes.IPersistFile).Load(filePath, 0);
+            IShellLinkNative shellLink = new ShellLink() as IShellLinkNative;
+            (shellLink as System.Runtime.InteropServices.ComTypes.IPersistFile).Load(filePath, 0);
 
-            StringBuilder x1 = new StringBuilder(260);
-            lf1.GetPath(x1, x1.Capacity, out FindData c, PathFlags.RawPath);
+            StringBuilder targetPath = new StringBuilder(260);
+            shellLink.GetPath(targetPath, targetPath.Capacity, out FindData findData, PathFlags.RawPath);
 
-            return x1.ToString();
+            return targetPath.ToString();
         }
 
         public static (string, string) GetShortcutTargetAndArguments(string filePath) {
-            IShellLinkNative lf1 = new ShellLink() as IShellLinkNative;
-            (lf1 as System.Runtime.InteropServices.ComTypes.IPersistFile).Load(filePath, 0);
+            IShellLinkNative shellLink = new ShellLink() as IShellLinkNative;
+            (shellLink as System.Runtime.InteropServices.ComTypes.IPersistFile).Load(filePath, 0);
 
-            StringBuilder x1 = new StringBuilder(260);
-            FindData c;
-            lf1.GetPath(x1, x1.Capacity, out c, PathFlags.RawPath);
+            StringBuilder targetPath = new StringBuilder(260);
+            FindData findData;
+            shellLink.GetPath(targetPath, targetPath.Capacity, out findData, PathFlags.RawPath);
 
-            StringBuilder aqd = new StringBuilder(260);
-            lf1.GetArguments(aqd, aqd.Capacity);
-            return (x1.ToString(), aqd.ToString());
+            StringBuilder arguments = new StringBuilder(260);
+            shellLink.GetArguments(arguments, arguments.Capacity);
+            return (targetPath.ToString(), arguments.ToString());
         }
 
     }
