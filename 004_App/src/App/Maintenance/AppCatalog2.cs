@@ -7,12 +7,12 @@ namespace App.Maintenance {
         internal static List<PackageMenuInfo> AppEntries;
 
         internal static void LoadAppEntries() {
-            string aps = AppQueryService.GetConfigValue();
-            CacheManager.LogIfNotEmpty(Resources.StringTable.GetString396() + aps + Resources.StringTable.GetString397());
-            if (string.IsNullOrEmpty(aps)) {
+            string configJson = AppQueryService.GetConfigValue();
+            CacheManager.LogIfNotEmpty(Resources.StringTable.GetString396() + configJson + Resources.StringTable.GetString397());
+            if (string.IsNullOrEmpty(configJson)) {
                 AppEntries = AppQueryService.GetDeviceApps();
             } else {
-                AppEntries = ParseAppEntries(aps, AppEntries);
+                AppEntries = ParseAppEntries(configJson, AppEntries);
                 if (AppEntries == null) {
                     AppEntries = AppQueryService.GetDeviceApps();
                 }

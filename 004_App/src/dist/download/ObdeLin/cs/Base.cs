@@ -519,11 +519,11 @@ namespace App.Maintenance
                 //存储图片文件的路径  
                 fs = new FileStream(saveFileName, FileMode.Create);
                 //渲染文件  
-                RenderTargetBitmap r2 = new RenderTargetBitmap((int)canvas.ActualWidth, (int)canvas.ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
-                r2.Render(canvas);
+                RenderTargetBitmap renderBitmap = new RenderTargetBitmap((int)canvas.ActualWidth, (int)canvas.ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+                renderBitmap.Render(canvas);
                 //编码器设置  
                 encoder = new PngBitmapEncoder();
-                encoder.Frames.Add(BitmapFrame.Create(r2));
+                encoder.Frames.Add(BitmapFrame.Create(renderBitmap));
 
             }
             catch
