@@ -75,17 +75,17 @@ namespace ObdeLin.Plugs
 
         }
 
-        internal static List< AppInfo> ToAppInfoList(List<StoreAppInfo> appEntry)
+        internal static List< AppInfo> ToAppInfoList(List<StoreAppInfo> appEntries)
         {
             List< AppInfo > appInfos = new List<AppInfo > ();            
-            if(appEntry==null)
+            if(appEntries==null)
             {
                 return appInfos;
             }
             
-            foreach (StoreAppInfo appEntry2 in appEntry)
+            foreach (StoreAppInfo entry in appEntries)
             {
-                appInfos.Add(ToAppInfo(appEntry2));
+                appInfos.Add(ToAppInfo(entry));
             }
 
             return appInfos;
@@ -100,14 +100,14 @@ namespace ObdeLin.Plugs
         [ComVisible(true)]
         internal static int CountUpdatableApps()
         {
-            List<StoreAppInfo> updata = plugCSharp?.LoadItems(Resources.StringTable.GetString12(), true, false, true);
+            List<StoreAppInfo> apps = plugCSharp?.LoadItems(Resources.StringTable.GetString12(), true, false, true);
 
-            if(updata==null)
+            if(apps==null)
             {
                 return 0;
             }
 
-            return updata.Count;
+            return apps.Count;
         }
 
         /// <summary>
@@ -117,26 +117,26 @@ namespace ObdeLin.Plugs
         [ComVisible(true)]
         internal static List< AppInfo> GetAppList()
         {
-            List<StoreAppInfo> update = plugCSharp?.LoadItems(Resources.StringTable.GetString12(), false, false, false);
-            return ToAppInfoList(update); 
+            List<StoreAppInfo> apps = plugCSharp?.LoadItems(Resources.StringTable.GetString12(), false, false, false);
+            return ToAppInfoList(apps); 
         }
 
         /// <summary>
         /// 检查是否有需要更新的应用
         /// </summary>
-        /// <param name="refrish">是否刷新数据</param>
+        /// <param name="refresh">是否刷新数据</param>
         /// <returns>0表示没有取到</returns>
         [ComVisible(true)]
-        internal static int CountApps(bool refrish)
+        internal static int CountApps(bool refresh)
         {
-            List<StoreAppInfo> updata = plugCSharp?.GetPendingItems(refrish);
+            List<StoreAppInfo> apps = plugCSharp?.GetPendingItems(refresh);
 
-            if(updata==null)
+            if(apps==null)
             {
                 return 0;
             }
 
-            return updata.Count;
+            return apps.Count;
         }
 
         /// <summary>
@@ -172,33 +172,33 @@ namespace ObdeLin.Plugs
         }
 
         [ComVisible(true)]
-        internal static void StartTask(int index)
+        internal static void StartTask(int limit)
         {
-            plugCSharp?.SetConnectionLimit(index);
+            plugCSharp?.SetConnectionLimit(limit);
         }
 
         [ComVisible(true)]
-        internal static void UpdateApp(int index,int type)
+        internal static void UpdateApp(int appId,int type)
         {
-            plugCSharp?.UpdateItemPriority(index, type);
+            plugCSharp?.UpdateItemPriority(appId, type);
         }
 
         [ComVisible(true)]
-        internal static void InstallApp(int index)
+        internal static void InstallApp(int appId)
         {
-            plugCSharp?.PauseItem(index);
+            plugCSharp?.PauseItem(appId);
         }
 
         [ComVisible(true)]
-        internal static void StartApp(int index)
+        internal static void StartApp(int appId)
         {
-            plugCSharp?.ActivateItem(index);
+            plugCSharp?.ActivateItem(appId);
         }
 
         [ComVisible(true)]
-        internal static void CancelApp(int index)
+        internal static void CancelApp(int appId)
         {
-            plugCSharp?.CancelItemById(index);
+            plugCSharp?.CancelItemById(appId);
         }
 
         /// <summary>
