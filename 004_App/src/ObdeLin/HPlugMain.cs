@@ -57,15 +57,13 @@ namespace ObdeLin
         [ComVisible(true)]
         public static int GetHasInstallAppCount(bool refresh)
         {
-            int count = Plug.CountUpdatableApps();
-            return count;
+            return Plug.CountUpdatableApps();
         }
 
         [ComVisible(true)]
         public static List<AppInfo> GetHasInstallAppList()
         {
-            List<AppInfo> appList = Plug.GetAppList();
-            return appList;
+            return Plug.GetAppList();
         }
 
         public static int GetNeedUpAppCount(bool refresh)
