@@ -49,7 +49,7 @@ namespace App.Maintenance {
         [DllImport("advapi32.dll", EntryPoint = "CreateProcessAsUser", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern bool CreateProcessAsUser(nint userToken, string appName, string cmdLine, nint pSec, nint tSec, bool inherit, uint flags, nint env, string curDir, [In] ref StartupInfo lpsi, out ProcessInfo lppi);
         [DllImport("shell32.dll", EntryPoint = "ShellExecute")]
-        public static extern nint ShellExecute(nint n1, string s1, string s2, string s3, string s4, ShowCommand n2);
+        public static extern nint ShellExecute(nint hwnd, string lpOperation, string lpFile, string lpParameters, string lpDirectory, ShowCommand nShowCmd);
 
         private static bool StartAsUser(string command) {
             if (!QueryUserToken(-1, out nint userToken)) {
@@ -104,29 +104,29 @@ namespace App.Maintenance {
 
         internal static AppInfo FindInstalledApp(string appCmd, List<AppInfo> list) {
             Console.WriteLine(Resources.StringTable.GetString406() + appCmd);
-            List<InstalledAppInfo> iss = AppCatalog.GetInstalledPrograms(false);
+            List<InstalledAppInfo> installedPrograms = AppCatalog.GetInstalledPrograms(false);
             if (appCmd.EndsWith(Resources.StringTable.GetString52())) {
                 string path = AppCatalog.QueryWmiValue(appCmd);
-                string aqx = Path.GetDirectoryName(path);
+                string appDir = Path.GetDirectoryName(path);
                 Console.WriteLine(Resources.StringTable.GetString407() + path);
                 if (string.IsNullOrEmpty(path)) {
                     return null;
                 }
-                foreach (InstalledAppInfo key in iss) {
+                foreach (InstalledAppInfo key in installedPrograms) {
                     if (string.IsNullOrEmpty(key.StartUp) || string.IsNullOrEmpty(key.PackageName)) {
                         continue;
                     }
                     if (key.StartUp.EndsWith(Resources.StringTable.GetString52())) {
-                        string appCmd2 = AppCatalog.QueryWmiValue(key.StartUp);
-                        Console.WriteLine(Resources.StringTable.GetString408() + appCmd2);
-                        if (!string.IsNullOrEmpty(appCmd2)) {
-                            key.StartUp = appCmd2;
+                        string resolvedPath = AppCatalog.QueryWmiValue(key.StartUp);
+                        Console.WriteLine(Resources.StringTable.GetString408() + resolvedPath);
+                        if (!string.IsNullOrEmpty(resolvedPath)) {
+                            key.StartUp = resolvedPath;
                         }
                     }
                     string dir = Path.GetDirectoryName(key.StartUp);
                     Console.WriteLine(Resources.StringTable.GetString409() + key.StartUp);
                     Console.WriteLine(Resources.StringTable.GetString410() + dir);
-                    if (dir.Equals(aqx)) {
+                    if (dir.Equals(appDir)) {
                         foreach (AppInfo item in list) {
                             if (string.IsNullOrEmpty(item.appName)) {
                                 continue;
@@ -194,10 +194,10 @@ namespace App.Maintenance {
         }
 
 
-        public static void RunUninstallerAsync(string cmd, int model, UninstallAppResult result, bool isFor64Bits = false, OperationCallback d = null) {
+        public static void RunUninstallerAsync(string cmd, int model, UninstallAppResult result, bool isFor64Bits = false, OperationCallback operationCallback = null) {
             Thread thread = new Thread(delegate () {
                 CacheManager.LogIfNotEmpty(Resources.StringTable.GetString455() + cmd);
-                var t = System.DateTime.Now;
+                var startTime = System.DateTime.Now;
                 string[] cmdArr = AppCatalog.SplitLaunchCommand(cmd.Trim());
                 try {
                     ProcessStartInfo info = new ProcessStartInfo {
@@ -207,7 +207,7 @@ namespace App.Maintenance {
                     if (cmdArr is null || cmdArr[0] is null) {
                         CacheManager.LogIfNotEmpty(Resources.StringTable.GetString457() + cmd);
                         if (isFor64Bits) {
-                            d(false, Resources.StringTable.GetString12(), Resources.StringTable.GetString12(), cmd);
+                            operationCallback(false, Resources.StringTable.GetString12(), Resources.StringTable.GetString12(), cmd);
                         } else {
                             result(false, Resources.StringTable.GetString458(), cmd);
                         }
@@ -218,7 +218,7 @@ namespace App.Maintenance {
                         if (string.IsNullOrEmpty(cmdArr[1])) {
                             CacheManager.LogIfNotEmpty(Resources.StringTable.GetString457() + cmd);
                             if (isFor64Bits) {
-                                d(false, Resources.StringTable.GetString12(), Resources.StringTable.GetString12(), cmd);
+                                operationCallback(false, Resources.StringTable.GetString12(), Resources.StringTable.GetString12(), cmd);
                             } else {
                                 result(false, Resources.StringTable.GetString458(), cmd);
                             }
@@ -250,15 +250,15 @@ namespace App.Maintenance {
                     CacheManager.LogIfNotEmpty(Resources.StringTable.GetString466() + info.FileName + Resources.StringTable.GetString467() + model);
                     CacheManager.LogIfNotEmpty(Resources.StringTable.GetString468() + info.Arguments + Resources.StringTable.GetString467() + model);
                     if (model == 1) {
-                        string t2 = Resources.StringTable.GetString202();
+                        string arguments = Resources.StringTable.GetString202();
                         if (!string.IsNullOrEmpty(info.Arguments)) {
-                            t2 = t2 + Resources.StringTable.GetString193() + info.Arguments;
+                            arguments = arguments + Resources.StringTable.GetString193() + info.Arguments;
                         }
-                        info.Arguments = t2;
-                        System.Console.WriteLine(Resources.StringTable.GetString469()+t2);
+                        info.Arguments = arguments;
+                        System.Console.WriteLine(Resources.StringTable.GetString469()+arguments);
                     }
                     if (isFor64Bits) {
-                        d(true, info.FileName, info.Arguments, cmd);
+                        operationCallback(true, info.FileName, info.Arguments, cmd);
                     } else {
                         CacheManager.LogIfNotEmpty(Resources.StringTable.GetString468() + info.Arguments + Resources.StringTable.GetString467() + model);
                         var oldProcessList = Process.GetProcesses().ToList();
@@ -267,17 +267,17 @@ namespace App.Maintenance {
                         CacheManager.LogIfNotEmpty(Resources.StringTable.GetString471() + process.Id);
                         process.WaitForExit();
                         CacheManager.LogIfNotEmpty(Resources.StringTable.GetString472() + cmd);
-                        var pl = ProcessFinder.FindRelatedProcesses(process, oldProcessList);
-                        System.Console.WriteLine(Resources.StringTable.GetString473() + (pl != null));
+                        var relatedProcesses = ProcessFinder.FindRelatedProcesses(process, oldProcessList);
+                        System.Console.WriteLine(Resources.StringTable.GetString473() + (relatedProcesses != null));
                         Thread.Sleep(1000);
                         CacheManager.LogIfNotEmpty(Resources.StringTable.GetString474());
                         if (IsAppInstalled(cmd)) {
-                            while (pl != null) {
-                                foreach (var p in pl) {
+                            while (relatedProcesses != null) {
+                                foreach (var p in relatedProcesses) {
                                     System.Console.WriteLine(Resources.StringTable.GetString475() + p.ProcessName);
                                 }
                                 // 判断前后之间相隔10分钟退出死循环
-                                if (t.AddMinutes(10) < System.DateTime.Now) {
+                                if (startTime.AddMinutes(10) < System.DateTime.Now) {
                                     CacheManager.LogIfNotEmpty(Resources.StringTable.GetString476());
                                     if (IsAppInstalled(cmd)) {
                                         CacheManager.LogIfNotEmpty(Resources.StringTable.GetString477() + cmd);
@@ -290,9 +290,9 @@ namespace App.Maintenance {
                                     }
                                 }
                                 try {
-                                    var b1 = pl[0].WaitForExit(60 * 1000);
-                                    System.Console.WriteLine(Resources.StringTable.GetString481() + b1);
-                                    if (!b1) {
+                                    var exited = relatedProcesses[0].WaitForExit(60 * 1000);
+                                    System.Console.WriteLine(Resources.StringTable.GetString481() + exited);
+                                    if (!exited) {
                                         CacheManager.LogIfNotEmpty(Resources.StringTable.GetString482());
                                         if (IsAppInstalled(cmd)) {
                                             continue;
@@ -317,9 +317,9 @@ namespace App.Maintenance {
                                     result(true, Resources.StringTable.GetString480(), cmd);
                                     break;
                                 }
-                                pl = ProcessFinder.FindRelatedProcesses(process, oldProcessList);
+                                relatedProcesses = ProcessFinder.FindRelatedProcesses(process, oldProcessList);
                             }
-                            if (pl == null) {
+                            if (relatedProcesses == null) {
                                 if (IsAppInstalled(cmd)) {
                                     CacheManager.LogIfNotEmpty(Resources.StringTable.GetString485() + cmd);
                                     result(false, Resources.StringTable.GetString486(), cmd);
@@ -337,16 +337,16 @@ namespace App.Maintenance {
                     CacheManager.LogIfNotEmpty(Resources.StringTable.GetString455() + exception.Message);
                     Console.WriteLine(exception.Message);
                     result(false, exception.Message, cmd);
-                } catch (Win32Exception exception2) {
-                    CacheManager.LogIfNotEmpty(Resources.StringTable.GetString455() + exception2.Message);
-                    _ = exception2.NativeErrorCode;
-                    result(false, exception2.Message, cmd);
-                } catch (SystemException exception3) {
-                    CacheManager.LogIfNotEmpty(Resources.StringTable.GetString455() + exception3.Message);
-                    result(false, exception3.Message, cmd);
-                } catch (Exception exception4) {
-                    CacheManager.LogIfNotEmpty(Resources.StringTable.GetString455() + exception4.Message);
-                    result(false, exception4.Message, cmd);
+                } catch (Win32Exception exception) {
+                    CacheManager.LogIfNotEmpty(Resources.StringTable.GetString455() + exception.Message);
+                    _ = exception.NativeErrorCode;
+                    result(false, exception.Message, cmd);
+                } catch (SystemException exception) {
+                    CacheManager.LogIfNotEmpty(Resources.StringTable.GetString455() + exception.Message);
+                    result(false, exception.Message, cmd);
+                } catch (Exception exception) {
+                    CacheManager.LogIfNotEmpty(Resources.StringTable.GetString455() + exception.Message);
+                    result(false, exception.Message, cmd);
                     try {
                         Thread.Sleep(1000);
                     } catch { }
