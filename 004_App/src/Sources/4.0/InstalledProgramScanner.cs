@@ -17,17 +17,17 @@ namespace App.Maintenance
             InstalledProgramScanner.Programs.Clear();
             try
             {
-                RegistryKey registryKey = Registry.ClassesRoot.OpenSubKey(Resources.StringTable.GetString273());
-                if (registryKey != null)
+                RegistryKey classesRootKey = Registry.ClassesRoot.OpenSubKey(Resources.StringTable.GetString273());
+                if (classesRootKey != null)
                 {
-                    InstalledProgramScanner.ScanKey(registryKey);
-                    registryKey.Close();
+                    InstalledProgramScanner.ScanKey(classesRootKey);
+                    classesRootKey.Close();
                 }
-                RegistryKey registryKey2 = Registry.CurrentUser.OpenSubKey(Resources.StringTable.GetString274());
-                if (registryKey2 != null)
+                RegistryKey currentUserKey = Registry.CurrentUser.OpenSubKey(Resources.StringTable.GetString274());
+                if (currentUserKey != null)
                 {
-                    InstalledProgramScanner.ScanKey(registryKey2);
-                    registryKey2.Close();
+                    InstalledProgramScanner.ScanKey(currentUserKey);
+                    currentUserKey.Close();
                 }
             }
             catch (Exception ex)
