@@ -258,11 +258,11 @@ namespace App.Maintenance
         /// </summary>
         internal StoreAppInfo FindTask(int appId)
         {
-            foreach (var oi in this.allTasks)
+            foreach (var task in this.allTasks)
             {
-                if (oi.AppId.Equals(appId))
+                if (task.AppId.Equals(appId))
                 {
-                    return oi;
+                    return task;
                 }
             }
             return null;
@@ -1064,7 +1064,7 @@ namespace App.Maintenance
         /// <summary>
         /// 是否已经安装
         /// </summary>
-        private bool CheckInstalled(StoreAppInfo task, bool b)
+        private bool CheckInstalled(StoreAppInfo task, bool refresh)
         {
             CacheManager.LogIfNotEmpty(StringTable.GetString226() + task.AppName + StringTable.GetString227());
             if (task.AppName.Equals(StringTable.GetString228()))
@@ -1072,7 +1072,7 @@ namespace App.Maintenance
                 return AppCatalog.AddProgramFolder(task.AppName);
             }
             // 读取安装信息
-            List<InstalledAppInfo> installedPrograms = AppCatalog.GetInstalledPrograms(b);
+            List<InstalledAppInfo> installedPrograms = AppCatalog.GetInstalledPrograms(refresh);
             if (installedPrograms == null || installedPrograms.Count == 0)
             {
                 return false;
@@ -1509,13 +1509,13 @@ namespace App.Maintenance
         /// <summary>
         /// 防止刷新太快处理。
         /// </summary>
-        private bool ShouldThrottle(string name, int timenow, int xself, bool f, bool force)
+        private bool ShouldThrottle(string name, int progress, int state, bool f, bool force)
         {
-            if (timenow != 100 && DateTime.Now.Ticks - lastNotifyTicks < 10000000 && !f)
+            if (progress != 100 && DateTime.Now.Ticks - lastNotifyTicks < 10000000 && !f)
             {
                 return true;
             }
-            if (xself == 1)
+            if (state == 1)
             {
                 // 下载步长支持
                 int lastProgress = 0;
@@ -1527,16 +1527,16 @@ namespace App.Maintenance
                 {
                     try
                     {
-                        progressSteps.Add(name, timenow);
+                        progressSteps.Add(name, progress);
                     }
                     catch { }
                     lastProgress = -100;
                 }
-                if (timenow != 100 && timenow - lastProgress < 1 && !f)
+                if (progress != 100 && progress - lastProgress < 1 && !f)
                 {
                     return true;
                 }
-                progressSteps[name] = timenow;
+                progressSteps[name] = progress;
             }
             else
             {
