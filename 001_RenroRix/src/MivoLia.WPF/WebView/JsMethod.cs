@@ -485,7 +485,7 @@ public static class JsMethodDefine
     /// <summary>
     /// 方法标识 - 注册自动连接到车机网络监听
     /// </summary>
-    public const string kRegisteAutoConnectToCarNetworksBtn = "register_auto_connect_to_car_networks_btn";
+    public const string kRegisterAutoConnectToCarNetworksBtn = "register_auto_connect_to_car_networks_btn";
     
     /// <summary>
     /// 方法标识 - 文件浏览器获取配置
@@ -814,7 +814,7 @@ public static class JsMethodDefine
     
     #region 检查更新
 
-    public const string kCkeckUpdateState = "check_update_state";
+    public const string kCheckUpdateState = "check_update_state";
 
     public const string kRegisterAppUpdateStatusChange = "register_app_update_status_change";
 
