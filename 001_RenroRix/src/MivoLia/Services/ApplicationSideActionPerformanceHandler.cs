@@ -99,26 +99,26 @@ internal sealed class ApplicationSideActionPerformanceHandler
                 currentMode.Value);
         }
 
-        var context2 = await QueryContextAsync(cancellationToken, currentMode.Value).ConfigureAwait(false);
-        if (context2 is null)
+        var contextBeforeSet = await QueryContextAsync(cancellationToken, currentMode.Value).ConfigureAwait(false);
+        if (contextBeforeSet is null)
         {
             Log.Warn("QueryContextAsync failed, proceeding with mode set anyway");
         }
-        else if (!context2.VisibleModes.Contains(requestedMode))
+        else if (!contextBeforeSet.VisibleModes.Contains(requestedMode))
         {
             var visibleCode = PerformanceModePowerConstraint.Evaluate(
                     requestedMode,
-                    context2.IsEffectiveAcPower,
-                    context2.VisibleModes,
-                    context2.ModelSupportedModes)
+                    contextBeforeSet.IsEffectiveAcPower,
+                    contextBeforeSet.VisibleModes,
+                    contextBeforeSet.ModelSupportedModes)
                 ?? TargetCode.kNOT_SUPPORTED;
             Log.Warn(
                 $"SetPerformanceMode rejected: mode={requestedMode}, code={visibleCode}, " +
-                $"effectiveAc={context2.IsEffectiveAcPower}, " +
-                $"rated={context2.IsRatedPowerAdapter?.ToString() ?? "unknown"}, " +
-                $"visibleModes={string.Join(",", context2.VisibleModes)}, " +
-                $"modelSupported={string.Join(",", context2.ModelSupportedModes)}");
-            return BuildResultWithList(visibleCode, (int)visibleCode, context2, currentMode.Value);
+                $"effectiveAc={contextBeforeSet.IsEffectiveAcPower}, " +
+                $"rated={contextBeforeSet.IsRatedPowerAdapter?.ToString() ?? "unknown"}, " +
+                $"visibleModes={string.Join(",", contextBeforeSet.VisibleModes)}, " +
+                $"modelSupported={string.Join(",", contextBeforeSet.ModelSupportedModes)}");
+            return BuildResultWithList(visibleCode, (int)visibleCode, contextBeforeSet, currentMode.Value);
         }
 
         var result = await _performanceModeService.SetModeAsync(requestedMode, cancellationToken).ConfigureAwait(false);
@@ -132,16 +132,16 @@ internal sealed class ApplicationSideActionPerformanceHandler
             : statusCode == 0
                 ? TargetCode.kSUCCESS
                 : TargetCode.kFAIL;
-        if (result.Succeeded && result.ConfirmedMode.HasValue && context2 is not null)
+        if (result.Succeeded && result.ConfirmedMode.HasValue && contextBeforeSet is not null)
         {
             return new ApplicationSideActionResult(
                 targetCode,
                 ApplicationSideActionPerformanceResultBuilder.BuildSuccess(
-                    context2.VisibleModes,
+                    contextBeforeSet.VisibleModes,
                     result.ConfirmedMode.Value));
         }
 
-        return BuildResultWithList(targetCode, statusCode, context2, result.ConfirmedMode ?? currentMode.Value);
+        return BuildResultWithList(targetCode, statusCode, contextBeforeSet, result.ConfirmedMode ?? currentMode.Value);
     }
 
     private static ApplicationSideActionResult BuildResultWithList(
