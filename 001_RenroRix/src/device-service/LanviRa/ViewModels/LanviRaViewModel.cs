@@ -2865,14 +2865,14 @@ namespace RenroRix.LanviRa.ViewModels
         internal static string FormatFileSize(long bytes)
         {
             string[] sizes = ["B", "KB", "MB", "GB", "TB"];
-            double devideValue = bytes;
+            double scaledSize = bytes;
             int sizeIndex = 0;
-            while (devideValue >= 1024 && sizeIndex < sizes.Length - 1)
+            while (scaledSize >= 1024 && sizeIndex < sizes.Length - 1)
             {
                 sizeIndex++;
-                devideValue /= 1024.0;
+                scaledSize /= 1024.0;
             }
-            return $"{devideValue:0.#}{sizes[sizeIndex]}";
+            return $"{scaledSize:0.#}{sizes[sizeIndex]}";
         }
 
         private static ImageSource? GetFileIcon(string extension)
