@@ -315,7 +315,7 @@ internal static class TrayPopupWindowBoundsCalculator
             return monitorStart;
         }
 
-        var monitorEnd = (long)monitorStart + monitorLength - popupLength;
+        var monitorEnd = monitorStart + monitorLength - popupLength;
         return Math.Clamp(position, monitorStart, monitorEnd);
     }
 }

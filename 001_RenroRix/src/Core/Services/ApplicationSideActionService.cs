@@ -488,7 +488,7 @@ public sealed class ApplicationSideActionService
             return;
         }
 
-        _ = application.Dispatcher.BeginInvoke((Action)Send);
+        _ = application.Dispatcher.BeginInvoke(Send);
     }
 
     /// <summary>

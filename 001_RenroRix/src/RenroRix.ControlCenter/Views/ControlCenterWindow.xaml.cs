@@ -260,7 +260,7 @@ public partial class ControlCenterWindow : Window
 
     internal void ShowLanviRaWindow(string? selectedFilePath)
     {
-        ShowLanviRaWindow(selectedFilePath, (string?)null);
+        ShowLanviRaWindow(selectedFilePath, null);
     }
 
     internal void ShowLanviRaWindow(string? selectedFilePath, string? deviceId)

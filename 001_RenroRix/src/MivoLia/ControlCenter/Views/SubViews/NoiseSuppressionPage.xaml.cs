@@ -68,7 +68,7 @@ namespace RenroRix.ControlCenter.Views.SubViews
             FrameworkElement element = sender as FrameworkElement;
             NsMicItemModel item;
             NoiseSuppressionViewModel viewModel;
-            if (element == null || (object)(item = element.DataContext as NsMicItemModel) == null || item.IsDisabled || (object)(viewModel = DataContext as NoiseSuppressionViewModel) == null)
+            if (element == null || (item = element.DataContext as NsMicItemModel) == null || item.IsDisabled || (viewModel = DataContext as NoiseSuppressionViewModel) == null)
             {
                 return;
             }
