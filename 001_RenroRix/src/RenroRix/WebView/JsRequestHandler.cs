@@ -174,7 +174,7 @@ internal static class JsRequestHandler
                 )
         );
 
-        // ---- 主题 (P2) ----
+        // ---- 主题 ----
         RegisterGet(
             map,
             "get_theme_mode",
@@ -219,7 +219,7 @@ internal static class JsRequestHandler
             }
         );
 
-        // ---- 托盘/设备控制 (P3) ----
+        // ---- 托盘/设备控制 ----
         // 获取双击托盘显示窗口开关状态
         RegisterGet(
             map,
