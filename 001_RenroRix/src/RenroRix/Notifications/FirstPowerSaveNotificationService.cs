@@ -312,7 +312,7 @@ public static class FirstPowerSaveNotificationService
         });
         item.OnClosed = () => ClearCurrent(item);
 
-        _remainingSeconds = 9;
+        _remainingSeconds = FirstPowerSaveNotificationProtocol.InitialCountdownSeconds;
         UpdateCancelText(item);
         StartCountdown(item);
         _currentNotification = item;
