@@ -187,7 +187,7 @@ public partial class VerifyCodeWindow
 
         var digits = VerifyCodeInputHelper.FilterDigits(text);
 
-        var focusIndex = Math.Min(startIndex + digits.Length, 4) - 1;
+        var focusIndex = Math.Min(startIndex + digits.Length, VerifyCodeInputHelper.CodeLength) - 1;
         if (focusIndex >= 0)
         {
             textBoxes[focusIndex].Focus();
