@@ -43,7 +43,7 @@ namespace SubtitleTranscription
             }
             _contentLoaded = true;
 
-            global::System.Uri resourceLocator = new global::System.Uri("ms-appx:///src/WasapiTranscription/MainWindow.xaml");
+            global::System.Uri resourceLocator = new global::System.Uri("ms-appx:///src/MainWindow.xaml");
             global::Microsoft.UI.Xaml.Application.LoadComponent(this, resourceLocator, global::Microsoft.UI.Xaml.Controls.Primitives.ComponentResourceLocation.Nested);
 
             var root = (FrameworkElement)this.Content;

@@ -16,7 +16,7 @@ namespace SubtitleTranscription
             }
             _contentLoaded = true;
 
-            global::System.Uri resourceLocator = new global::System.Uri("ms-appx:///src/ClipTranslateV2-CSharp/SubtitleTranscription/SubtitleTranscription/App.xaml");
+            global::System.Uri resourceLocator = new global::System.Uri("ms-appx:///src/App.xaml");
             global::Microsoft.UI.Xaml.Application.LoadComponent(this, resourceLocator);
 
 #if DEBUG && !DISABLE_XAML_GENERATED_BREAK_ON_UNHANDLED_EXCEPTION
