@@ -121,12 +121,8 @@ namespace SubtitleTranscription.UserControls
             set
             {
                 originVisible = value;
-                Microsoft.UI.Xaml.Visibility originTxtVisibility = (Microsoft.UI.Xaml.Visibility)GetValue(OriginTxtZoneVisibilityProperty);
-                Microsoft.UI.Xaml.Visibility originSuspendVisibility = (Microsoft.UI.Xaml.Visibility)GetValue(OriginSuspendZoneVisibilityProperty);
-                OriginTxtZoneVisibility = originTxtVisibility == Microsoft.UI.Xaml.Visibility.Visible ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
-                OriginTxtZoneVisibility = originTxtVisibility;
-                OriginSuspendZoneVisibility = originSuspendVisibility == Microsoft.UI.Xaml.Visibility.Visible ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
-                OriginSuspendZoneVisibility = originSuspendVisibility;
+                RefreshVisibility(OriginTxtZoneVisibilityProperty);
+                RefreshVisibility(OriginSuspendZoneVisibilityProperty);
             }
         }
 
@@ -136,13 +132,17 @@ namespace SubtitleTranscription.UserControls
             set
             {
                 translationVisible = value;
-                Microsoft.UI.Xaml.Visibility translationTxtVisibility = (Microsoft.UI.Xaml.Visibility)GetValue(TranslationTxtZoneVisibilityProperty);
-                Microsoft.UI.Xaml.Visibility translationSuspendVisibility = (Microsoft.UI.Xaml.Visibility)GetValue(TranslationSuspendZoneVisibilityProperty);
-                TranslationTxtZoneVisibility = translationTxtVisibility == Microsoft.UI.Xaml.Visibility.Visible ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
-                TranslationTxtZoneVisibility = translationTxtVisibility;
-                TranslationSuspendZoneVisibility = translationSuspendVisibility == Microsoft.UI.Xaml.Visibility.Visible ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
-                TranslationSuspendZoneVisibility = translationSuspendVisibility;
+                RefreshVisibility(TranslationTxtZoneVisibilityProperty);
+                RefreshVisibility(TranslationSuspendZoneVisibilityProperty);
             }
+        }
+
+        // 同值赋值不触发变更通知：先切换再恢复，让显隐按新的 OriginVisible/TranslationVisible 重新取值
+        private void RefreshVisibility(DependencyProperty property)
+        {
+            Microsoft.UI.Xaml.Visibility visibility = (Microsoft.UI.Xaml.Visibility)GetValue(property);
+            SetValue(property, visibility == Microsoft.UI.Xaml.Visibility.Visible ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible);
+            SetValue(property, visibility);
         }
 
         public string HistoryOriginalTxt
