@@ -144,4 +144,21 @@ public class StoreTests : IClassFixture<StoreFixture>
         Assert.Equal(whole, File.ReadAllBytes(part));
         Directory.Delete(dir, true);
     }
+
+    [Fact]
+    public void Close_EndsWhenTheHistoryCannotBeSaved()
+    {
+        string dir = Directory.CreateTempSubdirectory("obdelin-").FullName;
+        CacheManager.InitializePaths(dir);
+        // a folder stands where the history file goes, so each save on close throws
+        Directory.CreateDirectory(Path.Combine(dir, StringTable.GetString80()));
+        ManualResetEventSlim closed = new ManualResetEventSlim();
+        // what Initialize loads from a folder with no history yet (Initialize itself needs Windows Forms' Visual Basic)
+        DownloadManager manager = new DownloadManager { cacheEntries = CacheManager.LoadHistory() };
+
+        manager.Close(() => closed.Set());
+
+        Assert.True(closed.Wait(TimeSpan.FromSeconds(20)));
+        Directory.Delete(dir, true);
+    }
 }

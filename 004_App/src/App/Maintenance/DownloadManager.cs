@@ -2222,7 +2222,7 @@ namespace App.Maintenance
                         i++;
                         Thread.Sleep(1000);
                     }
-                    catch { }
+                    catch { i++; }
                     if (i >= 3)
                     {
                         DownloadTask.AbortAll();
